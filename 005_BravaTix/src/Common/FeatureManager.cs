@@ -1,0 +1,59 @@
+using System;
+using Constants;
+using System.Collections;
+using BravaTix.Log;
+
+namespace BravaTix.Common
+{
+    class FeatureManager
+    {
+        private static Hashtable featureStatusMap = new Hashtable();
+
+        /// <summary>
+        /// Re-enables every device the two Clear calls report as blocked, then removes the registry
+        /// policies. Any exception stops the remaining steps and is logged only at Info level.
+        /// </summary>
+        public static void RevertRemovableStorageConfigurations()
+        {
+            Logger.Endpoint.InfoFormat("Inside revertAllConfigurationsInEndpoint");
+
+            try
+            {
+                //Get all the blocked Peripheral devices
+                ArrayList blckdlist = StorageControl.PeripheralDevice.Instance.ClearBlockedPeripheralDevices("All", null);
+                foreach (string key in blckdlist)
+                {
+                    StorageControl.RemovableStorageProfile.CallRootTerminal(key, (Utility.LocalPolicy.PolicyConstants.SCConstants.DEVICE_ENABLE), "All");
+                }
+
+                // Get all the blocked USB devices
+                ArrayList blockedUsbDevicesList = StorageControl.BlockUSB.Instance.ClearBlockedUSBDevices("All", null);
+                foreach (string key in blockedUsbDevicesList)
+                {
+                    StorageControl.RemovableStorageProfile.CallRootTerminal(key, (Utility.LocalPolicy.PolicyConstants.SCConstants.DEVICE_ENABLE), "All");
+                }
+
+
+                // RevertAll the configurations in registry.
+                StorageControl.RegistryEdit reg = new StorageControl.RegistryEdit();
+                reg.DeleteAllRegistryPoliciesInit();
+            }
+            catch (Exception ex)
+            {
+                Logger.Endpoint.InfoFormat("Exception from revertAllConf : {0}", ex);
+            }
+
+        }
+
+        /// <summary>
+        /// The group policy refresh follows the delete so the removal takes effect. Exceptions go
+        /// to the caller.
+        /// </summary>
+        public static void RevertSRP()
+        {
+            Utility.LocalPolicy.Policies.SoftwareRestrictionPolicy SWR = new Utility.LocalPolicy.Policies.SoftwareRestrictionPolicy();
+            SWR.DeleteSoftwareRestrictionPolicy();
+            SWR.UpdateGroupPolicy();
+        }
+    }
+}

@@ -1,0 +1,52 @@
+using System;
+using System.IO;
+using System.Collections;
+using BravaTix.Log;
+using Newtonsoft.Json.Linq;
+using Utility;
+
+namespace BravaTix.EventValidation
+{
+	public class CreationTime : Field
+	{
+
+		/// <summary>
+		/// Stores a cutoff in FILETIME ticks: now minus INPUT times VALUE hours. With INPUT 2 and
+		/// VALUE 24 the interval is 48 × 3,600 × 10,000,000 = 1,728,000,000,000 ticks.
+		/// </summary>
+		public override void setValue(Object valueFromServer)
+		{
+			Hashtable dateFilter = Utility.JsonAPI.JsonToHashtable(valueFromServer.ToString());
+			Hashtable periodValue = Utility.JsonAPI.JsonToHashtable(dateFilter["PERIOD"].ToString());
+
+			Int64 interval = Convert.ToInt64(dateFilter["INPUT"]) * Convert.ToInt64(periodValue["VALUE"])
+				* 60 * 60 * 10000000;
+
+            // The cutoff is fixed when the rule is loaded, not when an event is checked.
+            Int64 rangeFilter = DateTime.Now.ToFileTime() - interval;
+
+			value = rangeFilter;
+		}
+
+		public override Object getEventMapData(Event eventMap)
+		{
+			string creationTime = eventMap.eventMap["CreationTime"].ToString();
+			//when file is being deleted file creation time will be set as 0.
+			// so we need to get the value directly from the file info
+			if (creationTime.Equals("0"))
+			{
+				FileInfo info = eventMap.GetFileInfo();
+
+				if (info != null)
+				{
+					creationTime = info.CreationTime.ToFileTime().ToString();
+				}
+			}
+
+			//need to update the value with the new value if any change has happened
+			eventMap.eventMap["CreationTime"] = creationTime;
+
+			return creationTime;
+		}
+	}
+}

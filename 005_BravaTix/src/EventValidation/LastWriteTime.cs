@@ -1,0 +1,53 @@
+using System;
+using System.IO;
+using System.Collections;
+using BravaTix.Log;
+using Newtonsoft.Json.Linq;
+using Utility;
+
+
+namespace BravaTix.EventValidation
+{
+	public class LastWriteTime : Field
+	{
+
+		/// <summary>
+		/// Cutoff in FILETIME ticks: now minus INPUT × VALUE hours. For example, INPUT 1 and VALUE
+		/// 168 give 6,048,000,000,000 ticks.
+		/// </summary>
+		public override void setValue(Object valueFromServer)
+		{
+			Hashtable dateFilter = Utility.JsonAPI.JsonToHashtable(valueFromServer.ToString());
+			Hashtable periodValue = Utility.JsonAPI.JsonToHashtable(dateFilter["PERIOD"].ToString());
+
+			Int64 interval = Convert.ToInt64(dateFilter["INPUT"]) * Convert.ToInt64(periodValue["VALUE"])
+				* 60 * 60 * 10000000;
+
+            // Fixed at rule load, so the window does not move forward with later events.
+            Int64 rangeFilter = DateTime.Now.ToFileTime() - interval;
+
+			value = rangeFilter;
+		}
+
+		public override Object getEventMapData(Event eventMap)
+		{
+			string lastWriteTime = eventMap.eventMap["LastWriteTime"].ToString();
+			//when file is being deleted file lastWriteTime time will be set as 0.
+			// so we need to get the value directly from the file info
+			if (lastWriteTime.Equals("0"))
+			{
+				FileInfo info = eventMap.GetFileInfo();
+
+				if (info != null)
+				{
+					lastWriteTime = info.LastWriteTime.ToFileTime().ToString();
+				}
+			}
+
+			//need to update the value with the new value if any change has happened
+			eventMap.eventMap["LastWriteTime"] = lastWriteTime;
+
+			return lastWriteTime;
+		}
+	}
+}

@@ -1,0 +1,72 @@
+using FileAnalysisAgent.Common;
+using FileAnalysisAgent.Constants;
+using FileAnalysisAgent.Log;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.NetworkInformation;
+using Utility;
+
+namespace FileAnalysisAgent.DataCollectors
+{
+    /// <summary>
+    /// Scheduled collector that walks every configured drive and reports file records that pass the
+    /// criteria.
+    /// </summary>
+    class USNJournalCollector: FileMetadataCollector
+    {
+        long staleThreshold;
+        public USNJournalCollector(Hashtable _reportConf ) : base(_reportConf)
+        {
+        }
+
+
+
+        public override SAConstants.ScheduleStatus GenerateReport(CollectionParams InputObject)
+        {
+            // A trial run returns SUCCESS without walking any drive.
+            if (!TrialRun)
+            {
+                List<string> driveUUID = CollectorManager.Instance.ConfiguredDrives.Values.ToList();
+                FSEnumerator.LoopThroughFiles(driveUUID, InputObject);
+            }
+            return SAConstants.ScheduleStatus.SUCCESS;
+        }
+
+        public override void CheckCondition(object fileRecord, Type objectType, Hashtable inputMap, Hashtable outputMap)
+        {
+            // staleThreshold is never assigned here, so it stays 0 and no record with a
+            // non-negative access time is marked stale.
+            if (((FileRecord)fileRecord).fileRecordStruct.LastAccessedTime < this.staleThreshold)
+                ((FileRecord)fileRecord).fileRecordStruct.IsStale = true;
+            else
+                ((FileRecord)fileRecord).fileRecordStruct.IsStale = false;
+
+
+            // File records go through the criteria check; any other object type falls back to the
+            // base handling.
+            if (objectType.Equals(typeof(Common.FileRecord)))
+            {
+                this.CheckCondition((FileRecord)fileRecord);
+            }
+
+            else
+                base.CheckCondition(fileRecord, objectType, inputMap, outputMap);
+
+        }
+
+        public virtual void CheckCondition(FileRecord file)
+        {
+            if (criteriaManager.CheckCriteria(file))
+            {
+               AddReportData(file.ToMap());
+            }
+        }
+
+
+        public void stopReport() {
+            FSEnumerator.stopEnumeration();
+        }
+    }
+}
