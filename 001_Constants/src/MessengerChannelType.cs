@@ -9,6 +9,9 @@ namespace Constants
         RPC = 0,
         HTTP = 1,
         HTTPS = 2,
-        IPC = 3
+        IPC = 3,
+        Rpc = RPC,
+        Http = HTTP,
+        Https = HTTPS
     }
 }

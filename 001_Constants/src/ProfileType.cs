@@ -7,6 +7,10 @@ namespace Constants
     {
         AuditProfile = 0,
         AlertProfile = 1,
-        IncidentProfile = 2
+        IncidentProfile = 2,
+        Audit = AuditProfile,
+        Alert = AlertProfile,
+        Incident = IncidentProfile,
+        FileAuditIncident = IncidentProfile
     }
 }
