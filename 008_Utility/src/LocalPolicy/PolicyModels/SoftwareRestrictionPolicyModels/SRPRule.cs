@@ -9,7 +9,9 @@ namespace Utility.LocalPolicy.PolicyModels.SoftwareRestrictionPolicyModels
     public enum SRPRuleType
     {
         Path,
-        Hash
+        Hash,
+        PATH = Path,
+        HASH_MD5_SHA1 = Hash
     }
     /// <summary>
     /// Add is the only member, so the non-Add branches in the constructors are never taken with the
@@ -17,7 +19,8 @@ namespace Utility.LocalPolicy.PolicyModels.SoftwareRestrictionPolicyModels
     /// </summary>
     public enum SRPRuleToDo
     {
-        Add
+        Add,
+        DISALLOWED = Add
     }
 
     /// <summary>
@@ -27,7 +30,8 @@ namespace Utility.LocalPolicy.PolicyModels.SoftwareRestrictionPolicyModels
     public enum SRPSecurityLevel
     {
         Disallowed = 0,
-        Unrestricted = 262144
+        Unrestricted = 262144,
+        DISALLOWED = Disallowed
     }
 
     public class SRPRule
