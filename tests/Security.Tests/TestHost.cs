@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Threading;
+using Microsoft.Win32;
 using Xunit;
 
 // The programs share the process's working directory and registry, so tests run one at a time.
@@ -12,13 +14,57 @@ namespace Security.Tests
     /// </summary>
     public static class TestHost
     {
-        public static string UseTempInstall()
+        public static string UseTempInstall(params string[] programs)
         {
             string root = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(root, "bin"));
             Directory.CreateDirectory(Path.Combine(root, "conf"));
+            Directory.CreateDirectory(Path.Combine(root, "logs"));
+            foreach (string program in programs)
+            {
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program), Path.Combine(root, "bin", program));
+            }
             Environment.CurrentDirectory = Path.Combine(root, "bin");
             return root;
+        }
+
+        public static string RepoRoot
+        {
+            get { return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..")); }
+        }
+
+        /// <summary>
+        /// The registry seed of install/conf/registry, with the server on this port.
+        /// </summary>
+        public static void SeedRegistry(int port)
+        {
+            const string key = @"HKEY_LOCAL_MACHINE\SOFTWARE\WelreRel\FAP";
+            Registry.SetValue(key, "ServerName", "localhost");
+            Registry.SetValue(key, "Protocol", "http");
+            Registry.SetValue(key, "Port", port.ToString());
+            Registry.SetValue(key, "AgentId", "1");
+            Registry.SetValue(key, "DomainId", "1");
+            Registry.SetValue(key, "UID", "1");
+            Registry.SetValue(key, "IsEnabled", "true");
+            Registry.SetValue(key, "IsEndpointEnabled", "true");
+            Registry.SetValue(key, "IsFAnEnabled", "true");
+            Registry.SetValue(key, "IsDemoEndpoint", "False");
+        }
+
+        /// <summary>
+        /// Waits up to ten seconds for the condition.
+        /// </summary>
+        public static bool WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                if (condition())
+                {
+                    return true;
+                }
+                Thread.Sleep(100);
+            }
+            return condition();
         }
     }
 }

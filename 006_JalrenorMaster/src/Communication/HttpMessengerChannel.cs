@@ -3,7 +3,6 @@ using System.Text;
 
 using JalrenorMaster.Log;
 
-using Utility.Communication;
 
 using Newtonsoft.Json.Linq;
 

@@ -4,7 +4,6 @@ using System.Text;
 using JalrenorMaster.Log;
 
 
-using Utility.Communication;
 
 using Newtonsoft.Json.Linq;
 

@@ -1,6 +1,5 @@
 using JalrenorMaster.Log;
 
-using Utility.Communication;
 
 using Newtonsoft.Json.Linq;
 

@@ -2,7 +2,6 @@ using System;
 
 using JalrenorMaster.Log;
 
-using Utility.Communication;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
