@@ -28,6 +28,43 @@ namespace Security.Tests
             return root;
         }
 
+        /// <summary>
+        /// A temporary install with a program and every assembly beside the tests, for running the
+        /// program in its own process; its registry is the folder the returned root holds.
+        /// </summary>
+        public static string InstallProgram(string program, int port, bool endpoint)
+        {
+            string root = Path.Combine(Path.GetTempPath(), "security-run-" + Guid.NewGuid().ToString("N"));
+            foreach (string dir in new[] { "bin", "conf", "logs" })
+            {
+                Directory.CreateDirectory(Path.Combine(root, dir));
+            }
+            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+            {
+                if (file.EndsWith(".dll") || file.EndsWith(program))
+                {
+                    File.Copy(file, Path.Combine(root, "bin", Path.GetFileName(file)));
+                }
+            }
+            string seed = File.ReadAllText(Path.Combine(RepoRoot, "install", "conf", "registry", "LocalMachine", "software", "welrerel", "fap", "values.xml"));
+            seed = seed.Replace(">8800<", ">" + port + "<").Replace(">False<", endpoint ? ">True<" : ">False<");
+            string registry = Path.Combine(root, "registry", "LocalMachine", "software", "welrerel", "fap");
+            Directory.CreateDirectory(registry);
+            File.WriteAllText(Path.Combine(registry, "values.xml"), seed);
+            return root;
+        }
+
+        public static System.Diagnostics.Process Start(string root, string program)
+        {
+            System.Diagnostics.ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo("mono", program) { UseShellExecute = false, WorkingDirectory = Path.Combine(root, "bin"), RedirectStandardOutput = true };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "registry");
+            System.Diagnostics.Process process = System.Diagnostics.Process.Start(info);
+            process.OutputDataReceived += (sender, e) => { };
+            process.BeginOutputReadLine();
+            return process;
+        }
+
         public static string RepoRoot
         {
             get { return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..")); }

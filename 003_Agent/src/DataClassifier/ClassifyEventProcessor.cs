@@ -100,12 +100,12 @@ namespace Agent.DataClassifier
             string epmRoot = AppDomain.CurrentDomain.BaseDirectory;
             // The trailing separator is removed so the next LastIndexOf finds the parent directory
             // and not the end of the path.
-            if (epmRoot.EndsWith("\\") == true)
+            if (epmRoot.EndsWith(Path.DirectorySeparatorChar.ToString()) == true)
             {
                 epmRoot = epmRoot.Substring(0, epmRoot.Length - 1);
             }
 
-            epmRoot = epmRoot.Substring(0, epmRoot.LastIndexOf("\\"));
+            epmRoot = epmRoot.Substring(0, epmRoot.LastIndexOf(Path.DirectorySeparatorChar));
             epmRoot = epmRoot + "\\lib\\";
 
             if (fileType == FileType.NonOpenXml_BinaryFormat)

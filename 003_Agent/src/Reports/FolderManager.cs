@@ -6,8 +6,6 @@ using Agent.StartUp;
 using Agent.Common;
 using Utility.LocalPolicy;
 using Utility;
-using Utility.BomLogProcessor;
-using Utility.DriverInstaller;
 using System.IO;
 using System;
 

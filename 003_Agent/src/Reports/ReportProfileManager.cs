@@ -393,7 +393,7 @@ namespace Agent.Reports
                             List<Hashtable> clusterCAPShares = JsonAPI.JsonArrayToHashtableList(shares["ALL_CONFIGURED_SHARES"].ToString());
                             long capServerID = (long)shares["capServerID"];
                             addServerIDForEachFolder(clusterCAPShares, capServerID, "capServerID");
-                            string capFile = "..\\conf\\clusterConfshares_" + capServerID + ".conf";
+                            string capFile = Path.Combine("..\\conf", "clusterConfshares_" + capServerID + ".conf");
                             FileAPI.CreateOrOverwriteFile(capFile, JsonAPI.ObjectToJsonString(clusterCAPShares));
                             // Remove before Add, because Dictionary.Add throws on a duplicate key
                             // and a CAP server sent again must replace its earlier share list.
@@ -554,19 +554,19 @@ namespace Agent.Reports
                             if (profileMgrType == ProfileType.Alert && CAP.Contains("alertProfiles"))
                             {
                                 profilelist = (JArray)CAP["alertProfiles"];
-                                profileLocation = "..\\AlertProfiles\\cluster_" + CAP["capServerID"];
+                                profileLocation = Path.Combine("..\\AlertProfiles", "cluster_" + CAP["capServerID"]);
                                 directoriesList.Add(profileLocation);
                             }
                             else if (profileMgrType == ProfileType.Audit && CAP.Contains("auditProfiles"))
                             {
                                 profilelist = (JArray)CAP["auditProfiles"];
-                                profileLocation = "..\\AuditProfiles\\cluster_" + CAP["capServerID"];
+                                profileLocation = Path.Combine("..\\AuditProfiles", "cluster_" + CAP["capServerID"]);
                                 directoriesList.Add(profileLocation);
                             }
                             else if (profileMgrType == ProfileType.FileAuditIncident && CAP.Contains("incidentProfiles"))
                             {
                                 profilelist = (JArray)CAP["incidentProfiles"];
-                                profileLocation = "..\\IncidentProfiles\\cluster_" + CAP["capServerID"];
+                                profileLocation = Path.Combine("..\\IncidentProfiles", "cluster_" + CAP["capServerID"]);
                                 directoriesList.Add(profileLocation);
                             }
                             // profilelist is not reset between CAP entries. If an entry has no
@@ -700,7 +700,7 @@ namespace Agent.Reports
                             // This path must match the strings Directory.GetFiles returns for the
                             // same folder, or the Contains check fails and a current profile is
                             // deleted as stale.
-                            string location = dirLocation + "\\" + profileMgrTypeStr + "_" + (long)jsonParser["REPORTPROFILE_ID"] + ".conf";
+                            string location = Path.Combine(dirLocation, profileMgrTypeStr + "_" + (long)jsonParser["REPORTPROFILE_ID"] + ".conf");
 
                             if (confFileList.Contains(location))
                             {

@@ -52,13 +52,13 @@ namespace Agent.Reports.Alert
                 // SameProcess or AnySource.
                 sourceType = (SourceType)Enum.ToObject(typeof(SourceType), thresholdConf["SOURCE_TYPE"]);
                 ThresholdObj = (ThresholdBasedAlerts)
-                    Activator.CreateInstance(Type.GetType(basepackage + sourceType.ToString()), thresholdConf);
+                    Activator.CreateInstance(System.Type.GetType(basepackage + sourceType.ToString()), thresholdConf);
 
             }
 
         }
 
-        public override bool Validate(ProcessMonitor.Event evt)
+        public override bool Validate(Utility.ProcessMonitor.Event evt)
         {
             bool retVal = true;
             retVal = base.Validate(evt);
@@ -74,7 +74,7 @@ namespace Agent.Reports.Alert
             return retVal;
         }
 
-        protected override bool SetProfileData(ProcessMonitor.Event evt)
+        protected override bool SetProfileData(Utility.ProcessMonitor.Event evt)
         {
             bool retVal = true;
             base.SetProfileData(evt);
@@ -94,7 +94,7 @@ namespace Agent.Reports.Alert
             return retVal;
         }
 
-        protected bool AddUserAndProcessToMap(ProcessMonitor.Event evt)
+        protected bool AddUserAndProcessToMap(Utility.ProcessMonitor.Event evt)
         {
             bool retVal = true;
 
@@ -102,7 +102,7 @@ namespace Agent.Reports.Alert
 
             
         }
-        protected bool CheckForThresholdTime(ProcessMonitor.Event evt)
+        protected bool CheckForThresholdTime(Utility.ProcessMonitor.Event evt)
         {
             bool retVal = false;
 

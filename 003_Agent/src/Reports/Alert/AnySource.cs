@@ -8,7 +8,7 @@ namespace Agent.Reports.Alert
         {
 
         }
-        public override bool CheckAbnormality(ProcessMonitor.Event evt, string key)
+        public override bool CheckAbnormality(Utility.ProcessMonitor.Event evt, string key)
         {
 
             // Every event shares one queue whatever its source.

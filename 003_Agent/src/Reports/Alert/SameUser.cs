@@ -9,7 +9,7 @@ namespace Agent.Reports.Alert
 
         }
 
-        public override bool CheckAbnormality(ProcessMonitor.Event evt, string key)
+        public override bool CheckAbnormality(Utility.ProcessMonitor.Event evt, string key)
         {
 
             // The caller's key is ignored; events are grouped by user SID.

@@ -14,8 +14,8 @@ namespace Agent.Reports.Alert
         public long ThresholdCount;
         public long ThresholdTime = 1L;
         protected static long randomizerCount;
-        protected Dictionary<string, Queue<ProcessMonitor.Event>> ThresholdMatrix =
-            new Dictionary<string, Queue<ProcessMonitor.Event>>();
+        protected Dictionary<string, Queue<Utility.ProcessMonitor.Event>> ThresholdMatrix =
+            new Dictionary<string, Queue<Utility.ProcessMonitor.Event>>();
 
         public ThresholdBasedAlerts(Hashtable threshConf)
         {
@@ -23,13 +23,13 @@ namespace Agent.Reports.Alert
             ThresholdTime = (long)threshConf["TIME_INTERVAL"];
         }
 
-        public  virtual bool CheckAbnormality(ProcessMonitor.Event evt, string key)
+        public  virtual bool CheckAbnormality(Utility.ProcessMonitor.Event evt, string key)
         {
             // The first event for a key only opens its queue and never alerts, even if
             // ThresholdCount is 1.
             if (ThresholdMatrix.ContainsKey(key))
             {
-                Queue<ProcessMonitor.Event> eventList = (Queue<ProcessMonitor.Event>)ThresholdMatrix[key];
+                Queue<Utility.ProcessMonitor.Event> eventList = (Queue<Utility.ProcessMonitor.Event>)ThresholdMatrix[key];
                 eventList.Enqueue(evt);
                 Log.Logger.Event.InfoFormat("added to queue for {0}. queue size {1}", key, eventList.Count);
                 
@@ -46,7 +46,7 @@ namespace Agent.Reports.Alert
                 Log.Logger.Event.InfoFormat("dequeued {0} events", remove);
                 if (eventList.Count >= ThresholdCount)
                 {
-                    Queue<ProcessMonitor.Event> suspiciousEvents = new Queue<ProcessMonitor.Event>(eventList);
+                    Queue<Utility.ProcessMonitor.Event> suspiciousEvents = new Queue<Utility.ProcessMonitor.Event>(eventList);
                     // Dropping the queue after firing means counting starts again from zero for
                     // this key.
                     ThresholdMatrix.Remove(key);
@@ -54,7 +54,7 @@ namespace Agent.Reports.Alert
                     // events in the alert.
                     evt.eventMap["TUID"] = ((DateTime.Now.Ticks/1000).ToString() + getCountString());
                     evt.eventMap["AlertDisplay"] = true;
-                    foreach ( ProcessMonitor.Event sevt in suspiciousEvents)
+                    foreach ( Utility.ProcessMonitor.Event sevt in suspiciousEvents)
                     {
                         sevt.eventMap["TUID"] = (string) evt.eventMap["TUID"];
                     }
@@ -65,7 +65,7 @@ namespace Agent.Reports.Alert
             }
             else
             {
-                Queue<ProcessMonitor.Event> eventList = new Queue<ProcessMonitor.Event>();
+                Queue<Utility.ProcessMonitor.Event> eventList = new Queue<Utility.ProcessMonitor.Event>();
                 eventList.Enqueue(evt);
                 ThresholdMatrix.Add(key, eventList);
                 return false;

@@ -46,7 +46,7 @@ namespace Agent.Reports.Exclude
                 // RULE must be the name of a parameterless method on Event, found by reflection.
                 // Any failure, such as an unknown name, is logged and counts as no match, so the
                 // event is kept.
-                object srcVal = Type.GetType("Agent.ProcessMonitor.Event").GetMethod(ruleType).Invoke(evt, null);
+                object srcVal = Type.GetType("Utility.ProcessMonitor.Event, Utility").GetMethod(ruleType).Invoke(evt, null);
                 isMatched = (Boolean)Type.GetType("Agent.Reports.Exclude.Operators").GetMethod(operation.ToString()).Invoke(null, new object[] { srcVal, value });
             }
             catch (Exception e)

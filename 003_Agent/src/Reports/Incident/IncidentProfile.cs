@@ -60,7 +60,7 @@ namespace Agent.Reports.Incident
                 // SameProcess, 2 AnySource); the enum name then selects the class of the same name
                 // in this namespace by reflection.
                 sourceType = (SourceType)Enum.ToObject(typeof(SourceType), source["OBJECT_ID"]);
-                ThresholdObj = (ThresholdBasedIncident)Activator.CreateInstance(Type.GetType(basepackage + sourceType.ToString()), threshConf);
+                ThresholdObj = (ThresholdBasedIncident)Activator.CreateInstance(System.Type.GetType(basepackage + sourceType.ToString()), threshConf);
             }
 
 
@@ -70,7 +70,7 @@ namespace Agent.Reports.Incident
                 IsThresholdEnabled = true;
                 Hashtable threshConf = JsonAPI.JsonToHashtable(map["thresholdRuleSet"].ToString());
                 sourceType = (SourceType)Enum.Parse(typeof(SourceType), threshConf["source"].ToString());
-                ThresholdObj = (ThresholdBasedIncident)Activator.CreateInstance(Type.GetType(basepackage + sourceType.ToString()), threshConf);
+                ThresholdObj = (ThresholdBasedIncident)Activator.CreateInstance(System.Type.GetType(basepackage + sourceType.ToString()), threshConf);
             }
 
             if (map.ContainsKey("response"))

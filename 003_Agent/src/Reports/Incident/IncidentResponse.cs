@@ -2,7 +2,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Utility.LocalPolicy;
 using Newtonsoft.Json.Linq;
-using Agent.Communication.IpcMessengerChannel;
+using static Agent.Communication.IpcMessengerChannel;
 using Constants;
 
 namespace Agent.Reports.Incident
