@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using Utility.Helpers;
 using Utility;
 using System.Management;
-using NtfsReader.IO;
 
 namespace FileAnalysisAgent.Common
 {

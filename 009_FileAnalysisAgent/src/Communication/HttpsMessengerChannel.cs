@@ -25,14 +25,14 @@ namespace FileAnalysisAgent.Communication
             return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
         }
 
-        public override string SendMessage(Constants.AgentToServerMsgType msgType, string message)
+        public override string SendMessage(global::Constants.AgentToServerMsgType msgType, string message)
         {
             string apiUrl = msgUrlMap[msgType];
             string recvMsg = null;
 
             if (message == null)
             {
-                if(msgType == Constants.AgentToServerMsgType.AGENT_DATA)
+                if(msgType == global::Constants.AgentToServerMsgType.AGENT_DATA)
                 {
                     Logger.FileAnalysisAgent.ErrorFormat("EXCEPTION :: HttpMessengerChannel.SendMessage : null data");
                     return recvMsg;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using Utility;
 
 using Utility.Ipc.Receivers;
 using Utility.Ipc.Guids;

@@ -45,7 +45,7 @@ namespace FileAnalysisAgent.Communication
         }
 
         //for rpc
-        public override string SendMessage(Constants.AgentToServerMsgType msgType, string message)
+        public override string SendMessage(global::Constants.AgentToServerMsgType msgType, string message)
         {
             String recvMsg = null;
             try

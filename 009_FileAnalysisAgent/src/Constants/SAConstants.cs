@@ -117,3 +117,40 @@ namespace FileAnalysisAgent.Constants
         #endregion
     }
 }
+
+namespace FileAnalysisAgent.Constants
+{
+    /// <summary>
+    /// Keys of an on-demand or specific-inode request.
+    /// </summary>
+    public static class Constant
+    {
+        public const string REPORT_INPUT = "REPORT_INPUT";
+        public const string REPORT_ID = "REPORT_ID";
+        public const string SERVER_ID = "SERVER_ID";
+        public const string COLLECTION_UNIQUE_ID = "COLLECTION_UNIQUE_ID";
+        public const string FOLDERS = "FOLDERS";
+        public const string USERS = "USERS";
+        public const string PERMISSION = "PERMISSION";
+        public const string ALIAS_NAME = "ALIAS_NAME";
+        public const string STALE_FILES = "STALE_FILES";
+        public const string NON_BUSINESS_FILES = "NON_BUSINESS_FILES";
+        public const string INODE_LIST = "INODE_LIST";
+        public const string DRIVE_LETTER = "DRIVE_LETTER";
+    }
+
+    public static class BusinessHoursConstants
+    {
+        // Numbered as the server sends them: 1 is Sunday.
+        public enum BusinessDays
+        {
+            Sunday = 1,
+            Monday = 2,
+            Tuesday = 3,
+            Wednesday = 4,
+            Thursday = 5,
+            Friday = 6,
+            Saturday = 7
+        }
+    }
+}

@@ -12,7 +12,6 @@ using FileAnalysisAgent.Constants;
 using Utility;
 using FileAnalysisAgent.DataCollectors;
 using FileAnalysisAgent.DataForwarders;
-using UsnJournalProject.FileIndexing;
 
 namespace FileAnalysisAgent.DataCollectors
 {
@@ -330,7 +329,7 @@ namespace FileAnalysisAgent.DataCollectors
                     // Add throws if this unique ID is already running, and no thread is started in
                     // that case.
                     odReportGenMap.Add(unique_id, Collector);
-                    Thread reportThread = new Thread(() => Collector.Run(new CollectionParams(inputMap)));
+                    Thread reportThread = new Thread(() => { try { Collector.Run(new CollectionParams(inputMap)); } catch (Exception e) { Logger.FileAnalysisAgent.ErrorFormat("On-demand report {0} failed : {1}", unique_id, e); } finally { odReportGenMap.Remove(unique_id); } });
                     reportThread.Start();
                 }
             }

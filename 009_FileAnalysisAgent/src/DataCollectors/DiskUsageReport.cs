@@ -1,5 +1,4 @@
 using FileAnalysisAgent.Common;
-using FileAnalysisAgent.Common.Renamer;
 using Constants;
 using FileAnalysisAgent.Constants;
 using FileAnalysisAgent.Log;
@@ -11,7 +10,6 @@ using System.Collections.Generic;
 using System.IO.Filesystem.Ntfs;
 using System.Linq;
 using FileAnalysisAgent.DataCollectors.Criteria;
-using Common;
 
 namespace FileAnalysisAgent.DataCollectors
 {

@@ -10,7 +10,6 @@ using FileAnalysisAgent.Common;
 using System.IO;
 using Utility;
 using FileAnalysisAgent.Log;
-using UsnJournalProject.FileIndexing;
 using FileAnalysisAgent.DataForwarders;
 namespace FileAnalysisAgent.DataCollectors
 {

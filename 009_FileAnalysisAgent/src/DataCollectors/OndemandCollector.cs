@@ -1,10 +1,8 @@
 using FileAnalysisAgent.Common;
-using FileAnalysisAgent.Common.AccessRights;
-using FileAnalysisAgent.Common.Renamer;
+using static FileAnalysisAgent.Common.AccessRights;
 using FileAnalysisAgent.Constants;
 using FileAnalysisAgent.DataCollectors;
 using FileAnalysisAgent.Log;
-using Airlock.Scheduler;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections;

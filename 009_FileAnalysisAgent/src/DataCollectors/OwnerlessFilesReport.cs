@@ -1,3 +1,4 @@
+using FileAnalysisAgent.Common;
 using FileAnalysisAgent.Constants;
 using FileAnalysisAgent.Log;
 using System;

@@ -7,9 +7,9 @@ namespace FileAnalysisAgent.DataCollectors.CollectionSchedule
     {        
         public Ondemand(Hashtable _scheduleInfo) : base(_scheduleInfo)
 		{
-            // DateTime.MinValue is always in the past, so an enabled on-demand schedule is due on
+            // The FILETIME epoch is always in the past, so an enabled on-demand schedule is due on
             // every check.
-            NextRunTime = new DateTime();
+            NextRunTime = DateTime.FromFileTime(0);
         }
 
         public override DateTime SetNextRunTime()

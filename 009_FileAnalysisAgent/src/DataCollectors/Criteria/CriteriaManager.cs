@@ -7,7 +7,6 @@ using FileAnalysisAgent.Common;
 using FileAnalysisAgent.Constants;
 using FileAnalysisAgent.DataCollectors.IncidentProfiles;
 using FileAnalysisAgent.Log;
-using FileAnalysisAgent.utils;
 using Utility;
 
 namespace FileAnalysisAgent.DataCollectors.Criteria

@@ -1,7 +1,6 @@
 using System;
 using System.Text.RegularExpressions;
 using FileAnalysisAgent.Common;
-using FileAnalysisAgent.conversion;
 using FileAnalysisAgent.Log;
 
 namespace FileAnalysisAgent.DataCollectors.Criteria

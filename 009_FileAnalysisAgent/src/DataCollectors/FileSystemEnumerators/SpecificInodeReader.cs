@@ -3,10 +3,7 @@ using System.IO.Filesystem.Ntfs;
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading;
-using Utility.Native.Api;
 using Utility.Native.Structs;
-using Utility.Native.Constants;
-using FileAnalysisAgent.Upgrade;
 using System.Linq;
 using System.IO;
 using Utility;
@@ -90,6 +87,24 @@ namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
                 status = SAConstants.ScheduleStatus.ERROR;
             }
             return status;
+        }
+
+        public SAConstants.ScheduleStatus LoopThroughFiles(List<string> folderList, CollectionParams inputObj)
+        {
+            var status = SAConstants.ScheduleStatus.SUCCESS;
+            foreach (string drive in folderList)
+            {
+                if (LoopThroughFiles(drive, inputObj) == SAConstants.ScheduleStatus.ERROR)
+                {
+                    status = SAConstants.ScheduleStatus.ERROR;
+                }
+            }
+            return status;
+        }
+
+        public void stopEnumeration()
+        {
+            stopFlag = true;
         }
     }
     internal class DirectoryEnumerator : IFSEnumerator

@@ -5,15 +5,11 @@ using System.Net.Sockets;
 using System.Collections;
 using System.Dynamic;
 using System.Collections.Generic;
-using Scheduler.Utilities;
 using Scheduler;
-using Scheduler.ProtoBuffers;
-using Scheduler.EventLogs;
 using Newtonsoft.Json.Linq;
 using FileAnalysisAgent.Common;
 using Utility;
 using FileAnalysisAgent.Constants;
-using FileAnalysisAgent.Observer;
 namespace FileAnalysisAgent.DataCollectors.IncidentProfiles
 {
     class IncidentProfileManager
@@ -175,7 +171,7 @@ namespace FileAnalysisAgent.DataCollectors.IncidentProfiles
                         Hashtable profile = JsonAPI.JsonToHashtable(profileObject.ToString());
                         if (profile != null && profile.Contains("REPORTPROFILE_ID"))
                         {
-                            string profileFilePath = dirLocation + "\\" + "IncidentProfile_" + (Int64)profile["REPORTPROFILE_ID"] + ".conf";
+                            string profileFilePath = Path.Combine(dirLocation, "IncidentProfile_" + (Int64)profile["REPORTPROFILE_ID"] + ".conf");
 
                             // The comparison is by exact string, so the path built here must match
                             // what Directory.GetFiles returns for the same folder, or a listed
