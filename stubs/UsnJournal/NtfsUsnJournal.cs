@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO.Filesystem.Ntfs;
 using Mono.Unix;
+using Mono.Unix.Native;
 using Utility.Native.Structs;
 
 namespace UsnJournal
@@ -53,15 +54,21 @@ namespace UsnJournal
             {
                 foreach (NtfsReader.NodeWrapper node in reader.GetNodes(null, 0))
                 {
-                    UnixFileSystemInfo unix = UnixFileSystemInfo.GetFileSystemEntry(NtfsReader.VolumeRoot(drive) + "/" + node.FullName.Substring(3).Replace('\\', '/'));
-                    DateTime changed = unix.LastWriteTimeUtc > unix.LastStatusChangeTimeUtc ? unix.LastWriteTimeUtc : unix.LastStatusChangeTimeUtc;
-                    if (changed.ToFileTimeUtc() > previousState.NextUsn)
+                    Stat stat;
+                    Syscall.stat(NtfsReader.VolumeRoot(drive) + "/" + node.FullName.Substring(3).Replace('\\', '/'), out stat);
+                    long changed = Math.Max(FileTime(stat.st_mtime, stat.st_mtime_nsec), FileTime(stat.st_ctime, stat.st_ctime_nsec));
+                    if (changed > previousState.NextUsn)
                     {
                         entries.Add(new UsnEntry { FileReferenceNumber = node.FileReferenceNumber, Name = node.Name });
                     }
                 }
             }
             return UsnJournalReturnCode.USN_JOURNAL_SUCCESS;
+        }
+
+        private static long FileTime(long seconds, long nanoseconds)
+        {
+            return seconds * 10000000L + nanoseconds / 100 + 116444736000000000L;
         }
 
         public void Dispose()

@@ -63,7 +63,7 @@ namespace FileAnalysisAgent.DataCollectors
                             NtfsReader rdr = new NtfsReader(drive.DriveLetter, RetrieveMode.None);
                             using (rdr)
                             {
-                                rdr.GetStorageMediaType();
+                                drive.driveInfo["MediaType"] = rdr.GetStorageMediaType().ToString();
                             }
                             // The agent id comes from the data store and must parse as a 64-bit
                             // number, or this drive is skipped by the catch below.

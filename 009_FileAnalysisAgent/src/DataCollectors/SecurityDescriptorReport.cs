@@ -155,7 +155,7 @@ namespace FileAnalysisAgent.DataCollectors
                 AddReportData(map);
             }
         }
-        public void stopReport()
+        public override void stopReport()
         {
             FSEnumerator.stopEnumeration();
         }

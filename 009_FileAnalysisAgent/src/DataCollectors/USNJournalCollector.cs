@@ -19,6 +19,10 @@ namespace FileAnalysisAgent.DataCollectors
         long staleThreshold;
         public USNJournalCollector(Hashtable _reportConf ) : base(_reportConf)
         {
+            // Files last read before the threshold (STALE_FILES days from now, else a year ago)
+            // are stale.
+            long staleInterval = _reportConf.ContainsKey(Constant.STALE_FILES) ? (long)_reportConf[Constant.STALE_FILES] : -365;
+            staleThreshold = (long)DateTime.Now.AddDays(staleInterval).Subtract(new DateTime(1970, 1, 1)).TotalSeconds;
         }
 
 
@@ -65,7 +69,7 @@ namespace FileAnalysisAgent.DataCollectors
         }
 
 
-        public void stopReport() {
+        public override void stopReport() {
             FSEnumerator.stopEnumeration();
         }
     }

@@ -34,6 +34,11 @@ namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
             ReportObject = _reportObject;
         }
 
+        public FileSecureReader(Hashtable reportInput, DefaultCollector _reportObject)
+        {
+            ReportObject = (SecurityDescriptorReport)_reportObject;
+        }
+
         private FileSecureReader()
         {
         }

@@ -45,7 +45,7 @@ namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
             }
         }
 
-        public MFTReader(Hashtable reportInput, DefaultCollector _reportObject)
+        public MFTReader(Hashtable reportInput, DefaultCollector _reportObject) : this(_reportObject)
         {
             ReportObject = (ConcreteDriveBasedCollector) _reportObject;
         }
