@@ -4,7 +4,6 @@ using Utility;
 using BravaTix.Communication;
 using BravaTix.Common;
 using System.Threading;
-using BravaTix.Services;
 using BravaTix.StorageControl;
 using System.Management;
 using Constants;

@@ -124,9 +124,9 @@ namespace BravaTix.AddinMonitor
             try
             {
                 String dsobasedir = AppDomain.CurrentDomain.BaseDirectory;
-                if (dsobasedir.EndsWith(@"\"))
+                if (dsobasedir.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
                     dsobasedir = dsobasedir.Substring(0, dsobasedir.Length - 1);
-                dsobasedir = dsobasedir.Substring(0, dsobasedir.LastIndexOf(@"\"));
+                dsobasedir = dsobasedir.Substring(0, dsobasedir.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
 
                 String dsofilepath64 = dsobasedir + @"\lib\dsofile.dll";
                 String dsofilepath32 = dsobasedir + @"\lib\x86\dsofile.dll";
@@ -241,9 +241,9 @@ namespace BravaTix.AddinMonitor
                         if (keyValuePair.Value.Equals("lib"))
                         {
                             String Dlldir = AppDomain.CurrentDomain.BaseDirectory;
-                            if (Dlldir.EndsWith(@"\"))
+                            if (Dlldir.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
                                 Dlldir = Dlldir.Substring(0, Dlldir.Length - 1);
-                            Dlldir = Dlldir.Substring(0, Dlldir.LastIndexOf(@"\"));
+                            Dlldir = Dlldir.Substring(0, Dlldir.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
                             PathAttValue.Value = Dlldir + @"\" + @"lib";
                         }
                         else
@@ -330,10 +330,10 @@ namespace BravaTix.AddinMonitor
 
                 String EndpointDir = AppDomain.CurrentDomain.BaseDirectory;
 
-                if (EndpointDir.EndsWith(@"\"))
+                if (EndpointDir.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
                     EndpointDir = EndpointDir.Substring(0, EndpointDir.Length - 1);
                 // For a base of "C:\A\bin\" this gives "C:\A\Endpoint\Profiles".
-                EndpointDir = EndpointDir.Substring(0, EndpointDir.LastIndexOf(@"\") + 1) + @"Endpoint\Profiles";
+                EndpointDir = EndpointDir.Substring(0, EndpointDir.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1) + @"Endpoint\Profiles";
 
                 if (Directory.Exists(EndpointDir))
                 {

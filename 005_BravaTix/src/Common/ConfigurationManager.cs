@@ -13,11 +13,9 @@ using Utility.RootTerminal;
 using System.Collections.Concurrent;
 using BravaTix.Communication;
 using Microsoft.Win32;
-using BravaTix.Communication.CommunicationModels;
 using Newtonsoft.Json.Linq;
 using BravaTix.StorageControl;
-using BravaTix.Communication.IpcMessengerChannel;
-using BravaTix.JsonSerializer;
+using static BravaTix.Communication.IpcMessengerChannel;
 using System.Management;
 using BravaTix.AddinMonitor;
 
@@ -40,7 +38,7 @@ namespace BravaTix.Common
         //profileType -> { incident }
         public static Dictionary<int, ArrayList> profileTypeToIncidentMap = null;
 
-        public static String agentPath = "";
+        public static String agentPath = "..\\Endpoint\\Conf";
         public static Boolean isEndpointEnabled = true;
 
         public static Boolean isUSBBlocked = false;
@@ -106,7 +104,7 @@ namespace BravaTix.Common
                     // underscore out of the parsing below.
                     foreach (string profile in Directory.GetDirectories(agentPath + "\\Profiles", "*_*"))
                     {
-                        Int32 startIndex = profile.LastIndexOf("\\") + 1;
+                        Int32 startIndex = profile.LastIndexOfAny(new[] { '\\', '/' }) + 1;
                         Int32 endIndex = profile.LastIndexOf("_");
                         Int32 lengthOfSubstring = endIndex - startIndex;
                         String profileName = profile.Substring(startIndex, lengthOfSubstring);

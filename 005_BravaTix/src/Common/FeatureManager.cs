@@ -1,6 +1,7 @@
 using System;
 using Constants;
 using System.Collections;
+using System.Linq;
 using BravaTix.Log;
 
 namespace BravaTix.Common
@@ -20,14 +21,14 @@ namespace BravaTix.Common
             try
             {
                 //Get all the blocked Peripheral devices
-                ArrayList blckdlist = StorageControl.PeripheralDevice.Instance.ClearBlockedPeripheralDevices("All", null);
+                ArrayList blckdlist = new ArrayList(StorageControl.PeripheralDevice.Instance.ClearBlockedPeripheralDevices("All", null).ToArray());
                 foreach (string key in blckdlist)
                 {
                     StorageControl.RemovableStorageProfile.CallRootTerminal(key, (Utility.LocalPolicy.PolicyConstants.SCConstants.DEVICE_ENABLE), "All");
                 }
 
                 // Get all the blocked USB devices
-                ArrayList blockedUsbDevicesList = StorageControl.BlockUSB.Instance.ClearBlockedUSBDevices("All", null);
+                ArrayList blockedUsbDevicesList = new ArrayList(StorageControl.BlockUSB.Instance.ClearBlockedUSBDevices("All", null).ToArray());
                 foreach (string key in blockedUsbDevicesList)
                 {
                     StorageControl.RemovableStorageProfile.CallRootTerminal(key, (Utility.LocalPolicy.PolicyConstants.SCConstants.DEVICE_ENABLE), "All");

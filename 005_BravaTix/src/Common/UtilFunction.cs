@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using BravaTix.Log;
-using BravaTix.Services;
 using System.Xml;
 using System.IO;
 using Newtonsoft.Json.Linq;
@@ -42,7 +41,7 @@ namespace BravaTix.Common
                 // BaseDirectory ends with a separator. Dropping it and the last folder places conf
                 // beside the app folder, so C:\X\bin\ gives C:\X\conf\AddinData.xml.
                 processingFolder = processingFolder.Substring(0, processingFolder.Length - 1);
-                processingFolder = processingFolder.Substring(0, processingFolder.LastIndexOf("\\"));
+                processingFolder = processingFolder.Substring(0, processingFolder.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
                 processingFolder = processingFolder + "\\conf\\AddinData.xml";
                 using (XmlReader reader = XmlReader.Create(processingFolder))
                 {
@@ -83,9 +82,9 @@ namespace BravaTix.Common
             string dllpath = string.Empty;
             string ClassName = string.Empty;
             string dllfolder = AppDomain.CurrentDomain.BaseDirectory;
-            if (dllfolder.EndsWith("\\"))
+            if (dllfolder.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
                 dllfolder = dllfolder.Substring(0, dllfolder.Length - 1);
-            dllfolder = dllfolder.Substring(0, dllfolder.LastIndexOf("\\"));
+            dllfolder = dllfolder.Substring(0, dllfolder.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
             dllfolder = dllfolder + "\\lib\\";
             if (fileType==Constants.AddinConstants.FileType.MSOFFICE)
             {

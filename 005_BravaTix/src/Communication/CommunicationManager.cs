@@ -83,7 +83,7 @@ namespace BravaTix.Communication
             }
             catch (Exception e)
             {
-                Logger.Endpoint.ErrorFormat(Constants.ExceptionString + "HttpMessengerChannel.SendMessage :{0} \n",e);
+                Logger.Endpoint.ErrorFormat("EXCEPTION :: " + "HttpMessengerChannel.SendMessage :{0} \n",e);
                 throw e;
             }
             return returnMessage;
@@ -166,7 +166,7 @@ namespace BravaTix.Communication
             }
             catch (Exception e)
             {
-                Logger.Endpoint.ErrorFormat(Constants.ExceptionString + "HttpsMessengerChannel.SendMessage :\n{0}", e);
+                Logger.Endpoint.ErrorFormat("EXCEPTION :: " + "HttpsMessengerChannel.SendMessage :\n{0}", e);
                 throw e;
             }
             return returnMessage;

@@ -5,7 +5,6 @@ using System.Threading;
 
 using Utility.Ipc;
 using Utility.Ipc.Receivers;
-using Utility.Ipc.Sender;
 using Utility.Ipc.Dispatchers;
 using Utility.Ipc.Guids;
 using Utility.Ipc.Messages;

@@ -3,19 +3,19 @@ using System;
 namespace BravaTix.EventValidation
 {
 	/// <summary>
-	/// Page count stored as text, so numeric operators cannot cast it to Int64.
+	/// Page counts are compared as Int64, as the numeric operators unbox them.
 	/// </summary>
 	public class TotalPages : Field
 	{
 		public override void setValue(Object valueFromServer)
 		{
 			string pages = valueFromServer.ToString();
-			value = pages;
+			value = Convert.ToInt64(pages);
 		}
 
 		public override Object getEventMapData(Event eventMap)
 		{
-			return eventMap.eventMap["TotalPages"];
+			return Convert.ToInt64(eventMap.eventMap["TotalPages"]);
 		}
 	}
 }

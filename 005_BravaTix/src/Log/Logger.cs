@@ -18,9 +18,9 @@ namespace BravaTix.Log
             string rootBinPath = AppDomain.CurrentDomain.BaseDirectory;
             // Trim a trailing slash first, or LastIndexOf would find it and the parent folder
             // would not be removed.
-            if (rootBinPath.EndsWith(@"\"))
+            if (rootBinPath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
                 rootBinPath = rootBinPath.Substring(0, rootBinPath.Length - 1);
-            rootBinPath = rootBinPath.Substring( 0, rootBinPath.LastIndexOf( @"\" ) );
+            rootBinPath = rootBinPath.Substring( 0, rootBinPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar) );
 
             // Watched, so edits to the config file take effect without a restart.
             log4net.Config.XmlConfigurator

@@ -1,4 +1,4 @@
-using BravaTix.Communication.Messenger;
+using static BravaTix.Communication.Messenger;
 using BravaTix.Log;
 
 namespace BravaTix.Schedule

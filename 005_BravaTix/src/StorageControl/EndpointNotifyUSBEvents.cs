@@ -10,7 +10,6 @@ using BravaTix.StorageControl;
 using SQLiteClient;
 using Utility.LocalPolicy.PolicyConstants;
 using Utility.RootTerminal;
-using Utility.Impl;
 using System.Net.NetworkInformation;
 
 namespace BravaTix.StorageControl

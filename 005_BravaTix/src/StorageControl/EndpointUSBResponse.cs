@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Utility.LocalPolicy;
 using Utility.RootTerminal;
-using Utility.WIN32;
 
 namespace BravaTix.StorageControl
 {

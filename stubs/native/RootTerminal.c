@@ -1,0 +1,59 @@
+/* Stand-in for RootTerminal.dll (the device manager): "RootTerminal.dll /r <enable|disable|restart>
+ * @<device instance path>" sets a device's state in the state file ROOTTERMINAL_STATE, else
+ * ../devices/state.txt from the working directory: one device a line, "<path>\t<state>", and a
+ * third field "restart" for a device whose change only takes effect after a restart.
+ * Returns 0 when the state changed, 1 when the device already was in it, 3 (NEED_RESTART) when
+ * the device needs a restart, 2 for a request it cannot parse. */
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+
+#define MAX_DEVICES 512
+#define LINE 1024
+
+static const char *state_file(void) {
+    const char *path = getenv("ROOTTERMINAL_STATE");
+    return path && *path ? path : "../devices/state.txt";
+}
+
+int RootTerminal(const char *request) {
+    char verb[32], path[LINE], lines[MAX_DEVICES][LINE], line[LINE];
+    int count = 0, found = -1, result, i;
+    const char *at = request ? strchr(request, '@') : NULL;
+    FILE *file;
+    if (!at || sscanf(request, "%*s /r %31s", verb) != 1) return 2;
+    strncpy(path, at + 1, LINE - 1);
+    path[LINE - 1] = 0;
+    if (strcmp(verb, "enable") && strcmp(verb, "disable") && strcmp(verb, "restart")) return 2;
+
+    if ((file = fopen(state_file(), "r")) != NULL) {
+        while (count < MAX_DEVICES && fgets(line, sizeof line, file)) {
+            line[strcspn(line, "\r\n")] = 0;
+            if (!*line) continue;
+            strcpy(lines[count], line);
+            if (strncmp(line, path, strlen(path)) == 0 && line[strlen(path)] == '\t') found = count;
+            count++;
+        }
+        fclose(file);
+    }
+    if (!strcmp(verb, "restart")) return 0;
+    if (found < 0) {
+        if (count == MAX_DEVICES) return 2;
+        found = count++;
+        snprintf(lines[found], LINE, "%s\t%s", path, "enable");
+    }
+    {
+        char *state = strchr(lines[found], '\t') + 1, *flag = strchr(state, '\t');
+        size_t state_len = flag ? (size_t)(flag - state) : strlen(state);
+        char current[LINE], rest[LINE] = "";
+        strncpy(current, state, state_len);
+        current[state_len] = 0;
+        if (flag) strcpy(rest, flag);
+        result = !strcmp(current, verb) ? 1 : (flag && strstr(flag, "restart") ? 3 : 0);
+        snprintf(lines[found], LINE, "%s\t%s%s", path, verb, rest);
+    }
+    if ((file = fopen(state_file(), "w")) == NULL) return 2;
+    for (i = 0; i < count; i++) fprintf(file, "%s\n", lines[i]);
+    fclose(file);
+    return result;
+}
