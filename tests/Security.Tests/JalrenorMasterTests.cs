@@ -21,33 +21,59 @@ namespace Security.Tests
             return appender;
         }
 
+        /// <summary>
+        /// A receiver in its own process, as the agents are; it prints "notif|sender|text".
+        /// </summary>
+        private static System.Diagnostics.Process Peer(string name)
+        {
+            System.Diagnostics.Process peer = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "IpcPeer.exe receive " + name)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
+            });
+            Assert.Equal("ready", peer.StandardOutput.ReadLine());
+            return peer;
+        }
+
         [Fact]
         public void MasterFetchesServerInfoAndBroadcastsIt()
         {
             TestHost.UseTempInstall("JalrenorMaster.exe");
             string info = "{\"ServerName\":\"localhost\",\"AGENT_ID\":5,\"IS_ENABLED\":true}";
-            using (TestServer server = new TestServer())
-            using (TestReceiver agent = new TestReceiver("FAPAgent"))
-            using (TestReceiver analysis = new TestReceiver("FileAnalysisAgent"))
-            using (TestReceiver endpoint = new TestReceiver("BravaTix"))
+            System.Diagnostics.Process[] peers = { Peer("FAPAgent"), Peer("FileAnalysisAgent"), Peer("BravaTix") };
+            try
             {
-                server.Register();
-                server.Answers["configuration/getAgentServerInfo"] = info;
+                using (TestServer server = new TestServer())
+                {
+                    server.Register();
+                    server.Answers["configuration/getAgentServerInfo"] = info;
 
-                typeof(JalrenorDataStore).Assembly.GetType("JalrenorMaster.StartUp.MasterMain")
-                    .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)
-                    .Invoke(null, new object[] { new[] { ">JalrenorMaster.log" } });
+                    typeof(JalrenorDataStore).Assembly.GetType("JalrenorMaster.StartUp.MasterMain")
+                        .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)
+                        .Invoke(null, new object[] { new[] { ">JalrenorMaster.log" } });
 
-                Assert.Single(server.RequestsTo("configuration/getAgentServerInfo"));
-                Assert.Equal(ScheduleTaskState.NotCreated, ScheduleManager.Instance.GetScheduleTaskState(SchedulerTaskId.FAP_SERVER_AGENT_INFO_QUERY));
-                Assert.Equal("5", JalrenorDataStore.Get(RegText.KEY_FAP_AGENT_ID));
-                Assert.True(TestHost.WaitFor(() => agent.Messages.Count == 1 && analysis.Messages.Count == 1 && endpoint.Messages.Count == 1));
-                Assert.Equal(IpcNotifType.INFO_FROM_JALRENOR_MASTER, agent.Messages[0].NotificationID);
-                Assert.Equal(info, analysis.Messages[0].StrData);
-                Assert.Equal(IpcNotifType.IpcOpSetProperty, endpoint.Messages[0].NotificationID);
+                    Assert.Single(server.RequestsTo("configuration/getAgentServerInfo"));
+                    Assert.Equal(ScheduleTaskState.NotCreated, ScheduleManager.Instance.GetScheduleTaskState(SchedulerTaskId.FAP_SERVER_AGENT_INFO_QUERY));
+                    Assert.Equal("5", JalrenorDataStore.Get(RegText.KEY_FAP_AGENT_ID));
+                    // Fields: notification id, sender, text.
+                    string[] agent = peers[0].StandardOutput.ReadLine().Split(new[] { '|' }, 3);
+                    string[] analysis = peers[1].StandardOutput.ReadLine().Split(new[] { '|' }, 3);
+                    string[] endpoint = peers[2].StandardOutput.ReadLine().Split(new[] { '|' }, 3);
+                    Assert.Equal(new[] { ((int)IpcNotifType.INFO_FROM_JALRENOR_MASTER).ToString(), info }, new[] { agent[0], agent[2] });
+                    Assert.Equal(new[] { ((int)IpcNotifType.INFO_FROM_JALRENOR_MASTER).ToString(), info }, new[] { analysis[0], analysis[2] });
+                    Assert.Equal(new[] { ((int)IpcNotifType.IpcOpSetProperty).ToString(), info }, new[] { endpoint[0], endpoint[2] });
+                }
             }
-            ScheduleManager.Instance.DeleteScheduleTask(SchedulerTaskId.TRUNCATE_OLD_LOG_FILES);
-            ScheduleManager.Instance.DeleteScheduleTask(SchedulerTaskId.FAP_DRIVER_HEALTH_COMMAND);
+            finally
+            {
+                foreach (System.Diagnostics.Process peer in peers)
+                {
+                    peer.Kill();
+                }
+                ScheduleManager.Instance.DeleteScheduleTask(SchedulerTaskId.TRUNCATE_OLD_LOG_FILES);
+                ScheduleManager.Instance.DeleteScheduleTask(SchedulerTaskId.FAP_DRIVER_HEALTH_COMMAND);
+            }
         }
 
         [Fact]
