@@ -1,0 +1,245 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BravaTix.Common;
+using BravaTix.Communication;
+using BravaTix.Schedule;
+using Constants;
+using Microsoft.Win32;
+using Scheduler;
+using Utility.Ipc;
+using Utility.Ipc.Dispatchers;
+using Utility.Ipc.Guids;
+using Utility.Ipc.Messages;
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// One BravaTix started by its Main against a test server whose endpoint configuration blocks
+    /// all removable storage and one program.
+    /// </summary>
+    public class BravaTixFixture : IDisposable
+    {
+        public readonly string Root;
+        public readonly TestServer Server = new TestServer();
+
+        public const string Storage = "[{\"profileId\":1,\"IS_ENABLED\":true,\"regPoliciesToBlock\":[4],\"PeripheralDevicesList\":[]}]";
+
+        public static string Configuration(bool enabled, string storageControl, string extra = "")
+        {
+            return "{\"IsEndpointEnabled\":" + (enabled ? "true" : "false") + extra + ","
+                + "\"profileTypeMap\":{\"21\":{\"id\":1,\"name\":\"FileSystem\"},\"22\":{\"id\":3,\"name\":\"Printer\"}},\"incidentTypeMap\":{},"
+                + "\"sharesList\":[{\"SHARE_ID\":2,\"LOCATION\":\"D:\\\\Data\",\"LOCAL_PATH\":\"D:\\\\Data\",\"IS_SHARE\":true}],"
+                + "\"profiles\":[{\"profileId\":21,\"profileName\":\"files\"},"
+                + "{\"profileId\":22,\"profileName\":\"printers\",\"includeRuleSet\":[{\"rule\":{\"RULE_VARIABLE_NAME\":\"PrinterName\"},\"condition\":{\"OBJECT_ID\":3},\"value\":\"HP\"}],"
+                + "\"excludeRuleSet\":[{\"rule\":{\"RULE_VARIABLE_NAME\":\"TotalPages\"},\"condition\":{\"OBJECT_ID\":10},\"value\":\"100\"}]}],"
+                + "\"incidents\":[],\"fileCopy\":[{\"fileCopyProfile_Id\":7,\"method\":2}],\"storageControl\":" + storageControl + ","
+                + "\"blockexecutablerules\":[{\"BLOCK_TYPE\":\"PATH\",\"PATH\":\"C:\\\\Tools\\\\bad.exe\",\"APPLICATION_NAME\":\"bad\"},"
+                + "{\"BLOCK_TYPE\":\"HASH\",\"APPLICATION_NAME\":\"evil.exe\",\"MD5_HASH_STRING\":\"1,2,3\",\"SHA_HASH_STRING\":\"4,5\",\"SIZE\":\"10\"}]}";
+        }
+
+        public BravaTixFixture()
+        {
+            Root = TestHost.UseTempInstall("BravaTix.exe", "DataSecurityPlusAgent.exe");
+            Directory.CreateDirectory(Path.Combine(Root, "wmi"));
+            Environment.SetEnvironmentVariable("SECURITY_WMI_PATH", Path.Combine(Root, "wmi"));
+            Environment.SetEnvironmentVariable("ROOTTERMINAL_STATE", Path.Combine(Root, "devices.txt"));
+            Environment.SetEnvironmentVariable("PRINTER_SPOOL", Path.Combine(Root, "printspool"));
+            Server.Register();
+            Server.Answers["configuration/agentData/endpointConfiguration"] = Configuration(true, Storage);
+            typeof(ConfigurationManager).Assembly.GetType("BravaTix.AgentMain")
+                .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] });
+        }
+
+        public void Dispose()
+        {
+            Server.Dispose();
+        }
+    }
+
+    public class BravaTixTests : IClassFixture<BravaTixFixture>
+    {
+        private const string Policies = @"HKEY_LOCAL_MACHINE\Software\Policies\Microsoft\Windows\RemovableStorageDevices";
+        private const string PathRules = @"Software\Policies\Microsoft\Windows\Safer\CodeIdentifiers\0\Paths";
+        private const string HashRules = @"Software\Policies\Microsoft\Windows\Safer\CodeIdentifiers\0\Hashes";
+        private readonly BravaTixFixture endpoint;
+
+        public BravaTixTests(BravaTixFixture endpoint)
+        {
+            this.endpoint = endpoint;
+            Environment.CurrentDirectory = Path.Combine(endpoint.Root, "bin");
+        }
+
+        private static void Send(string text, IpcNotifType notif)
+        {
+            using (BaseDispatcherImpl dispatcher = new BaseDispatcherImpl(new ReceiverGuid("BravaTix")))
+            {
+                Assert.Equal(IPCDispatchResult.Success, dispatcher.Dispatch(new AsyncStringMessage(new ReceiverGuid("BravaTix"), text, notif)));
+            }
+        }
+
+        private static string[] RuleValues(string rulesKey, string valueName)
+        {
+            RegistryKey rules = Registry.LocalMachine.OpenSubKey(rulesKey);
+            return rules == null ? new string[0] : rules.GetSubKeyNames().Select(name => Convert.ToString(rules.OpenSubKey(name).GetValue(valueName))).ToArray();
+        }
+
+        private string Devices()
+        {
+            string file = Path.Combine(endpoint.Root, "devices.txt");
+            return File.Exists(file) ? File.ReadAllText(file) : "";
+        }
+
+        /// <summary>
+        /// Applies a configuration as the server's answer does, pushed over IPC.
+        /// </summary>
+        private void Apply(string configuration)
+        {
+            Send(configuration, IpcNotifType.IpcOpPolicyStatus);
+        }
+
+        [Fact]
+        public void EndpointConfigurationIsFetchedAtStartAndWrittenForTheAgent()
+        {
+            Assert.Contains(endpoint.Server.RequestsTo("configuration/agentData/endpointConfiguration"), body => body.Contains("\"GET_CONF\""));
+            Assert.True(TestHost.WaitFor(() => Equals(1, Registry.GetValue(Policies, "Deny_All", null))));
+            Assert.True(File.Exists(Path.Combine(endpoint.Root, "Endpoint", "Conf", "Shares", "ConfiguredShares.txt")));
+            Assert.True(File.Exists(Path.Combine(endpoint.Root, "Endpoint", "Conf", "PreventionPolicies", "FileCopy", "FileCopyProfile_7.txt")));
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(endpoint.Root, "Endpoint", "Conf", "Profiles", "FileSystemAuditProfiles")));
+            Assert.True(ConfigurationManager.profileRuleSetMap.ContainsKey(22));
+
+            System.Diagnostics.Process agent = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "IpcPeer.exe receive FAPAgent")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
+            });
+            try
+            {
+                Assert.Equal("ready", agent.StandardOutput.ReadLine());
+                Apply(BravaTixFixture.Configuration(true, BravaTixFixture.Storage));
+                Assert.StartsWith((int)IpcNotifType.CLIPBOARD_EP_NOTIFY + "|", agent.StandardOutput.ReadLine());
+            }
+            finally
+            {
+                agent.Kill();
+            }
+        }
+
+        [Fact]
+        public void DisablingTheEndpointRevertsItsPolicies()
+        {
+            Assert.True(TestHost.WaitFor(() => Equals(1, Registry.GetValue(Policies, "Deny_All", null))));
+            Apply(BravaTixFixture.Configuration(false, BravaTixFixture.Storage));
+            Assert.True(TestHost.WaitFor(() => Registry.GetValue(Policies, "Deny_All", null) == null && RuleValues(PathRules, "ItemData").Length == 0));
+            Assert.Equal("False", Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\WelreRel\FAP", "IsEndpointEnabled", null));
+
+            Apply(BravaTixFixture.Configuration(true, BravaTixFixture.Storage));
+            Assert.True(TestHost.WaitFor(() => Equals(1, Registry.GetValue(Policies, "Deny_All", null))));
+        }
+
+        private static BravaTix.EventValidation.Event PrintJob(string printer, long pages)
+        {
+            return new BravaTix.EventValidation.Event(new Hashtable { { "PrinterName", printer }, { "TotalPages", (int)pages } });
+        }
+
+        [Fact]
+        public void PrinterRulesIncludeByNameAndExcludeByPageCount()
+        {
+            Hashtable ruleSet = (Hashtable)ConfigurationManager.profileRuleSetMap[22];
+            Assert.True(ConfigurationManager.ValidateRuleSetMap(ruleSet, PrintJob("HP LaserJet", 5), true));
+            Assert.False(ConfigurationManager.ValidateRuleSetMap(ruleSet, PrintJob("Canon", 5), true));
+            Assert.False(ConfigurationManager.ValidateRuleSetMap(ruleSet, PrintJob("HP LaserJet", 500), true));
+        }
+
+        [Fact]
+        public void StorageControlBlocksAccessBlacklistsDrivesDisablesBluetoothAndRestoresTheDrives()
+        {
+            // The device inventory: the drive and the radio as the registry lists them.
+            Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Enum\USBSTOR\DISK&VEN_X\1");
+            Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\VID_0A12&PID_0001\5");
+            File.WriteAllText(Path.Combine(endpoint.Root, "wmi", "Win32_PnPEntity.json"), "[{\"DeviceID\":\"USB\\\\VID_0A12&PID_0001\\\\5\",\"Description\":\"Generic Bluetooth Radio\"}]");
+            string blocking = "[{\"profileId\":2,\"IS_ENABLED\":true,\"regPoliciesToBlock\":[1,2,5],\"BlockSelectedUSBList\":[\"USBSTOR\\\\DISK&VEN_X\\\\1\"],\"PeripheralDevicesList\":[1]}]";
+            try
+            {
+                Apply(BravaTixFixture.Configuration(true, blocking));
+                Assert.True(TestHost.WaitFor(() => Devices().Contains("USBSTOR\\DISK&VEN_X\\1\tdisable") && Devices().Contains("USB\\VID_0A12&PID_0001\\5\tdisable")));
+                Assert.Equal(1, Registry.GetValue(Policies + @"\{53f5630d-b6bf-11d0-94f2-00a0c91efb8b}", "Deny_Read", null));
+                Assert.Equal(1, Registry.GetValue(Policies + @"\{53f5630d-b6bf-11d0-94f2-00a0c91efb8b}", "Deny_Write", null));
+
+                Apply(BravaTixFixture.Configuration(true, blocking.Replace("\"IS_ENABLED\":true", "\"IS_ENABLED\":false")));
+                Assert.True(TestHost.WaitFor(() => Devices().Contains("USBSTOR\\DISK&VEN_X\\1\tenable")));
+                Assert.True(TestHost.WaitFor(() => Equals(0, Registry.GetValue(Policies + @"\{53f5630d-b6bf-11d0-94f2-00a0c91efb8b}", "Deny_Read", null))));
+            }
+            finally
+            {
+                Apply(BravaTixFixture.Configuration(true, BravaTixFixture.Storage));
+            }
+        }
+
+        [Fact]
+        public void ServerUsbRequestsAreAnswered()
+        {
+            Apply(BravaTixFixture.Configuration(true, BravaTixFixture.Storage, ",\"usbUnBlockStatus\":true,\"usbAction\":1,\"usbBlockStatus\":true"));
+            Assert.True(TestHost.WaitFor(() => endpoint.Server.RequestsTo("tabs/agentData/endpointUSBResponseData").Count == 1 && endpoint.Server.RequestsTo("tabs/agentData/endpointUSBBlockStatus").Count == 1));
+            Assert.Contains("UnBlocked", endpoint.Server.RequestsTo("tabs/agentData/endpointUSBResponseData")[0]);
+            Assert.Contains(endpoint.Server.RequestsTo("tabs/agentData/endpointUSBBlockStatus")[0], new[] { "true", "false" });
+        }
+
+        [Fact]
+        public void BlockedApplicationsBecomePathAndHashRules()
+        {
+            Assert.True(TestHost.WaitFor(() => RuleValues(PathRules, "ItemData").Contains(@"C:\Tools\bad.exe")));
+            Assert.Contains("evil.exe", RuleValues(HashRules, "FriendlyName"));
+        }
+
+        [Fact]
+        public void ServerSettingsFromTheMasterRewriteTheRegistryAndTheChannel()
+        {
+            using (TestServer moved = new TestServer())
+            {
+                Send("{\"ServerName\":\"localhost\",\"Port\":\"" + moved.Port + "\"}", IpcNotifType.INFO_FROM_JALRENOR_MASTER_ENC_DATA);
+                Assert.True(TestHost.WaitFor(() => moved.Port.ToString().Equals(FapDataStore.Get("Port"))));
+                Assert.Equal(moved.Port.ToString(), Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\WelreRel\FAP", "Port", null));
+                ConfigurationManager.GetEndpointConfiguration();
+                Assert.Single(moved.RequestsTo("configuration/agentData/endpointConfiguration"));
+            }
+            Send("{\"Port\":\"" + endpoint.Server.Port + "\"}", IpcNotifType.IpcOpSetProperty);
+            Assert.True(TestHost.WaitFor(() => endpoint.Server.Port.ToString().Equals(FapDataStore.Get("Port"))));
+        }
+
+        [Fact]
+        public void ChannelFallsBackAndTheConfigurationIsFetchedWhenTheServerIsBack()
+        {
+            int deadPort = TestServer.FreePort();
+            FapDataStore.Update("{\"Port\":\"" + deadPort + "\"}");
+            FapDataStore.preferredName = "ServerName";
+            ConfigurationManager.GetEndpointConfiguration();
+            Assert.False(Messenger.Out.IsChannelAlive);
+            Assert.Equal(ScheduleTaskState.Enabled, ScheduleManager.Instance.GetScheduleTaskState(SchedulerTaskId.FAP_SERVER_ALIVE_CHECK));
+            using (TestServer back = new TestServer(deadPort))
+            {
+                back.Answers["configuration/agentData/endpointConfiguration"] = endpoint.Server.Answers["configuration/agentData/endpointConfiguration"];
+                new FsAliveCheckTaskCb().TaskToExecute(SchedulerTaskId.FAP_SERVER_ALIVE_CHECK, "OutChannelAliveCheck", 1);
+                Assert.True(Messenger.Out.IsChannelAlive);
+                Assert.Equal(ScheduleTaskState.NotCreated, ScheduleManager.Instance.GetScheduleTaskState(SchedulerTaskId.FAP_SERVER_ALIVE_CHECK));
+                Assert.Single(back.RequestsTo("configuration/agentData/endpointConfiguration"));
+            }
+            FapDataStore.Update("{\"Port\":\"" + endpoint.Server.Port + "\"}");
+        }
+
+        [Fact]
+        public void UninstallRevertsSoftwareRestrictionAndStoragePolicies()
+        {
+            Assert.True(TestHost.WaitFor(() => Equals(1, Registry.GetValue(Policies, "Deny_All", null)) && RuleValues(PathRules, "ItemData").Length > 0));
+            typeof(ConfigurationManager).Assembly.GetType("BravaTix.AgentMain")
+                .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { "Uninstall" } });
+            Assert.True(TestHost.WaitFor(() => Registry.GetValue(Policies, "Deny_All", null) == null && RuleValues(PathRules, "ItemData").Length == 0));
+            Apply(BravaTixFixture.Configuration(true, BravaTixFixture.Storage));
+            Assert.True(TestHost.WaitFor(() => Equals(1, Registry.GetValue(Policies, "Deny_All", null))));
+        }
+    }
+}
