@@ -153,6 +153,12 @@ namespace Security.Tests
             Assert.True(ConfigurationManager.ValidateRuleSetMap(ruleSet, PrintJob("HP LaserJet", 5), true));
             Assert.False(ConfigurationManager.ValidateRuleSetMap(ruleSet, PrintJob("Canon", 5), true));
             Assert.False(ConfigurationManager.ValidateRuleSetMap(ruleSet, PrintJob("HP LaserJet", 500), true));
+
+            // Within the last 24 hours, against event times in Unix seconds.
+            BravaTix.EventValidation.Rule recent = new BravaTix.EventValidation.Rule("{\"rule\":{\"RULE_VARIABLE_NAME\":\"CreationTime\"},\"condition\":{\"OBJECT_ID\":15},\"value\":{\"INPUT\":1,\"PERIOD\":{\"VALUE\":24}}}");
+            long now = Utility.Helpers.TimeUtil.CurrentTimeSeconds();
+            Assert.True(recent.validateEvent(new BravaTix.EventValidation.Event(new Hashtable { { "CreationTime", now - 60 } })));
+            Assert.False(recent.validateEvent(new BravaTix.EventValidation.Event(new Hashtable { { "CreationTime", now - 3 * 86400 } })));
         }
 
         [Fact]

@@ -11,8 +11,8 @@ namespace BravaTix.EventValidation
 	{
 
 		/// <summary>
-		/// Stores a cutoff in FILETIME ticks: now minus INPUT times VALUE hours. With INPUT 2 and
-		/// VALUE 24 the interval is 48 × 3,600 × 10,000,000 = 1,728,000,000,000 ticks.
+		/// Stores a cutoff in Unix seconds, as event times are: now minus INPUT times VALUE hours.
+		/// With INPUT 2 and VALUE 24 the interval is 48 × 3,600 = 172,800 seconds.
 		/// </summary>
 		public override void setValue(Object valueFromServer)
 		{
@@ -20,10 +20,10 @@ namespace BravaTix.EventValidation
 			Hashtable periodValue = Utility.JsonAPI.JsonToHashtable(dateFilter["PERIOD"].ToString());
 
 			Int64 interval = Convert.ToInt64(dateFilter["INPUT"]) * Convert.ToInt64(periodValue["VALUE"])
-				* 60 * 60 * 10000000;
+				* 60 * 60;
 
             // The cutoff is fixed when the rule is loaded, not when an event is checked.
-            Int64 rangeFilter = DateTime.Now.ToFileTime() - interval;
+            Int64 rangeFilter = Utility.Helpers.TimeUtil.CurrentTimeSeconds() - interval;
 
 			value = rangeFilter;
 		}
@@ -39,7 +39,7 @@ namespace BravaTix.EventValidation
 
 				if (info != null)
 				{
-					creationTime = info.CreationTime.ToFileTime().ToString();
+					creationTime = Utility.Helpers.TimeUtil.ToUnixTime(info.CreationTime.ToFileTimeUtc()).ToString();
 				}
 			}
 

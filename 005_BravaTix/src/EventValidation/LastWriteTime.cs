@@ -12,8 +12,8 @@ namespace BravaTix.EventValidation
 	{
 
 		/// <summary>
-		/// Cutoff in FILETIME ticks: now minus INPUT × VALUE hours. For example, INPUT 1 and VALUE
-		/// 168 give 6,048,000,000,000 ticks.
+		/// Cutoff in Unix seconds, as event times are: now minus INPUT × VALUE hours. For example,
+		/// INPUT 1 and VALUE 168 give 604,800 seconds.
 		/// </summary>
 		public override void setValue(Object valueFromServer)
 		{
@@ -21,10 +21,10 @@ namespace BravaTix.EventValidation
 			Hashtable periodValue = Utility.JsonAPI.JsonToHashtable(dateFilter["PERIOD"].ToString());
 
 			Int64 interval = Convert.ToInt64(dateFilter["INPUT"]) * Convert.ToInt64(periodValue["VALUE"])
-				* 60 * 60 * 10000000;
+				* 60 * 60;
 
             // Fixed at rule load, so the window does not move forward with later events.
-            Int64 rangeFilter = DateTime.Now.ToFileTime() - interval;
+            Int64 rangeFilter = Utility.Helpers.TimeUtil.CurrentTimeSeconds() - interval;
 
 			value = rangeFilter;
 		}
@@ -40,7 +40,7 @@ namespace BravaTix.EventValidation
 
 				if (info != null)
 				{
-					lastWriteTime = info.LastWriteTime.ToFileTime().ToString();
+					lastWriteTime = Utility.Helpers.TimeUtil.ToUnixTime(info.LastWriteTime.ToFileTimeUtc()).ToString();
 				}
 			}
 
