@@ -43,7 +43,7 @@ namespace ContextHandler
                     // BaseDirectory ends with a backslash, so it is cut first; the next step then
                     // drops the last folder, and conf sits beside the program folder.
                     path = path.Substring(0, path.Length - 1);
-                    path = path.Substring(0, path.LastIndexOf("\\"));
+                    path = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar));
                     path = path + "\\conf\\AddinData.xml";
 
                     using (XmlReader reader = XmlReader.Create(path))
@@ -97,12 +97,12 @@ namespace ContextHandler
 
             string basedDirectory = AppDomain.CurrentDomain.BaseDirectory;
             AddinConstants.FileType fileType = GetFileType(fileName);
-            if (basedDirectory.EndsWith(@"\"))
+            if (basedDirectory.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
                 basedDirectory = basedDirectory.Substring(0, basedDirectory.Length - 1);
             }
             // Goes up one folder from the program folder, for example C:\App\bin\ to C:\App\lib\.
-            basedDirectory = basedDirectory.Substring(0, basedDirectory.LastIndexOf("\\"));
+            basedDirectory = basedDirectory.Substring(0, basedDirectory.LastIndexOf(Path.DirectorySeparatorChar));
             basedDirectory = basedDirectory + "\\lib\\";
 
             if (fileType == AddinConstants.FileType.DOC)
@@ -234,7 +234,7 @@ namespace ContextHandler
             jObj.Add(new JProperty("ClassificationValue", ClassificationMap[Convert.ToInt32(ClassificationId)]));
             jObj.Add(new JProperty("FromId", UserMap["Manual"]));
             jObj.Add(new JProperty("UserName", WindowsIdentity.GetCurrent().Name));
-            jObj.Add(new JProperty("UserSID", WindowsIdentity.GetCurrent().User.ToString()));
+            jObj.Add(new JProperty("UserSID", Environment.OSVersion.Platform == PlatformID.Unix ? "S-1-22-1-" + WindowsIdentity.GetCurrent().Token : WindowsIdentity.GetCurrent().User.ToString()));
             jObj.Add(new JProperty("ClientIpList", GetLocalIPAddress()));
             jObj.Add(new JProperty("ClassificationTime", TimeUtil.CurrentTimeSeconds()));
             string AppName = Process.GetCurrentProcess().MainModule.FileName;

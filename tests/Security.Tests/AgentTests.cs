@@ -126,6 +126,15 @@ namespace Security.Tests
             FapDataStore.Update("{\"Port\":\"" + agent.Server.Port + "\"}");
         }
 
+        [Fact]
+        public void ClassificationRequestsStampTheirFiles()
+        {
+            string file = ClassifierTests.NewDocx(agent.Root);
+            Send("{\"ClassificationData\":[{\"FileName\":\"" + file + "\",\"ClassificationId\":\"2\",\"ClassificationValue\":\"Internal\"}]}", IpcNotifType.INFO_FROM_JALRENOR_MASTER);
+            Assert.True(TestHost.WaitFor(() => "Internal".Equals((string)ClassifierTests.ExecuteOnDll(file, "ReadCustomProps")["ClassificationValue"])));
+            Assert.Equal("2", (string)ClassifierTests.ExecuteOnDll(file, "ReadCustomProps")["FromId"]);
+        }
+
         private static Event FileEvent(string path)
         {
             Hashtable map = new Hashtable();

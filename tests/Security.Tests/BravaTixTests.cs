@@ -119,9 +119,9 @@ namespace Security.Tests
             });
             try
             {
-                Assert.Equal("ready", agent.StandardOutput.ReadLine());
+                Assert.Equal("ready", TestHost.ReadLine(agent));
                 Apply(BravaTixFixture.Configuration(true, BravaTixFixture.Storage));
-                Assert.StartsWith((int)IpcNotifType.CLIPBOARD_EP_NOTIFY + "|", agent.StandardOutput.ReadLine());
+                Assert.StartsWith((int)IpcNotifType.CLIPBOARD_EP_NOTIFY + "|", TestHost.ReadLine(agent));
             }
             finally
             {

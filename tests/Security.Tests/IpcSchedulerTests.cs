@@ -36,16 +36,16 @@ namespace Security.Tests
                 RedirectStandardOutput = true,
                 WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
             });
-            Assert.Equal("ready", peer.StandardOutput.ReadLine());
+            Assert.Equal("ready", TestHost.ReadLine(peer));
 
             Assert.Equal(IPCDispatchResult.Success, Send(name, "{\"SessionID\":1}", IpcNotifType.NEW_UI_PROCESS, IpcMessageType.AsyncStringMessage));
             Assert.Equal(IPCDispatchResult.Success, Send(name, "", IpcNotifType.NOTIFY_CONF_CHNG, IpcMessageType.CONF));
             Assert.Equal(IPCDispatchResult.Success, Send(name, "bye", IpcNotifType.USB_EVENT_INCIDENT, IpcMessageType.MESSAGE));
 
             Assert.True(peer.WaitForExit(10000));
-            Assert.Equal((int)IpcNotifType.SESSION_ID_PROCESS_ID + "|", peer.StandardOutput.ReadLine().Substring(0, 3));
-            Assert.Equal((int)IpcNotifType.NOTIFY_CONF_CHNG + "||", peer.StandardOutput.ReadLine().Split('|')[0] + "||");
-            Assert.EndsWith("|bye", peer.StandardOutput.ReadLine());
+            Assert.Equal((int)IpcNotifType.SESSION_ID_PROCESS_ID + "|", TestHost.ReadLine(peer).Substring(0, 3));
+            Assert.Equal((int)IpcNotifType.NOTIFY_CONF_CHNG + "||", TestHost.ReadLine(peer).Split('|')[0] + "||");
+            Assert.EndsWith("|bye", TestHost.ReadLine(peer));
         }
 
         [Fact]

@@ -32,7 +32,7 @@ namespace Security.Tests
                 RedirectStandardOutput = true,
                 WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
             });
-            Assert.Equal("ready", peer.StandardOutput.ReadLine());
+            Assert.Equal("ready", TestHost.ReadLine(peer));
             return peer;
         }
 
@@ -57,9 +57,9 @@ namespace Security.Tests
                     Assert.Equal(ScheduleTaskState.NotCreated, ScheduleManager.Instance.GetScheduleTaskState(SchedulerTaskId.FAP_SERVER_AGENT_INFO_QUERY));
                     Assert.Equal("5", JalrenorDataStore.Get(RegText.KEY_FAP_AGENT_ID));
                     // Fields: notification id, sender, text.
-                    string[] agent = peers[0].StandardOutput.ReadLine().Split(new[] { '|' }, 3);
-                    string[] analysis = peers[1].StandardOutput.ReadLine().Split(new[] { '|' }, 3);
-                    string[] endpoint = peers[2].StandardOutput.ReadLine().Split(new[] { '|' }, 3);
+                    string[] agent = TestHost.ReadLine(peers[0]).Split(new[] { '|' }, 3);
+                    string[] analysis = TestHost.ReadLine(peers[1]).Split(new[] { '|' }, 3);
+                    string[] endpoint = TestHost.ReadLine(peers[2]).Split(new[] { '|' }, 3);
                     Assert.Equal(new[] { ((int)IpcNotifType.INFO_FROM_JALRENOR_MASTER).ToString(), info }, new[] { agent[0], agent[2] });
                     Assert.Equal(new[] { ((int)IpcNotifType.INFO_FROM_JALRENOR_MASTER).ToString(), info }, new[] { analysis[0], analysis[2] });
                     Assert.Equal(new[] { ((int)IpcNotifType.IpcOpSetProperty).ToString(), info }, new[] { endpoint[0], endpoint[2] });

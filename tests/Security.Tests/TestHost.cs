@@ -89,6 +89,15 @@ namespace Security.Tests
         }
 
         /// <summary>
+        /// The next line a child process writes, or null after ten seconds.
+        /// </summary>
+        public static string ReadLine(System.Diagnostics.Process process)
+        {
+            System.Threading.Tasks.Task<string> line = process.StandardOutput.ReadLineAsync();
+            return line.Wait(10000) ? line.Result : null;
+        }
+
+        /// <summary>
         /// Waits up to ten seconds for the condition.
         /// </summary>
         public static bool WaitFor(Func<bool> condition)

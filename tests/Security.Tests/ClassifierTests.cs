@@ -1,0 +1,128 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using Constants;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using Newtonsoft.Json.Linq;
+using OpenMcdf;
+using Xunit;
+
+namespace Security.Tests
+{
+    public class ClassifierTests
+    {
+        public static string NewDocx(string folder)
+        {
+            string file = Path.Combine(folder, "plan-" + Guid.NewGuid().ToString("N") + ".docx");
+            using (WordprocessingDocument document = WordprocessingDocument.Create(file, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            {
+                document.AddMainDocumentPart().Document = new Document(new Body(new Paragraph(new Run(new Text("plan")))));
+            }
+            return file;
+        }
+
+        private static string NewDoc(string folder)
+        {
+            string file = Path.Combine(folder, "memo-" + Guid.NewGuid().ToString("N") + ".doc");
+            using (RootStorage root = RootStorage.Create(file, OpenMcdf.Version.V3, StorageModeFlags.None))
+            using (CfbStream stream = root.CreateStream("WordDocument"))
+            {
+                stream.Write(new byte[512], 0, 512);
+            }
+            return file;
+        }
+
+        /// <summary>
+        /// ContextUtil.ExecuteOnDll, which picks the classifier library by extension.
+        /// </summary>
+        public static JObject ExecuteOnDll(string file, string method, JObject properties = null)
+        {
+            return (JObject)Type.GetType("ContextHandler.ContextUtil, ContextHandler").GetMethod("ExecuteOnDll").Invoke(null, new object[] { file, method, properties });
+        }
+
+        private static Process StartContextHandler(string root, string arguments)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("xvfb-run", "-a mono ContextHandler.exe " + arguments) { UseShellExecute = false, WorkingDirectory = Path.Combine(root, "bin") };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(info);
+        }
+
+        private static string InstallContextHandler(string receiver)
+        {
+            string root = TestHost.InstallProgram("ContextHandler.exe", 8800, false);
+            Directory.CreateDirectory(Path.Combine(root, "lib"));
+            foreach (string library in Directory.GetFiles(Path.Combine(TestHost.RepoRoot, "install", "lib"), "*.dll"))
+            {
+                File.Copy(library, Path.Combine(root, "lib", Path.GetFileName(library)));
+            }
+            File.WriteAllText(Path.Combine(root, "conf", "AddinData.xml"), File.ReadAllText(Path.Combine(TestHost.RepoRoot, "install", "conf", "AddinData.xml")).Replace("\"BravaTix\"", "\"" + receiver + "\""));
+            return root;
+        }
+
+        [Fact]
+        public void ClassifyStampsTheLabelAndReportsTheResults()
+        {
+            string receiverName = "Classified" + Guid.NewGuid().ToString("N");
+            string root = InstallContextHandler(receiverName);
+            string file = NewDocx(root);
+            using (TestReceiver receiver = new TestReceiver(receiverName))
+            {
+                Process handler = StartContextHandler(root, "\"" + file + "\" 3 x");
+                try
+                {
+                    Assert.True(TestHost.WaitFor(() => receiver.Messages.Count == 1));
+                    Assert.Equal(IpcNotifType.CONTEXT_CLASSIFIED_FILES, receiver.Messages[0].NotificationID);
+                    JObject result = (JObject)JArray.Parse(receiver.Messages[0].StrData)[0];
+                    Assert.Equal(0, (long)result["Response"]);
+                    Assert.Equal("Confidential", (string)result["ClassificationValue"]);
+                    Assert.Equal("Confidential", (string)ExecuteOnDll(file, "ReadCustomProps")["ClassificationValue"]);
+                }
+                finally
+                {
+                    Process.Start("pkill", "-f " + Path.GetFileName(file)).WaitForExit();
+                    handler.WaitForExit(5000);
+                }
+            }
+        }
+
+        [Fact]
+        public void AnUnknownClassificationIdEndsInTheErrorPath()
+        {
+            string receiverName = "Classified" + Guid.NewGuid().ToString("N");
+            string root = InstallContextHandler(receiverName);
+            string file = NewDocx(root);
+            using (TestReceiver receiver = new TestReceiver(receiverName))
+            {
+                Process handler = StartContextHandler(root, "\"" + file + "\" 9 x");
+                try
+                {
+                    System.Threading.Thread.Sleep(5000);
+                    Assert.Empty(receiver.Messages);
+                    Assert.Empty(ExecuteOnDll(file, "ReadCustomProps"));
+                    Assert.False(handler.HasExited);
+                }
+                finally
+                {
+                    Process.Start("pkill", "-f " + Path.GetFileName(file)).WaitForExit();
+                    handler.WaitForExit(5000);
+                }
+            }
+        }
+
+        [Fact]
+        public void LabelsOfBinaryAndOpenXmlDocumentsAreShownAsStamped()
+        {
+            string folder = TestHost.UseTempInstall();
+            string doc = NewDoc(folder);
+            string docx = NewDocx(folder);
+            JObject labels = new JObject { { "ClassificationId", "4" }, { "ClassificationValue", "Restricted" } };
+            Assert.Equal(0, (long)ExecuteOnDll(doc, "AddCustomProps", labels)["Response"]);
+            Assert.Equal(0, (long)ExecuteOnDll(docx, "AddCustomProps", labels)["Response"]);
+            Assert.Equal("Restricted", (string)ExecuteOnDll(doc, "ReadCustomProps")["ClassificationValue"]);
+            Assert.Equal("4", (string)ExecuteOnDll(docx, "ReadCustomProps")["ClassificationId"]);
+            Assert.Equal(1, (long)ExecuteOnDll(Path.Combine(folder, "missing.doc"), "AddCustomProps", labels)["Response"]);
+        }
+    }
+}
