@@ -1,10 +1,11 @@
 /* Stand-in for netapi32.dll (the server service's sessions and open files): NetSessionEnum
  * level 502 and NetFileEnum level 3 list what the data file holds, one entry a line with
- * tab-separated fields:
+ * tab-separated fields (NetSessionEnum keeps the given user's):
  *   session <client> <user> <open files> <seconds connected> <seconds idle>
  *   file <id> <permissions> <locks> <path> <user>
  * The file is NETAPI_DATA, else ../netapi/sessions.txt from the working directory. Strings are
  * UTF-16, as the callers marshal them. */
+#include <ctype.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -54,29 +55,37 @@ static uint16_t *wide(const char *text, uint16_t **pool) {
     return start;
 }
 
+/* Whether the UTF-16 name equals the ASCII text, ignoring case as account names do. */
+static int same(const uint16_t *name, const char *text) {
+    while (*name && *text && tolower(*name) == tolower((unsigned char)*text)) name++, text++;
+    return !*name && !*text;
+}
+
 static char (*entries)[6][FIELD];
 
 uint32_t NetSessionEnum(const uint16_t *server, const uint16_t *client, const uint16_t *user, uint32_t level,
                         void **buffer, int32_t max_len, uint32_t *read, uint32_t *total, void **resume) {
-    int count, i;
+    int count, i, n;
     SESSION_INFO_502 *infos;
     uint16_t *pool;
     entries = calloc(MAX_ENTRIES, sizeof *entries);
     count = read_entries("session", entries);
     infos = calloc(1, count * sizeof(SESSION_INFO_502) + count * 6 * FIELD * sizeof(uint16_t) + 2);
     pool = (uint16_t *)(infos + count);
-    for (i = 0; i < count; i++) {
-        infos[i].cname = wide(entries[i][0], &pool);
-        infos[i].username = wide(entries[i][1], &pool);
-        infos[i].num_opens = (uint32_t)strtoul(entries[i][2], NULL, 10);
-        infos[i].time = (uint32_t)strtoul(entries[i][3], NULL, 10);
-        infos[i].idle_time = (uint32_t)strtoul(entries[i][4], NULL, 10);
-        infos[i].cltype_name = wide("", &pool);
-        infos[i].transport = wide("", &pool);
+    for (i = 0, n = 0; i < count; i++) {
+        if (user && !same(user, entries[i][1])) continue;
+        infos[n].cname = wide(entries[i][0], &pool);
+        infos[n].username = wide(entries[i][1], &pool);
+        infos[n].num_opens = (uint32_t)strtoul(entries[i][2], NULL, 10);
+        infos[n].time = (uint32_t)strtoul(entries[i][3], NULL, 10);
+        infos[n].idle_time = (uint32_t)strtoul(entries[i][4], NULL, 10);
+        infos[n].cltype_name = wide("", &pool);
+        infos[n].transport = wide("", &pool);
+        n++;
     }
     free(entries);
     *buffer = infos;
-    *read = *total = (uint32_t)count;
+    *read = *total = (uint32_t)n;
     return 0;
 }
 

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Management;
+using Newtonsoft.Json.Linq;
 using Agent.Log;
 
 namespace Agent.Common
@@ -59,13 +61,30 @@ namespace Agent.Common
     }
 
     /// <summary>
-    /// USB drives by letter, each a JObject {DeviceInstancePath, DeviceName}. [agent-b] fills it.
+    /// USB drives by letter ("E:"), each a JObject {DeviceInstancePath, DeviceName}, from WMI's
+    /// removable logical disks.
     /// </summary>
     public static class DriveVolumeMapInformation
     {
         public static System.Collections.Hashtable getDriveInfo()
         {
-            return new System.Collections.Hashtable();
+            System.Collections.Hashtable drives = new System.Collections.Hashtable();
+            try
+            {
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(new SelectQuery("SELECT DeviceID, VolumeName, PNPDeviceID FROM Win32_LogicalDisk WHERE DriveType=2"));
+                foreach (ManagementObject disk in searcher.Get())
+                {
+                    JObject drive = new JObject();
+                    drive.Add("DeviceInstancePath", Convert.ToString(disk["PNPDeviceID"]));
+                    drive.Add("DeviceName", Convert.ToString(disk["VolumeName"]));
+                    drives[Convert.ToString(disk["DeviceID"])] = drive;
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Driver.Error("Exception in getting drive info", ex);
+            }
+            return drives;
         }
     }
 }

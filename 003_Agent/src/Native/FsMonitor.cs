@@ -1,66 +1,77 @@
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.Text;
 using Agent.Log;
 using Agent.ProcessMonitor;
 
 namespace Agent.Native
 {
     /// <summary>
-    /// The FAPMonitor driver's user-mode side: the event listener and the attached volumes.
-    /// [agent-b] connects it to the driver's library.
+    /// The FAPMonitor driver's user-mode library: it attaches the driver to volumes and hands
+    /// each file-system event, a JSON string, to the event listener on the driver's thread.
     /// </summary>
     public static class FsMonitor
     {
-        private static readonly List<string> attachedVolumes = new List<string>();
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private delegate int EventCallback(string eventJson);
+
+        private const string DriverLibrary = "FsMonitor.dll";
+
+        [DllImport(DriverLibrary, CallingConvention = CallingConvention.Cdecl)]
+        private static extern int FsmStartListener(EventCallback callback);
+
+        [DllImport(DriverLibrary, CallingConvention = CallingConvention.Cdecl)]
+        private static extern int FsmAttachVolume(string volume);
+
+        [DllImport(DriverLibrary, CallingConvention = CallingConvention.Cdecl)]
+        private static extern int FsmDetachVolume(string volume);
+
+        [DllImport(DriverLibrary, CallingConvention = CallingConvention.Cdecl)]
+        private static extern int FsmListVolumes(StringBuilder buffer, int length);
+
+        [DllImport(DriverLibrary, CallingConvention = CallingConvention.Cdecl)]
+        private static extern int FsmIsDriverRunning();
+
+        // Kept referenced while the driver may call it.
+        private static EventCallback callback;
 
         public static Dictionary<ulong, EventListener> EventListeners = new Dictionary<ulong, EventListener>();
 
         public static void StartNativeEventListner()
         {
+            EventListener listener = new EventListener(1);
+            EventListeners[1] = listener;
+            callback = listener.EventCallbackFromNative;
+            FsmStartListener(callback);
+            Logger.Driver.Info("Native event listener started");
         }
 
         public static void ListVolumeInfo()
         {
-            lock (attachedVolumes)
-            {
-                Logger.Driver.InfoFormat("Attached volumes : {0}", string.Join(", ", attachedVolumes));
-            }
+            StringBuilder volumes = new StringBuilder(8192);
+            int count = FsmListVolumes(volumes, volumes.Capacity);
+            Logger.Driver.InfoFormat("{0} attached volumes : {1}", count, volumes.ToString().Trim().Replace("\n", ", "));
         }
 
         public static void attachVolumes(List<string> volumes)
         {
-            lock (attachedVolumes)
+            foreach (string volume in volumes)
             {
-                foreach (string volume in volumes)
-                {
-                    if (!attachedVolumes.Contains(volume))
-                    {
-                        attachedVolumes.Add(volume);
-                    }
-                }
+                Logger.Driver.InfoFormat("Attaching volume {0} : {1}", volume, FsmAttachVolume(volume));
             }
         }
 
         public static void detachVolumes(List<string> volumes)
         {
-            lock (attachedVolumes)
+            foreach (string volume in volumes)
             {
-                attachedVolumes.RemoveAll(volumes.Contains);
+                Logger.Driver.InfoFormat("Detaching volume {0} : {1}", volume, FsmDetachVolume(volume));
             }
         }
 
         public static bool IsDriverRunning()
         {
-            return false;
-        }
-    }
-
-    /// <summary>
-    /// Cluster resource events. [agent-b] subscribes to them.
-    /// </summary>
-    public static class ClusterEventSubcsribe
-    {
-        public static void StartClusterEventListener()
-        {
+            return FsmIsDriverRunning() == 1;
         }
     }
 

@@ -19,7 +19,7 @@ namespace Agent.ProcessMonitor
                                                         (long)Constants.AuditingActions.FILE_OVERWRITE,
                                                         (long)Constants.AuditingActions.FILE_RENAME,
                                                         (long)Constants.AuditingActions.MS_WORD_BACKUP_CREATE,
-                                                        (long)Constants.AuditingActions.MS_WORD_BACKUP_CREATE,
+                                                        (long)Constants.AuditingActions.MS_WORD_BACKUP_DELETE,
                                                         (long)Constants.AuditingActions.NSIS_INSTALL_MOVE_OUT,
                                                         (long)Constants.AuditingActions.LARGE_FILE_TRUNCATE};
 
@@ -205,6 +205,8 @@ namespace Agent.ProcessMonitor
         {
             while (true)
             {
+                try
+                {
                 List<Event> processedEvents = new List<Event>();
                 if (correlatedEvent.Count > 0)
                 {
@@ -264,6 +266,11 @@ namespace Agent.ProcessMonitor
                         evtListener.AddEventToQueue(e);
                     }
 
+                }
+                }
+                catch (Exception ex)
+                {
+                    Logger.Event.Error("Exception in event correlation", ex);
                 }
 
                 Thread.Sleep(1000);

@@ -67,9 +67,9 @@ namespace Agent.ProcessMonitor
                 {
                     //Reassign TokenSource -- removing whitespaces.
                     
-                    string tokenSource = (String)evt.eventMap["TokenSource"];
                     if (evt.eventMap.Contains("TokenSource"))
                     {
+                        string tokenSource = (String)evt.eventMap["TokenSource"];
                         evt.eventMap["TokenSource"] = tokenSource.Trim();
                     }
                 }

@@ -300,7 +300,7 @@ namespace Agent.Reports.AuditReport
                         info =
                             (SESSION_INFO_502)
                             System.Runtime.InteropServices.Marshal.PtrToStructure(
-                                new IntPtr(dataPoint.ToInt32() + SESSION_INFO_502.SIZE_OF * i),
+                                new IntPtr(dataPoint.ToInt64() + SESSION_INFO_502.SIZE_OF * i),
                                 typeof(SESSION_INFO_502));
                         Client client = new Client(info);
                         Log.Logger.Driver.ErrorFormat("{0} {1}  {2} {3} ", now - info.sesi502_time * 10000000L, info.sesi502_cname, now, info.sesi502_time);
