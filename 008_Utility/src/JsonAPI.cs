@@ -43,9 +43,13 @@ namespace Utility
             return ToHashtable((JObject)Parse(json));
         }
 
+        /// <summary>
+        /// An event that fired a threshold holds itself among its SuspiciousEvents; that loop is
+        /// left out rather than thrown on.
+        /// </summary>
         public static string HashtableToJsonString(Hashtable table)
         {
-            return JsonConvert.SerializeObject(table);
+            return JsonConvert.SerializeObject(table, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore });
         }
 
         public static JObject HashtableToJson(Hashtable table)

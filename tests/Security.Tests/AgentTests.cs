@@ -1,14 +1,19 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using Agent.Common;
 using Agent.Communication;
+using Agent.Native;
+using Agent.Reports;
 using Agent.Reports.Exclude;
 using Agent.Schedule;
 using Agent.StartUp;
 using Constants;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
 using Scheduler;
 using Utility.Ipc;
 using Utility.Ipc.Dispatchers;
@@ -32,10 +37,22 @@ namespace Security.Tests
             return "{\"REPORTPROFILE_ID\":" + id + ",\"REPORTPROFILE_NAME\":\"" + name + "\",\"PROFILE_TYPE\":0,\"SERVER_ID\":1,\"IS_ENABLED\":true,\"ALL_SHARES\":true,\"includeRuleList\":[],\"excludeRuleList\":[]}";
         }
 
+        private static string ExtensionRule(string extension)
+        {
+            return "[{\"rule\":{\"RULE_VARIABLE_NAME\":\"FileTypeExtension\"},\"condition\":{\"OBJECT_ID\":1},\"value\":\"" + extension + "\"}]";
+        }
+
+        // Three xlsx changes by one user within a minute alert; two pptx changes from any source
+        // within a minute are an incident that blocks USB storage.
+        private static readonly string AlertProfile = "{\"REPORTPROFILE_ID\":31,\"REPORTPROFILE_NAME\":\"Spreadsheet burst\",\"PROFILE_TYPE\":1,\"SERVER_ID\":1,\"IS_ENABLED\":true,\"ALL_SHARES\":true,\"includeRuleList\":" + ExtensionRule("xlsx") + ",\"excludeRuleList\":[],"
+            + "\"AlertConfigurations\":{\"SEVERITY\":2,\"THRESHOLD\":{\"IS_THRESHOLD_ENABLED\":true,\"SOURCE_TYPE\":0,\"THRESH_COUNT\":3,\"TIME_INTERVAL\":1}}}";
+        private static readonly string IncidentProfile = "{\"REPORTPROFILE_ID\":41,\"REPORTPROFILE_NAME\":\"Slides leak\",\"PROFILE_TYPE\":2,\"SERVER_ID\":1,\"IS_ENABLED\":true,\"ALL_SHARES\":true,\"includeRuleList\":" + ExtensionRule("pptx") + ",\"excludeRuleList\":[],"
+            + "\"incidentName\":\"Slides leak\",\"hasThreshold\":true,\"threshold\":{\"source\":{\"OBJECT_ID\":2},\"noOfEvents\":2,\"minutes\":1},\"response\":{\"isBlockRestrictAll\":true,\"isBlockRestrictConnected\":false}}";
+
         public static string ReportConfig(params string[] auditProfiles)
         {
             return "{\"REPORT_PROFILE_ACTION\":0,\"ALL_CONFIGURED_SHARES\":[{\"SHARE_ID\":1,\"LOCAL_PATH\":\"C:\\\\Shares\\\\Finance\",\"IS_SHARE\":true,\"SHARE_NAME\":\"Finance\",\"LEVEL\":-1}],"
-                + "\"ReportInfo\":[],\"serverInfo\":{\"IS_ENABLED\":true},\"auditProfiles\":[" + string.Join(",", auditProfiles) + "],\"alertProfiles\":[],\"incidentProfiles\":[]}";
+                + "\"ReportInfo\":[],\"serverInfo\":{\"IS_ENABLED\":true},\"auditProfiles\":[" + string.Join(",", auditProfiles) + "],\"alertProfiles\":[" + AlertProfile + "],\"incidentProfiles\":[" + IncidentProfile + "]}";
         }
 
         public AgentFixture()
@@ -51,10 +68,11 @@ namespace Security.Tests
         public void Dispose()
         {
             Server.Dispose();
+            TestHost.ReleaseReceiver(typeof(IpcMessengerChannel));
         }
     }
 
-    public class AgentTests : IClassFixture<AgentFixture>
+    public partial class AgentTests : IClassFixture<AgentFixture>
     {
         private readonly AgentFixture agent;
 
@@ -153,6 +171,110 @@ namespace Security.Tests
             Assert.False(ExcludeConf.IsConfiguredFolder(FileEvent(@"C:\Shares\FinanceOld\plan.docx")));
             Assert.True(ExcludeConf.Matches(FileEvent(@"C:\Shares\Finance\~plan.tmp")));
             Assert.False(ExcludeConf.Matches(FileEvent(@"C:\Shares\Finance\plan.docx")));
+        }
+    }
+
+    /// <summary>
+    /// File events as the driver stand-in hands them to the Agent: JSON lines in its spool folder.
+    /// </summary>
+    public partial class AgentTests
+    {
+        private const string Policies = @"HKEY_LOCAL_MACHINE\Software\Policies\Microsoft\Windows\RemovableStorageDevices";
+
+        private static string Change(string path, string user, string image)
+        {
+            string now = DateTime.Now.ToFileTime().ToString();
+            return "{\"OldFileName\":\"" + path + "\",\"NewFileName\":\"\",\"AccessType\":2,\"AccessMask\":2,\"UserSID\":\"" + user + "\",\"ImageFileName\":\"" + image + "\",\"IsClusterEvent\":false,"
+                + "\"OriginatingTime\":" + now + ",\"CompletionTime\":" + now + ",\"CreationTime\":" + now + ",\"LastAccessTime\":" + now + ",\"LastWriteTime\":" + now + ",\"TokenSource\":\"User32 \"}";
+        }
+
+        private void Spool(params string[] events)
+        {
+            string spool = Path.Combine(agent.Root, "driver", "spool");
+            Directory.CreateDirectory(spool);
+            string file = Path.Combine(spool, Guid.NewGuid().ToString("N"));
+            File.WriteAllLines(file, events);
+            File.Move(file, file + ".events");
+        }
+
+        private List<JObject> Posted(Func<JObject, bool> which)
+        {
+            return agent.Server.RequestsTo("tabs/agentData").SelectMany(body => ((JArray)JObject.Parse(body)["Report_Data"]).Cast<JObject>()).Where(which).ToList();
+        }
+
+        [Fact]
+        public void FileAudit()
+        {
+            Spool(Change(@"\Device\HarddiskVolume3\Shares\Finance\plan.docx", "S-1-5-21-1-1001", @"C:\Windows\explorer.exe"),
+                Change(@"\Device\HarddiskVolume3\Private\diary.docx", "S-1-5-21-1-1001", @"C:\Windows\explorer.exe"));
+            Assert.True(TestHost.WaitFor(() => Posted(e => (string)e["OldFileName"] == @"C:\Shares\Finance\plan.docx").Count == 1));
+            Assert.Equal(11L, (long)Posted(e => (string)e["OldFileName"] == @"C:\Shares\Finance\plan.docx")[0]["ProfileID"]);
+            Assert.Contains("\"Meta_Data\":{\"SERVER_ID\":1,\"isEndpoint\":false}", string.Join("", agent.Server.RequestsTo("tabs/agentData")));
+            Assert.Empty(Posted(e => ((string)e["OldFileName"]).Contains("diary")));
+        }
+
+        [Fact]
+        public void AlertThresholds()
+        {
+            Spool(Change(@"\Device\HarddiskVolume3\Shares\Finance\a.xlsx", "S-1-5-21-1-2001", "C:\\x.exe"),
+                Change(@"\Device\HarddiskVolume3\Shares\Finance\b.xlsx", "S-1-5-21-1-2002", "C:\\x.exe"),
+                Change(@"\Device\HarddiskVolume3\Shares\Finance\c.xlsx", "S-1-5-21-1-2001", "C:\\x.exe"));
+            Assert.True(TestHost.WaitFor(() => Posted(e => (string)e["OldFileName"] == @"C:\Shares\Finance\c.xlsx").Count > 0));
+            Assert.Empty(Posted(e => (long)e["ProfileID"] == 31));
+
+            Spool(Change(@"\Device\HarddiskVolume3\Shares\Finance\d.xlsx", "S-1-5-21-1-2001", "C:\\x.exe"));
+            Assert.True(TestHost.WaitFor(() => Posted(e => (long)e["ProfileID"] == 31 && (bool)e["AlertDisplay"]).Count == 1));
+            Assert.Equal(@"C:\Shares\Finance\d.xlsx", (string)Posted(e => (long)e["ProfileID"] == 31 && (bool)e["AlertDisplay"])[0]["OldFileName"]);
+        }
+
+        [Fact]
+        public void IncidentBlocksUsbStorageAndTellsTheEndpointAgent()
+        {
+            using (TestReceiver endpoint = new TestReceiver("BravaTix"))
+            {
+                Spool(Change(@"\Device\HarddiskVolume3\Shares\Finance\a.pptx", "S-1-5-21-1-3001", "C:\\x.exe"),
+                    Change(@"\Device\HarddiskVolume3\Shares\Finance\b.pptx", "S-1-5-21-1-3002", "C:\\y.exe"));
+                Assert.True(TestHost.WaitFor(() => Posted(e => (long)e["ProfileID"] == 41 && (bool)e["AlertDisplay"]).Count == 1));
+                JObject incident = Posted(e => (long)e["ProfileID"] == 41 && (bool)e["AlertDisplay"])[0];
+                Assert.Equal("Slides leak", (string)incident["IncidentName"]);
+                Assert.Equal(1, Registry.GetValue(Policies, "Deny_All", null));
+                Assert.True(TestHost.WaitFor(() => endpoint.Messages.Count == 1));
+                Assert.True((bool)JObject.Parse(endpoint.Messages[0].StrData)["usbBlockRestrict"]);
+            }
+            Registry.LocalMachine.OpenSubKey(@"Software\Policies\Microsoft\Windows\RemovableStorageDevices", true).DeleteValue("Deny_All");
+        }
+
+        [Fact]
+        public void DriverHealthCheckRestartsTheStoppedDriver()
+        {
+            string state = Path.Combine(agent.Root, "driver", "state");
+            File.WriteAllText(state, File.ReadAllText(state).Replace("running", "stopped"));
+            new DriverHealthCheckQueryTask().TaskToExecute((int)ScheduleTaskId.DriverHealthCheck, "DriverHealthCheckQueryTask", 30);
+            Assert.StartsWith("running", File.ReadAllText(state));
+            Assert.True(Initializer.DriverStatus);
+        }
+
+        private static Hashtable Share(string path)
+        {
+            return new Hashtable { { "SHARE_ID", 1L }, { "LOCAL_PATH", path }, { "IS_SHARE", true }, { "SHARE_NAME", "Finance" }, { "LEVEL", -1L } };
+        }
+
+        private string ClusterEvent(string share, string volume)
+        {
+            MonitorObject.UpdateFolderMap(new List<Hashtable> { Share(share) });
+            File.WriteAllText(Path.Combine(agent.Root, "cluster", "spool", Guid.NewGuid().ToString("N") + ".event"), "FileServerGroup");
+            string state = Path.Combine(agent.Root, "driver", "state");
+            TestHost.WaitFor(() => File.ReadAllText(state).Equals("running\n" + volume + "\n"));
+            return File.ReadAllText(state);
+        }
+
+        [Fact]
+        public void ClusterEventsMoveTheDriverWithTheClusterShares()
+        {
+            Directory.CreateDirectory(Path.Combine(agent.Root, "cluster", "spool"));
+            ClusterEventSubcsribe.StartClusterEventListener();
+            Assert.Equal("running\n\\Device\\HarddiskVolume5\n", ClusterEvent(@"E:\Shares\Finance", @"\Device\HarddiskVolume5"));
+            Assert.Equal("running\n\\Device\\HarddiskVolume3\n", ClusterEvent(@"C:\Shares\Finance", @"\Device\HarddiskVolume3"));
         }
     }
 

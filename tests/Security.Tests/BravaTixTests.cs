@@ -57,6 +57,7 @@ namespace Security.Tests
         public void Dispose()
         {
             Server.Dispose();
+            TestHost.ReleaseReceiver(typeof(IpcMessengerChannel));
         }
     }
 

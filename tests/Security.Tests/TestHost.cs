@@ -98,6 +98,15 @@ namespace Security.Tests
         }
 
         /// <summary>
+        /// Frees the IPC name a program's channel took in this process, so later tests can stand
+        /// in for that program.
+        /// </summary>
+        public static void ReleaseReceiver(Type channel)
+        {
+            ((IDisposable)channel.GetField("recipient", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Dispose();
+        }
+
+        /// <summary>
         /// Waits up to ten seconds for the condition.
         /// </summary>
         public static bool WaitFor(Func<bool> condition)
