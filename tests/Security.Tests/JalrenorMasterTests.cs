@@ -56,10 +56,21 @@ namespace Security.Tests
                     Assert.Single(server.RequestsTo("configuration/getAgentServerInfo"));
                     Assert.Equal(ScheduleTaskState.NotCreated, ScheduleManager.Instance.GetScheduleTaskState(SchedulerTaskId.FAP_SERVER_AGENT_INFO_QUERY));
                     Assert.Equal("5", JalrenorDataStore.Get(RegText.KEY_FAP_AGENT_ID));
-                    // Fields: notification id, sender, text.
-                    string[] agent = TestHost.ReadLine(peers[0]).Split(new[] { '|' }, 3);
-                    string[] analysis = TestHost.ReadLine(peers[1]).Split(new[] { '|' }, 3);
-                    string[] endpoint = TestHost.ReadLine(peers[2]).Split(new[] { '|' }, 3);
+                    // Fields: notification id, sender, text. Programs that earlier tests started in
+                    // this process may still send to the same names; their messages are skipped.
+                    Func<System.Diagnostics.Process, IpcNotifType, string[]> read = (peer, type) =>
+                    {
+                        string[] message;
+                        do
+                        {
+                            message = TestHost.ReadLine(peer).Split(new[] { '|' }, 3);
+                        }
+                        while (message[0] != ((int)type).ToString());
+                        return message;
+                    };
+                    string[] agent = read(peers[0], IpcNotifType.INFO_FROM_JALRENOR_MASTER);
+                    string[] analysis = read(peers[1], IpcNotifType.INFO_FROM_JALRENOR_MASTER);
+                    string[] endpoint = read(peers[2], IpcNotifType.IpcOpSetProperty);
                     Assert.Equal(new[] { ((int)IpcNotifType.INFO_FROM_JALRENOR_MASTER).ToString(), info }, new[] { agent[0], agent[2] });
                     Assert.Equal(new[] { ((int)IpcNotifType.INFO_FROM_JALRENOR_MASTER).ToString(), info }, new[] { analysis[0], analysis[2] });
                     Assert.Equal(new[] { ((int)IpcNotifType.IpcOpSetProperty).ToString(), info }, new[] { endpoint[0], endpoint[2] });
