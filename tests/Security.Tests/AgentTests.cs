@@ -153,6 +153,17 @@ namespace Security.Tests
             Assert.Equal("2", (string)ClassifierTests.ExecuteOnDll(file, "ReadCustomProps")["FromId"]);
         }
 
+        [Fact]
+        public void ClipboardCopiesReachTheServer()
+        {
+            Send(new JObject { { "CopyContent", new JArray(@"\\fileserver\Finance\plan.docx").ToString() }, { "IsNetworkCopy", true }, { "IsBlocked", true } }.ToString(), IpcNotifType.DB_ACTION);
+            Func<JObject> report = () => agent.Server.RequestsTo("tabs/agentData").Select(body => JObject.Parse(body)["Report_Data"] as JObject).FirstOrDefault(data => data != null && (string)data["ProfileType"] == "Clipboard");
+            Assert.True(TestHost.WaitFor(() => report() != null));
+            JObject copy = (JObject)report()["ProfileEvent"][0];
+            Assert.True((bool)copy["IsBlocked"]);
+            Assert.Contains("plan.docx", (string)copy["CopyContent"]);
+        }
+
         private static Event FileEvent(string path)
         {
             Hashtable map = new Hashtable();
@@ -199,7 +210,7 @@ namespace Security.Tests
 
         private List<JObject> Posted(Func<JObject, bool> which)
         {
-            return agent.Server.RequestsTo("tabs/agentData").SelectMany(body => ((JArray)JObject.Parse(body)["Report_Data"]).Cast<JObject>()).Where(which).ToList();
+            return agent.Server.RequestsTo("tabs/agentData").SelectMany(body => (JObject.Parse(body)["Report_Data"] as JArray ?? new JArray()).Cast<JObject>()).Where(which).ToList();
         }
 
         [Fact]
