@@ -11,6 +11,7 @@ using Agent.Reports;
 using Agent.Reports.Exclude;
 using Agent.Schedule;
 using Agent.StartUp;
+using Agent.UI;
 using Constants;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
@@ -164,6 +165,36 @@ namespace Security.Tests
             Assert.Contains("plan.docx", (string)copy["CopyContent"]);
         }
 
+        [Fact]
+        public void UiSupervisionStartsJalrenorUIWithTheFileCopyPolicies()
+        {
+            string policies = Path.Combine(agent.Root, "Endpoint", "Conf", "PreventionPolicies", "FileCopy");
+            Directory.CreateDirectory(policies);
+            File.WriteAllText(Path.Combine(policies, "FileCopyProfile_7.txt"), "{\"localCopy\":{\"method\":1},\"networkCopy\":{\"method\":2,\"message\":\"Share copies are blocked\"},\"isAuditingEnabled\":true}");
+            System.Diagnostics.Process xvfb = TestHost.StartXvfb();
+            try
+            {
+                UIManager.UIAliveCheckTask();
+                // Copies made before the UI is up, or before its policy came, are not blocked.
+                string box = "";
+                for (int copy = 0; copy < 30 && box.Length == 0; copy++)
+                {
+                    JalrenorUIFixture.Run("xclip", "-selection clipboard", @"\\fileserver\Finance\plan" + copy + ".pptx");
+                    Thread.Sleep(700);
+                    box = JalrenorUITests.Search("Copy blocked");
+                }
+                Assert.NotEmpty(box);
+                JalrenorUIFixture.Run("xdotool", "key --window " + box + " Return", null);
+                Assert.True(TestHost.WaitFor(() => agent.Server.RequestsTo("tabs/agentData").Any(body => body.Contains(".pptx") && body.Contains("\"IsBlocked\":true"))));
+            }
+            finally
+            {
+                JalrenorUIFixture.Run("pkill", "-f JalrenorUI.exe", null);
+                xvfb.Kill();
+                Environment.SetEnvironmentVariable("DISPLAY", null);
+            }
+        }
+
         private static Event FileEvent(string path)
         {
             Hashtable map = new Hashtable();
@@ -286,6 +317,94 @@ namespace Security.Tests
             ClusterEventSubcsribe.StartClusterEventListener();
             Assert.Equal("running\n\\Device\\HarddiskVolume5\n", ClusterEvent(@"E:\Shares\Finance", @"\Device\HarddiskVolume5"));
             Assert.Equal("running\n\\Device\\HarddiskVolume3\n", ClusterEvent(@"C:\Shares\Finance", @"\Device\HarddiskVolume3"));
+        }
+    }
+
+    /// <summary>
+    /// A server-mode Agent in its own process, as the watchdog service finds it.
+    /// </summary>
+    public class AgentServiceTests
+    {
+        private static System.Diagnostics.Process StartAgent(TestServer server, string wmi, bool console)
+        {
+            string root = TestHost.InstallProgram("DataSecurityPlusAgent.exe", server.Port, false);
+            File.Copy(Path.Combine(TestHost.RepoRoot, "install", "conf", "FAPAgentLogger.config"), Path.Combine(root, "conf", "FAPAgentLogger.config"));
+            System.Diagnostics.ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo("mono", "DataSecurityPlusAgent.exe") { UseShellExecute = false, WorkingDirectory = Path.Combine(root, "bin"), RedirectStandardOutput = true, RedirectStandardInput = console };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "registry");
+            info.EnvironmentVariables["SECURITY_WMI_PATH"] = wmi;
+            System.Diagnostics.Process agent = System.Diagnostics.Process.Start(info);
+            agent.OutputDataReceived += (sender, e) => { };
+            agent.BeginOutputReadLine();
+            string log = Path.Combine(root, "logs", "DataSecurityPlusAgent.log");
+            Assert.True(TestHost.WaitFor(() => File.Exists(log) && new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)).ReadToEnd().Contains("PrimaryInitialization Ended")));
+            return agent;
+        }
+
+        private static readonly object clientChannel = RegisterClientChannel();
+
+        private static object RegisterClientChannel()
+        {
+            System.Runtime.Remoting.Channels.ChannelServices.RegisterChannel(new System.Runtime.Remoting.Channels.Ipc.IpcClientChannel(new Hashtable { { "name", "session test client" } }, new System.Runtime.Remoting.Channels.BinaryClientFormatterSinkProvider()), false);
+            return new object();
+        }
+
+        [Fact]
+        public void SessionChangesAndUsbVolumesArePostedAndDumpedWhileTheServerIsDown()
+        {
+            string wmi = Path.Combine(Path.GetTempPath(), "security-wmi-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(wmi);
+            TestServer server = new TestServer();
+            System.Diagnostics.Process agent = StartAgent(server, wmi, false);
+            try
+            {
+                Type remoteMethods = typeof(RemoteClient).Assembly.GetType("Agent.Communication.RemoteMethods");
+                Assert.NotNull(clientChannel);
+                object proxy = Activator.GetObject(remoteMethods, "ipc://FapAgentServiceChannel/RemoteMethods");
+                Assert.True((bool)remoteMethods.GetMethod("SendUserSessionInfo").Invoke(proxy, new object[] { System.ServiceProcess.SessionChangeReason.SessionLogon }));
+                Assert.True(TestHost.WaitFor(() => server.RequestsTo("tabs/userSessionData").Count == 1));
+                Assert.Equal("SessionLogon", (string)JArray.Parse(server.RequestsTo("tabs/userSessionData")[0])[0]["Reason"]);
+
+                File.WriteAllText(Path.Combine(wmi, "e-in.event.json"), "{\"__CLASS\":\"Win32_VolumeChangeEvent\",\"EventType\":2,\"DriveName\":\"E:\"}");
+                Assert.True(TestHost.WaitFor(() => server.RequestsTo("tabs/uSBSessionData").Count == 1));
+                Assert.Equal("E:", (string)JArray.Parse(server.RequestsTo("tabs/uSBSessionData")[0])[0]["DriveName"]);
+
+                server.Dispose();
+                File.WriteAllText(Path.Combine(wmi, "e-out.event.json"), "{\"__CLASS\":\"Win32_VolumeChangeEvent\",\"EventType\":3,\"DriveName\":\"E:\"}");
+                string dump = Path.Combine(Path.GetDirectoryName(agent.StartInfo.WorkingDirectory), "SessionReportDump");
+                Assert.True(TestHost.WaitFor(() => Directory.Exists(dump) && Directory.GetFiles(dump, "USB_SESSION*").Length == 1));
+                Assert.Contains("\"EventType\":3", File.ReadAllText(Directory.GetFiles(dump, "USB_SESSION*")[0]));
+            }
+            finally
+            {
+                agent.Kill();
+                server.Dispose();
+            }
+        }
+
+        [Fact]
+        public void TheServiceAndTheConsoleStopTheAgent()
+        {
+            using (TestServer server = new TestServer())
+            {
+                System.Diagnostics.Process agent = StartAgent(server, Path.GetTempPath(), false);
+                try
+                {
+                    RemoteClient.ShutdownFapAgent();
+                    Assert.True(agent.WaitForExit(10000));
+
+                    agent = StartAgent(server, Path.GetTempPath(), true);
+                    agent.StandardInput.WriteLine("FAP::STOP");
+                    Assert.True(agent.WaitForExit(10000));
+                }
+                finally
+                {
+                    if (!agent.HasExited)
+                    {
+                        agent.Kill();
+                    }
+                }
+            }
         }
     }
 

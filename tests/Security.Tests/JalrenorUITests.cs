@@ -22,20 +22,17 @@ namespace Security.Tests
     public class JalrenorUIFixture : IDisposable
     {
         public readonly TestReceiver Agent = new TestReceiver("FAPAgent");
-        public readonly string Display;
         public readonly Process UI;
         private readonly Process xvfb;
 
         public JalrenorUIFixture()
         {
-            xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1024x768x24") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            Display = ":" + xvfb.StandardOutput.ReadLine();
-            Environment.SetEnvironmentVariable("DISPLAY", Display);
+            xvfb = TestHost.StartXvfb();
             string root = TestHost.InstallProgram("JalrenorUI.exe", 1, false);
             UI = TestHost.Start(root, "JalrenorUI.exe");
         }
 
-        public void Run(string program, string args, string input)
+        public static void Run(string program, string args, string input)
         {
             using (Process process = Process.Start(new ProcessStartInfo(program, args) { UseShellExecute = false, RedirectStandardInput = input != null }))
             {
@@ -86,17 +83,17 @@ namespace Security.Tests
         /// </summary>
         private JObject Copy(string path, string dialog, string key, int seen)
         {
-            ui.Run("xclip", "-selection clipboard", path);
+            JalrenorUIFixture.Run("xclip", "-selection clipboard", path);
             if (dialog != null)
             {
                 string window = "";
                 Assert.True(TestHost.WaitFor(() => (window = Search(dialog)).Length > 0));
-                ui.Run("xdotool", "key --window " + window + " " + key, null);
+                JalrenorUIFixture.Run("xdotool", "key --window " + window + " " + key, null);
             }
             return JObject.Parse(Next(IpcNotifType.DB_ACTION, seen).StrData);
         }
 
-        private string Search(string title)
+        public static string Search(string title)
         {
             using (Process search = Process.Start(new ProcessStartInfo("xdotool", "search --name \"" + title + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
             {

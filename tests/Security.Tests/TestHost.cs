@@ -41,7 +41,7 @@ namespace Security.Tests
             }
             foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
             {
-                if (file.EndsWith(".dll") || file.EndsWith(program))
+                if (file.EndsWith(".dll") || file.EndsWith(".so") || file.EndsWith(program))
                 {
                     File.Copy(file, Path.Combine(root, "bin", Path.GetFileName(file)));
                 }
@@ -95,6 +95,16 @@ namespace Security.Tests
         {
             System.Threading.Tasks.Task<string> line = process.StandardOutput.ReadLineAsync();
             return line.Wait(10000) ? line.Result : null;
+        }
+
+        /// <summary>
+        /// A new Xvfb display, which DISPLAY then names for this process and its children.
+        /// </summary>
+        public static System.Diagnostics.Process StartXvfb()
+        {
+            System.Diagnostics.Process xvfb = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1024x768x24") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
+            return xvfb;
         }
 
         /// <summary>

@@ -76,24 +76,35 @@ namespace Agent.Native
     }
 
     /// <summary>
-    /// The sessions of logged-in users. [agent-c] enumerates them.
+    /// The sessions of logged-in users. This host has one: the session of the user the agent runs
+    /// as, by its Unix session id.
     /// </summary>
     public static class LoggedInUsers
     {
+        [DllImport("libc")]
+        private static extern int getsid(int pid);
+
         public static List<int> EnumerateSessions()
         {
-            return new List<int>();
+            return new List<int> { getsid(0) };
         }
     }
 
     /// <summary>
-    /// Starts a program as the user of a session. [agent-c] fills it.
+    /// Starts a program in a user's session. Here the agent runs as the session's user, so the
+    /// program is started by Mono from its own folder.
     /// </summary>
     public static class Impersonation
     {
         public static void ExecuteAppAsUser(string exe, string args, int sessionId)
         {
+            exe = exe.Replace('\\', System.IO.Path.DirectorySeparatorChar);
             Logger.Default.InfoFormat("ExecuteAppAsUser {0} {1} in session {2}", exe, args, sessionId);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\" " + args)
+            {
+                UseShellExecute = false,
+                WorkingDirectory = System.IO.Path.GetDirectoryName(exe)
+            });
         }
     }
 }

@@ -119,6 +119,8 @@ namespace Agent.StartUp
                  * 
                  * **************************************************/
                 Console.CancelKeyPress += new ConsoleCancelEventHandler(myHandler);
+                FapConsoleListener.In.Listen();
+                Communication.RemoteMethods.Host();
             }
             catch (Exception e)
             {

@@ -1,0 +1,47 @@
+using System;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
+using System.ServiceProcess;
+using System.Threading;
+using Agent.Log;
+using Agent.Reports;
+using Agent.Services;
+
+namespace Agent.Communication
+{
+    /// <summary>
+    /// What the watchdog service calls on the agent over IPC remoting, at
+    /// ipc://FapAgentServiceChannel/RemoteMethods.
+    /// </summary>
+    public class RemoteMethods : MarshalByRefObject
+    {
+        public static void Host()
+        {
+            ChannelServices.RegisterChannel(new IpcServerChannel("FapAgentServiceChannel"), false);
+            RemotingConfiguration.RegisterWellKnownServiceType(typeof(RemoteMethods), "RemoteMethods", WellKnownObjectMode.Singleton);
+            Logger.Default.Info("Remote methods hosted on FapAgentServiceChannel");
+        }
+
+        /// <summary>
+        /// Answers first, then stops the driver and ends the agent, as FAP::STOP does.
+        /// </summary>
+        public bool Shutdown()
+        {
+            Logger.Default.Info("Shutdown requested by the service");
+            new Thread(() =>
+            {
+                Thread.Sleep(500);
+                FsMonitorService.StopService();
+                Environment.Exit(Environment.ExitCode);
+            }).Start();
+            return true;
+        }
+
+        public bool SendUserSessionInfo(SessionChangeReason reason)
+        {
+            NotifyUserSessionEvents.Notify(reason.ToString());
+            return true;
+        }
+    }
+}
