@@ -325,7 +325,7 @@ namespace Security.Tests
     /// </summary>
     public class AgentServiceTests
     {
-        private static System.Diagnostics.Process StartAgent(TestServer server, string wmi, bool console)
+        internal static System.Diagnostics.Process StartAgent(TestServer server, string wmi, bool console)
         {
             string root = TestHost.InstallProgram("DataSecurityPlusAgent.exe", server.Port, false);
             File.Copy(Path.Combine(TestHost.RepoRoot, "install", "conf", "FAPAgentLogger.config"), Path.Combine(root, "conf", "FAPAgentLogger.config"));

@@ -41,7 +41,7 @@ namespace Security.Tests
             }
             foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
             {
-                if (file.EndsWith(".dll") || file.EndsWith(".so") || file.EndsWith(program))
+                if (file.EndsWith(".dll") || file.EndsWith(".so") || file.EndsWith(program) || file.EndsWith(program + ".config"))
                 {
                     File.Copy(file, Path.Combine(root, "bin", Path.GetFileName(file)));
                 }

@@ -18,7 +18,7 @@ namespace Service_Monitor
         public static string appPoolNameUI = "JalrenorUI";
 
         private static bool continueCheck = true;
-        private static string installationDirectory = AppDomain.CurrentDomain.BaseDirectory;
+        private static string installationDirectory = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
         private IContainer components;
 
         public ServiceMonitor()
@@ -116,6 +116,7 @@ namespace Service_Monitor
         private void InitializeComponent()
         {
             base.ServiceName ="WelreRelDataSecurityPlus -ServiceMonitor" ;
+            base.CanHandleSessionChangeEvent = true;
         }
     }
 }
