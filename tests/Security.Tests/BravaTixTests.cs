@@ -1,4 +1,6 @@
 using System;
+using Newtonsoft.Json.Linq;
+using System.Collections.Generic;
 using System.Collections;
 using System.IO;
 using System.Linq;
@@ -160,6 +162,40 @@ namespace Security.Tests
             long now = Utility.Helpers.TimeUtil.CurrentTimeSeconds();
             Assert.True(recent.validateEvent(new BravaTix.EventValidation.Event(new Hashtable { { "CreationTime", now - 60 } })));
             Assert.False(recent.validateEvent(new BravaTix.EventValidation.Event(new Hashtable { { "CreationTime", now - 3 * 86400 } })));
+        }
+
+        private List<string> EndpointReports()
+        {
+            return endpoint.Server.RequestsTo("tabs/agentData/endpointData");
+        }
+
+        [Fact]
+        public void PrintJobsOfAMatchingPrinterAreAudited()
+        {
+            string spool = Path.Combine(endpoint.Root, "printspool");
+            Directory.CreateDirectory(spool);
+            foreach (string job in new[] { "printer=HP LaserJet\ndocument=q4-report.pdf", "printer=Canon\ndocument=menu.pdf" })
+            {
+                string file = Path.Combine(spool, Guid.NewGuid().ToString("N"));
+                File.WriteAllText(file, job + "\nmachine=PC1\nport=USB001\nuser=alice\nnotify=alice\npages=5\nbytes=1000\ntime=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\n");
+                File.Move(file, file + ".job");
+            }
+            Assert.True(TestHost.WaitFor(() => EndpointReports().Any(body => body.Contains("\"Printer\"") && body.Contains("q4-report.pdf"))));
+            Assert.DoesNotContain(EndpointReports(), body => body.Contains("menu.pdf"));
+        }
+
+        [Fact]
+        public void ClassificationEventsArePostedAndOutlookItemsGetAMailId()
+        {
+            Send("[{\"FileName\":\"C:\\\\Data\\\\plan.docx\",\"ClassificationId\":\"2\"}]", IpcNotifType.IpcOpFileMetaData);
+            Send("{\"AppName\":\"Outlook\",\"audit\":[{\"Subject\":\"Quarterly numbers\"}],\"incident\":[]}", IpcNotifType.IpcOpAddingClassification);
+            Func<JObject[]> events = () => EndpointReports().Select(JObject.Parse).Where(report => (string)report["Report_Data"]["ProfileType"] == "Classification")
+                .SelectMany(report => report["Report_Data"]["ProfileEvent"] ?? new JArray()).Cast<JObject>().ToArray();
+            Assert.True(TestHost.WaitFor(() => events().Length == 2));
+            Assert.Equal("plan.docx", Path.GetFileName(((string)events().Single(e => e["FileName"] != null)["FileName"]).Replace('\\', '/')));
+            JObject mail = events().Single(e => e["Subject"] != null);
+            Assert.NotNull((string)mail["MailUniqueId"]);
+            Assert.Equal(5, (int)mail["PROFILETYPE_ID"]);
         }
 
         [Fact]

@@ -232,7 +232,7 @@ namespace BravaTix.AddinMonitor
                                 
                                 // The loop stops at the first entry whose AppName is "outlook";
                                 // that entry and the ones after it are not added here.
-                                if (obj_upper.GetValue("AppName") != null && obj_upper.GetValue("AppName").Equals("outlook"))
+                                if (obj_upper.GetValue("AppName") != null && ((string)obj_upper.GetValue("AppName")).Equals("outlook"))
                                 {
                                     isFileClassification = true;
                                     break;

@@ -332,8 +332,8 @@ namespace BravaTix.AddinMonitor
 
                 if (EndpointDir.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
                     EndpointDir = EndpointDir.Substring(0, EndpointDir.Length - 1);
-                // For a base of "C:\A\bin\" this gives "C:\A\Endpoint\Profiles".
-                EndpointDir = EndpointDir.Substring(0, EndpointDir.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1) + @"Endpoint\Profiles";
+                // For a base of "C:\A\bin\" this gives "C:\A\Endpoint\Conf\Profiles", where the profiles are written.
+                EndpointDir = EndpointDir.Substring(0, EndpointDir.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1) + @"Endpoint\Conf\Profiles";
 
                 if (Directory.Exists(EndpointDir))
                 {
@@ -347,7 +347,7 @@ namespace BravaTix.AddinMonitor
                         {
                             // The name keeps its leading backslash, so it can be appended straight
                             // to profilespath.
-                            string directoryName = Directory.Substring(Directory.LastIndexOf(@"\"));
+                            string directoryName = Directory.Substring(Directory.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
                             string[] Files = System.IO.Directory.GetFiles(Directory);
 
                             foreach (string file in Files)
@@ -358,7 +358,7 @@ namespace BravaTix.AddinMonitor
                                 }
                                 // File.Copy without overwrite throws if two profile folders hold
                                 // the same file name. That ends the whole copy.
-                                System.IO.File.Copy(file, profilespath + directoryName + @"\" + file.Substring(file.LastIndexOf(@"\") + 1));
+                                System.IO.File.Copy(file, profilespath + directoryName + @"\" + System.IO.Path.GetFileName(file));
                             }
 
                         }
@@ -430,7 +430,7 @@ namespace BravaTix.AddinMonitor
                         CustomProperties.Add("FromId", (string)MessageOb["FromId"]);
                         CustomProperties.Add("ClassificationTime", (string)MessageOb["ClassificationTime"]);
 
-                        JObject AttachmentData = UtilFunction.ExecuteOnDll(Fullname, "AddCustomProps", CustomProperties);
+                        JObject AttachmentData = UtilFunction.ExecuteOnDll(Fullname, "ReadCustomProps", CustomProperties);
 
                         bool IsAlreadClassified = false;
                         if (AttachmentData != null && AttachmentData.GetValue("ClassificationId") != null)
@@ -535,7 +535,7 @@ namespace BravaTix.AddinMonitor
                     {
                         foreach (Hashtable obj_upper in FileWriteQueue)
                         {
-                            if (obj_upper["AppName"].ToString().ToLowerInvariant().Contains("outlook"))
+                            if (Convert.ToString(obj_upper["AppName"]).ToLowerInvariant().Contains("outlook"))
                             {
                                 Hashtable eventSchema = null;
                                 // Outlook entries must carry "audit" and "incident" arrays. Each

@@ -327,6 +327,9 @@ namespace BravaTix.PrinterMonitor
                 PrinterEventForwarder.Initialize();
                 // The restart window in MonitorStopped is measured from this time.
                 lastStop = TimeUtil.CurrentTimeSeconds();
+                // A monitor enabled again after StopMonitor starts unsignalled and not stopping.
+                mr_Event.Reset();
+                stopMonitor = false;
                 if (!StartMonitor())
                 {
                     isPrinterMonitorStarted = false;
