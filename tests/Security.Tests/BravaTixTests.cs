@@ -46,6 +46,7 @@ namespace Security.Tests
         public BravaTixFixture()
         {
             Root = TestHost.UseTempInstall("BravaTix.exe", "DataSecurityPlusAgent.exe");
+            File.Copy(Path.Combine(TestHost.RepoRoot, "install", "conf", "AddinData.xml"), Path.Combine(Root, "conf", "AddinData.xml"));
             Directory.CreateDirectory(Path.Combine(Root, "wmi"));
             Environment.SetEnvironmentVariable("SECURITY_WMI_PATH", Path.Combine(Root, "wmi"));
             Environment.SetEnvironmentVariable("ROOTTERMINAL_STATE", Path.Combine(Root, "devices.txt"));
@@ -278,9 +279,12 @@ namespace Security.Tests
         public void UninstallRevertsSoftwareRestrictionAndStoragePolicies()
         {
             Assert.True(TestHost.WaitFor(() => Equals(1, Registry.GetValue(Policies, "Deny_All", null)) && RuleValues(PathRules, "ItemData").Length > 0));
+            // The classify verb installed at start runs ContextHandler on the file.
+            Assert.EndsWith("ContextHandler.exe\" \"%1\"", (string)Registry.ClassesRoot.OpenSubKey(@"*\shell\FileClassification\command").GetValue(""));
             typeof(ConfigurationManager).Assembly.GetType("BravaTix.AgentMain")
                 .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { "Uninstall" } });
             Assert.True(TestHost.WaitFor(() => Registry.GetValue(Policies, "Deny_All", null) == null && RuleValues(PathRules, "ItemData").Length == 0));
+            Assert.Null(Registry.ClassesRoot.OpenSubKey(@"*\shell\FileClassification"));
             Apply(BravaTixFixture.Configuration(true, BravaTixFixture.Storage));
             Assert.True(TestHost.WaitFor(() => Equals(1, Registry.GetValue(Policies, "Deny_All", null))));
         }
