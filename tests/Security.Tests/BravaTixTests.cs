@@ -225,6 +225,23 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void UsbIncidentFromTheAgentBlocksDrivesPluggedInAfterIt()
+        {
+            File.WriteAllText(Path.Combine(endpoint.Root, "wmi", "Win32_PnPEntity.json"), "[{\"DeviceID\":\"USBSTOR\\\\DISK&VEN_Y\\\\7\",\"Description\":\"Disk drive\"}]");
+            Send("{\"usbBlockRestrict\":true}", IpcNotifType.IpcOpUSBResponse);
+            // The drive is plugged in again until the watchers the response starts have seen it.
+            Assert.True(TestHost.WaitFor(() =>
+            {
+                File.WriteAllText(Path.Combine(endpoint.Root, "wmi", Guid.NewGuid().ToString("N") + ".event.json"), "{\"__CLASS\":\"Win32_VolumeChangeEvent\",\"EventType\":2,\"DriveName\":\"F:\"}");
+                return Devices().Contains("USBSTOR\\DISK&VEN_Y\\7\tdisable");
+            }));
+
+            // The server's unblock enables the drive again and lets storage profiles apply.
+            Apply(BravaTixFixture.Configuration(true, BravaTixFixture.Storage, ",\"usbUnBlockStatus\":true,\"usbAction\":1"));
+            Assert.True(TestHost.WaitFor(() => Devices().Contains("USBSTOR\\DISK&VEN_Y\\7\tenable")));
+        }
+
+        [Fact]
         public void ServerUsbRequestsAreAnswered()
         {
             Apply(BravaTixFixture.Configuration(true, BravaTixFixture.Storage, ",\"usbUnBlockStatus\":true,\"usbAction\":1,\"usbBlockStatus\":true"));

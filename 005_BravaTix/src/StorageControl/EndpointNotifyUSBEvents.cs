@@ -258,8 +258,10 @@ namespace BravaTix.StorageControl
         {
             Utility.Log.Logger.Common.InfoFormat("USBAlertDeviceInsertedEvent");
 
-            // This has no try/catch, so a null property value throws out of the WMI event handler.
-            foreach (PropertyData pd in ((ManagementBaseObject)e.NewEvent.Properties["TargetInstance"].Value).Properties.Cast<PropertyData>().ToList())
+            // A volume change event carries its own properties (DriveName, EventType), not a
+            // TargetInstance. This has no try/catch, so a null property value throws out of the
+            // WMI event handler.
+            foreach (PropertyData pd in e.NewEvent.Properties.Cast<PropertyData>().ToList())
             {
                 Utility.Log.Logger.Common.InfoFormat("Name : {0} Value : {1}" ,pd.Name.ToString(), pd.Value.ToString());
             }
