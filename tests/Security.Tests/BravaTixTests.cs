@@ -33,9 +33,9 @@ namespace Security.Tests
         public static string Configuration(bool enabled, string storageControl, string extra = "")
         {
             return "{\"IsEndpointEnabled\":" + (enabled ? "true" : "false") + extra + ","
-                + "\"profileTypeMap\":{\"21\":{\"id\":1,\"name\":\"FileSystem\"},\"22\":{\"id\":3,\"name\":\"Printer\"}},\"incidentTypeMap\":{},"
+                + "\"profileTypeMap\":{\"21\":{\"id\":1,\"name\":\"FileSystem\"},\"22\":{\"id\":3,\"name\":\"Printer\"},\"23\":{\"id\":5,\"name\":\"email\"}},\"incidentTypeMap\":{},"
                 + "\"sharesList\":[{\"SHARE_ID\":2,\"LOCATION\":\"D:\\\\Data\",\"LOCAL_PATH\":\"D:\\\\Data\",\"IS_SHARE\":true}],"
-                + "\"profiles\":[{\"profileId\":21,\"profileName\":\"files\"},"
+                + "\"profiles\":[{\"profileId\":21,\"profileName\":\"files\"},{\"profileId\":23,\"profileName\":\"mails\"},"
                 + "{\"profileId\":22,\"profileName\":\"printers\",\"includeRuleSet\":[{\"rule\":{\"RULE_VARIABLE_NAME\":\"PrinterName\"},\"condition\":{\"OBJECT_ID\":3},\"value\":\"HP\"}],"
                 + "\"excludeRuleSet\":[{\"rule\":{\"RULE_VARIABLE_NAME\":\"TotalPages\"},\"condition\":{\"OBJECT_ID\":10},\"value\":\"100\"}]}],"
                 + "\"incidents\":[],\"fileCopy\":[{\"fileCopyProfile_Id\":7,\"method\":2}],\"storageControl\":" + storageControl + ","
@@ -170,19 +170,43 @@ namespace Security.Tests
             return endpoint.Server.RequestsTo("tabs/agentData/endpointData");
         }
 
-        [Fact]
-        public void PrintJobsOfAMatchingPrinterAreAudited()
+        /// <summary>
+        /// A print job as the spooler stand-in takes it: a file renamed into the spool folder.
+        /// </summary>
+        private void WritePrintJob(string job)
         {
             string spool = Path.Combine(endpoint.Root, "printspool");
             Directory.CreateDirectory(spool);
-            foreach (string job in new[] { "printer=HP LaserJet\ndocument=q4-report.pdf", "printer=Canon\ndocument=menu.pdf" })
-            {
-                string file = Path.Combine(spool, Guid.NewGuid().ToString("N"));
-                File.WriteAllText(file, job + "\nmachine=PC1\nport=USB001\nuser=alice\nnotify=alice\npages=5\nbytes=1000\ntime=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\n");
-                File.Move(file, file + ".job");
-            }
+            string file = Path.Combine(spool, Guid.NewGuid().ToString("N"));
+            File.WriteAllText(file, job + "\nmachine=PC1\nport=USB001\nuser=alice\nnotify=alice\npages=5\nbytes=1000\ntime=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\n");
+            File.Move(file, file + ".job");
+        }
+
+        [Fact]
+        public void PrintJobsOfAMatchingPrinterAreAudited()
+        {
+            WritePrintJob("printer=HP LaserJet\ndocument=q4-report.pdf");
+            WritePrintJob("printer=Canon\ndocument=menu.pdf");
             Assert.True(TestHost.WaitFor(() => EndpointReports().Any(body => body.Contains("\"Printer\"") && body.Contains("q4-report.pdf"))));
             Assert.DoesNotContain(EndpointReports(), body => body.Contains("menu.pdf"));
+        }
+
+        [Fact]
+        public void PrintJobsAreDumpedWhileTheServerIsDownAndSentWhenItIsBack()
+        {
+            FapDataStore.Update("{\"Port\":\"" + TestServer.FreePort() + "\"}");
+            try
+            {
+                WritePrintJob("printer=HP LaserJet\ndocument=offline-draft.pdf");
+                // The failed post marks the channel down; the job is then only in the dump.
+                Assert.True(TestHost.WaitFor(() => !Messenger.Out.IsChannelAlive));
+            }
+            finally
+            {
+                FapDataStore.Update("{\"Port\":\"" + endpoint.Server.Port + "\"}");
+            }
+            new FsAliveCheckTaskCb().TaskToExecute(SchedulerTaskId.FAP_SERVER_ALIVE_CHECK, "OutChannelAliveCheck", 1);
+            Assert.True(TestHost.WaitFor(() => EndpointReports().Any(body => body.Contains("offline-draft.pdf"))));
         }
 
         [Fact]
@@ -197,6 +221,29 @@ namespace Security.Tests
             JObject mail = events().Single(e => e["Subject"] != null);
             Assert.NotNull((string)mail["MailUniqueId"]);
             Assert.Equal(5, (int)mail["PROFILETYPE_ID"]);
+        }
+
+        [Fact]
+        public void EmailProfilesReplaceTheOutlookAddInsProfiles()
+        {
+            string profiles = Constants.FapPath.COMMON_APP_DATA + @"Conf\Profiles\AuditProfiles\";
+            Directory.CreateDirectory(profiles);
+            File.WriteAllText(profiles + "AuditProfile_9.txt", "{}");
+            // The copy reads the Endpoint folder beside the base directory, which in the program is
+            // the working directory's parent and here is the tests' folder.
+            string link = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "Endpoint"));
+            System.Diagnostics.Process.Start("ln", "-s \"" + Path.Combine(endpoint.Root, "Endpoint") + "\" \"" + link + "\"").WaitForExit();
+            try
+            {
+                Apply(BravaTixFixture.Configuration(true, BravaTixFixture.Storage));
+                Assert.True(TestHost.WaitFor(() => !File.Exists(profiles + "AuditProfile_9.txt") && File.Exists(profiles + "AuditProfile_23.txt")));
+                Assert.Equal("mails", (string)JObject.Parse(File.ReadAllText(profiles + "AuditProfile_23.txt"))["profileName"]);
+            }
+            finally
+            {
+                File.Delete(link);
+                Directory.Delete(profiles, true);
+            }
         }
 
         [Fact]

@@ -4,8 +4,9 @@ using BravaTix.Log;
 namespace BravaTix.AddinMonitor
 {
     /// <summary>
-    /// Installs the Office classification add-ins. The add-ins themselves are not in this
-    /// repository, so InstallAddIns and UnInstallAddIns are still empty (issue [bravatix-b]).
+    /// Installs the Office classification add-ins. Neither the add-ins nor their installers are
+    /// part of this repository and nothing here names them, so InstallAddIns and UnInstallAddIns
+    /// have nothing to install or remove.
     /// </summary>
     public static class ManageAddIns
     {
