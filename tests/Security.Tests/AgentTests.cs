@@ -171,6 +171,9 @@ namespace Security.Tests
             string policies = Path.Combine(agent.Root, "Endpoint", "Conf", "PreventionPolicies", "FileCopy");
             Directory.CreateDirectory(policies);
             File.WriteAllText(Path.Combine(policies, "FileCopyProfile_7.txt"), "{\"localCopy\":{\"method\":1},\"networkCopy\":{\"method\":2,\"message\":\"Share copies are blocked\"},\"isAuditingEnabled\":true}");
+            // The UI is started through its launcher, which the build makes in install/bin.
+            string launcher = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "JalrenorUI");
+            File.Copy(Path.Combine(TestHost.RepoRoot, "install", "bin", "JalrenorUI"), launcher, true);
             System.Diagnostics.Process xvfb = TestHost.StartXvfb();
             try
             {
@@ -186,10 +189,16 @@ namespace Security.Tests
                 Assert.NotEmpty(box);
                 JalrenorUIFixture.Run("xdotool", "key --window " + box + " Return", null);
                 Assert.True(TestHost.WaitFor(() => agent.Server.RequestsTo("tabs/agentData").Any(body => body.Contains(".pptx") && body.Contains("\"IsBlocked\":true"))));
+
+                // The next check finds the UI in the session: one UI keeps running.
+                UIManager.UIAliveCheckTask();
+                Thread.Sleep(5000);
+                Assert.Single(System.Diagnostics.Process.GetProcessesByName("JalrenorUI"));
             }
             finally
             {
-                JalrenorUIFixture.Run("pkill", "-f JalrenorUI.exe", null);
+                JalrenorUIFixture.Run("pkill", "-x JalrenorUI", null);
+                File.Delete(launcher);
                 xvfb.Kill();
                 Environment.SetEnvironmentVariable("DISPLAY", null);
             }

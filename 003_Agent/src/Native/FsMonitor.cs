@@ -92,7 +92,9 @@ namespace Agent.Native
 
     /// <summary>
     /// Starts a program in a user's session. Here the agent runs as the session's user, so the
-    /// program is started by Mono from its own folder.
+    /// program is started from its own folder through the native launcher named after it
+    /// (launchers/), which is the name the UI check and the program's own single-instance check
+    /// look for.
     /// </summary>
     public static class Impersonation
     {
@@ -100,7 +102,7 @@ namespace Agent.Native
         {
             exe = exe.Replace('\\', System.IO.Path.DirectorySeparatorChar);
             Logger.Default.InfoFormat("ExecuteAppAsUser {0} {1} in session {2}", exe, args, sessionId);
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\" " + args)
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(System.IO.Path.ChangeExtension(exe, null), args)
             {
                 UseShellExecute = false,
                 WorkingDirectory = System.IO.Path.GetDirectoryName(exe)
