@@ -7,6 +7,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/stat.h>
 
 #define MAX_DEVICES 512
 #define LINE 1024
@@ -51,6 +52,13 @@ int RootTerminal(const char *request) {
         if (flag) strcpy(rest, flag);
         result = !strcmp(current, verb) ? 1 : (flag && strstr(flag, "restart") ? 3 : 0);
         snprintf(lines[found], LINE, "%s\t%s%s", path, verb, rest);
+    }
+    {
+        /* The state file's folder is made on the first change. */
+        char dir[LINE], *slash;
+        strncpy(dir, state_file(), LINE - 1);
+        dir[LINE - 1] = 0;
+        if ((slash = strrchr(dir, '/')) != NULL) { *slash = 0; mkdir(dir, 0755); }
     }
     if ((file = fopen(state_file(), "w")) == NULL) return 2;
     for (i = 0; i < count; i++) fprintf(file, "%s\n", lines[i]);
