@@ -81,7 +81,8 @@ namespace Security.Tests
                 }
                 finally
                 {
-                    Process.Start("pkill", "-f " + Path.GetFileName(file)).WaitForExit();
+                    // Only the program: xvfb-run, whose line also names the file, then ends its Xvfb.
+                    Process.Start("pkill", "-f \"^mono ContextHandler.exe .*" + Path.GetFileName(file) + "\"").WaitForExit();
                     handler.WaitForExit(5000);
                 }
             }
@@ -105,7 +106,8 @@ namespace Security.Tests
                 }
                 finally
                 {
-                    Process.Start("pkill", "-f " + Path.GetFileName(file)).WaitForExit();
+                    // Only the program: xvfb-run, whose line also names the file, then ends its Xvfb.
+                    Process.Start("pkill", "-f \"^mono ContextHandler.exe .*" + Path.GetFileName(file) + "\"").WaitForExit();
                     handler.WaitForExit(5000);
                 }
             }
