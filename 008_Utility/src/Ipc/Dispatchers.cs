@@ -26,20 +26,13 @@ namespace Utility.Ipc.Dispatchers
             JObject frame = new JObject();
             frame["cls"] = message.MessageType;
             frame["sender"] = message.SenderID.Value;
-            if (message is AsyncStringMessage)
-            {
-                frame["notif"] = (int)((AsyncStringMessage)message).NotificationID;
-                frame["data"] = ((AsyncStringMessage)message).StrData;
-            }
-            else if (message is SyncStringMessage)
-            {
-                frame["notif"] = (int)((SyncStringMessage)message).NotificationID;
-                frame["data"] = ((SyncStringMessage)message).StrData;
-            }
-            else
+            StringMessage stringMessage = message as StringMessage;
+            if (stringMessage == null)
             {
                 return IPCDispatchResult.Error_OperationFailed;
             }
+            frame["notif"] = (int)stringMessage.NotificationID;
+            frame["data"] = stringMessage.StrData;
             try
             {
                 using (NamedPipeClientStream client = new NamedPipeClientStream(".", Pipe.Name(receiver.Value), PipeDirection.InOut))

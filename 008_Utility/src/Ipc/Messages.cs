@@ -47,9 +47,9 @@ namespace Utility.Ipc.Messages
     /// <summary>
     /// A notification id with a text payload; the sender picks the class by name.
     /// </summary>
-    public class AsyncStringMessage : IMessage
+    public abstract class StringMessage : IMessage
     {
-        public AsyncStringMessage(ReceiverGuid receiver, string strData, IpcNotifType notificationID)
+        protected StringMessage(ReceiverGuid receiver, string strData, IpcNotifType notificationID)
         {
             ReceiverID = receiver;
             StrData = strData;
@@ -68,25 +68,14 @@ namespace Utility.Ipc.Messages
         }
     }
 
-    public class SyncStringMessage : IMessage
+    public class AsyncStringMessage : StringMessage
     {
-        public SyncStringMessage(ReceiverGuid receiver, string strData, IpcNotifType notificationID)
-        {
-            ReceiverID = receiver;
-            StrData = strData;
-            NotificationID = notificationID;
-            SenderID = new ReceiverGuid(Receivers.BaseReceiverImpl.OwnName);
-        }
+        public AsyncStringMessage(ReceiverGuid receiver, string strData, IpcNotifType notificationID) : base(receiver, strData, notificationID) { }
+    }
 
-        public ReceiverGuid ReceiverID { get; private set; }
-        public ReceiverGuid SenderID { get; internal set; }
-        public IpcNotifType NotificationID { get; private set; }
-        public string StrData { get; private set; }
-
-        public string MessageType
-        {
-            get { return GetType().Name; }
-        }
+    public class SyncStringMessage : StringMessage
+    {
+        public SyncStringMessage(ReceiverGuid receiver, string strData, IpcNotifType notificationID) : base(receiver, strData, notificationID) { }
     }
 
     public class ASYNC : AsyncStringMessage

@@ -89,15 +89,7 @@ namespace Utility.Ipc.Receivers
                         JObject frame = Pipe.ReadFrame(current);
                         Type type = typeof(IMessage).Assembly.GetType("Utility.Ipc.Messages." + (string)frame["cls"]);
                         IMessage message = (IMessage)Activator.CreateInstance(type, new ReceiverGuid(name), (string)frame["data"], (IpcNotifType)(int)frame["notif"]);
-                        ReceiverGuid sender = new ReceiverGuid((string)frame["sender"]);
-                        if (message is AsyncStringMessage)
-                        {
-                            ((AsyncStringMessage)message).SenderID = sender;
-                        }
-                        else if (message is SyncStringMessage)
-                        {
-                            ((SyncStringMessage)message).SenderID = sender;
-                        }
+                        ((StringMessage)message).SenderID = new ReceiverGuid((string)frame["sender"]);
                         queue.Add(message);
                         current.WriteByte((byte)IPCDispatchResult.Success);
                         current.Flush();
