@@ -232,7 +232,7 @@ namespace Security.Tests
             // The copy reads the Endpoint folder beside the base directory, which in the program is
             // the working directory's parent and here is the tests' folder.
             string link = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "Endpoint"));
-            System.Diagnostics.Process.Start("ln", "-s \"" + Path.Combine(endpoint.Root, "Endpoint") + "\" \"" + link + "\"").WaitForExit();
+            new Mono.Unix.UnixSymbolicLinkInfo(link).CreateSymbolicLinkTo(Path.Combine(endpoint.Root, "Endpoint"));
             try
             {
                 Apply(BravaTixFixture.Configuration(true, BravaTixFixture.Storage));

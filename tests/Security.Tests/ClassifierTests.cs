@@ -49,6 +49,15 @@ namespace Security.Tests
             return Process.Start(info);
         }
 
+        /// <summary>
+        /// Ends the program only: xvfb-run, whose line also names the file, then ends its Xvfb.
+        /// </summary>
+        private static void StopContextHandler(Process handler, string file)
+        {
+            Process.Start("pkill", "-f \"^mono ContextHandler.exe .*" + Path.GetFileName(file) + "\"").WaitForExit();
+            handler.WaitForExit(5000);
+        }
+
         private static string InstallContextHandler(string receiver)
         {
             string root = TestHost.InstallProgram("ContextHandler.exe", 8800, false);
@@ -81,9 +90,7 @@ namespace Security.Tests
                 }
                 finally
                 {
-                    // Only the program: xvfb-run, whose line also names the file, then ends its Xvfb.
-                    Process.Start("pkill", "-f \"^mono ContextHandler.exe .*" + Path.GetFileName(file) + "\"").WaitForExit();
-                    handler.WaitForExit(5000);
+                    StopContextHandler(handler, file);
                 }
             }
         }
@@ -106,9 +113,7 @@ namespace Security.Tests
                 }
                 finally
                 {
-                    // Only the program: xvfb-run, whose line also names the file, then ends its Xvfb.
-                    Process.Start("pkill", "-f \"^mono ContextHandler.exe .*" + Path.GetFileName(file) + "\"").WaitForExit();
-                    handler.WaitForExit(5000);
+                    StopContextHandler(handler, file);
                 }
             }
         }
