@@ -33,6 +33,7 @@ namespace Utility.Ipc.Receivers
         private static string ownName;
         private readonly string name;
         private readonly BlockingCollection<IMessage> queue = new BlockingCollection<IMessage>();
+        private NamedPipeServerStream server;
         private volatile bool disposed;
 
         public event ReceaveIPCMessageEventHandler OnReceaveIPCMessage;
@@ -60,6 +61,9 @@ namespace Utility.Ipc.Receivers
             {
                 ownName = name;
             }
+            // The name listens before the constructor returns, so a reply to a message sent right
+            // after it is not refused.
+            server = NewServer();
             new Thread(Listen) { Name = "IpcListener." + name, IsBackground = false }.Start();
             new Thread(Handle) { Name = "IpcHandler." + name, IsBackground = false }.Start();
         }
@@ -71,7 +75,6 @@ namespace Utility.Ipc.Receivers
 
         private void Listen()
         {
-            NamedPipeServerStream server = NewServer();
             while (!disposed)
             {
                 try
