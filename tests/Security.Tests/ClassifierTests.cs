@@ -42,20 +42,25 @@ namespace Security.Tests
             return (JObject)Type.GetType("ContextHandler.ContextUtil, ContextHandler").GetMethod("ExecuteOnDll").Invoke(null, new object[] { file, method, properties });
         }
 
-        private static Process StartContextHandler(string root, string arguments)
+        /// <summary>
+        /// Runs the program on a display of its own, which TestHost.StartXvfb gives once it is ready.
+        /// </summary>
+        private static Process StartContextHandler(string root, string arguments, out Process xvfb)
         {
-            ProcessStartInfo info = new ProcessStartInfo("xvfb-run", "-a mono ContextHandler.exe " + arguments) { UseShellExecute = false, WorkingDirectory = Path.Combine(root, "bin") };
+            xvfb = TestHost.StartXvfb();
+            ProcessStartInfo info = new ProcessStartInfo("mono", "ContextHandler.exe " + arguments) { UseShellExecute = false, WorkingDirectory = Path.Combine(root, "bin") };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             return Process.Start(info);
         }
 
-        /// <summary>
-        /// Ends the program only: xvfb-run, whose line also names the file, then ends its Xvfb.
-        /// </summary>
-        private static void StopContextHandler(Process handler, string file)
+        private static void StopContextHandler(Process handler, Process xvfb)
         {
-            Process.Start("pkill", "-f \"^mono ContextHandler.exe .*" + Path.GetFileName(file) + "\"").WaitForExit();
-            handler.WaitForExit(5000);
+            if (!handler.HasExited)
+            {
+                handler.Kill();
+            }
+            xvfb.Kill();
+            Environment.SetEnvironmentVariable("DISPLAY", null);
         }
 
         private static string InstallContextHandler(string receiver)
@@ -78,7 +83,8 @@ namespace Security.Tests
             string file = NewDocx(root);
             using (TestReceiver receiver = new TestReceiver(receiverName))
             {
-                Process handler = StartContextHandler(root, "\"" + file + "\" 3 x");
+                Process xvfb;
+                Process handler = StartContextHandler(root, "\"" + file + "\" 3 x", out xvfb);
                 try
                 {
                     Assert.True(TestHost.WaitFor(() => receiver.Messages.Count == 1));
@@ -90,7 +96,7 @@ namespace Security.Tests
                 }
                 finally
                 {
-                    StopContextHandler(handler, file);
+                    StopContextHandler(handler, xvfb);
                 }
             }
         }
@@ -103,7 +109,8 @@ namespace Security.Tests
             string file = NewDocx(root);
             using (TestReceiver receiver = new TestReceiver(receiverName))
             {
-                Process handler = StartContextHandler(root, "\"" + file + "\" 9 x");
+                Process xvfb;
+                Process handler = StartContextHandler(root, "\"" + file + "\" 9 x", out xvfb);
                 try
                 {
                     System.Threading.Thread.Sleep(5000);
@@ -113,7 +120,7 @@ namespace Security.Tests
                 }
                 finally
                 {
-                    StopContextHandler(handler, file);
+                    StopContextHandler(handler, xvfb);
                 }
             }
         }

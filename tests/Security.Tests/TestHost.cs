@@ -98,11 +98,13 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// A new Xvfb display, which DISPLAY then names for this process and its children.
+        /// A new Xvfb display, which DISPLAY then names for this process and its children. It does
+        /// not reset when its last client leaves: Mono's WinForms opens the display twice, and a
+        /// reset between the two makes the second open fail.
         /// </summary>
         public static System.Diagnostics.Process StartXvfb()
         {
-            System.Diagnostics.Process xvfb = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1024x768x24") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            System.Diagnostics.Process xvfb = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("Xvfb", "-displayfd 1 -noreset -screen 0 1024x768x24") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
             return xvfb;
         }
