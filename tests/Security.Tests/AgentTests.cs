@@ -17,9 +17,6 @@ using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Scheduler;
 using Utility.Ipc;
-using Utility.Ipc.Dispatchers;
-using Utility.Ipc.Guids;
-using Utility.Ipc.Messages;
 using Utility.ProcessMonitor;
 using Xunit;
 
@@ -85,10 +82,7 @@ namespace Security.Tests
 
         private static void Send(string text, IpcNotifType notif)
         {
-            using (BaseDispatcherImpl dispatcher = new BaseDispatcherImpl(new ReceiverGuid("FAPAgent")))
-            {
-                Assert.Equal(IPCDispatchResult.Success, dispatcher.Dispatch(new AsyncStringMessage(new ReceiverGuid("FAPAgent"), text, notif)));
-            }
+            Assert.Equal(IPCDispatchResult.Success, TestHost.Send("FAPAgent", text, notif, IpcMessageType.AsyncStringMessage));
         }
 
         [Fact]
@@ -439,10 +433,7 @@ namespace Security.Tests
                     File.WriteAllText(Path.Combine(root, "Endpoint", "Conf", "Shares", "ConfiguredShares.txt"), "[{\"SHARE_ID\":2,\"LOCAL_PATH\":\"D:\\\\Data\",\"IS_SHARE\":false,\"LEVEL\":-1}]");
                     Directory.CreateDirectory(Path.Combine(root, "Endpoint", "Conf", "Profiles", "FileSystemAuditProfiles"));
                     File.WriteAllText(Path.Combine(root, "Endpoint", "Conf", "Profiles", "FileSystemAuditProfiles", "AuditProfile_21.txt"), AgentFixture.Profile(21, "Endpoint audit"));
-                    using (BaseDispatcherImpl dispatcher = new BaseDispatcherImpl(new ReceiverGuid("FAPAgent")))
-                    {
-                        Assert.Equal(IPCDispatchResult.Success, dispatcher.Dispatch(new CONF(new ReceiverGuid("FAPAgent"), "{}", IpcNotifType.NOTIFY_CONF_CHANGE)));
-                    }
+                    Assert.Equal(IPCDispatchResult.Success, TestHost.Send("FAPAgent", "{}", IpcNotifType.NOTIFY_CONF_CHANGE, IpcMessageType.CONF));
                     Assert.True(TestHost.WaitFor(() => logText().Contains("Adding profile for id: 21, name: Endpoint audit")));
                 }
                 finally

@@ -12,9 +12,6 @@ using Constants;
 using Microsoft.Win32;
 using Scheduler;
 using Utility.Ipc;
-using Utility.Ipc.Dispatchers;
-using Utility.Ipc.Guids;
-using Utility.Ipc.Messages;
 using Xunit;
 
 namespace Security.Tests
@@ -79,10 +76,7 @@ namespace Security.Tests
 
         private static void Send(string text, IpcNotifType notif)
         {
-            using (BaseDispatcherImpl dispatcher = new BaseDispatcherImpl(new ReceiverGuid("BravaTix")))
-            {
-                Assert.Equal(IPCDispatchResult.Success, dispatcher.Dispatch(new AsyncStringMessage(new ReceiverGuid("BravaTix"), text, notif)));
-            }
+            Assert.Equal(IPCDispatchResult.Success, TestHost.Send("BravaTix", text, notif, IpcMessageType.AsyncStringMessage));
         }
 
         private static string[] RuleValues(string rulesKey, string valueName)

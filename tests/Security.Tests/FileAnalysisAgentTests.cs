@@ -17,9 +17,6 @@ using FileAnalysisAgent.Schedule;
 using Newtonsoft.Json.Linq;
 using Scheduler;
 using Utility.Ipc;
-using Utility.Ipc.Dispatchers;
-using Utility.Ipc.Guids;
-using Utility.Ipc.Messages;
 using Xunit;
 
 namespace Security.Tests
@@ -106,10 +103,7 @@ namespace Security.Tests
 
         private static void Send(string text)
         {
-            using (BaseDispatcherImpl dispatcher = new BaseDispatcherImpl(new ReceiverGuid("FileAnalysisAgent")))
-            {
-                Assert.Equal(IPCDispatchResult.Success, dispatcher.Dispatch(new AsyncStringMessage(new ReceiverGuid("FileAnalysisAgent"), text, IpcNotifType.INFO_FROM_JALRENOR_MASTER)));
-            }
+            Assert.Equal(IPCDispatchResult.Success, TestHost.Send("FileAnalysisAgent", text, IpcNotifType.INFO_FROM_JALRENOR_MASTER, IpcMessageType.AsyncStringMessage));
         }
 
         /// <summary>

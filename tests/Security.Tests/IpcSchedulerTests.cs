@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Reflection;
 using System.Threading;
 using Constants;
 using Scheduler;
 using Utility.Ipc;
-using Utility.Ipc.Dispatchers;
-using Utility.Ipc.Guids;
 using Utility.Ipc.Messages;
 using Utility.Ipc.Receivers;
 using Xunit;
@@ -16,16 +13,6 @@ namespace Security.Tests
 {
     public class IpcSchedulerTests
     {
-        // Sends as the modules' IpcMessengerChannel classes do: the message class picked by name.
-        private static IPCDispatchResult Send(string receiver, string text, IpcNotifType notif, IpcMessageType messageType)
-        {
-            Type type = Assembly.GetAssembly(typeof(IMessage)).GetType("Utility.Ipc.Messages." + messageType);
-            using (BaseDispatcherImpl dispatcher = new BaseDispatcherImpl(new ReceiverGuid(receiver)))
-            {
-                return dispatcher.Dispatch((IMessage)Activator.CreateInstance(type, new ReceiverGuid(receiver), text, notif));
-            }
-        }
-
         [Fact]
         public void MessageSentByNameArrivesInAnotherProcess()
         {
@@ -38,9 +25,9 @@ namespace Security.Tests
             });
             Assert.Equal("ready", TestHost.ReadLine(peer));
 
-            Assert.Equal(IPCDispatchResult.Success, Send(name, "{\"SessionID\":1}", IpcNotifType.NEW_UI_PROCESS, IpcMessageType.AsyncStringMessage));
-            Assert.Equal(IPCDispatchResult.Success, Send(name, "", IpcNotifType.NOTIFY_CONF_CHNG, IpcMessageType.CONF));
-            Assert.Equal(IPCDispatchResult.Success, Send(name, "bye", IpcNotifType.USB_EVENT_INCIDENT, IpcMessageType.MESSAGE));
+            Assert.Equal(IPCDispatchResult.Success, TestHost.Send(name, "{\"SessionID\":1}", IpcNotifType.NEW_UI_PROCESS, IpcMessageType.AsyncStringMessage));
+            Assert.Equal(IPCDispatchResult.Success, TestHost.Send(name, "", IpcNotifType.NOTIFY_CONF_CHNG, IpcMessageType.CONF));
+            Assert.Equal(IPCDispatchResult.Success, TestHost.Send(name, "bye", IpcNotifType.USB_EVENT_INCIDENT, IpcMessageType.MESSAGE));
 
             Assert.True(peer.WaitForExit(10000));
             Assert.Equal((int)IpcNotifType.SESSION_ID_PROCESS_ID + "|", TestHost.ReadLine(peer).Substring(0, 3));
@@ -52,7 +39,7 @@ namespace Security.Tests
         public void SendToAnAbsentReceiverFailsFast()
         {
             Stopwatch watch = Stopwatch.StartNew();
-            Assert.NotEqual(IPCDispatchResult.Success, Send("Nobody" + Guid.NewGuid().ToString("N"), "{}", IpcNotifType.NOTIFY_CONF_CHNG, IpcMessageType.CONF));
+            Assert.NotEqual(IPCDispatchResult.Success, TestHost.Send("Nobody" + Guid.NewGuid().ToString("N"), "{}", IpcNotifType.NOTIFY_CONF_CHNG, IpcMessageType.CONF));
             Assert.True(watch.ElapsedMilliseconds < 3000, "took " + watch.ElapsedMilliseconds + " ms");
         }
 
@@ -73,8 +60,8 @@ namespace Security.Tests
             };
             try
             {
-                Assert.Equal(IPCDispatchResult.Success, Send(name, "first", IpcNotifType.DB_ACTION, IpcMessageType.ASYNC));
-                Assert.Equal(IPCDispatchResult.Success, Send(name, "second", IpcNotifType.DB_ACTION, IpcMessageType.ASYNC));
+                Assert.Equal(IPCDispatchResult.Success, TestHost.Send(name, "first", IpcNotifType.DB_ACTION, IpcMessageType.ASYNC));
+                Assert.Equal(IPCDispatchResult.Success, TestHost.Send(name, "second", IpcNotifType.DB_ACTION, IpcMessageType.ASYNC));
                 for (int i = 0; i < 50 && received.Count < 2; i++)
                 {
                     Thread.Sleep(100);

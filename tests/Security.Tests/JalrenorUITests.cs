@@ -8,8 +8,6 @@ using Constants;
 using JalrenorUI;
 using Newtonsoft.Json.Linq;
 using Utility.Ipc;
-using Utility.Ipc.Dispatchers;
-using Utility.Ipc.Guids;
 using Utility.Ipc.Messages;
 using Xunit;
 
@@ -105,11 +103,8 @@ namespace Security.Tests
         public void CopiesFollowThePolicyAndAreAudited()
         {
             int process = (int)JObject.Parse(Next(IpcNotifType.NEW_UI_PROCESS, 0).StrData)["ProcessID"];
-            using (BaseDispatcherImpl dispatcher = new BaseDispatcherImpl(new ReceiverGuid("JalrenorUI" + process)))
-            {
-                string policy = new JArray("{\"localCopy\":{\"method\":2,\"message\":\"Local copies are blocked\"},\"networkCopy\":{\"method\":3,\"message\":\"Copy from the share?\"},\"isAuditingEnabled\":true}").ToString();
-                Assert.Equal(IPCDispatchResult.Success, dispatcher.Dispatch(new AsyncStringMessage(new ReceiverGuid("JalrenorUI" + process), policy, IpcNotifType.SET_NOTIFY_USER_CONFIGURATION_FOR_CLIPBOARD)));
-            }
+            string policy = new JArray("{\"localCopy\":{\"method\":2,\"message\":\"Local copies are blocked\"},\"networkCopy\":{\"method\":3,\"message\":\"Copy from the share?\"},\"isAuditingEnabled\":true}").ToString();
+            Assert.Equal(IPCDispatchResult.Success, TestHost.Send("JalrenorUI" + process, policy, IpcNotifType.SET_NOTIFY_USER_CONFIGURATION_FOR_CLIPBOARD, IpcMessageType.AsyncStringMessage));
             Thread.Sleep(500);
 
             JObject allowed = Copy(@"\\fileserver\Finance\plan.docx", "Copy from the share?", "Return", 0);

@@ -1,7 +1,13 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
+using Constants;
 using Microsoft.Win32;
+using Utility.Ipc;
+using Utility.Ipc.Dispatchers;
+using Utility.Ipc.Guids;
+using Utility.Ipc.Messages;
 using Xunit;
 
 // The programs share the process's working directory and registry, so tests run one at a time.
@@ -116,6 +122,16 @@ namespace Security.Tests
         public static void ReleaseReceiver(Type channel)
         {
             ((IDisposable)channel.GetField("recipient", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Dispose();
+        }
+
+        // Sends as the modules' IpcMessengerChannel classes do: the message class picked by name.
+        public static IPCDispatchResult Send(string receiver, string text, IpcNotifType notif, IpcMessageType messageType)
+        {
+            Type type = Assembly.GetAssembly(typeof(IMessage)).GetType("Utility.Ipc.Messages." + messageType);
+            using (BaseDispatcherImpl dispatcher = new BaseDispatcherImpl(new ReceiverGuid(receiver)))
+            {
+                return dispatcher.Dispatch((IMessage)Activator.CreateInstance(type, new ReceiverGuid(receiver), text, notif));
+            }
         }
 
         /// <summary>
