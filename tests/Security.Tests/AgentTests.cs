@@ -143,7 +143,11 @@ namespace Security.Tests
         public void ClassificationRequestsStampTheirFiles()
         {
             string file = ClassifierTests.NewDocx(agent.Root);
+            File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddHours(-1));
+            DateTime made = File.GetLastWriteTimeUtc(file);
             Send("{\"ClassificationData\":[{\"FileName\":\"" + file + "\",\"ClassificationId\":\"2\",\"ClassificationValue\":\"Internal\"}]}", IpcNotifType.INFO_FROM_JALRENOR_MASTER);
+            // The file is read only once the Agent writes it: a reader's open would make its open fail.
+            Assert.True(TestHost.WaitFor(() => File.GetLastWriteTimeUtc(file) != made));
             Assert.True(TestHost.WaitFor(() => "Internal".Equals((string)ClassifierTests.ExecuteOnDll(file, "ReadCustomProps")["ClassificationValue"])));
             Assert.Equal("2", (string)ClassifierTests.ExecuteOnDll(file, "ReadCustomProps")["FromId"]);
         }

@@ -76,17 +76,15 @@ namespace Agent.Native
     }
 
     /// <summary>
-    /// The sessions of logged-in users. This host has one: the session of the user the agent runs
-    /// as, by its Unix session id.
+    /// The sessions of logged-in users. This host has one, the console session 1 of the user the
+    /// agent runs as (Windows keeps session 0 for services; a Unix session id is 0 under a
+    /// container's init, so it is not used).
     /// </summary>
     public static class LoggedInUsers
     {
-        [DllImport("libc")]
-        private static extern int getsid(int pid);
-
         public static List<int> EnumerateSessions()
         {
-            return new List<int> { getsid(0) };
+            return new List<int> { 1 };
         }
     }
 
