@@ -197,8 +197,7 @@ namespace Security.Tests
             {
                 JalrenorUIFixture.Run("pkill", "-x JalrenorUI", null);
                 File.Delete(launcher);
-                xvfb.Kill();
-                Environment.SetEnvironmentVariable("DISPLAY", null);
+                TestHost.StopXvfb(xvfb);
             }
         }
 

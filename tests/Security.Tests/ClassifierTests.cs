@@ -59,8 +59,7 @@ namespace Security.Tests
             {
                 handler.Kill();
             }
-            xvfb.Kill();
-            Environment.SetEnvironmentVariable("DISPLAY", null);
+            TestHost.StopXvfb(xvfb);
         }
 
         private static string InstallContextHandler(string receiver)

@@ -46,8 +46,7 @@ namespace Security.Tests
         public void Dispose()
         {
             UI.Kill();
-            xvfb.Kill();
-            Environment.SetEnvironmentVariable("DISPLAY", null);
+            TestHost.StopXvfb(xvfb);
             Agent.Dispose();
         }
     }

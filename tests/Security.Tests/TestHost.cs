@@ -115,6 +115,12 @@ namespace Security.Tests
             return xvfb;
         }
 
+        public static void StopXvfb(System.Diagnostics.Process xvfb)
+        {
+            xvfb.Kill();
+            Environment.SetEnvironmentVariable("DISPLAY", null);
+        }
+
         /// <summary>
         /// Frees the IPC name a program's channel took in this process, so later tests can stand
         /// in for that program.
