@@ -35,7 +35,7 @@ namespace Security.Tests
             return "{\"REPORTPROFILE_ID\":" + id + ",\"REPORTPROFILE_NAME\":\"" + name + "\",\"PROFILE_TYPE\":0,\"SERVER_ID\":1,\"IS_ENABLED\":true,\"ALL_SHARES\":true,\"includeRuleList\":[],\"excludeRuleList\":[]}";
         }
 
-        private static string ExtensionRule(string extension)
+        internal static string ExtensionRule(string extension)
         {
             return "[{\"rule\":{\"RULE_VARIABLE_NAME\":\"FileTypeExtension\"},\"condition\":{\"OBJECT_ID\":1},\"value\":\"" + extension + "\"}]";
         }
@@ -229,7 +229,7 @@ namespace Security.Tests
     {
         private const string Policies = @"HKEY_LOCAL_MACHINE\Software\Policies\Microsoft\Windows\RemovableStorageDevices";
 
-        private static string Change(string path, string user, string image)
+        internal static string Change(string path, string user, string image)
         {
             string now = DateTime.Now.ToFileTime().ToString();
             return "{\"OldFileName\":\"" + path + "\",\"NewFileName\":\"\",\"AccessType\":2,\"AccessMask\":2,\"UserSID\":\"" + user + "\",\"ImageFileName\":\"" + image + "\",\"IsClusterEvent\":false,"
@@ -293,6 +293,27 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void ClusterEventsAreMatchedWithTheProfilesOfTheirServer()
+        {
+            string original = agent.Server.Answers["configuration/getReportConfigAgent"];
+            string profile = AgentFixture.Profile(51, "Cluster sheets").Replace("\"SERVER_ID\":1", "\"SERVER_ID\":7").Replace("\"includeRuleList\":[]", "\"includeRuleList\":" + AgentFixture.ExtensionRule("csv"));
+            agent.Server.Answers["configuration/getReportConfigAgent"] = original.Substring(0, original.Length - 1) + ",\"clusterConf\":[{\"capServerID\":7,\"ALL_CONFIGURED_SHARES\":"
+                + "[{\"SHARE_ID\":5,\"LOCAL_PATH\":\"C:\\\\Shares\\\\Cluster\",\"IS_SHARE\":true,\"SHARE_NAME\":\"Cluster\",\"LEVEL\":-1}],\"auditProfiles\":[" + profile + "]}]}";
+            try
+            {
+                new ReportProfileFetchTaskCb().TaskToExecute((int)ScheduleTaskId.ReportProfileFetch, "ReportProfileFetchTask", 15);
+                Spool(Change(@"\Device\HarddiskVolume3\Shares\Cluster\q.csv", "S-1-5-21-1-1001", "C:\\x.exe").Replace("\"IsClusterEvent\":false", "\"IsClusterEvent\":true"));
+                Assert.True(TestHost.WaitFor(() => Posted(e => (string)e["OldFileName"] == @"C:\Shares\Cluster\q.csv").Count == 1));
+                Assert.Equal(51L, (long)Posted(e => (string)e["OldFileName"] == @"C:\Shares\Cluster\q.csv")[0]["ProfileID"]);
+            }
+            finally
+            {
+                agent.Server.Answers["configuration/getReportConfigAgent"] = original;
+                new ReportProfileFetchTaskCb().TaskToExecute((int)ScheduleTaskId.ReportProfileFetch, "ReportProfileFetchTask", 15);
+            }
+        }
+
+        [Fact]
         public void DriverHealthCheckRestartsTheStoppedDriver()
         {
             string state = Path.Combine(agent.Root, "driver", "state");
@@ -331,9 +352,9 @@ namespace Security.Tests
     /// </summary>
     public class AgentServiceTests
     {
-        internal static System.Diagnostics.Process StartAgent(TestServer server, string wmi, bool console)
+        internal static System.Diagnostics.Process StartAgent(TestServer server, string wmi, bool console, string root = null)
         {
-            string root = TestHost.InstallProgram("DataSecurityPlusAgent.exe", server.Port, false);
+            root = root ?? TestHost.InstallProgram("DataSecurityPlusAgent.exe", server.Port, false);
             File.Copy(Path.Combine(TestHost.RepoRoot, "install", "conf", "FAPAgentLogger.config"), Path.Combine(root, "conf", "FAPAgentLogger.config"));
             System.Diagnostics.ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo("mono", "DataSecurityPlusAgent.exe") { UseShellExecute = false, WorkingDirectory = Path.Combine(root, "bin"), RedirectStandardOutput = true, RedirectStandardInput = console };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -385,6 +406,31 @@ namespace Security.Tests
             {
                 agent.Kill();
                 server.Dispose();
+            }
+        }
+
+        [Fact]
+        public void EventsOnTheSharesOfAnEarlierRunAreMatchedWhileTheServerIsDown()
+        {
+            // What an earlier run left: its share, its audit profile and the driver's volume.
+            string root = TestHost.InstallProgram("DataSecurityPlusAgent.exe", TestServer.FreePort(), false);
+            Directory.CreateDirectory(Path.Combine(root, "AuditProfiles"));
+            File.WriteAllText(Path.Combine(root, "AuditProfiles", "AuditProfile_11.conf"), AgentFixture.Profile(11, "Projects changes"));
+            File.WriteAllText(Path.Combine(root, "conf", "all_configured_shares.conf"), "[{\"SHARE_ID\":1,\"LOCAL_PATH\":\"C:\\\\Shares\\\\Projects\",\"IS_SHARE\":true,\"LEVEL\":-1,\"SERVER_ID\":1}]");
+            Directory.CreateDirectory(Path.Combine(root, "driver", "spool"));
+            File.WriteAllText(Path.Combine(root, "driver", "state"), "stopped\n\\Device\\HarddiskVolume3\n");
+            System.Diagnostics.Process agent = StartAgent(null, Path.GetTempPath(), false, root);
+            try
+            {
+                string events = Path.Combine(root, "driver", "spool", "trial");
+                File.WriteAllText(events, AgentTests.Change(@"\Device\HarddiskVolume3\Shares\Projects\trial-2.csv", "S-1-5-21-1-1001", @"\Device\HarddiskVolume3\Windows\explorer.exe"));
+                File.Move(events, events + ".events");
+                string log = Path.Combine(root, "logs", "DataSecurityPlusAgent.log");
+                Assert.True(TestHost.WaitFor(() => new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)).ReadToEnd().Contains("Event MATCHED with Audit ID : 11")));
+            }
+            finally
+            {
+                agent.Kill();
             }
         }
 

@@ -24,15 +24,16 @@ namespace Agent.Communication
         }
 
         /// <summary>
-        /// Answers first, then stops the driver and ends the agent, as FAP::STOP does.
+        /// Stops the driver and ends the agent, as FAP::STOP does; only the exit waits until the
+        /// answer has gone, since the service ends the process right after it.
         /// </summary>
         public bool Shutdown()
         {
             Logger.Default.Info("Shutdown requested by the service");
+            FsMonitorService.StopService();
             new Thread(() =>
             {
                 Thread.Sleep(500);
-                FsMonitorService.StopService();
                 Environment.Exit(Environment.ExitCode);
             }).Start();
             return true;

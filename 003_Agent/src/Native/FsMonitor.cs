@@ -37,13 +37,21 @@ namespace Agent.Native
 
         public static Dictionary<ulong, EventListener> EventListeners = new Dictionary<ulong, EventListener>();
 
+        /// <summary>
+        /// The listener starts the event processor, which reads the profile managers, and the
+        /// driver can be started from inside the Audit manager's constructor; so the listener is
+        /// made on the driver's own thread, which waits for that manager instead of making another.
+        /// </summary>
         public static void StartNativeEventListner()
         {
-            EventListener listener = new EventListener(1);
-            EventListeners[1] = listener;
-            callback = listener.EventCallbackFromNative;
-            FsmStartListener(callback);
-            Logger.Driver.Info("Native event listener started");
+            new System.Threading.Thread(() =>
+            {
+                EventListener listener = new EventListener(1);
+                EventListeners[1] = listener;
+                callback = listener.EventCallbackFromNative;
+                FsmStartListener(callback);
+                Logger.Driver.Info("Native event listener started");
+            }).Start();
         }
 
         public static void ListVolumeInfo()
@@ -76,15 +84,15 @@ namespace Agent.Native
     }
 
     /// <summary>
-    /// The sessions of logged-in users. This host has one, the console session 1 of the user the
-    /// agent runs as (Windows keeps session 0 for services; a Unix session id is 0 under a
-    /// container's init, so it is not used).
+    /// The sessions of logged-in users. On this host a user is logged in when a display is open
+    /// (DISPLAY set): that is the console session 1 (Windows keeps session 0 for services; a
+    /// Unix session id is 0 under a container's init, so it is not used). Without one there is none.
     /// </summary>
     public static class LoggedInUsers
     {
         public static List<int> EnumerateSessions()
         {
-            return new List<int> { 1 };
+            return string.IsNullOrEmpty(System.Environment.GetEnvironmentVariable("DISPLAY")) ? new List<int>() : new List<int> { 1 };
         }
     }
 

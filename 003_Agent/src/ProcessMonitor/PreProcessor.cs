@@ -132,6 +132,7 @@ namespace Agent.ProcessMonitor
                             || (oldFileName != null && pair.Value.isFileBelongsToThisFolder(oldFileName)))
                         {
                             folderIDToBeUsed = pair.Value.CheckForSubShares(oldFileName, newFileName, hasNewFileName, folderMap);
+                            evt.eventMap[(Object)"CapServerID"] = (Object)pair.Value.CapServerID;
                         }
                     }
                 }

@@ -132,6 +132,7 @@ namespace Agent.Reports
                         SharesList.Add(endpointShare);
                     }
                     MonitorObject.UpdateFolderMap(SharesList);
+                    ExcludeConf.UpdateFolderMap();
                     FetchProfilesFromFile();
                 }
             }
