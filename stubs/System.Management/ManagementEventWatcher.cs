@@ -62,17 +62,10 @@ namespace System.Management
                     {
                         continue;
                     }
+                    JObject json;
                     try
                     {
-                        JObject json = JObject.Parse(File.ReadAllText(file));
-                        if (string.Equals((string)json["__CLASS"], wql.ClassName, StringComparison.OrdinalIgnoreCase) && wql.Matches(json))
-                        {
-                            EventArrivedEventHandler handler = EventArrived;
-                            if (handler != null)
-                            {
-                                handler(this, new EventArrivedEventArgs(new ManagementBaseObject(json)));
-                            }
-                        }
+                        json = JObject.Parse(File.ReadAllText(file));
                     }
                     catch (Exception e)
                     {
@@ -85,6 +78,23 @@ namespace System.Management
                         {
                             Console.Error.WriteLine("WMI event {0}: {1}", file, e.Message);
                         }
+                        continue;
+                    }
+                    try
+                    {
+                        if (string.Equals((string)json["__CLASS"], wql.ClassName, StringComparison.OrdinalIgnoreCase) && wql.Matches(json))
+                        {
+                            EventArrivedEventHandler handler = EventArrived;
+                            if (handler != null)
+                            {
+                                handler(this, new EventArrivedEventArgs(new ManagementBaseObject(json)));
+                            }
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        // A handler's failure is reported; the event is not raised again.
+                        Console.Error.WriteLine("WMI event {0}: {1}", file, e.Message);
                     }
                 }
             }

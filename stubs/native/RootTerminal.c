@@ -2,8 +2,9 @@
  * @<device instance path>" sets a device's state in the state file ROOTTERMINAL_STATE, else
  * ../devices/state.txt from the working directory: one device a line, "<path>\t<state>", and a
  * third field "restart" for a device whose change only takes effect after a restart.
- * Returns 0 when the state changed, 1 when the device already was in it, 3 (NEED_RESTART) when
- * the device needs a restart, 2 for a request it cannot parse. */
+ * Returns 1 when it is done (the device is now in the state asked for, or was restarted), 3
+ * (NEED_RESTART) when the change only takes effect after a restart, 2 for a request it cannot
+ * parse; the callers take 1 as done and 2 as failed. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -37,7 +38,7 @@ int RootTerminal(const char *request) {
         }
         fclose(file);
     }
-    if (!strcmp(verb, "restart")) return 0;
+    if (!strcmp(verb, "restart")) return 1;
     if (found < 0) {
         if (count == MAX_DEVICES) return 2;
         found = count++;
@@ -50,7 +51,7 @@ int RootTerminal(const char *request) {
         strncpy(current, state, state_len);
         current[state_len] = 0;
         if (flag) strcpy(rest, flag);
-        result = !strcmp(current, verb) ? 1 : (flag && strstr(flag, "restart") ? 3 : 0);
+        result = strcmp(current, verb) && flag && strstr(flag, "restart") ? 3 : 1;
         snprintf(lines[found], LINE, "%s\t%s%s", path, verb, rest);
     }
     {

@@ -283,6 +283,24 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void TheServersUnblockOfOneDriveLeavesTheOtherBlocked()
+        {
+            File.WriteAllText(Path.Combine(endpoint.Root, "wmi", "Win32_PnPEntity.json"), "[{\"DeviceID\":\"USBSTOR\\\\DISK&VEN_A\\\\1\",\"Description\":\"Disk drive\"},{\"DeviceID\":\"USBSTOR\\\\DISK&VEN_B\\\\2\",\"Description\":\"Disk drive\"}]");
+            File.AppendAllText(Path.Combine(endpoint.Root, "devices.txt"), "USBSTOR\\DISK&VEN_A\\1\tdisable\nUSBSTOR\\DISK&VEN_B\\2\tdisable\n");
+            try
+            {
+                Apply(BravaTixFixture.Configuration(true, BravaTixFixture.Storage, ",\"usbUnBlockStatus\":true,\"usbAction\":2,\"DeviceInstance\":\"USBSTOR\\\\DISK&VEN_A\\\\1\""));
+                Assert.True(TestHost.WaitFor(() => Devices().Contains("USBSTOR\\DISK&VEN_A\\1\tenable")));
+                Assert.True(TestHost.WaitFor(() => endpoint.Server.RequestsTo("tabs/agentData/endpointUSBResponseData").Any(body => body.Contains("UnBlocked"))));
+                Assert.Contains("USBSTOR\\DISK&VEN_B\\2\tdisable", Devices());
+            }
+            finally
+            {
+                Apply(BravaTixFixture.Configuration(true, BravaTixFixture.Storage, ",\"usbUnBlockStatus\":true,\"usbAction\":1"));
+            }
+        }
+
+        [Fact]
         public void ServerUsbRequestsAreAnswered()
         {
             Apply(BravaTixFixture.Configuration(true, BravaTixFixture.Storage, ",\"usbUnBlockStatus\":true,\"usbAction\":1,\"usbBlockStatus\":true"));
@@ -345,6 +363,38 @@ namespace Security.Tests
             Assert.Null(Registry.ClassesRoot.OpenSubKey(@"*\shell\FileClassification"));
             Apply(BravaTixFixture.Configuration(true, BravaTixFixture.Storage));
             Assert.True(TestHost.WaitFor(() => Equals(1, Registry.GetValue(Policies, "Deny_All", null))));
+        }
+    }
+
+    public class BravaTixUninstallTests
+    {
+        [Fact]
+        public void UninstallInANewProcessEnablesTheDrivesBlockedEarlierAndRemovesThePolicies()
+        {
+            using (TestServer server = new TestServer())
+            {
+                server.Answers["configuration/agentData/endpointConfiguration"] = BravaTixFixture.Configuration(true, "[{\"profileId\":2,\"IS_ENABLED\":true,\"regPoliciesToBlock\":[1,5],\"BlockSelectedUSBList\":[\"USBSTOR\\\\DISK&VEN_X\\\\1\"],\"PeripheralDevicesList\":[]}]");
+                string root = TestHost.InstallProgram("BravaTix.exe", server.Port, false);
+                File.Copy(Path.Combine(TestHost.RepoRoot, "install", "conf", "AddinData.xml"), Path.Combine(root, "conf", "AddinData.xml"));
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DataSecurityPlusAgent.exe"), Path.Combine(root, "bin", "DataSecurityPlusAgent.exe"));
+                Directory.CreateDirectory(Path.Combine(root, "wmi"));
+                File.WriteAllText(Path.Combine(root, "wmi", "Win32_PnPEntity.json"), "[{\"DeviceID\":\"USBSTOR\\\\DISK&VEN_X\\\\1\",\"Description\":\"Disk drive\"}]");
+                Directory.CreateDirectory(Path.Combine(root, "registry", "LocalMachine", "system", "currentcontrolset", "enum", "usbstor", "disk&ven_x", "1"));
+                string devices = Path.Combine(root, "devices", "state.txt");
+                string policies = Path.Combine(root, "registry", "LocalMachine", "software", "policies", "microsoft", "windows", "removablestoragedevices", "values.xml");
+                System.Diagnostics.Process bravaTix = TestHost.Start(root, "BravaTix.exe");
+                try
+                {
+                    Assert.True(TestHost.WaitFor(() => File.Exists(devices) && File.ReadAllText(devices).Contains("\tdisable") && File.Exists(policies) && File.ReadAllText(policies).Contains("Deny_All")));
+                }
+                finally
+                {
+                    bravaTix.Kill();
+                }
+                Assert.True(TestHost.Start(root, "BravaTix.exe", "Uninstall").WaitForExit(20000));
+                Assert.Equal("USBSTOR\\DISK&VEN_X\\1\tenable\n", File.ReadAllText(devices));
+                Assert.DoesNotContain("Deny_All", File.Exists(policies) ? File.ReadAllText(policies) : "");
+            }
         }
     }
 }

@@ -60,11 +60,16 @@ namespace Security.Tests
             return root;
         }
 
-        public static System.Diagnostics.Process Start(string root, string program)
+        public static System.Diagnostics.Process Start(string root, string program, string arguments = "")
         {
-            System.Diagnostics.ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo("mono", program) { UseShellExecute = false, WorkingDirectory = Path.Combine(root, "bin"), RedirectStandardOutput = true };
+            System.Diagnostics.ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo("mono", (program + " " + arguments).Trim()) { UseShellExecute = false, WorkingDirectory = Path.Combine(root, "bin"), RedirectStandardOutput = true };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "registry");
+            // The program uses its own install's stand-in folders, not those a fixture set here.
+            foreach (string setting in new[] { "SECURITY_WMI_PATH", "ROOTTERMINAL_STATE", "PRINTER_SPOOL" })
+            {
+                info.EnvironmentVariables.Remove(setting);
+            }
             System.Diagnostics.Process process = System.Diagnostics.Process.Start(info);
             process.OutputDataReceived += (sender, e) => { };
             process.BeginOutputReadLine();

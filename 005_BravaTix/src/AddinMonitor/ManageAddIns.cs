@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using Microsoft.Win32;
+using BravaTix.Common;
 using BravaTix.Log;
 
 namespace BravaTix.AddinMonitor
@@ -61,6 +63,19 @@ namespace BravaTix.AddinMonitor
             using (RegistryKey command = Registry.ClassesRoot.CreateSubKey(VerbKey + @"\command"))
             {
                 command.SetValue("", "\"" + contextHandler + "\" \"%1\"");
+            }
+            // Beside that labels entry, one entry per classification of AddinData.xml runs
+            // ContextHandler in its classify form: the file, the ClassificationId and its name.
+            if (UtilFunction.ClassificationMap.Count == 0)
+            {
+                UtilFunction.GetXMLData();
+            }
+            foreach (KeyValuePair<int, string> classification in UtilFunction.ClassificationMap)
+            {
+                using (RegistryKey command = Registry.ClassesRoot.CreateSubKey(VerbKey + @"\shell\" + classification.Value + @"\command"))
+                {
+                    command.SetValue("", "\"" + contextHandler + "\" \"%1\" " + classification.Key + " \"" + classification.Value + "\"");
+                }
             }
             Logger.Endpoint.InfoFormat("File classification context entry installed for {0}", contextHandler);
         }

@@ -20,6 +20,11 @@ namespace BravaTix.Common
 
             try
             {
+                // A new process has not read the blocked devices from the database yet; reading
+                // them first makes the Clear calls below hand back every device blocked earlier.
+                StorageControl.PeripheralDevice.Instance.GetPeripheralDevices();
+                StorageControl.BlockUSB.Instance.GetBlackListedDevices();
+
                 //Get all the blocked Peripheral devices
                 ArrayList blckdlist = new ArrayList(StorageControl.PeripheralDevice.Instance.ClearBlockedPeripheralDevices("All", null).ToArray());
                 foreach (string key in blckdlist)

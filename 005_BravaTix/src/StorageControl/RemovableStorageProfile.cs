@@ -95,9 +95,10 @@ namespace BravaTix.StorageControl
 
             // Quotes and percent signs come from the WMI LIKE pattern form of the device type;
             // strDevName keeps hyphens and "Drive" for the substring match below, while temp also
-            // drops them to match the keys in pDevices.
+            // drops them, and names Bluetooth by its key BTH, to match the keys in pDevices.
             String strDevName = deviceName.Replace("%", string.Empty);
             string temp = strDevName = strDevName.Replace("'", string.Empty);
+            temp = temp.Replace("Bluetooth", "BTH");
             temp = temp.Replace("-", string.Empty);
             temp = temp.Replace("Drive", string.Empty);
             temp = temp.Replace(" ", string.Empty);
