@@ -3,6 +3,7 @@ namespace ContextHandler
     using System;
     using System.IO;
     using System.Diagnostics;
+    using System.Linq;
     using ContextHandler.Log;
     using ContextHandler.Communication;
     using System.Threading;
@@ -63,6 +64,16 @@ namespace ContextHandler
                 return MyDLL;
             }
         }
+        /// <summary>
+        /// The processes of this program's name, this one included once: Mono lists a process to
+        /// itself under another name than to the others, so this one is added by its id.
+        /// </summary>
+        private static Process[] Instances()
+        {
+            Process self = Process.GetCurrentProcess();
+            return Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location)).Where(process => process.Id != self.Id).Concat(new[] { self }).ToArray();
+        }
+
         public static void Main(string[] args)
         {
             // Three arguments request a classify run, where args[0] is the file and args[1] the
@@ -73,12 +84,13 @@ namespace ContextHandler
                 {
                     ContextUtil.GetXMLData();
                     // A launch that is not first sends its args to the first instance's channel
-                    // and does no tagging itself.
-                    if (!singleton.WaitOne(TimeSpan.Zero, true))
+                    // and does no tagging itself. Mono's named Mutex is per process, so the lock
+                    // that holds across processes decides there too.
+                    if (!singleton.WaitOne(TimeSpan.Zero, true) || !Utility.FileAPI.TryHoldMutex("ContextHandler"))
                     {
                         IpcMessengerChannel.Initialize(false);
                         IpcMessengerChannel.IpcChannel.SendMessage("ContextMenuIpcChannel", JsonConvert.SerializeObject(args), IpcNotifType.CONTEXT_CLASSIFY_FILE, IpcMessageType.ASYNC);
-                        if (Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location)).Length - 1 != 0)
+                        if (Instances().Length - 1 != 0)
                         {
                             Application.Exit();
                         }
@@ -97,7 +109,7 @@ namespace ContextHandler
                         // forwarded request is queued before the loop drains the queue.
                         do
                         {
-                            procCount = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location)).Length;
+                            procCount = Instances().Length;
                         }
                         while (procCount - 1 != 0);
 

@@ -175,6 +175,25 @@ namespace Utility
         private const int O_RDWR = 2;
         private const int O_CREAT = 0x40;
         private const int LOCK_EX = 2;
+        private const int LOCK_NB = 4;
+
+        private static Mutex heldMutex;
+
+        /// <summary>
+        /// Takes the lock named mutexName for the rest of this process's life and returns true, or
+        /// returns false at once when another process holds it.
+        /// </summary>
+        public static bool TryHoldMutex(string mutexName)
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Unix)
+            {
+                heldMutex = new Mutex(false, mutexName);
+                return heldMutex.WaitOne(0);
+            }
+            // The descriptor stays open, so the lock lasts until the process ends.
+            int fd = open(Path.Combine(Path.GetTempPath(), mutexName + ".lock"), O_RDWR | O_CREAT, 438);
+            return fd >= 0 && flock(fd, LOCK_EX | LOCK_NB) == 0;
+        }
 
         /// <summary>
         /// A named Mutex on Windows; on Unix, where Mono's named Mutex is per process, an flock on a

@@ -43,21 +43,24 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// Runs the program on a display of its own, which TestHost.StartXvfb gives once it is ready.
+        /// Runs the program through its launcher, as Explorer's verb does, on a display of its own,
+        /// which TestHost.StartXvfb gives once it is ready.
         /// </summary>
-        private static Process StartContextHandler(string root, string arguments, out Process xvfb)
+        private static Process StartContextHandler(string root, string arguments)
         {
-            xvfb = TestHost.StartXvfb();
-            ProcessStartInfo info = new ProcessStartInfo("mono", "ContextHandler.exe " + arguments) { UseShellExecute = false, WorkingDirectory = Path.Combine(root, "bin") };
+            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(root, "bin", "ContextHandler"), arguments) { UseShellExecute = false, WorkingDirectory = Path.Combine(root, "bin") };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             return Process.Start(info);
         }
 
-        private static void StopContextHandler(Process handler, Process xvfb)
+        private static void StopContextHandler(Process xvfb, params Process[] handlers)
         {
-            if (!handler.HasExited)
+            foreach (Process handler in handlers)
             {
-                handler.Kill();
+                if (!handler.HasExited)
+                {
+                    handler.Kill();
+                }
             }
             TestHost.StopXvfb(xvfb);
         }
@@ -65,6 +68,7 @@ namespace Security.Tests
         private static string InstallContextHandler(string receiver)
         {
             string root = TestHost.InstallProgram("ContextHandler.exe", 8800, false);
+            File.Copy(Path.Combine(TestHost.RepoRoot, "install", "bin", "ContextHandler"), Path.Combine(root, "bin", "ContextHandler"));
             Directory.CreateDirectory(Path.Combine(root, "lib"));
             foreach (string library in Directory.GetFiles(Path.Combine(TestHost.RepoRoot, "install", "lib"), "*.dll"))
             {
@@ -82,8 +86,8 @@ namespace Security.Tests
             string file = NewDocx(root);
             using (TestReceiver receiver = new TestReceiver(receiverName))
             {
-                Process xvfb;
-                Process handler = StartContextHandler(root, "\"" + file + "\" 3 x", out xvfb);
+                Process xvfb = TestHost.StartXvfb();
+                Process handler = StartContextHandler(root, "\"" + file + "\" 3 x");
                 try
                 {
                     Assert.True(TestHost.WaitFor(() => receiver.Messages.Count == 1));
@@ -95,7 +99,31 @@ namespace Security.Tests
                 }
                 finally
                 {
-                    StopContextHandler(handler, xvfb);
+                    StopContextHandler(xvfb, handler);
+                }
+            }
+        }
+
+        [Fact]
+        public void EveryFileOfAMultiSelectionIsTaggedAndReportedByTheFirstLaunch()
+        {
+            string receiverName = "Classified" + Guid.NewGuid().ToString("N");
+            string root = InstallContextHandler(receiverName);
+            string[] files = { NewDocx(root), NewDocx(root), NewDocx(root) };
+            using (TestReceiver receiver = new TestReceiver(receiverName))
+            {
+                Process xvfb = TestHost.StartXvfb();
+                // Explorer starts one launch per selected file, all at once.
+                Process[] handlers = Array.ConvertAll(files, file => StartContextHandler(root, "\"" + file + "\" 2 x"));
+                try
+                {
+                    Assert.True(TestHost.WaitFor(() => receiver.Messages.Count == 1));
+                    Assert.Equal(3, JArray.Parse(receiver.Messages[0].StrData).Count);
+                    Assert.All(files, file => Assert.Equal("Internal", (string)ExecuteOnDll(file, "ReadCustomProps")["ClassificationValue"]));
+                }
+                finally
+                {
+                    StopContextHandler(xvfb, handlers);
                 }
             }
         }
@@ -108,8 +136,8 @@ namespace Security.Tests
             string file = NewDocx(root);
             using (TestReceiver receiver = new TestReceiver(receiverName))
             {
-                Process xvfb;
-                Process handler = StartContextHandler(root, "\"" + file + "\" 9 x", out xvfb);
+                Process xvfb = TestHost.StartXvfb();
+                Process handler = StartContextHandler(root, "\"" + file + "\" 9 x");
                 try
                 {
                     System.Threading.Thread.Sleep(5000);
@@ -119,7 +147,7 @@ namespace Security.Tests
                 }
                 finally
                 {
-                    StopContextHandler(handler, xvfb);
+                    StopContextHandler(xvfb, handler);
                 }
             }
         }

@@ -177,21 +177,35 @@ namespace Security.Tests
         [Fact]
         public void PacketsAreDumpedWhileTheServerIsDownAndSentWhenItIsBack()
         {
-            File.WriteAllText(Path.Combine(agent.Root, "netapi.txt"), string.Concat(Enumerable.Range(0, 150).Select(i => "session\t10.0.1." + i + "\tuser" + i + "\t0\t1\t1\n")));
+            string bulk = Path.Combine(agent.Volume, "Bulk");
+            Directory.CreateDirectory(bulk);
+            JArray inodes = new JArray(Enumerable.Range(0, 500).Select(i =>
+            {
+                File.WriteAllText(Path.Combine(bulk, i + ".txt"), "x");
+                return (uint)new Mono.Unix.UnixFileInfo(Path.Combine(bulk, i + ".txt")).Inode;
+            }));
             int port = agent.Server.Port;
-            SetPort(TestServer.FreePort());
-            Messenger.Out.SendMessage(AgentToServerMsgType.REQ_GET_PROFILE, null);
-            Assert.False(Messenger.Out.IsChannelAlive);
-            CollectorManager.Instance.GenerateReport(new Hashtable { { "ONDEMAND_REPORT", 1L }, { "COLLECTOR_ID", 1L }, { "COLLECTION_UNIQUE_ID", 603L }, { "REPORT_ID", 9L }, { "REPORT_INPUT", new JObject() } });
-            Assert.True(TestHost.WaitFor(() => Directory.Exists(Path.Combine(agent.Root, "ODDump")) && Directory.GetFiles(Path.Combine(agent.Root, "ODDump")).Length >= 2));
+            try
+            {
+                SetPort(TestServer.FreePort());
+                Messenger.Out.SendMessage(AgentToServerMsgType.REQ_GET_PROFILE, null);
+                Assert.False(Messenger.Out.IsChannelAlive);
+                // Five packets of rows, which the packetizer hands to the forwarder at once.
+                CollectorManager.Instance.GenerateReport(new Hashtable { { "ONDEMAND_REPORT", 1L }, { "COLLECTOR_ID", 7L }, { "COLLECTION_UNIQUE_ID", 603L }, { "REPORT_INPUT", new JObject() }, { "INODE_LIST", inodes }, { "DRIVE_LETTER", "C:\\" } });
+                Assert.True(TestHost.WaitFor(() => Directory.Exists(Path.Combine(agent.Root, "ODDump")) && Directory.GetFiles(Path.Combine(agent.Root, "ODDump")).Length >= 4));
 
-            int before = agent.Server.RequestsTo("tabs/agentData").Count;
-            SetPort(port);
-            new FsAliveCheckTaskCb().TaskToExecute(SchedulerTaskId.FAP_SERVER_ALIVE_CHECK, "OutChannelAliveCheck", 1);
-            Assert.True(Messenger.Out.IsChannelAlive);
-            Assert.True(TestHost.WaitFor(() => Rows(1, before).Count == 150));
-            Assert.Empty(Directory.GetFiles(Path.Combine(agent.Root, "ODDump")));
-            File.WriteAllText(Path.Combine(agent.Root, "netapi.txt"), "session\t10.0.0.7\talice\t2\t120\t5\nfile\t11\t1\t0\tC:\\Finance\\plan.docx\talice\n");
+                int before = agent.Server.RequestsTo("tabs/agentData").Count;
+                SetPort(port);
+                new FsAliveCheckTaskCb().TaskToExecute(SchedulerTaskId.FAP_SERVER_ALIVE_CHECK, "OutChannelAliveCheck", 1);
+                Assert.True(Messenger.Out.IsChannelAlive);
+                Assert.True(TestHost.WaitFor(() => Rows(7, before).Count == 500));
+                Assert.Empty(Directory.GetFiles(Path.Combine(agent.Root, "ODDump")));
+            }
+            finally
+            {
+                SetPort(port);
+                Directory.Delete(bulk, true);
+            }
         }
 
         [Fact]

@@ -89,11 +89,10 @@ namespace FileAnalysisAgent.DataForwarders
         {
             lock (syncDataDumpFileRW)
             {
-                // The name is built from schedule ID, generation ID and packet count. Two dumps
-                // with all three equal overwrite each other, and the queue then holds that name
-                // twice.
+                // The name is built from schedule ID, generation ID and the packet's own number
+                // (its packet_count), so packets sent at once from pool threads get names of their own.
                 String filename = SchedulerDirPath + "SCH_" + packetizer.collector.SchedulerID +
-                          "_" + packetizer.collector.ReportGenerationID + "_" + packetizer.collector.PacketCount + ".txt";
+                          "_" + packetizer.collector.ReportGenerationID + "_" + Newtonsoft.Json.Linq.JObject.Parse(eventJsonStr)["Meta_Data"]["packet_count"] + ".txt";
                 if (FileAPI.CreateOrOverwriteFile(filename, eventJsonStr))
                 {
                     Console.WriteLine("Schedule Data at '{0}'", filename);
