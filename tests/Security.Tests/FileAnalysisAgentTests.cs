@@ -199,7 +199,8 @@ namespace Security.Tests
                 new FsAliveCheckTaskCb().TaskToExecute(SchedulerTaskId.FAP_SERVER_ALIVE_CHECK, "OutChannelAliveCheck", 1);
                 Assert.True(Messenger.Out.IsChannelAlive);
                 Assert.True(TestHost.WaitFor(() => Rows(7, before).Count == 500));
-                Assert.Empty(Directory.GetFiles(Path.Combine(agent.Root, "ODDump")));
+                // A file is deleted once the server took it.
+                Assert.True(TestHost.WaitFor(() => Directory.GetFiles(Path.Combine(agent.Root, "ODDump")).Length == 0));
             }
             finally
             {
