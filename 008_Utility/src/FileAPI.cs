@@ -180,6 +180,14 @@ namespace Utility
         private static Mutex heldMutex;
 
         /// <summary>
+        /// The lock file named after the mutex in the temp folder, opened (made if missing).
+        /// </summary>
+        private static int OpenLockFile(string mutexName)
+        {
+            return open(Path.Combine(Path.GetTempPath(), mutexName + ".lock"), O_RDWR | O_CREAT, 438);
+        }
+
+        /// <summary>
         /// Takes the lock named mutexName for the rest of this process's life and returns true, or
         /// returns false at once when another process holds it.
         /// </summary>
@@ -191,7 +199,7 @@ namespace Utility
                 return heldMutex.WaitOne(0);
             }
             // The descriptor stays open, so the lock lasts until the process ends.
-            int fd = open(Path.Combine(Path.GetTempPath(), mutexName + ".lock"), O_RDWR | O_CREAT, 438);
+            int fd = OpenLockFile(mutexName);
             return fd >= 0 && flock(fd, LOCK_EX | LOCK_NB) == 0;
         }
 
@@ -216,7 +224,7 @@ namespace Utility
                     }
                 }
             }
-            int fd = open(Path.Combine(Path.GetTempPath(), mutexName + ".lock"), O_RDWR | O_CREAT, 438);
+            int fd = OpenLockFile(mutexName);
             if (fd >= 0)
             {
                 flock(fd, LOCK_EX);

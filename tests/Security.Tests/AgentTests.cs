@@ -364,7 +364,7 @@ namespace Security.Tests
             agent.OutputDataReceived += (sender, e) => { };
             agent.BeginOutputReadLine();
             string log = Path.Combine(root, "logs", "DataSecurityPlusAgent.log");
-            Assert.True(TestHost.WaitFor(() => File.Exists(log) && new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)).ReadToEnd().Contains("PrimaryInitialization Ended")));
+            Assert.True(TestHost.WaitFor(() => TestHost.LogText(log).Contains("PrimaryInitialization Ended")));
             return agent;
         }
 
@@ -426,7 +426,7 @@ namespace Security.Tests
                 File.WriteAllText(events, AgentTests.Change(@"\Device\HarddiskVolume3\Shares\Projects\trial-2.csv", "S-1-5-21-1-1001", @"\Device\HarddiskVolume3\Windows\explorer.exe"));
                 File.Move(events, events + ".events");
                 string log = Path.Combine(root, "logs", "DataSecurityPlusAgent.log");
-                Assert.True(TestHost.WaitFor(() => new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)).ReadToEnd().Contains("Event MATCHED with Audit ID : 11")));
+                Assert.True(TestHost.WaitFor(() => TestHost.LogText(log).Contains("Event MATCHED with Audit ID : 11")));
             }
             finally
             {
@@ -473,9 +473,8 @@ namespace Security.Tests
                 try
                 {
                     string log = Path.Combine(root, "logs", "DataSecurityPlusAgent.log");
-                    Func<string> logText = () => { try { using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) return reader.ReadToEnd(); } catch (IOException) { return ""; } };
-                    Assert.True(TestHost.WaitFor(() => logText().Contains("PrimaryInitialization Ended")));
-                    Assert.Contains("IsDemoEndpoint: True", logText());
+                    Assert.True(TestHost.WaitFor(() => TestHost.LogText(log).Contains("PrimaryInitialization Ended")));
+                    Assert.Contains("IsDemoEndpoint: True", TestHost.LogText(log));
                     Assert.Empty(server.RequestsTo("configuration/getReportConfigAgent"));
 
                     Directory.CreateDirectory(Path.Combine(root, "Endpoint", "Conf", "Shares"));
@@ -483,7 +482,7 @@ namespace Security.Tests
                     Directory.CreateDirectory(Path.Combine(root, "Endpoint", "Conf", "Profiles", "FileSystemAuditProfiles"));
                     File.WriteAllText(Path.Combine(root, "Endpoint", "Conf", "Profiles", "FileSystemAuditProfiles", "AuditProfile_21.txt"), AgentFixture.Profile(21, "Endpoint audit"));
                     Assert.Equal(IPCDispatchResult.Success, TestHost.Send("FAPAgent", "{}", IpcNotifType.NOTIFY_CONF_CHANGE, IpcMessageType.CONF));
-                    Assert.True(TestHost.WaitFor(() => logText().Contains("Adding profile for id: 21, name: Endpoint audit")));
+                    Assert.True(TestHost.WaitFor(() => TestHost.LogText(log).Contains("Adding profile for id: 21, name: Endpoint audit")));
                 }
                 finally
                 {

@@ -46,7 +46,7 @@ namespace Security.Tests
                     Assert.True(TestHost.WaitFor(() => Programs.All(program => Running(program) == 1)));
                     Assert.False(master.HasExited);
                     string log = Path.Combine(root, "logs", "DataSecurityPlusAgent.log");
-                    Assert.True(TestHost.WaitFor(() => File.Exists(log) && new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)).ReadToEnd().Contains("PrimaryInitialization Ended")));
+                    Assert.True(TestHost.WaitFor(() => TestHost.LogText(log).Contains("PrimaryInitialization Ended")));
 
                     Mono.Unix.Native.Syscall.kill(service.Id, Mono.Unix.Native.Signum.SIGTERM);
                     Assert.True(TestHost.WaitFor(() => Programs.All(program => Running(program) == 0)));

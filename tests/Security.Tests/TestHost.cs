@@ -146,6 +146,24 @@ namespace Security.Tests
         }
 
         /// <summary>
+        /// A program's log as it stands while the program writes it; empty while there is none.
+        /// </summary>
+        public static string LogText(string log)
+        {
+            try
+            {
+                using (StreamReader reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    return reader.ReadToEnd();
+                }
+            }
+            catch (IOException)
+            {
+                return "";
+            }
+        }
+
+        /// <summary>
         /// Waits up to ten seconds for the condition.
         /// </summary>
         public static bool WaitFor(Func<bool> condition)
