@@ -3,7 +3,6 @@ namespace ContextHandler
     using System;
     using System.IO;
     using System.Diagnostics;
-    using System.Linq;
     using ContextHandler.Log;
     using ContextHandler.Communication;
     using System.Threading;
@@ -65,13 +64,11 @@ namespace ContextHandler
             }
         }
         /// <summary>
-        /// The processes of this program's name, this one included once: Mono lists a process to
-        /// itself under another name than to the others, so this one is added by its id.
+        /// The processes of this program's name, this one included once.
         /// </summary>
         private static Process[] Instances()
         {
-            Process self = Process.GetCurrentProcess();
-            return Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location)).Where(process => process.Id != self.Id).Concat(new[] { self }).ToArray();
+            return Utility.FileAPI.Instances(Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location));
         }
 
         public static void Main(string[] args)

@@ -216,7 +216,7 @@ namespace BravaTix
 
                 // This count includes the current process, so more than one means another agent is
                 // already running.
-                if (Process.GetProcessesByName("BravaTix").Length > 1)
+                if (FileAPI.Instances("BravaTix").Length > 1)
                 {
                     Logger.Endpoint.InfoFormat("There is already another instance of the application running");
                     Environment.Exit(0);

@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Utility.Log;
@@ -201,6 +203,16 @@ namespace Utility
             // The descriptor stays open, so the lock lasts until the process ends.
             int fd = OpenLockFile(mutexName);
             return fd >= 0 && flock(fd, LOCK_EX | LOCK_NB) == 0;
+        }
+
+        /// <summary>
+        /// The processes of this program's name processName, this one included once: Mono lists a
+        /// process to itself under another name than to the others, so this one is added by its id.
+        /// </summary>
+        public static Process[] Instances(string processName)
+        {
+            Process self = Process.GetCurrentProcess();
+            return Process.GetProcessesByName(processName).Where(process => process.Id != self.Id).Concat(new[] { self }).ToArray();
         }
 
         /// <summary>

@@ -88,5 +88,40 @@ namespace Security.Tests
                 }
             }
         }
+
+        [Fact]
+        public void ASecondCopyStartedThroughItsLauncherWhileOneRunsEndsItself()
+        {
+            using (TestServer server = new TestServer())
+            {
+                string root = TestHost.InstallProgram("FileAnalysisAgent.exe", server.Port, false);
+                string launcher = Path.Combine(root, "bin", "FileAnalysisAgent");
+                File.Copy(Path.Combine(TestHost.RepoRoot, "install", "bin", "FileAnalysisAgent"), launcher);
+                Mono.Unix.Native.Syscall.chmod(launcher, Mono.Unix.Native.FilePermissions.ACCESSPERMS);
+                ProcessStartInfo info = new ProcessStartInfo(launcher) { UseShellExecute = false, WorkingDirectory = Path.Combine(root, "bin"), RedirectStandardOutput = true };
+                info.EnvironmentVariables["MONO_IOMAP"] = "all";
+                info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "registry");
+                Process first = Process.Start(info);
+                Process second = null;
+                try
+                {
+                    // The configuration is fetched after the instance check.
+                    Assert.True(TestHost.WaitFor(() => server.RequestsTo("fileanalysis/getFileAnalysisConfigurations").Count > 0));
+                    second = Process.Start(info);
+                    Assert.True(second.WaitForExit(10000));
+                    Assert.False(first.HasExited);
+                }
+                finally
+                {
+                    foreach (Process process in new[] { first, second })
+                    {
+                        if (process != null && !process.HasExited)
+                        {
+                            process.Kill();
+                        }
+                    }
+                }
+            }
+        }
     }
 }

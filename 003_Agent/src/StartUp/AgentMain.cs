@@ -83,7 +83,7 @@ namespace Agent.StartUp
 
                 // The count includes this process, so a value above 1 means another copy is
                 // already running.
-                int otherInstancesCount = Process.GetProcessesByName("DataSecurityPlusAgent").Length;
+                int otherInstancesCount = FileAPI.Instances("DataSecurityPlusAgent").Length;
                 if (otherInstancesCount > 1)
                 {
                     Console.WriteLine("There is already another instance of the application running");

@@ -69,7 +69,7 @@ namespace FileAnalysisAgent.StartUp
                 Logger.FileAnalysisAgent.InfoFormat("Starting Agent in {0}, Domain : {1}", Environment.MachineName, Environment.UserDomainName);
 
                 // The current process counts too, so more than one means another copy is running.
-                if (Process.GetProcessesByName("FileAnalysisAgent").Length > 1)
+                if (FileAPI.Instances("FileAnalysisAgent").Length > 1)
                 {
                     Console.WriteLine("There is already another instance of the application running");
                     Environment.Exit(0);
