@@ -230,8 +230,9 @@ namespace Security.Tests
             try
             {
                 Apply(BravaTixFixture.Configuration(true, BravaTixFixture.Storage));
-                Assert.True(TestHost.WaitFor(() => !File.Exists(profiles + "AuditProfile_9.txt") && File.Exists(profiles + "AuditProfile_23.txt")));
-                Assert.Equal("mails", (string)JObject.Parse(File.ReadAllText(profiles + "AuditProfile_23.txt"))["profileName"]);
+                // The profile is read once its copy is written whole.
+                Assert.True(TestHost.WaitFor(() => !File.Exists(profiles + "AuditProfile_9.txt") && TestHost.LogText(profiles + "AuditProfile_23.txt").TrimEnd().EndsWith("}")));
+                Assert.Equal("mails", (string)JObject.Parse(TestHost.LogText(profiles + "AuditProfile_23.txt"))["profileName"]);
             }
             finally
             {

@@ -146,7 +146,7 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// A program's log as it stands while the program writes it; empty while there is none.
+        /// A file a program writes (its log), as it stands; empty while it is missing or held.
         /// </summary>
         public static string LogText(string log)
         {
