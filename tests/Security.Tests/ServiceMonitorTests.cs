@@ -18,6 +18,28 @@ namespace Security.Tests
             return Process.GetProcessesByName(name).Length;
         }
 
+        /// <summary>
+        /// The program's launcher from the build, copied into the install's bin.
+        /// </summary>
+        private static void CopyLauncher(string bin, string program)
+        {
+            File.Copy(Path.Combine(TestHost.RepoRoot, "install", "bin", program), Path.Combine(bin, program));
+            Mono.Unix.Native.Syscall.chmod(Path.Combine(bin, program), Mono.Unix.Native.FilePermissions.ACCESSPERMS);
+        }
+
+        /// <summary>
+        /// Runs file in the install's bin with its registry, as ./start does.
+        /// </summary>
+        private static ProcessStartInfo StartInfo(string root, string file, string arguments = "")
+        {
+            string bin = Path.Combine(root, "bin");
+            ProcessStartInfo start = new ProcessStartInfo(file, arguments) { UseShellExecute = false, WorkingDirectory = bin, RedirectStandardOutput = true };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "registry");
+            start.EnvironmentVariables["LD_LIBRARY_PATH"] = bin;
+            return start;
+        }
+
         [Fact]
         public void ServiceStartsWhatIsNotRunningAndStopsEverything()
         {
@@ -27,20 +49,11 @@ namespace Security.Tests
                 string bin = Path.Combine(root, "bin");
                 foreach (string program in Programs)
                 {
-                    File.Copy(Path.Combine(TestHost.RepoRoot, "install", "bin", program), Path.Combine(bin, program));
-                    Mono.Unix.Native.Syscall.chmod(Path.Combine(bin, program), Mono.Unix.Native.FilePermissions.ACCESSPERMS);
+                    CopyLauncher(bin, program);
                 }
                 File.Copy(Path.Combine(TestHost.RepoRoot, "install", "conf", "FAPAgentLogger.config"), Path.Combine(root, "conf", "FAPAgentLogger.config"));
-                Func<string, ProcessStartInfo> info = (command) =>
-                {
-                    ProcessStartInfo start = new ProcessStartInfo(command.Split(' ')[0], command.Substring(command.IndexOf(' ') + 1)) { UseShellExecute = false, WorkingDirectory = bin, RedirectStandardOutput = true };
-                    start.EnvironmentVariables["MONO_IOMAP"] = "all";
-                    start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "registry");
-                    start.EnvironmentVariables["LD_LIBRARY_PATH"] = bin;
-                    return start;
-                };
-                Process master = Process.Start(info(Path.Combine(bin, "JalrenorMaster") + " -"));
-                Process service = Process.Start(info("mono-service --no-daemon -l:" + Path.Combine(root, "service.lock") + " ServiceMonitor.exe"));
+                Process master = Process.Start(StartInfo(root, Path.Combine(bin, "JalrenorMaster"), "-"));
+                Process service = Process.Start(StartInfo(root, "mono-service", "--no-daemon -l:" + Path.Combine(root, "service.lock") + " ServiceMonitor.exe"));
                 try
                 {
                     Assert.True(TestHost.WaitFor(() => Programs.All(program => Running(program) == 1)));
@@ -95,12 +108,8 @@ namespace Security.Tests
             using (TestServer server = new TestServer())
             {
                 string root = TestHost.InstallProgram("FileAnalysisAgent.exe", server.Port, false);
-                string launcher = Path.Combine(root, "bin", "FileAnalysisAgent");
-                File.Copy(Path.Combine(TestHost.RepoRoot, "install", "bin", "FileAnalysisAgent"), launcher);
-                Mono.Unix.Native.Syscall.chmod(launcher, Mono.Unix.Native.FilePermissions.ACCESSPERMS);
-                ProcessStartInfo info = new ProcessStartInfo(launcher) { UseShellExecute = false, WorkingDirectory = Path.Combine(root, "bin"), RedirectStandardOutput = true };
-                info.EnvironmentVariables["MONO_IOMAP"] = "all";
-                info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "registry");
+                CopyLauncher(Path.Combine(root, "bin"), "FileAnalysisAgent");
+                ProcessStartInfo info = StartInfo(root, Path.Combine(root, "bin", "FileAnalysisAgent"));
                 Process first = Process.Start(info);
                 Process second = null;
                 try
