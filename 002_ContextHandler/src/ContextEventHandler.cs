@@ -81,12 +81,16 @@ namespace ContextHandler
                 {
                     ContextUtil.GetXMLData();
                     // A launch that is not first sends its args to the first instance's channel
-                    // and does no tagging itself. Mono's named Mutex is per process, so the lock
-                    // that holds across processes decides there too.
+                    // and does no tagging itself, sending again while the first still runs and
+                    // has not opened its channel yet. Mono's named Mutex is per process, so the
+                    // lock that holds across processes decides there too.
                     if (!singleton.WaitOne(TimeSpan.Zero, true) || !Utility.FileAPI.TryHoldMutex("ContextHandler"))
                     {
                         IpcMessengerChannel.Initialize(false);
-                        IpcMessengerChannel.IpcChannel.SendMessage("ContextMenuIpcChannel", JsonConvert.SerializeObject(args), IpcNotifType.CONTEXT_CLASSIFY_FILE, IpcMessageType.ASYNC);
+                        while (IpcMessengerChannel.IpcChannel.SendMessage("ContextMenuIpcChannel", JsonConvert.SerializeObject(args), IpcNotifType.CONTEXT_CLASSIFY_FILE, IpcMessageType.ASYNC) != IPCDispatchResult.Success && Instances().Length > 1)
+                        {
+                            Thread.Sleep(500);
+                        }
                         if (Instances().Length - 1 != 0)
                         {
                             Application.Exit();

@@ -128,6 +128,60 @@ namespace Security.Tests
             }
         }
 
+        [System.Runtime.InteropServices.DllImport("libc")]
+        private static extern int open(string path, int flags, int mode);
+
+        [System.Runtime.InteropServices.DllImport("libc")]
+        private static extern int flock(int fd, int operation);
+
+        [System.Runtime.InteropServices.DllImport("libc")]
+        private static extern int close(int fd);
+
+        [Fact]
+        public void LaunchesThatFindTheFirstNotYetListeningForwardTheirFilesOnceItListens()
+        {
+            string root = InstallContextHandler("Classified" + Guid.NewGuid().ToString("N"));
+            string[] files = { NewDocx(root), NewDocx(root) };
+            // The test holds the first launch's lock and opens its channel only later.
+            int fd = open(Path.Combine(Path.GetTempPath(), "ContextHandler.lock"), 0x42, 438);
+            Assert.Equal(0, flock(fd, 2));
+            Process xvfb = TestHost.StartXvfb();
+            Process[] handlers = Array.ConvertAll(files, file => StartContextHandler(root, "\"" + file + "\" 2 x"));
+            try
+            {
+                System.Threading.Thread.Sleep(5000);
+                using (TestReceiver first = new TestReceiver("ContextMenuIpcChannel"))
+                {
+                    Assert.True(TestHost.WaitFor(() => first.Messages.Count == 2));
+                    Assert.All(first.Messages, message => Assert.Equal(IpcNotifType.CONTEXT_CLASSIFY_FILE, message.NotificationID));
+                }
+            }
+            finally
+            {
+                close(fd);
+                StopContextHandler(xvfb, handlers);
+            }
+        }
+
+        [Fact]
+        public void TheLogMovesToTheNextFileAt10MBAndTakesConcurrentWriters()
+        {
+            string day = Path.Combine(ContextHandler.ContextUtil.LogPath.Replace('\\', Path.DirectorySeparatorChar), "ContextHandlerLog_" + DateTime.Now.ToString("dd_MM_yyyy") + ".");
+            Directory.CreateDirectory(Path.GetDirectoryName(day));
+            try
+            {
+                File.WriteAllBytes(day + "0.txt", new byte[10485761]);
+                System.Threading.Tasks.Parallel.For(0, 40, i => ContextHandler.Log.LogHelper.Log(ContextHandler.Log.LogTarget.Log, "line " + i));
+                Assert.Equal(40, File.ReadAllLines(day + "1.txt").Length);
+                Assert.Equal(10485761, new FileInfo(day + "0.txt").Length);
+            }
+            finally
+            {
+                File.Delete(day + "0.txt");
+                File.Delete(day + "1.txt");
+            }
+        }
+
         [Fact]
         public void AnUnknownClassificationIdEndsInTheErrorPath()
         {

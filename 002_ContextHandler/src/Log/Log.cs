@@ -8,8 +8,8 @@ namespace ContextHandler.Log
     {
         public static Int32 logInd = 0;
         public static Int32 dumpInd = 0;
-        protected readonly Object LoglockObj = new Object();
-        protected readonly Object DumplockObj = new Object();
+        protected static readonly Object LoglockObj = new Object();
+        protected static readonly Object DumplockObj = new Object();
         public abstract void Log(string message);
         public abstract void Dump(string message);
     }
@@ -25,10 +25,9 @@ namespace ContextHandler.Log
             lock (LoglockObj)
             {
                 // One log file per day. The index goes up once the current file passes 10 MB
-                // (10485760 bytes), but the size check looks at the name without index and
-                // extension.
+                // (10485760 bytes).
                 string filePath = ContextUtil.LogPath + "\\ContextHandlerLog_" + DateTime.Now.ToString("dd_MM_yyyy") + ".";
-                if (File.Exists(filePath) && new FileInfo(filePath).Length > 10485760)
+                if (File.Exists(filePath + logInd + ".txt") && new FileInfo(filePath + logInd + ".txt").Length > 10485760)
                 {
                     logInd++;
                 }
@@ -74,8 +73,6 @@ namespace ContextHandler.Log
         {
             switch (target)
             {
-                // A new CustomLog per call means the instance lock objects never serialize writes
-                // across calls.
                 case LogTarget.Log: new CustomLog().Log(message); break;
                 case LogTarget.Dump: new CustomLog().Dump(message); break;
             }
