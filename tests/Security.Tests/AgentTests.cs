@@ -9,6 +9,7 @@ using Agent.Communication;
 using Agent.Native;
 using Agent.Reports;
 using Agent.Reports.Exclude;
+using Agent.Reports.Incident;
 using Agent.Schedule;
 using Agent.StartUp;
 using Agent.UI;
@@ -42,7 +43,7 @@ namespace Security.Tests
 
         // Three xlsx changes by one user within a minute alert; two pptx changes from any source
         // within a minute are an incident that blocks USB storage.
-        private static readonly string AlertProfile = "{\"REPORTPROFILE_ID\":31,\"REPORTPROFILE_NAME\":\"Spreadsheet burst\",\"PROFILE_TYPE\":1,\"SERVER_ID\":1,\"IS_ENABLED\":true,\"ALL_SHARES\":true,\"includeRuleList\":" + ExtensionRule("xlsx") + ",\"excludeRuleList\":[],"
+        internal static readonly string AlertProfile = "{\"REPORTPROFILE_ID\":31,\"REPORTPROFILE_NAME\":\"Spreadsheet burst\",\"PROFILE_TYPE\":1,\"SERVER_ID\":1,\"IS_ENABLED\":true,\"ALL_SHARES\":true,\"includeRuleList\":" + ExtensionRule("xlsx") + ",\"excludeRuleList\":[],"
             + "\"AlertConfigurations\":{\"SEVERITY\":2,\"THRESHOLD\":{\"IS_THRESHOLD_ENABLED\":true,\"SOURCE_TYPE\":0,\"THRESH_COUNT\":3,\"TIME_INTERVAL\":1}}}";
         private static readonly string IncidentProfile = "{\"REPORTPROFILE_ID\":41,\"REPORTPROFILE_NAME\":\"Slides leak\",\"PROFILE_TYPE\":2,\"SERVER_ID\":1,\"IS_ENABLED\":true,\"ALL_SHARES\":true,\"includeRuleList\":" + ExtensionRule("pptx") + ",\"excludeRuleList\":[],"
             + "\"incidentName\":\"Slides leak\",\"hasThreshold\":true,\"threshold\":{\"source\":{\"OBJECT_ID\":2},\"noOfEvents\":2,\"minutes\":1},\"response\":{\"isBlockRestrictAll\":true,\"isBlockRestrictConnected\":false}}";
@@ -314,6 +315,98 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void ClusterConfigurationUpdatesReplaceTheClusterSharesAndProfiles()
+        {
+            string original = agent.Server.Answers["configuration/getReportConfigAgent"];
+            string config = AgentFixture.ReportConfig(AgentFixture.Profile(11, "Finance changes"), AgentFixture.Profile(13, "New profile"));
+            string cap7 = "{\"capServerID\":7,\"ALL_CONFIGURED_SHARES\":[{\"SHARE_ID\":5,\"LOCAL_PATH\":\"C:\\\\Shares\\\\Cluster\",\"IS_SHARE\":true,\"LEVEL\":-1}],\"auditProfiles\":[" + AgentFixture.Profile(51, "Cluster changes") + "]}";
+            string cap8 = "{\"capServerID\":8,\"ALL_CONFIGURED_SHARES\":[{\"SHARE_ID\":6,\"LOCAL_PATH\":\"C:\\\\Shares\\\\Cluster8\",\"IS_SHARE\":true,\"LEVEL\":-1}],\"alertProfiles\":[" + AgentFixture.AlertProfile.Replace("\"REPORTPROFILE_ID\":31", "\"REPORTPROFILE_ID\":61") + "]}";
+            Action<string> fetch = clusters =>
+            {
+                agent.Server.Answers["configuration/getReportConfigAgent"] = clusters == null ? original : config.Substring(0, config.Length - 1) + ",\"clusterConf\":[" + clusters + "]}";
+                new ReportProfileFetchTaskCb().TaskToExecute((int)ScheduleTaskId.ReportProfileFetch, "ReportProfileFetchTask", 15);
+            };
+            try
+            {
+                // A server without audit profiles after one with them leaves the server's own update in place.
+                fetch(cap7 + "," + cap8);
+                Assert.True(File.Exists(Path.Combine(agent.Root, "AuditProfiles", "AuditProfile_13.conf")));
+                Assert.True(ReportProfileManager.Audit.GetProfiles().ContainsKey(51));
+                Assert.True(ReportProfileManager.Alert.GetProfiles().ContainsKey(61));
+
+                // A server the cluster no longer sends loses its shares and profiles.
+                fetch(cap8);
+                Assert.False(ReportProfileManager.ClusterCAPSharesList.ContainsKey(7));
+                Assert.False(ReportProfileManager.Audit.GetProfiles().ContainsKey(51));
+                Assert.True(ReportProfileManager.Alert.GetProfiles().ContainsKey(61));
+            }
+            finally
+            {
+                fetch(null);
+            }
+            Assert.Empty(ReportProfileManager.ClusterCAPSharesList);
+            Assert.False(ReportProfileManager.Alert.GetProfiles().ContainsKey(61));
+            Assert.True(ReportProfileManager.Alert.GetProfiles().ContainsKey(31));
+        }
+
+        [Fact]
+        public void IncidentRestrictingConnectedDevicesDisablesTheDiskDrivesConnectedNow()
+        {
+            string wmi = Path.Combine(agent.Root, "wmi");
+            Directory.CreateDirectory(wmi);
+            File.WriteAllText(Path.Combine(wmi, "Win32_PnPEntity.json"), "[{\"DeviceID\":\"USBSTOR\\\\DISK&VEN_KINGSTON&PROD_DT\\\\0011\",\"Description\":\"Disk drive\"}]");
+            string state = Path.Combine(agent.Root, "devices.txt");
+            string[] settings = { "SECURITY_WMI_PATH", "ROOTTERMINAL_STATE" };
+            string[] before = settings.Select(Environment.GetEnvironmentVariable).ToArray();
+            bool restrictAll = IncidentProfile.isBlockRestrictAll;
+            Environment.SetEnvironmentVariable(settings[0], wmi);
+            Environment.SetEnvironmentVariable(settings[1], state);
+            IncidentProfile.isBlockRestrictAll = false;
+            IncidentProfile.isBlockRestrictConnected = true;
+            try
+            {
+                using (TestReceiver endpoint = new TestReceiver("BravaTix"))
+                {
+                    Assert.True(IncidentResponse.GetIncidentResponseToken().Result);
+                    Assert.Contains("USBSTOR\\DISK&VEN_KINGSTON&PROD_DT\\0011\tdisable", File.ReadAllText(state));
+                    Assert.True(TestHost.WaitFor(() => endpoint.Messages.Count == 1));
+                    Assert.False((bool)JObject.Parse(endpoint.Messages[0].StrData)["usbBlockRestrict"]);
+                }
+            }
+            finally
+            {
+                IncidentProfile.isBlockRestrictAll = restrictAll;
+                IncidentProfile.isBlockRestrictConnected = false;
+                Environment.SetEnvironmentVariable(settings[0], before[0]);
+                Environment.SetEnvironmentVariable(settings[1], before[1]);
+            }
+        }
+
+        [Fact]
+        public void AnEventUnderNestedSharesTakesTheClusterMarkOfTheShareItIsFiledUnder()
+        {
+            Hashtable cluster = Share(@"C:\Data\");
+            cluster["SHARE_ID"] = 5L;
+            cluster["capServerID"] = 7L;
+            Hashtable local = Share(@"C:\Data\Local\");
+            local["SHARE_ID"] = 6L;
+            try
+            {
+                MonitorObject.UpdateFolderMap(new List<Hashtable> { cluster, local });
+                ExcludeConf.UpdateFolderMap();
+                Assert.Contains(6L, FolderManager.folderMap[5].subShares);
+                Event change = new Event(Utility.JsonAPI.JsonToHashtable(Change(@"\Device\HarddiskVolume3\Data\Local\x.docx", "S-1-5-21-1-1001", "C:\\x.exe").Replace("\\", "\\\\")));
+                Agent.ProcessMonitor.PreProcessor.PreProcessEvent(change);
+                Assert.Equal(6L, (long)change.eventMap["FolderID"]);
+                Assert.False((bool)change.eventMap["IsClusterEvent"]);
+            }
+            finally
+            {
+                new ReportProfileFetchTaskCb().TaskToExecute((int)ScheduleTaskId.ReportProfileFetch, "ReportProfileFetchTask", 15);
+            }
+        }
+
+        [Fact]
         public void DriverHealthCheckRestartsTheStoppedDriver()
         {
             string state = Path.Combine(agent.Root, "driver", "state");
@@ -355,7 +448,7 @@ namespace Security.Tests
         internal static System.Diagnostics.Process StartAgent(TestServer server, string wmi, bool console, string root = null)
         {
             root = root ?? TestHost.InstallProgram("DataSecurityPlusAgent.exe", server.Port, false);
-            File.Copy(Path.Combine(TestHost.RepoRoot, "install", "conf", "FAPAgentLogger.config"), Path.Combine(root, "conf", "FAPAgentLogger.config"));
+            File.Copy(Path.Combine(TestHost.RepoRoot, "install", "conf", "FAPAgentLogger.config"), Path.Combine(root, "conf", "FAPAgentLogger.config"), true);
             System.Diagnostics.ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo("mono", "DataSecurityPlusAgent.exe") { UseShellExecute = false, WorkingDirectory = Path.Combine(root, "bin"), RedirectStandardOutput = true, RedirectStandardInput = console };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "registry");
@@ -397,10 +490,23 @@ namespace Security.Tests
                 Assert.Equal("E:", (string)JArray.Parse(server.RequestsTo("tabs/uSBSessionData")[0])[0]["DriveName"]);
 
                 server.Dispose();
+                // Two reports in the same second each keep their own file.
                 File.WriteAllText(Path.Combine(wmi, "e-out.event.json"), "{\"__CLASS\":\"Win32_VolumeChangeEvent\",\"EventType\":3,\"DriveName\":\"E:\"}");
-                string dump = Path.Combine(Path.GetDirectoryName(agent.StartInfo.WorkingDirectory), "SessionReportDump");
-                Assert.True(TestHost.WaitFor(() => Directory.Exists(dump) && Directory.GetFiles(dump, "USB_SESSION*").Length == 1));
-                Assert.Contains("\"EventType\":3", File.ReadAllText(Directory.GetFiles(dump, "USB_SESSION*")[0]));
+                File.WriteAllText(Path.Combine(wmi, "f-in.event.json"), "{\"__CLASS\":\"Win32_VolumeChangeEvent\",\"EventType\":2,\"DriveName\":\"F:\"}");
+                string root = Path.GetDirectoryName(agent.StartInfo.WorkingDirectory);
+                string dump = Path.Combine(root, "SessionReportDump");
+                Assert.True(TestHost.WaitFor(() => Directory.Exists(dump) && Directory.GetFiles(dump, "USB_SESSION*").Length == 2));
+                Assert.Contains("\"EventType\":3", string.Join("", Directory.GetFiles(dump, "USB_SESSION*").Select(File.ReadAllText)));
+
+                // The next run sends what this one stored with its first report.
+                agent.Kill();
+                agent.WaitForExit();
+                File.Delete(Path.Combine(root, "logs", "DataSecurityPlusAgent.log"));
+                server = new TestServer(server.Port);
+                agent = StartAgent(server, wmi, false, root);
+                File.WriteAllText(Path.Combine(wmi, "f-out.event.json"), "{\"__CLASS\":\"Win32_VolumeChangeEvent\",\"EventType\":3,\"DriveName\":\"F:\"}");
+                Assert.True(TestHost.WaitFor(() => server.RequestsTo("tabs/uSBSessionData").Count == 3));
+                Assert.Empty(Directory.GetFiles(dump, "USB_SESSION*"));
             }
             finally
             {
@@ -468,7 +574,7 @@ namespace Security.Tests
             using (TestServer server = new TestServer())
             {
                 string root = TestHost.InstallProgram("DataSecurityPlusAgent.exe", server.Port, true);
-                File.Copy(Path.Combine(TestHost.RepoRoot, "install", "conf", "FAPAgentLogger.config"), Path.Combine(root, "conf", "FAPAgentLogger.config"));
+                File.Copy(Path.Combine(TestHost.RepoRoot, "install", "conf", "FAPAgentLogger.config"), Path.Combine(root, "conf", "FAPAgentLogger.config"), true);
                 System.Diagnostics.Process process = TestHost.Start(root, "DataSecurityPlusAgent.exe");
                 try
                 {

@@ -289,6 +289,7 @@ namespace Agent.DataClassifier
 
                     lock (syncEventDumpFileRW)
                     {
+                        classificationEventDumpSize -= new System.IO.FileInfo(eventDumpedfile).Length;
                         FileAPI.DeleteFile(eventDumpedfile);
                         Agent.Log.Logger.Event.ErrorFormat("Deleted: {0}", eventDumpedfile);
                     }

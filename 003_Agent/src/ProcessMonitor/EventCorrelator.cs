@@ -49,6 +49,8 @@ namespace Agent.ProcessMonitor
                 return false;
             }
             List<Event> userNameEvtList = new List<Event>();
+            lock (synclock)
+            {
             if (correlatedEvent.ContainsKey(evt.OldFileName()))
             {
                 Dictionary<string, List<Event>> userEventMap = correlatedEvent[evt.OldFileName()];
@@ -88,6 +90,7 @@ namespace Agent.ProcessMonitor
                     }
                 }
                 return false;
+            }
             }
             return false;
         }

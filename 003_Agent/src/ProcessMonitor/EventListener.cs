@@ -310,6 +310,7 @@ namespace Agent.ProcessMonitor
 					if(isWriteSuccessful)
 					{
 						Logger.Event.InfoFormat("## DUMPING " + evtQueue.Count + " raw events into '" + filePath + "'" );
+						rawEventDumpSize += new FileInfo(filePath).Length;
 						
 						AddFileToQueue(filePath);
 					}

@@ -269,7 +269,7 @@ namespace Agent.ProcessMonitor
                     {
                         AddFileToQueue(filePath);
                         Int64 fileSize = new System.IO.FileInfo(filePath).Length;
-                        eventDumpSize += fileSize;
+                        lock (syncEventDumpFileRW) { eventDumpSize += fileSize; }
                         Logger.Event.InfoFormat("## DUMPING EventData into file '{0}' of size {1}", filePath, fileSize);
                         filesTobeSentCounter++;
                     }

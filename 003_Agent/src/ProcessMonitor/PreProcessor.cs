@@ -143,12 +143,12 @@ namespace Agent.ProcessMonitor
                     {
                         folderIDToBeUsed = pair.Value.CheckForSubShares(oldFileName, newFileName, hasNewFileName, folderMap);
 
-                        // A local event under a folder tied to a cluster server is turned into a
-                        // cluster event, so profile matching later filters it by that server.
-                        if (pair.Value.CapServerID != 0)
+                        // A local event whose chosen folder is tied to a cluster server is turned into
+                        // a cluster event, so profile matching later filters it by that server.
+                        evt.eventMap[(Object)"IsClusterEvent"] = (Object)(folderMap[folderIDToBeUsed].CapServerID != 0);
+                        if (folderMap[folderIDToBeUsed].CapServerID != 0)
                         {
-                            evt.eventMap[(Object)"IsClusterEvent"] = (Object)true;
-                            evt.eventMap[(Object)"CapServerID"] = (Object)pair.Value.CapServerID;
+                            evt.eventMap[(Object)"CapServerID"] = (Object)folderMap[folderIDToBeUsed].CapServerID;
                         }
                     }
                 }

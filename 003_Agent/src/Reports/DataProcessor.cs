@@ -17,9 +17,11 @@ namespace Agent.Reports
         private static volatile Object syncDataDumpFileRW = new Object();
         /// <summary>
         /// Static and shared by the user and USB processors, so it counts stored files of both
-        /// prefixes. It is raised in DumpEvent and lowered after each file is sent.
+        /// prefixes. Each processor adds the files an earlier run left, it is raised in DumpEvent
+        /// and lowered after each file is sent.
         /// </summary>
         public static long sessionFilesTobeSentCounter = 0;
+        private static long dumpFileIndex = 0;
         string SchedulerDirPath;
         string FilePrefix;
         Constants.AgentToServerMsgType messenger;
@@ -37,6 +39,7 @@ namespace Agent.Reports
             {
                 Directory.CreateDirectory(this.SchedulerDirPath);
             }
+            sessionFilesTobeSentCounter += Directory.GetFiles(this.SchedulerDirPath, FilePrefix + "*").Length;
         }
         public DataProcessor(NotifyUSBEvents obj)
         {
@@ -47,6 +50,7 @@ namespace Agent.Reports
             {
                 Directory.CreateDirectory(this.SchedulerDirPath);
             }
+            sessionFilesTobeSentCounter += Directory.GetFiles(this.SchedulerDirPath, FilePrefix + "*").Length;
         }
 
         public void SendProcessedData(String dataToBeSent)
@@ -113,11 +117,10 @@ namespace Agent.Reports
         {
             lock (syncDataDumpFileRW)
             {
-                // The name has a resolution of one second, so two dumps with the same prefix in
-                // the same second write to the same file and the first is lost, while the counter
-                // still rises twice. For example 1700000000 seconds gives
-                // "USER_SESSION1700000000.txt".
-                string fileName = this.SchedulerDirPath + FilePrefix + (int)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds + ".txt";
+                // The seconds and this run's dump index name the file, so dumps in the same second
+                // keep their own files. For example 1700000000 seconds and index 2 give
+                // "USER_SESSION1700000000_2.txt".
+                string fileName = this.SchedulerDirPath + FilePrefix + (int)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds + "_" + dumpFileIndex++ + ".txt";
                 if (FileAPI.CreateOrOverwriteFile(fileName, eventJsonStr))
                 {
                     Console.WriteLine("Schedule Data at '{0}'", fileName);

@@ -206,7 +206,7 @@ namespace Agent.Reports
             FolderManager.folderMap = new Dictionary<long, MonitorObject>();
             foreach (Hashtable objectInfo in allServerSharesList)
             {
-                string path = (string)objectInfo["LOCAL_PATH"];
+                string path = ((string)objectInfo["LOCAL_PATH"]).TrimEnd('\\');
                 MonitorObject monitoredSharedObject = new MonitorObject(objectInfo);
                 if (monitoredSharedObject.dosDevicePath != null)
                 {

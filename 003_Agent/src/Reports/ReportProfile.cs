@@ -196,10 +196,11 @@ namespace Agent.Reports
                     }
                     catch (Exception e)
                     {
-                        // An include rule that throws sets false without breaking, so a later
-                        // match or a file-size skip can flip the event back to valid.
+                        // An include rule that throws fails the event, as a rule that does not
+                        // match does.
                         isValid = false;
                         Agent.Log.Logger.Event.InfoFormat("Could not process rule: RuleType:{0}, Operation:{1}, value:{2} due to exception {3} -- Skipping", rule.ruleType, rule.getCondition(), rule.getValue(), e);
+                        break;
                     }
                 }
             }

@@ -388,6 +388,7 @@ namespace Agent.Reports
 
                         clusterConfig = true;
                         List<string> listConfFile = new List<string>();
+                        ClusterCAPSharesList.Clear();
 
                         foreach (Hashtable shares in JsonAPI.JsonArrayToHashtableList(JsonParser["clusterConf"].ToString()))
                         {
@@ -416,6 +417,7 @@ namespace Agent.Reports
                     else
                     {
                         clusterConfig = false;
+                        ClusterCAPSharesList.Clear();
 
                         lock (fileRWLock)
                         {
@@ -551,6 +553,7 @@ namespace Agent.Reports
                         {
 
                             string profileLocation = null;
+                            profilelist = null;
 
                             if (profileMgrType == ProfileType.Alert && CAP.Contains("alertProfiles"))
                             {
@@ -570,9 +573,8 @@ namespace Agent.Reports
                                 profileLocation = Path.Combine("..\\IncidentProfiles", "cluster_" + CAP["capServerID"]);
                                 directoriesList.Add(profileLocation);
                             }
-                            // profilelist is not reset between CAP entries. If an entry has no
-                            // profiles of this type, the previous entry's list is passed along
-                            // with a null location.
+                            // An entry with no profiles of this type passes a null list, which
+                            // changes nothing.
                             updateFileAndMap(profilelist, profileLocation);
 
                         }
@@ -580,8 +582,7 @@ namespace Agent.Reports
                         if (profileMgrType == ProfileType.Audit)
                         {
                             // Any cluster_<id> folder whose CAP server is missing from this
-                            // message is deleted from disk. Its profiles stay in profileMap until
-                            // the next FetchProfilesFromFile.
+                            // message is deleted from disk, and its profiles from profileMap.
                             deleteCAPFolders("..\\AuditProfiles", directoriesList);
                         }
 
@@ -598,9 +599,9 @@ namespace Agent.Reports
                     else
                     {
                         clusterConfig = false;
-                        deleteClusterProfiles("..\\AlertProfiles");
-                        deleteClusterProfiles("..\\AuditProfiles");
-                        deleteClusterProfiles("..\\IncidentProfiles");
+                        if (profileMgrType == ProfileType.Alert) deleteClusterProfiles("..\\AlertProfiles");
+                        if (profileMgrType == ProfileType.Audit) deleteClusterProfiles("..\\AuditProfiles");
+                        if (profileMgrType == ProfileType.FileAuditIncident) deleteClusterProfiles("..\\IncidentProfiles");
                         lock (fileRWLock)
                         {
                             foreach (string file in Directory.GetFiles("..\\conf", "clusterConf*.conf"))
@@ -670,6 +671,10 @@ namespace Agent.Reports
                     // belong to the server itself and are kept.
                     if (!directoriesList.Contains(path))
                     {
+                        foreach (string file in Directory.GetFiles(path))
+                        {
+                            DeleteProfileFromMap(Convert.ToInt64(file.Substring(file.LastIndexOf("_") + 1, file.LastIndexOf(".") - file.LastIndexOf("_") - 1)));
+                        }
                         FileAPI.DeleteDirectory(path);
                     }
                 }

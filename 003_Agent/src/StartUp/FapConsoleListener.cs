@@ -61,6 +61,7 @@ namespace Agent.StartUp
         {
             if (listenerThread != null)
                 listenerThread.Abort();
+            listenerThread = null;
         }
 
         private void StartListener()

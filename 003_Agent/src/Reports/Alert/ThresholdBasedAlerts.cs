@@ -94,7 +94,7 @@ namespace Agent.Reports.Alert
             else
             {
                 randomizerCount = 0;
-                returnCount = getCountString();
+                returnCount = "000";
 
             }
             randomizerCount++;

@@ -207,8 +207,8 @@ namespace Agent.Reports.AuditReport
             {
                 long absolute_difference = Math.Abs(entry.Key - LogonTime);
                 Log.Logger.Driver.InfoFormat("absolute _difference " + absolute_difference + " netSession " + entry.Key);
-                // Candidates within one second, plus each new nearest, collect in bestMatchs; more
-                // than one means the start times cannot tell them apart.
+                // Candidates within one second collect in bestMatchs; more than one means the start
+                // times cannot tell them apart.
                 if (absolute_difference <= 10000000l)
                 {
                     bestMatchs[entry.Key] = entry.Value;
@@ -216,7 +216,6 @@ namespace Agent.Reports.AuditReport
                 if (absolute_difference < delta || delta == -1l)
                 {
                     delta = absolute_difference;
-                    bestMatchs[entry.Key] = entry.Value;
                     bestMatch = entry.Value;
                 }
             }

@@ -143,19 +143,22 @@ namespace Agent.Reports.Incident
         }
 
         /// <summary>
-        /// Called without the lock that isUSBResponse holds, though both change volume.
+        /// Takes the lock that isUSBResponse holds, as both change volume.
         /// </summary>
         public static void initUsbBlockResponse(string driveName)
         {
-            if (volume != null)
+            lock (initDriveInfo)
             {
-                Logger.Driver.InfoFormat("Volume : {0}", volume);
-                volume = volume.Replace(driveName, "");
-                Logger.Driver.InfoFormat("volume replaced string : {0} driveName : {1}", volume, driveName);
-            }
-            else
-            {
-                Logger.Driver.InfoFormat("Volume is Null");
+                if (volume != null)
+                {
+                    Logger.Driver.InfoFormat("Volume : {0}", volume);
+                    volume = volume.Replace(driveName, "");
+                    Logger.Driver.InfoFormat("volume replaced string : {0} driveName : {1}", volume, driveName);
+                }
+                else
+                {
+                    Logger.Driver.InfoFormat("Volume is Null");
+                }
             }
         }
 
