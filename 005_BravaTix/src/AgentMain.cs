@@ -68,7 +68,7 @@ namespace BravaTix
             String netFrameCurVer = @"\..\lib\Net" + netFrameVer + @".0\";
             // These three assemblies are looked up directly in lib rather than in the
             // per-framework subfolder.
-            if (args.Name.Substring(0, args.Name.IndexOf(",")).Contains("Interop.DSOFile") || args.Name.Substring(0, args.Name.IndexOf(",")).Contains("DocumentFormat.OpenXml") || args.Name.Substring(0, args.Name.IndexOf(",")).Contains("PrinterMonitor"))
+            if (args.Name.Split(',')[0].Contains("Interop.DSOFile") || args.Name.Split(',')[0].Contains("DocumentFormat.OpenXml") || args.Name.Split(',')[0].Contains("PrinterMonitor"))
             {
                 netFrameCurVer = @"\..\lib\";
             }

@@ -157,6 +157,15 @@ namespace Security.Tests
             long now = Utility.Helpers.TimeUtil.CurrentTimeSeconds();
             Assert.True(recent.validateEvent(new BravaTix.EventValidation.Event(new Hashtable { { "CreationTime", now - 60 } })));
             Assert.False(recent.validateEvent(new BravaTix.EventValidation.Event(new Hashtable { { "CreationTime", now - 3 * 86400 } })));
+            // Greater and lesser than compare the times as numbers.
+            BravaTix.EventValidation.Rule written = new BravaTix.EventValidation.Rule("{\"rule\":{\"RULE_VARIABLE_NAME\":\"LastWriteTime\"},\"condition\":{\"OBJECT_ID\":10},\"value\":{\"INPUT\":1,\"PERIOD\":{\"VALUE\":24}}}");
+            Assert.True(written.validateEvent(new BravaTix.EventValidation.Event(new Hashtable { { "LastWriteTime", now - 60 } })));
+            BravaTix.EventValidation.Rule read = new BravaTix.EventValidation.Rule("{\"rule\":{\"RULE_VARIABLE_NAME\":\"LastAccessTime\"},\"condition\":{\"OBJECT_ID\":12},\"value\":{\"INPUT\":1,\"PERIOD\":{\"VALUE\":24}}}");
+            Assert.True(read.validateEvent(new BravaTix.EventValidation.Event(new Hashtable { { "LastAccessTime", now - 3 * 86400 } })));
+
+            // A removed file has size 0.
+            BravaTix.EventValidation.Rule small = new BravaTix.EventValidation.Rule("{\"rule\":{\"RULE_VARIABLE_NAME\":\"FileSize\"},\"condition\":{\"OBJECT_ID\":12},\"value\":5}");
+            Assert.True(small.validateEvent(new BravaTix.EventValidation.Event(new Hashtable { { "OldSharePath", Path.Combine(endpoint.Root, "removed.docx") }, { "IsDirectory", false } })));
         }
 
         private List<string> EndpointReports()
@@ -274,7 +283,7 @@ namespace Security.Tests
             // The drive is plugged in again until the watchers the response starts have seen it.
             Assert.True(TestHost.WaitFor(() =>
             {
-                File.WriteAllText(Path.Combine(endpoint.Root, "wmi", Guid.NewGuid().ToString("N") + ".event.json"), "{\"__CLASS\":\"Win32_VolumeChangeEvent\",\"EventType\":2,\"DriveName\":\"F:\"}");
+                File.WriteAllText(Path.Combine(endpoint.Root, "wmi", Guid.NewGuid().ToString("N") + ".event.json"), "{\"__CLASS\":\"Win32_VolumeChangeEvent\",\"EventType\":2,\"DriveName\":\"F:\",\"SECURITY_DESCRIPTOR\":null}");
                 return Devices().Contains("USBSTOR\\DISK&VEN_Y\\7\tdisable");
             }));
 

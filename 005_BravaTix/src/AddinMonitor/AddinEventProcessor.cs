@@ -138,28 +138,27 @@ namespace BravaTix.AddinMonitor
                 // total back down.
                 if (eventDumpSize < eventDumpSizeThreshold)
                 {
-                    string eventDumpFile = @"..\AddInDump\AddinDump_" + filesTobeSentCounter + ".txt";
-                    bool isCreated = false;
                     lock (syncEventDumpFileRW)
                     {
-                        isCreated = Utility.FileAPI.CreateOrOverwriteFile(eventDumpFile, eventJsonStr);
-                    }
+                        string eventDumpFile = @"..\AddInDump\AddinDump_" + filesTobeSentCounter + ".txt";
+                        bool isCreated = Utility.FileAPI.CreateOrOverwriteFile(eventDumpFile, eventJsonStr);
 
-                    if (isCreated)
-                    {
-                        AddFileToQueue(eventDumpFile);
-                        // Size is read after the write so the running total matches what is on
-                        // disk.
-                        long fileSize = new System.IO.FileInfo(eventDumpFile).Length;
-                        eventDumpSize += fileSize;
-                        // Advanced only after a successful write, so a failed name is reused by
-                        // the next batch.
-                        filesTobeSentCounter++;
-                        Logger.Endpoint.InfoFormat("## DUMPING EventData into file '{0}' of size {1}", eventDumpFile, fileSize);
-                    }
-                    else
-                    {
-                        Logger.Endpoint.ErrorFormat("EXCEPTION :: Failed to dump file '{0}'", eventDumpFile);
+                        if (isCreated)
+                        {
+                            AddFileToQueue(eventDumpFile);
+                            // Size is read after the write so the running total matches what is on
+                            // disk.
+                            long fileSize = new System.IO.FileInfo(eventDumpFile).Length;
+                            eventDumpSize += fileSize;
+                            // Advanced only after a successful write, so a failed name is reused by
+                            // the next batch.
+                            filesTobeSentCounter++;
+                            Logger.Endpoint.InfoFormat("## DUMPING EventData into file '{0}' of size {1}", eventDumpFile, fileSize);
+                        }
+                        else
+                        {
+                            Logger.Endpoint.ErrorFormat("EXCEPTION :: Failed to dump file '{0}'", eventDumpFile);
+                        }
                     }
                 }
                 else

@@ -152,13 +152,13 @@ namespace BravaTix.AddinMonitor
                         // end of the last RegSvr32 line. Keep the parentheses paired when editing
                         // these lines.
                         sw.WriteLine(@"if %OS%==32BIT (echo This is a 32bit operating system");
-                        sw.WriteLine(@"copy """ + dsofilepath64 + @""" %WINDIR%\system32\dsofile.dll");
-                        sw.WriteLine(@"start %WINDIR%\system32\RegSvr32.exe """ + dsofilepath64 + @""" /s)");
-                        sw.WriteLine(@"if %OS%==64BIT (echo This is a 64bit operating system");
-                        sw.WriteLine(@"copy """ + dsofilepath64 + @""" %WINDIR%\SysWOW64\dsofile.dll");
-                        sw.WriteLine(@"start %WINDIR%\SysWOW64\RegSvr32.exe """ + dsofilepath64 + @""" /s");
                         sw.WriteLine(@"copy """ + dsofilepath32 + @""" %WINDIR%\system32\dsofile.dll");
                         sw.WriteLine(@"start %WINDIR%\system32\RegSvr32.exe """ + dsofilepath32 + @""" /s)");
+                        sw.WriteLine(@"if %OS%==64BIT (echo This is a 64bit operating system");
+                        sw.WriteLine(@"copy """ + dsofilepath32 + @""" %WINDIR%\SysWOW64\dsofile.dll");
+                        sw.WriteLine(@"start %WINDIR%\SysWOW64\RegSvr32.exe """ + dsofilepath32 + @""" /s");
+                        sw.WriteLine(@"copy """ + dsofilepath64 + @""" %WINDIR%\system32\dsofile.dll");
+                        sw.WriteLine(@"start %WINDIR%\system32\RegSvr32.exe """ + dsofilepath64 + @""" /s)");
                     }
 
                     // The generated batch file is run through RunInstallMSI with empty arguments.
@@ -179,11 +179,11 @@ namespace BravaTix.AddinMonitor
                     sw.WriteLine(@"@cd /d ""%~dp0""");
                     sw.WriteLine(@"reg Query ""HKLM\Hardware\Description\System\CentralProcessor\0"" | find /i ""x86"" > NUL && set OS=32BIT || set OS=64BIT");
                     sw.WriteLine(@"if %OS%==32BIT (echo This is a 32bit operating system");
-                    sw.WriteLine(@"start %WINDIR%\system32\RegSvr32.exe -U """ + dsofilepath64 + @""" /s)");
+                    sw.WriteLine(@"start %WINDIR%\system32\RegSvr32.exe -U """ + dsofilepath32 + @""" /s)");
                     sw.WriteLine(@"del %WINDIR%\system32\dsofile.dll");
                     sw.WriteLine(@"if %OS%==64BIT (echo This is a 64bit operating system");
-                    sw.WriteLine(@"start %WINDIR%\SysWOW64\RegSvr32.exe -U """ + dsofilepath64 + @""" /s");
-                    sw.WriteLine(@"start %WINDIR%\system32\RegSvr32.exe -U """ + dsofilepath32 + @""" /s)");
+                    sw.WriteLine(@"start %WINDIR%\SysWOW64\RegSvr32.exe -U """ + dsofilepath32 + @""" /s");
+                    sw.WriteLine(@"start %WINDIR%\system32\RegSvr32.exe -U """ + dsofilepath64 + @""" /s)");
                     sw.WriteLine(@"del %WINDIR%\SysWOW64\dsofile.dll");
                     sw.WriteLine(@"del %WINDIR%\system32\dsofile.dll");
                 }
@@ -543,16 +543,16 @@ namespace BravaTix.AddinMonitor
                                 // Client".
                                 foreach (JObject obj_audit in (JArray)obj_upper["audit"])
                                 {
-                                    obj_audit.Add(new JProperty("MailUniqueId", UtilFunction.uniqueIdGenerator()));
-                                    obj_audit.Add(new JProperty("PROFILETYPE_ID", 5));
-                                    obj_audit.Add(new JProperty("PROFILETYPE_NAME", "Email Client"));
+                                    obj_audit["MailUniqueId"] = UtilFunction.uniqueIdGenerator();
+                                    obj_audit["PROFILETYPE_ID"] = 5;
+                                    obj_audit["PROFILETYPE_NAME"] = "Email Client";
                                     profileQueue.Enqueue(Utility.JsonAPI.JsonToHashtable(obj_audit.ToString()));
                                 }
                                 foreach (JObject obj_incident in (JArray)obj_upper["incident"])
                                 {
-                                    obj_incident.Add(new JProperty("MailUniqueId", UtilFunction.uniqueIdGenerator()));
-                                    obj_incident.Add(new JProperty("PROFILETYPE_ID", 5));
-                                    obj_incident.Add(new JProperty("PROFILETYPE_NAME", "Email Client"));
+                                    obj_incident["MailUniqueId"] = UtilFunction.uniqueIdGenerator();
+                                    obj_incident["PROFILETYPE_ID"] = 5;
+                                    obj_incident["PROFILETYPE_NAME"] = "Email Client";
                                     Event IncidentEvent = new Event(Utility.JsonAPI.JsonToHashtable(obj_incident.ToString()));
                                     // Incidents are kept only when profile type 5 has an incident
                                     // mapping; otherwise they are left out of the report.

@@ -152,10 +152,9 @@ namespace BravaTix.Common
                                 String profileAsJsonStr = File.ReadAllText(profileFile);
                                 JObject ruleObject = JObject.Parse(profileAsJsonStr);
 
-                                // Rule sets are rebuilt from disk only for type 3. The online path
-                                // also covers type 5, so after a restart without the server, type
-                                // 5 profiles are listed but have no rule set.
-                                if (profileTypeId.Equals(3))
+                                // Rule sets are rebuilt from disk for types 3 and 5, as the online
+                                // path builds them.
+                                if (profileTypeId.Equals(3) || profileTypeId.Equals(5))
                                 {
                                     FillRuleSetMap(id, ruleObject, isDomainProfile);
                                 }

@@ -364,9 +364,12 @@ namespace BravaTix.Common
         /// </summary>
         public static void Print()
         {
-            foreach (KeyValuePair<string, object> keyValuePair in dataMap)
+            lock (readWriteLock)
             {
-                Logger.Endpoint.InfoFormat("FapDataStore.dataMap :: {0} - {1}", keyValuePair.Key, keyValuePair.Value);
+                foreach (KeyValuePair<string, object> keyValuePair in dataMap)
+                {
+                    Logger.Endpoint.InfoFormat("FapDataStore.dataMap :: {0} - {1}", keyValuePair.Key, keyValuePair.Value);
+                }
             }
         }
 

@@ -153,11 +153,12 @@ namespace BravaTix.Common
         /// AgentId, then the last four digits of the epoch seconds without padding, then a 100–999
         /// random number. For example, id 12 at time 1700004567 with random 503 gives "124567503".
         /// </summary>
+        private static readonly Random rdm = new Random();
+
         public static string uniqueIdGenerator()
         {
             long serverID = FapDataStore.getServerId();
             long epochMins = TimeUtil.CurrentTimeSeconds() % 10000;
-            Random rdm = new Random();
             long rdmNum = rdm.Next(100, 1000);
             return serverID + "" + epochMins + "" + rdmNum;
         }

@@ -19,17 +19,20 @@ namespace BravaTix.EventValidation
 			Hashtable dateFilter = Utility.JsonAPI.JsonToHashtable(valueFromServer.ToString());
 			Hashtable periodValue = Utility.JsonAPI.JsonToHashtable(dateFilter["PERIOD"].ToString());
 
-			Int64 interval = Convert.ToInt64(dateFilter["INPUT"]) * Convert.ToInt64(periodValue["VALUE"])
+			interval = Convert.ToInt64(dateFilter["INPUT"]) * Convert.ToInt64(periodValue["VALUE"])
 				* 60 * 60;
 
-            // The cutoff is fixed when the rule is loaded, not when an event is checked.
+            // Moved forward to the time of each check, so the window slides as time passes.
             Int64 rangeFilter = Utility.Helpers.TimeUtil.CurrentTimeSeconds() - interval;
 
 			value = rangeFilter;
 		}
 
+		private Int64 interval;
+
 		public override Object getEventMapData(Event eventMap)
 		{
+			value = Utility.Helpers.TimeUtil.CurrentTimeSeconds() - interval;
 			string creationTime = eventMap.eventMap["CreationTime"].ToString();
 			//when file is being deleted file creation time will be set as 0.
 			// so we need to get the value directly from the file info
@@ -46,7 +49,7 @@ namespace BravaTix.EventValidation
 			//need to update the value with the new value if any change has happened
 			eventMap.eventMap["CreationTime"] = creationTime;
 
-			return creationTime;
+			return Convert.ToInt64(creationTime);
 		}
 	}
 }

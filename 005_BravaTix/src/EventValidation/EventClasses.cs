@@ -519,7 +519,7 @@ namespace BravaTix.EventValidation
             if (eventMap.eventMap["FileSize"] == null)
             {
                 FileInfo fi = eventMap.GetFileInfo();
-                if (fi != null)
+                if (fi != null && fi.Exists)
                 {
                     eventMap.eventMap["FileSize"] = fi.Length;
                     size = (long)eventMap.eventMap["FileSize"];

@@ -27,12 +27,11 @@ namespace BravaTix.EventValidation
 
 			if (info != null)
 			{
-				FileAttributes attr = info.Attributes;
-
 				// Directories and removed files always give 0: a removed file has no attributes
 				// left to read.
 				if (!((Boolean)eventMap.eventMap["IsDirectory"]) && (Int64)eventMap.eventMap["ActionID"] != (Int64)Constants.fileActions.FILE_ACTION_REMOVED)
 				{
+					FileAttributes attr = info.Attributes;
 					switch ((Int64)value)
 					{
 						case (Int64)Constants.filePropertyType.IsHidden:

@@ -20,17 +20,20 @@ namespace BravaTix.EventValidation
 			Hashtable dateFilter = Utility.JsonAPI.JsonToHashtable(valueFromServer.ToString());
 			Hashtable periodValue = Utility.JsonAPI.JsonToHashtable(dateFilter["PERIOD"].ToString());
 
-			Int64 interval = Convert.ToInt64(dateFilter["INPUT"]) * Convert.ToInt64(periodValue["VALUE"])
+			interval = Convert.ToInt64(dateFilter["INPUT"]) * Convert.ToInt64(periodValue["VALUE"])
 				* 60 * 60;
 
-            // Computed once at rule load, so the window does not slide as time passes.
+            // Moved forward to the time of each check, so the window slides as time passes.
             Int64 rangeFilter = Utility.Helpers.TimeUtil.CurrentTimeSeconds() - interval;
 
 			value = rangeFilter;
 		}
 
+		private Int64 interval;
+
 		public override Object getEventMapData(Event eventMap)
 		{
+			value = Utility.Helpers.TimeUtil.CurrentTimeSeconds() - interval;
 			string lastAccessTime = eventMap.eventMap["LastAccessTime"].ToString();
 			//when file is being deleted file lastAccessTime time will be set as 0.
 			// so we need to get the value directly from the file info
@@ -47,7 +50,7 @@ namespace BravaTix.EventValidation
 			//need to update the value with the new value if any change has happened
 			eventMap.eventMap["LastAccessTime"] = lastAccessTime;
 
-			return lastAccessTime;
+			return Convert.ToInt64(lastAccessTime);
 		}
 	}
 }

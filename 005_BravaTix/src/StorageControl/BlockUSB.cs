@@ -201,9 +201,7 @@ namespace BravaTix.StorageControl
                     long uniqueId = RemovableStorageProfile.UpdateDBUniqueId();
                     foreach (String parentKey in (new RegistryEdit()).SubKeysFromGpo(name, splitDevInsPath, PolicyConstants.SCConstants.REG_DINSTPATH_USB))
                     {
-                        // The stored path is upper-cased but this check is not, so a mixed-case
-                        // key that differs only in case can still be inserted again.
-                        if (!BlacklistedDevices.Contains(splitDevInsPath[0] + "\\" + splitDevInsPath[1] + "\\" + parentKey))
+                        if (!BlacklistedDevices.Contains(splitDevInsPath[0] + "\\" + splitDevInsPath[1] + "\\" + parentKey.ToUpper()))
                         {
                             insInDB = "INSERT INTO " + PolicyConstants.SCConstants.TABLE_NAME
                                 + " VALUES(" + (uniqueId++) + ", '" + DEVICE_TYPE + "', '" + EscapeSql(deviceName)

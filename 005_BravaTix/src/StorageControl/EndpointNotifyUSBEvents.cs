@@ -259,11 +259,10 @@ namespace BravaTix.StorageControl
             Utility.Log.Logger.Common.InfoFormat("USBAlertDeviceInsertedEvent");
 
             // A volume change event carries its own properties (DriveName, EventType), not a
-            // TargetInstance. This has no try/catch, so a null property value throws out of the
-            // WMI event handler.
+            // TargetInstance; some of them, such as its security descriptor, may be null.
             foreach (PropertyData pd in e.NewEvent.Properties.Cast<PropertyData>().ToList())
             {
-                Utility.Log.Logger.Common.InfoFormat("Name : {0} Value : {1}" ,pd.Name.ToString(), pd.Value.ToString());
+                Utility.Log.Logger.Common.InfoFormat("Name : {0} Value : {1}" ,pd.Name.ToString(), pd.Value);
             }
 
             if (isBlockRestrictAll)

@@ -32,14 +32,13 @@ namespace BravaTix.StorageControl
                 lock (gpoEdit)
                 {
                     USBActions UNBlockUSBObject = new USBActions();
-                    // If an exception is thrown before SetResult, the task never completes and the
-                    // caller waiting on Result blocks forever.
                     tcs.SetResult(UNBlockUSBObject.BlockUsbRegEdit(0/* Unused Param for DEVICE_ENABLE */, GPOConstants.DEVICE_ENABLE, action));
                 }
             }
             catch (Exception e)
             {
                 Logger.Endpoint.InfoFormat("Exception while unblock USB : {0}", e);
+                tcs.TrySetResult(false);
             }
         }
 
@@ -60,6 +59,7 @@ namespace BravaTix.StorageControl
             catch (Exception e)
             {
                 Logger.Endpoint.InfoFormat("Exception while unblock USB : {0}", e);
+                tcs.TrySetResult(false);
             }
         }
 

@@ -108,8 +108,8 @@ namespace BravaTix.StorageControl
                         if (DeviceInstancePath.Contains("USB") && DeviceInstancePath.Contains("VID") && DeviceInstancePath.Contains("PID"))
                         {
                             // A path already on the blocked list is not disabled again; it is
-                            // recorded only on its first disable.
-                            if (!PeripheralDevice.PeripheralDevices.Contains(DeviceInstancePath))
+                            // recorded only on its first disable. Enables run below.
+                            if (!PeripheralDevice.PeripheralDevices.Contains(DeviceInstancePath) && !Operation.Equals(SCConstants.DEVICE_ENABLE))
                             {
                                 RemovableStorageProfile.CallRootTerminal(DeviceInstancePath, Operation, deviceType);
                                 if (Operation.Equals(SCConstants.DEVICE_DISABLE))

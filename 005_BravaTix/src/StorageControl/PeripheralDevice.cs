@@ -224,12 +224,9 @@ namespace BravaTix.StorageControl
                     {
 
                         Logger.Endpoint.InfoFormat("Updating DB with PDevice SubKey : {0}", subKeyNames);
-                        if (!PeripheralDevices.Contains(DevInstSplitListForReg[0] + "\\" + DevInstSplitListForReg[1] + "\\" + subKeyNames))
+                        if (!PeripheralDevices.Contains(DevInstSplitListForReg[0] + "\\" + DevInstSplitListForReg[1] + "\\" + subKeyNames.ToUpper()))
                         {
 
-                            // Subkeys are stored in upper case, but the check above compares the
-                            // raw case. A lower-case subkey can therefore be inserted again on a
-                            // later call.
                             query = "INSERT INTO " + SCConstants.TABLE_NAME + " VALUES(" + BaseID++ + ", '" + DEVICE_TYPE + "', '" + deviceName + "', '" + DevInstSplitListForReg[0].Replace("'", "''") + "\\" + DevInstSplitListForReg[1].Replace("'", "''") + "\\" + subKeyNames.ToUpper().Replace("'", "''") + "', NULL);";
 
                             insertQuery.Add(query);
