@@ -18,7 +18,7 @@ namespace JalrenorUI
         #region -------------- Attributes ---------------
         /// <summary>
         /// Keyed by the first character of the drive name only, e.g. "E:\\" is stored as "E".
-        /// Written from WMI event threads and read from copy handling without a lock.
+        /// Written from WMI event threads and read from copy handling, each under a lock on it.
         /// </summary>
         public static Dictionary<string, DriveType> driveTypeMap = new Dictionary<string, DriveType>();
 
@@ -51,7 +51,7 @@ namespace JalrenorUI
                     {
                         // Update DriveTypeMap for Pen drive
                         var     driveHash = driveTypeMap;
-                        driveHash[driveName] = drive.DriveType;
+                        lock (driveTypeMap) driveHash[driveName] = drive.DriveType;
                     }
 
                 }
@@ -72,7 +72,7 @@ namespace JalrenorUI
                     if (driveName.Length >= 1) 
                     {
                         driveName = driveName.Substring(0, 1);
-                        driveTypeMap.Remove(driveName);
+                        lock (driveTypeMap) driveTypeMap.Remove(driveName);
                     }
                 }
             }
@@ -108,23 +108,26 @@ namespace JalrenorUI
         {
             DriveType entryDriveType = DriveType.Unknown;
             driveName = driveName.Substring(0, 1);
-            if (driveTypeMap.ContainsKey(driveName))
+            lock (driveTypeMap)
             {
-                entryDriveType = driveTypeMap[driveName];
-            }
-            else
-            {
-                var drive = new DriveInfo(driveName);
+                if (driveTypeMap.ContainsKey(driveName))
+                {
+                    entryDriveType = driveTypeMap[driveName];
+                }
+                else
+                {
+                    var drive = new DriveInfo(driveName);
  
-                driveTypeMap[driveName] = drive.DriveType;
-                entryDriveType = driveTypeMap[driveName];
-            }
+                    driveTypeMap[driveName] = drive.DriveType;
+                    entryDriveType = driveTypeMap[driveName];
+                }
 
-            // Logs the whole cache on every lookup, so log volume grows with the number of known
-            // drives.
-            foreach (var keyValuePair in driveTypeMap)
-            {
-                Logger.JalrenorUI.InfoFormat("{0} : {1}", keyValuePair.Key, keyValuePair.Value);
+                // Logs the whole cache on every lookup, so log volume grows with the number of
+                // known drives.
+                foreach (var keyValuePair in driveTypeMap)
+                {
+                    Logger.JalrenorUI.InfoFormat("{0} : {1}", keyValuePair.Key, keyValuePair.Value);
+                }
             }
             Logger.JalrenorUI.InfoFormat("{0} : {1}", driveName, entryDriveType);
             return entryDriveType;

@@ -259,7 +259,7 @@ namespace JalrenorUI
                         else
                         {
                             IsNetworkEvent = false;
-                            break;
+                            continue;
                         }
                         // Only reached for network copies; local copies get no SharePath entry.
                         eventMap["SharePath"] = GetUNCPath(fileName);

@@ -146,7 +146,7 @@ namespace JalrenorMaster.Communication
         {
             string response = null;
             // Once a send fails, IsChannelAlive stays false and every later call returns null
-            // without trying, until SetChannel or SetCurChannel sets it back.
+            // without trying, until a retry succeeds or SetChannel or SetCurChannel sets it back.
             if (JalrenorDataStore.IsServerInfoInitialized() && IsChannelAlive)
             {
                 bool toRetry = false;
@@ -160,6 +160,7 @@ namespace JalrenorMaster.Communication
                     {
 
                         response = tempInChannel.SendMessage(msgType, message);
+                        IsChannelAlive = true;
                         toRetry = false;
                     }
                     catch (WebException exception)

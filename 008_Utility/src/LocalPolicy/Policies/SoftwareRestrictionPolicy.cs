@@ -231,6 +231,7 @@ namespace Utility.LocalPolicy.Policies
                 }
                 else {
                     Logger.Common.InfoFormat("GPO : Access Denied");
+                    ret = false;
                 }
                 return ret;
             }
