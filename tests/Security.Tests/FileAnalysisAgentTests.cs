@@ -54,7 +54,7 @@ namespace Security.Tests
                 + string.Join(",", Collector(1, "NetSessionsReport"), Collector(2, "OpenFilesReport"), Collector(3, "DiskUsageReport"),
                     Collector(4, "FileMetadataCollector", ",\"FSEnumerator\":\"" + enumerators + "MFTReader\""),
                     Collector(5, "USNJournalCollector", ",\"FSEnumerator\":\"" + enumerators + "USNJournalReader\""),
-                    Collector(6, "SecurityDescriptorReport", ",\"FSEnumerator\":\"" + enumerators + "FileSecureReader\",\"PERMISSION_CRITERIA\":\"[{\\\"selectedPermission\\\":{\\\"OBJECT_NAME\\\":\\\"Write\\\"},\\\"users\\\":[\\\"S-1-1-0\\\"]}]\""),
+                    Collector(6, "SecurityDescriptorReport", ",\"FSEnumerator\":\"" + enumerators + "FileSecureReader\",\"PERMISSION_CRITERIA\":\"[{\\\"selectedPermission\\\":{\\\"OBJECT_NAME\\\":\\\"FullControl\\\"},\\\"users\\\":[\\\"S-1-1-0\\\"]},{\\\"selectedPermission\\\":{\\\"OBJECT_NAME\\\":\\\"Write\\\"},\\\"users\\\":[\\\"S-1-1-0\\\"]}]\""),
                     Collector(7, "UpdateSpecificINodeCollector", ",\"FSEnumerator\":\"" + enumerators + "SpecificInodeReader\""))
                 + "},\"SchedulesInfo\":{" + string.Join(",", Schedule(13, 3), Schedule(14, 4, true), Schedule(15, 5), Schedule(16, 6)) + "},"
                 + "\"BUSINESS_HOURS_SETTINGS\":{\"selected\":true,\"FromTime\":{\"OBJECT_NAME\":\"0\"},\"ToTime\":{\"OBJECT_NAME\":\"24\"},\"Days\":\"" + businessDays + "\"},"
@@ -262,6 +262,12 @@ namespace Security.Tests
             string status = File.ReadAllText(Path.Combine(agent.Root, "SAStatus", "ScheduleInterimState", "SCH_14"));
             Assert.Contains("\"cs_status\":4", status);
             Assert.Empty(Rows(4, before));
+
+            // Once its run time has passed, the paused scan waits for the hours to end instead of
+            // starting over.
+            File.WriteAllText(Path.Combine(agent.Root, "SAStatus", "SCH_14.txt"), "{\"cs_status\":4,\"ReportGenerationID\":1,\"next_run_time\":0}");
+            RunSchedule(14);
+            Assert.Equal(status, File.ReadAllText(Path.Combine(agent.Root, "SAStatus", "ScheduleInterimState", "SCH_14")));
         }
 
         [Fact]
@@ -274,6 +280,7 @@ namespace Security.Tests
             Assert.Equal("C:\\", (string)row["DriveLetter"]);
             Assert.Equal(250, (long)row["FreeSpace"]);
             Assert.NotNull(row["MediaType"]);
+            Assert.Equal(1, (long)JObject.Parse(File.ReadAllText(Path.Combine(agent.Root, "SAStatus", "SCH_13.txt")))["lss_count"]);
         }
 
         private void UseBusinessHours(bool enabled)
@@ -290,10 +297,10 @@ namespace Security.Tests
                 List<System.IO.Filesystem.Ntfs.NtfsReader.NodeWrapper> nodes = reader.GetNodes(null, 0).ToList();
                 Assert.Equal(4, nodes.Count);
 
-                // Generation 2 paused after the first node, later than the last finished one.
+                // Generation 2 paused; the agent stopped while it was past the first node.
                 Directory.CreateDirectory(Path.Combine(agent.Root, "SAStatus", "ScheduleInterimState"));
                 File.WriteAllText(Path.Combine(agent.Root, "SAStatus", "SCH_14.txt"), "{\"cs_status\":4,\"ReportGenerationID\":1,\"next_run_time\":0}");
-                Hashtable driveStatus = new Hashtable { { "NodeIndex", nodes[0].NodeIndex }, { "cs_status", 4 }, { "ReportGenerationID", 2L } };
+                Hashtable driveStatus = new Hashtable { { "NodeIndex", nodes[0].NodeIndex }, { "cs_status", 1 }, { "ReportGenerationID", 2L } };
                 File.WriteAllText(Path.Combine(agent.Root, "SAStatus", "ScheduleInterimState", "SCH_14"), Utility.JsonAPI.ObjectToJsonString(new Hashtable { { "C:\\", driveStatus } }));
                 UseBusinessHours(false);
                 int before = agent.Server.RequestsTo("tabs/agentData").Count;

@@ -157,9 +157,8 @@ namespace FileAnalysisAgent.Common
                 serverName = (string)RegistryAPI.Read("HKEY_LOCAL_MACHINE\\SOFTWARE\\WelreRel\\FAP", "ServerName");
                 protocol = (string)RegistryAPI.Read("HKEY_LOCAL_MACHINE\\SOFTWARE\\WelreRel\\FAP", "Protocol");
                 port = (string)RegistryAPI.Read("HKEY_LOCAL_MACHINE\\SOFTWARE\\WelreRel\\FAP", "Port");
-                // The version is read from the executable in the current working directory, so a
-                // different working directory makes this throw and skips the whole update.
-                ver = new Version(System.Diagnostics.FileVersionInfo.GetVersionInfo(".\\FileAnalysisAgent.exe").FileVersion);
+                // The version is read from the executable beside this program.
+                ver = new Version(System.Diagnostics.FileVersionInfo.GetVersionInfo(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FileAnalysisAgent.exe")).FileVersion);
                 String agentVersion = ver.Major.ToString() + ver.Minor.ToString() + ver.Build.ToString() + ver.Revision.ToString();
                 serverFQDN = (String)RegistryAPI.Read("HKEY_LOCAL_MACHINE\\SOFTWARE\\WelreRel\\FAP", "ServerFQDN");
                 serverIP = (String)RegistryAPI.Read("HKEY_LOCAL_MACHINE\\SOFTWARE\\WelreRel\\FAP", "ServerIP");

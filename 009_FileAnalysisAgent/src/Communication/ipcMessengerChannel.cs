@@ -98,8 +98,8 @@ namespace FileAnalysisAgent.Communication
                 ReceiverGuid rguid = new ReceiverGuid(receiver);
                 IMessage mess;
                 mess = (IMessage)Activator.CreateInstance(
-                                    System.Type.GetType(messageClassString+messageType.ToString()),
-                                    new Object [] { message});
+                                    typeof(IMessage).Assembly.GetType(messageClassString+messageType.ToString()),
+                                    new Object [] { rguid, message, IpcNotifType.UNDEFINED });
                                     
                 using (BaseDispatcherImpl dispatcher = new BaseDispatcherImpl(rguid))
                 {
@@ -122,6 +122,6 @@ namespace FileAnalysisAgent.Communication
             ipcChannel = new IpcMessengerChannel("FileAnalysisAgent");
         }
 
-        static string messageClassString = "Utility.Ipc.Messages";
+        static string messageClassString = "Utility.Ipc.Messages.";
     }
 }

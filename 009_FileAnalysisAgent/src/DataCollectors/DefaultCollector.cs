@@ -141,9 +141,6 @@ namespace FileAnalysisAgent.DataCollectors
                 this.ReportConf["lss_start_time"] = StartTime;
                 this.ReportConf["end_time"] = EndTime;
                 this.ReportConf["lss_generation_id"] = ReportGenerationID;
-                // The local packetCount is still 0 at this point, so lss_count is always recorded
-                // as 0.
-                this.ReportConf["lss_count"] = packetCount;
             }
             TrialRun = false;
             if (this.packetizerTable.Count > 0)
@@ -176,6 +173,10 @@ namespace FileAnalysisAgent.DataCollectors
                 reportData.ProcessCollectedData();
             }
             this.ReportConf["CsCount"] = packetCount;
+            if (Status == SAConstants.ScheduleStatus.SUCCESS)
+            {
+                this.ReportConf["lss_count"] = packetCount;
+            }
             this.ReportConf["CsEndTime"] = EndTime;
             this.ReportConf["cs_status"] = this.Status;
             this.ReportConf["DumpCount"] = this.dumpCount;

@@ -209,8 +209,8 @@ namespace FileAnalysisAgent.DataCollectors
         {
             bool shouldRun = true;
 
-            // In resume mode, a drive with saved status is rescanned only if it was paused. Drives
-            // with no saved status always run.
+            // In resume mode, a drive with saved status is rescanned only if it was paused or was
+            // still running when the agent stopped. Drives with no saved status always run.
             if (ScanMode.Equals(SAConstants.ScanMode.FULL_SCAN))
                 return true;
 
@@ -224,7 +224,7 @@ namespace FileAnalysisAgent.DataCollectors
                     // getStartIndexFromMap; a missing key throws to the caller.
                     SAConstants.ScheduleStatus driveStatusCode = (SAConstants.ScheduleStatus)Enum.Parse(typeof(SAConstants.ScheduleStatus), driveStatus["cs_status"].ToString());
 
-                    if (!driveStatusCode.Equals(SAConstants.ScheduleStatus.PAUSED))
+                    if (!driveStatusCode.Equals(SAConstants.ScheduleStatus.PAUSED) && !driveStatusCode.Equals(SAConstants.ScheduleStatus.RUNNING))
                     {
                         shouldRun = false;
                     }

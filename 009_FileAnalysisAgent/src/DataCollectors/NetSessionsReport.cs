@@ -139,8 +139,8 @@ namespace FileAnalysisAgent.DataCollectors
             }
             else
             {
-                // A failed enumeration is logged only; the method still reports SUCCESS.
                 Logger.FileAnalysisAgent.ErrorFormat("ERROR: " + num3.ToString());
+                return SAConstants.ScheduleStatus.ERROR;
             }
 
             return SAConstants.ScheduleStatus.SUCCESS;

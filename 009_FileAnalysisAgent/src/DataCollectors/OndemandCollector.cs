@@ -113,6 +113,8 @@ namespace FileAnalysisAgent.DataCollectors
             catch (Exception pe)
             {
                 Logger.FileAnalysisAgent.ErrorFormat("Unable to run od reports for report " + reportId + pe.ToString());
+                // A report whose input cannot be read does not run on partial or earlier settings.
+                return null;
             }
             return base.Run(inputObject);
         }
@@ -186,6 +188,7 @@ namespace FileAnalysisAgent.DataCollectors
 
         public override void PreRun()
         {
+            isRun = true;
             base.PreRun();
         }
     }

@@ -80,6 +80,10 @@ namespace FileAnalysisAgent.DataCollectors
                 // NetApiBufferFree.
                 NetApiBufferFree(bufPtr);
             }
+            else
+            {
+                return SAConstants.ScheduleStatus.ERROR;
+            }
             return SAConstants.ScheduleStatus.SUCCESS;
         }
     }

@@ -51,7 +51,7 @@ namespace FileAnalysisAgent.DataCollectors
                         // Any of the top four generic-rights bits set means the mask is shown
                         // through the folder report's access mask names instead of
                         // FileSystemRights.
-                        if (((int)rule.FileSystemRights & unchecked((int)0xF0000000)) >= (int)0x10000000L)
+                        if (((int)rule.FileSystemRights & unchecked((int)0xF0000000)) != 0)
                         {
                             permissionMap.Add("access", ((FolderPermissionsReport.AccessMask)rule.FileSystemRights).ToString("G"));
                         }

@@ -96,10 +96,9 @@ namespace FileAnalysisAgent.DataCollectors
                                 string serverrightname = (string)(JsonAPI.JsonToHashtable(rule["selectedPermission"].ToString())["OBJECT_NAME"]);
                                 if (!accessRights.Matches(serverrightname))
                                 {
-                                    // The loop stops at the first rule whose permission does not
-                                    // match, so later rules are not checked for this ACE; rule
-                                    // order matters.
-                                    break;
+                                    // A rule whose permission does not match is passed over, and
+                                    // the later rules are checked for this ACE.
+                                    continue;
                                 }
                                 HashSet<string> sids = (HashSet<string>)rule["users"];
                                 if (sids.Contains(sid))

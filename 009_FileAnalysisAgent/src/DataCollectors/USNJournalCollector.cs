@@ -40,8 +40,7 @@ namespace FileAnalysisAgent.DataCollectors
 
         public override void CheckCondition(object fileRecord, Type objectType, Hashtable inputMap, Hashtable outputMap)
         {
-            // staleThreshold is never assigned here, so it stays 0 and no record with a
-            // non-negative access time is marked stale.
+            // Records last read before staleThreshold are stale.
             if (((FileRecord)fileRecord).fileRecordStruct.LastAccessedTime < this.staleThreshold)
                 ((FileRecord)fileRecord).fileRecordStruct.IsStale = true;
             else

@@ -150,8 +150,8 @@ namespace FileAnalysisAgent.DataForwarders
                         string eventToSend = null;
                         Packetizer packetizer = null;
                         // Dumped files are drained before any queued packet. A file is dequeued
-                        // only after a send succeeds, so a failed send retries the same head file
-                        // on the next pass.
+                        // only after a send succeeds; a failed send ends the drain, and the same
+                        // head file is tried again on the next pass.
                         while (!FileNameQueue.IsEmpty)
                         {
                             string filename;
@@ -173,6 +173,10 @@ namespace FileAnalysisAgent.DataForwarders
                                 FileNameQueue.TryDequeue(out filename);
                                 FileAPI.DeleteFile(filename);
                             }
+                            else
+                            {
+                                break;
+                            }
                         }
                         eventToSend = null;
                         if (PacketQueue.Count > 0)
@@ -191,10 +195,8 @@ namespace FileAnalysisAgent.DataForwarders
                         if (eventToSend != null)
                         {
                             Console.WriteLine("-------------->");
-                            // The packet is dumped only if the send failed and the channel is now
-                            // down. A failure while the channel still reports alive drops the
-                            // packet.
-                            if (Messenger.Out.SendMessage(AgentToServerMsgType.ANALYZED_DATA, eventToSend) == null && !Messenger.Out.IsChannelAlive)
+                            // A packet whose send failed is dumped, to be sent again from its file.
+                            if (Messenger.Out.SendMessage(AgentToServerMsgType.ANALYZED_DATA, eventToSend) == null)
                             {
                                 Logger.FileAnalysisAgent.ErrorFormat("EXCEPTION :: Event data can't be sent to FapServer, dumping to file...");
                                 if (packetizer != null)

@@ -158,14 +158,17 @@ namespace FileAnalysisAgent.DataCollectors.CollectionSchedule
                 }
                 // An existing entry is re-initialized in place so the same object, and any state
                 // it holds, stays in the map.
-                if (CollectionSchedules.ContainsKey(scheduleID))
+                lock (mapRWLock)
                 {
-                    CollectionSchedules[scheduleID].updateSchedule(scheduleConfMap);
-                }
-                else
-                {
-                    var scheduleInfo = new ScheduleInfo(scheduleConfMap);
-                    CollectionSchedules[scheduleID] = scheduleInfo;
+                    if (CollectionSchedules.ContainsKey(scheduleID))
+                    {
+                        CollectionSchedules[scheduleID].updateSchedule(scheduleConfMap);
+                    }
+                    else
+                    {
+                        var scheduleInfo = new ScheduleInfo(scheduleConfMap);
+                        CollectionSchedules[scheduleID] = scheduleInfo;
+                    }
                 }
             }
             catch (Exception e)
@@ -279,9 +282,10 @@ namespace FileAnalysisAgent.DataCollectors.CollectionSchedule
 
         public void RunReports()
         {
-            // Copying the map lets updates change CollectionSchedules while this loop runs without
-            // breaking enumeration.
-            var scheduleInfosClone = new Dictionary<long, ScheduleInfo>(CollectionSchedules);
+            // Copying the map under its lock lets updates change CollectionSchedules while this
+            // loop runs without breaking enumeration.
+            Dictionary<long, ScheduleInfo> scheduleInfosClone;
+            lock (mapRWLock) scheduleInfosClone = new Dictionary<long, ScheduleInfo>(CollectionSchedules);
 
             // Throws if the flag is missing or not "true"/"false"; nothing runs in that case.
             var faEnabled = bool.Parse(FapDataStore.Get("IsFAnEnabled").ToString());

@@ -99,35 +99,42 @@ namespace FileAnalysisAgent.DataCollectors.CollectionSchedule
                 {
                     collectionParams.SetScanMode(scanMode);
                     IsRunning = true;
-                    Logger.FileAnalysisAgent.InfoFormat("task started at " + DateTime.Now.ToLongTimeString()
-                        + "  " + ReportSchedulerObject.GetNextRunTime().ToLongTimeString() + "  " + TrialRun.ToString());
+                    try
+                    {
+                        Logger.FileAnalysisAgent.InfoFormat("task started at " + DateTime.Now.ToLongTimeString()
+                            + "  " + ReportSchedulerObject.GetNextRunTime().ToLongTimeString() + "  " + TrialRun.ToString());
 
                     
-                    // Only a first run counts as a trial; every later run clears it.
-                    this.TrialRun = false;
-                    var status = CollectorManager.Instance.RunReport(CollectorId, collectionParams);
-                    if (status != null)
-                    {
-                        if (status.ContainsKey("cs_status"))
+                        // Only a first run counts as a trial; every later run clears it.
+                        this.TrialRun = false;
+                        var status = CollectorManager.Instance.RunReport(CollectorId, collectionParams);
+                        if (status != null)
                         {
-                            var currentStatus = (SAConstants.ScheduleStatus)Enum.Parse(typeof(SAConstants.ScheduleStatus), status["cs_status"].ToString());
-                            // Only a finished run, successful or failed, moves the next run time
-                            // forward; a paused or still-running result keeps it so the scan is
-                            // picked up again.
-                            if (currentStatus.Equals(SAConstants.ScheduleStatus.SUCCESS) || currentStatus.Equals(SAConstants.ScheduleStatus.ERROR))
+                            if (status.ContainsKey("cs_status"))
                             {
-                                ReportSchedulerObject.SetNextRunTime();
-                            }
+                                var currentStatus = (SAConstants.ScheduleStatus)Enum.Parse(typeof(SAConstants.ScheduleStatus), status["cs_status"].ToString());
+                                // Only a finished run, successful or failed, moves the next run time
+                                // forward; a paused or still-running result keeps it so the scan is
+                                // picked up again.
+                                if (currentStatus.Equals(SAConstants.ScheduleStatus.SUCCESS) || currentStatus.Equals(SAConstants.ScheduleStatus.ERROR))
+                                {
+                                    ReportSchedulerObject.SetNextRunTime();
+                                }
 
+                            }
+                            // Saved so a restart can spot a missed scan by comparing this value with
+                            // the clock.
+                            status["next_run_time"] = GetNextRunTime();
+                            FileAPI.OverwriteFile(statusFilePath, JsonAPI.HashtableToJsonString(status));
                         }
-                        // Saved so a restart can spot a missed scan by comparing this value with
-                        // the clock.
-                        status["next_run_time"] = GetNextRunTime();
-                        FileAPI.OverwriteFile(statusFilePath, JsonAPI.HashtableToJsonString(status));
+                        // Short pause before the schedule is marked idle again.
+                        Thread.Sleep(2000);
                     }
-                    // Short pause before the schedule is marked idle again.
-                    Thread.Sleep(2000);
-                    IsRunning = false;
+                    finally
+                    {
+                        // Marked idle even when the run throws, so the schedule runs again.
+                        IsRunning = false;
+                    }
                 }
             }
         }
@@ -186,6 +193,9 @@ namespace FileAnalysisAgent.DataCollectors.CollectionSchedule
             {
                 plannedRun = true;
             }
+
+            // A paused scan keeps its past run time, and is resumed rather than planned again.
+            plannedRun = plannedRun && !shouldResume;
 
             // When pausing is off, business hours never block a run.
             if (pauseDuringBusinessHours)

@@ -68,21 +68,24 @@ namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
 
         public SAConstants.ScheduleStatus LoopThroughFiles(List<string> folderList, CollectionParams inputObj)
         {
+            var status = SAConstants.ScheduleStatus.SUCCESS;
             if (folderList.Count > 0)
             {
                 foreach (var folder in folderList)
                 {
-                    LoopThroughFiles(folder, inputObj);
+                    if (LoopThroughFiles(folder, inputObj) == SAConstants.ScheduleStatus.ERROR)
+                        status = SAConstants.ScheduleStatus.ERROR;
                 }
             }
             else
             {
                 foreach (var drive in DriveInfo.GetDrives())
                 {
-                    LoopThroughFiles(drive.Name, inputObj);
+                    if (LoopThroughFiles(drive.Name, inputObj) == SAConstants.ScheduleStatus.ERROR)
+                        status = SAConstants.ScheduleStatus.ERROR;
                 }
             }
-            return SAConstants.ScheduleStatus.SUCCESS;
+            return status;
         }
 
         public SAConstants.ScheduleStatus LoopThroughFiles(string driveInfo, CollectionParams map)
@@ -93,16 +96,18 @@ namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
                 Logger.FileAnalysisAgent.InfoFormat("Running analysis for drive " + driveInfo);
                 // RetrieveMode.All is used here because security descriptors are read from the
                 // same reader.
-                var ntfsReader = new NtfsReader(driveInfo, RetrieveMode.All);
-                var driveRecordMap = new Hashtable();
-                var typeMap = new Hashtable();
-
-                // Each descriptor is a Hashtable. A failure in any one of them ends the whole
-                // drive with ERROR.
-                foreach (Hashtable secDesMap in ntfsReader.GetSecurityDescriptors())
+                using (var ntfsReader = new NtfsReader(driveInfo, RetrieveMode.All))
                 {
-                    var secDes = new SecurityDescriptor(secDesMap);
-                    ReportObject.CheckCondition(secDes, typeof(SecurityDescriptor), driveRecordMap, typeMap);
+                    var driveRecordMap = new Hashtable();
+                    var typeMap = new Hashtable();
+
+                    // Each descriptor is a Hashtable. A failure in any one of them ends the whole
+                    // drive with ERROR.
+                    foreach (Hashtable secDesMap in ntfsReader.GetSecurityDescriptors())
+                    {
+                        var secDes = new SecurityDescriptor(secDesMap);
+                        ReportObject.CheckCondition(secDes, typeof(SecurityDescriptor), driveRecordMap, typeMap);
+                    }
                 }
             }
             catch (Exception e)

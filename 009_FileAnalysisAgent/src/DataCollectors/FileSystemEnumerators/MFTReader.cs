@@ -132,6 +132,11 @@ namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
                         {
                             // The pause check and the progress report run once every 10000 nodes,
                             // and also on the first node since count starts at 0.
+                            if (stopFlag)
+                            {
+                                status = SAConstants.ScheduleStatus.ERROR;
+                                break;
+                            }
                             if (count%10000 == 0)
                             {
                                 if (ReportObject.CollectionParamsObj.shouldPauseNow())
@@ -192,8 +197,8 @@ namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
             }
             catch (Exception e)
             {
-                // An error here is only logged. The returned status may still be RUNNING.
                 Logger.FileAnalysisAgent.ErrorFormat("error while looping through MFT " + e.ToString());
+                status = SAConstants.ScheduleStatus.ERROR;
             }
             return status;
         }

@@ -259,12 +259,13 @@ namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
                         inputMap["parent"] = parentDirectory.FullName;
                     }
                     // A negative sublevel means no depth limit; otherwise children are entered
-                    // only while the current depth is below it, so 0 lists just the root's own
-                    // files.
-                    if (sublevel < 0 || parentSublevel < sublevel)
+                    // only while the current depth is below it and each folder reached lists its
+                    // own files, so 0 lists just the root's own files.
+                    if (sublevel < 0 || parentSublevel <= sublevel)
                     {
                         // Children are walked first so their statistics are added into
                         // childStatisticsMap before this folder's own record is checked.
+                        if (sublevel < 0 || parentSublevel < sublevel)
                         foreach (DirectoryInfo childDirectory in parentDirectory.EnumerateDirectories())
                         {
                             Hashtable temp = LoopThroughFiles(childDirectory, inputMap, parentSublevel + 1);

@@ -185,9 +185,11 @@ namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
             ref USN_JOURNAL_DATA newJournalState)
         {
             var actions = new SortedSet<ulong>();
-            NtfsUsnJournal ntfsUsnJournal = new NtfsUsnJournal(drive);
             List<UsnEntry> entries = new List<UsnEntry>();
-            ntfsUsnJournal.GetUsnJournalEntries(journalState, reasonMask, out entries, out newJournalState);
+            using (NtfsUsnJournal ntfsUsnJournal = new NtfsUsnJournal(drive))
+            {
+                ntfsUsnJournal.GetUsnJournalEntries(journalState, reasonMask, out entries, out newJournalState);
+            }
 
             foreach (var entry in entries)
             {
@@ -270,10 +272,13 @@ namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
             USN_JOURNAL_DATA usnJournalState = new USN_JOURNAL_DATA();
             using (var journal = ntfsUsnJournal)
             {
-                // The return code is only logged, so the state is saved even when the query
-                // failed.
+                // A failed query leaves the saved state as it was.
                 var returnCode = ntfsUsnJournal.GetUsnJournalState(ref usnJournalState);
                 Logger.FileAnalysisAgent.InfoFormat(driveInfo + "  returnCode  " + returnCode);
+                if (returnCode != NtfsUsnJournal.UsnJournalReturnCode.USN_JOURNAL_SUCCESS)
+                {
+                    return;
+                }
                 lock (journalFileRW)
                 {
                     var driveRecordMap = new Hashtable();

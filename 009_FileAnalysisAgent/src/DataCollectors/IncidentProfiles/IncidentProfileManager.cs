@@ -121,9 +121,11 @@ namespace FileAnalysisAgent.DataCollectors.IncidentProfiles
         }
         public Dictionary<Int64, IncidentProfile> GetProfiles()
         {
-            // The live dictionary is returned without locking, so callers iterating it can race
-            // with updates made under mapRWLock.
-            return profileMap;
+            // A copy taken under mapRWLock, so callers iterating it do not race with updates.
+            lock (mapRWLock)
+            {
+                return new Dictionary<Int64, IncidentProfile>(profileMap);
+            }
         }
 
         public static void ProcessProfileUpdate(String profilesAsJsonStr)
