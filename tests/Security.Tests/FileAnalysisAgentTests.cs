@@ -160,6 +160,15 @@ namespace Security.Tests
             Assert.True(TestHost.WaitFor(() => IncidentProfileManager.Instance.GetProfiles().ContainsKey(33)));
             Assert.True(File.Exists(Path.Combine(agent.Root, "FileAnalysisProfiles", "IncidentProfile_33.conf")));
             Assert.True(File.Exists(Path.Combine(agent.Root, "FileAnalysisProfiles", "IncidentProfile_31.conf")));
+
+            // Its channel sends too.
+            string peer = "FileAnalysisPeer" + Guid.NewGuid().ToString("N");
+            using (TestReceiver receiver = new TestReceiver(peer))
+            {
+                var channel = (FileAnalysisAgent.Communication.IpcMessengerChannel)typeof(FileAnalysisAgent.Communication.IpcMessengerChannel).GetField("ipcChannel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+                Assert.Equal(IPCDispatchResult.Success, channel.SendMessage(peer, "{}", IpcMessageType.ASYNC));
+                Assert.True(TestHost.WaitFor(() => receiver.Messages.Count == 1));
+            }
         }
 
         [Fact]
