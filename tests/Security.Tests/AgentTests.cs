@@ -407,6 +407,28 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void AShareEventTakesTheClientOfTheSessionThatStartedAtItsLogon()
+        {
+            // Bob's network logon 100 s ago; an older session of his is idle for less time.
+            string data = Path.Combine(agent.Root, "sessions.txt");
+            File.WriteAllText(data, "logon\t4242\tbob\t3\t100\nsession\t10.0.0.9\tbob\t1\t5000\t0\nsession\t10.0.0.8\tbob\t1\t100\t50\n");
+            string before = Environment.GetEnvironmentVariable("NETAPI_DATA");
+            Environment.SetEnvironmentVariable("NETAPI_DATA", data);
+            try
+            {
+                Event change = FileEvent(@"C:\Shares\Finance\plan.docx");
+                change.eventMap["LuidHighPart"] = 0;
+                change.eventMap["LuidLowPart"] = 4242;
+                Agent.Reports.AuditReport.EventSourceResolver.Instance.GetSourceIP(change);
+                Assert.Equal("10.0.0.8", change.eventMap["ClientIpList"]);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("NETAPI_DATA", before);
+            }
+        }
+
+        [Fact]
         public void DriverHealthCheckRestartsTheStoppedDriver()
         {
             string state = Path.Combine(agent.Root, "driver", "state");
