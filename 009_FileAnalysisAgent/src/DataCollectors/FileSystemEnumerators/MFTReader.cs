@@ -83,6 +83,8 @@ namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
         public SAConstants.ScheduleStatus LoopThroughFiles(List<string> folderList, CollectionParams inputObj)
         {
             var status = SAConstants.ScheduleStatus.RUNNING;
+            // A stop ends the run it was given in; the next run scans again.
+            stopFlag = false;
             if (folderList.Count > 0)
             {
                 foreach (var folder in folderList)
