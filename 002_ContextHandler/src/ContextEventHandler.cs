@@ -43,11 +43,11 @@ namespace ContextHandler
                 majorVersion = 2;
             }
             string basedDllDirectory = @"\..\lib\Net" + majorVersion + ".0\\";
-            if (args.Name.Substring(0, args.Name.IndexOf(",")).Contains("Interop.DSOFile") || args.Name.Substring(0, args.Name.IndexOf(",")).Contains("DocumentFormat.OpenXml"))
+            if (args.Name.Split(',')[0].Contains("Interop.DSOFile") || args.Name.Split(',')[0].Contains("DocumentFormat.OpenXml"))
             {
                 basedDllDirectory = @"\..\lib\";
             }
-            string assemblyPath = AppDomain.CurrentDomain.BaseDirectory + basedDllDirectory + args.Name.Substring(0, args.Name.IndexOf(",")) + ".dll";
+            string assemblyPath = AppDomain.CurrentDomain.BaseDirectory + basedDllDirectory + args.Name.Split(',')[0] + ".dll";
             Assembly MyDLL = null;
 
             if (File.Exists(assemblyPath) == true)
@@ -81,13 +81,13 @@ namespace ContextHandler
                 {
                     ContextUtil.GetXMLData();
                     // A launch that is not first sends its args to the first instance's channel
-                    // and does no tagging itself, sending again while the first still runs and
-                    // has not opened its channel yet. Mono's named Mutex is per process, so the
-                    // lock that holds across processes decides there too.
+                    // and does no tagging itself, sending again while the first still holds the
+                    // lock and has not opened its channel yet. Mono's named Mutex is per process,
+                    // so the lock that holds across processes decides there too.
                     if (!singleton.WaitOne(TimeSpan.Zero, true) || !Utility.FileAPI.TryHoldMutex("ContextHandler"))
                     {
                         IpcMessengerChannel.Initialize(false);
-                        while (IpcMessengerChannel.IpcChannel.SendMessage("ContextMenuIpcChannel", JsonConvert.SerializeObject(args), IpcNotifType.CONTEXT_CLASSIFY_FILE, IpcMessageType.ASYNC) != IPCDispatchResult.Success && Instances().Length > 1)
+                        while (IpcMessengerChannel.IpcChannel.SendMessage("ContextMenuIpcChannel", JsonConvert.SerializeObject(args), IpcNotifType.CONTEXT_CLASSIFY_FILE, IpcMessageType.ASYNC) != IPCDispatchResult.Success && !Utility.FileAPI.TryHoldMutex("ContextHandler"))
                         {
                             Thread.Sleep(500);
                         }

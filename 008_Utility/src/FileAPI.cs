@@ -200,9 +200,17 @@ namespace Utility
                 heldMutex = new Mutex(false, mutexName);
                 return heldMutex.WaitOne(0);
             }
-            // The descriptor stays open, so the lock lasts until the process ends.
+            // A taken lock's descriptor stays open, so the lock lasts until the process ends.
             int fd = OpenLockFile(mutexName);
-            return fd >= 0 && flock(fd, LOCK_EX | LOCK_NB) == 0;
+            if (fd >= 0 && flock(fd, LOCK_EX | LOCK_NB) == 0)
+            {
+                return true;
+            }
+            if (fd >= 0)
+            {
+                close(fd);
+            }
+            return false;
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Constants;
 using DocumentFormat.OpenXml.Packaging;
@@ -155,10 +156,25 @@ namespace Security.Tests
                     Assert.True(TestHost.WaitFor(() => first.Messages.Count == 2));
                     Assert.All(first.Messages, message => Assert.Equal(IpcNotifType.CONTEXT_CLASSIFY_FILE, message.NotificationID));
                 }
+
+                // Launches while the first shows its result box, its channel closed, end once it
+                // has exited.
+                string[] lateFiles = { NewDocx(root), NewDocx(root) };
+                Process[] late = Array.ConvertAll(lateFiles, file => StartContextHandler(root, "\"" + file + "\" 2 x"));
+                handlers = handlers.Concat(late).ToArray();
+                string dumps = ContextHandler.ContextUtil.DumpPath.Replace('\\', Path.DirectorySeparatorChar);
+                Assert.True(TestHost.WaitFor(() => lateFiles.All(file => Directory.Exists(dumps) && Directory.GetFiles(dumps).Any(dump => File.ReadAllText(dump).Contains(Path.GetFileName(file))))));
+                Assert.DoesNotContain(late, launch => launch.HasExited);
+                close(fd);
+                fd = -1;
+                Assert.True(TestHost.WaitFor(() => late.All(launch => launch.HasExited)));
             }
             finally
             {
-                close(fd);
+                if (fd >= 0)
+                {
+                    close(fd);
+                }
                 StopContextHandler(xvfb, handlers);
             }
         }
@@ -174,11 +190,19 @@ namespace Security.Tests
                 System.Threading.Tasks.Parallel.For(0, 40, i => ContextHandler.Log.LogHelper.Log(ContextHandler.Log.LogTarget.Log, "line " + i));
                 Assert.Equal(40, File.ReadAllLines(day + "1.txt").Length);
                 Assert.Equal(10485761, new FileInfo(day + "0.txt").Length);
+
+                // A later launch starts at the day's first file again and passes every full one.
+                File.WriteAllBytes(day + "1.txt", new byte[10485761]);
+                ContextHandler.Log.LogBase.logInd = 0;
+                ContextHandler.Log.LogHelper.Log(ContextHandler.Log.LogTarget.Log, "next launch");
+                Assert.Single(File.ReadAllLines(day + "2.txt"));
+                Assert.Equal(10485761, new FileInfo(day + "1.txt").Length);
             }
             finally
             {
                 File.Delete(day + "0.txt");
                 File.Delete(day + "1.txt");
+                File.Delete(day + "2.txt");
             }
         }
 

@@ -24,10 +24,10 @@ namespace ContextHandler.Log
             }
             lock (LoglockObj)
             {
-                // One log file per day. The index goes up once the current file passes 10 MB
-                // (10485760 bytes).
+                // One log file per day. The index goes up past every file of the day that passes
+                // 10 MB (10485760 bytes).
                 string filePath = ContextUtil.LogPath + "\\ContextHandlerLog_" + DateTime.Now.ToString("dd_MM_yyyy") + ".";
-                if (File.Exists(filePath + logInd + ".txt") && new FileInfo(filePath + logInd + ".txt").Length > 10485760)
+                while (File.Exists(filePath + logInd + ".txt") && new FileInfo(filePath + logInd + ".txt").Length > 10485760)
                 {
                     logInd++;
                 }
