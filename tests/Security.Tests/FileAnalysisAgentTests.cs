@@ -181,6 +181,13 @@ namespace Security.Tests
             Assert.Equal("alice", (string)Rows(1, before)[0]["UserName"]);
             Assert.Equal("10.0.0.7", (string)Rows(1, before)[0]["ClientHostList"]);
             Assert.Equal("C:\\Finance\\plan.docx", (string)Rows(2, before)[0]["FileFolderName"]);
+
+            // A folder report stopped once walks its folders again on its next run.
+            DefaultCollector folders = new EmptyFoldersReport(new Hashtable { { "COLLECTOR_ID", 8L }, { "IS_ENABLED", true }, { "FSEnumerator", "FileAnalysisAgent.DataCollectors.FileSystemEnumerators.DirectoryEnumerator" } });
+            Hashtable input = new Hashtable { { "COLLECTION_UNIQUE_ID", 605L }, { "REPORT_INPUT", new JObject(new JProperty("FOLDERS", new JArray(Path.Combine(agent.Volume, "Empty")))) } };
+            Assert.Equal(FileAnalysisAgent.Constants.SAConstants.ScheduleStatus.SUCCESS, folders.Run(new CollectionParams(input))["cs_status"]);
+            folders.Stop();
+            Assert.Equal(FileAnalysisAgent.Constants.SAConstants.ScheduleStatus.SUCCESS, folders.Run(new CollectionParams(input))["cs_status"]);
         }
 
         [Fact]
@@ -347,6 +354,19 @@ namespace Security.Tests
             Assert.Equal(rows.Count, rows.Select(row => (string)row["SECURITY_UNIQUE_KEY"]).Distinct().Count());
             Assert.Single(rows, row => (bool)row["IS_EXCESSIVE"]);
             Assert.EndsWith(":666", (string)rows.Single(row => (bool)row["IS_EXCESSIVE"])["SECURITY_UNIQUE_KEY"]);
+            Assert.Contains("\"cs_status\":3", File.ReadAllText(Path.Combine(agent.Root, "SAStatus", "SCH_16.txt")));
+
+            // A configured drive that cannot be read fails the run.
+            CollectorManager.Instance.ConfiguredDrives["D"] = "D:\\";
+            try
+            {
+                RunSchedule(16);
+                Assert.Contains("\"cs_status\":2", File.ReadAllText(Path.Combine(agent.Root, "SAStatus", "SCH_16.txt")));
+            }
+            finally
+            {
+                CollectorManager.Instance.ConfiguredDrives.Remove("D");
+            }
         }
 
         [Fact]

@@ -56,13 +56,13 @@ namespace FileAnalysisAgent.DataCollectors
         public override SAConstants.ScheduleStatus GenerateReport(CollectionParams InputObject)
         {
             List<string> driveLetter = CollectorManager.Instance.ConfiguredDrives.Values.ToList();
-            FSEnumerator.LoopThroughFiles(driveLetter, InputObject);
+            var status = FSEnumerator.LoopThroughFiles(driveLetter, InputObject);
             Logger.FileAnalysisAgent.InfoFormat(("Security cache hit count: " + cacheHitCount));
             // The hit count and the seen-key set are reset after each run, so deduplication lasts
             // only for one run.
             cacheHitCount = 0L;
             securityKeyHashSet = new HashSet<string>();
-            return SAConstants.ScheduleStatus.SUCCESS;
+            return status;
         }
 
         public override void CheckCondition(Object fileRecord, Type objectType, Hashtable inputMap, Hashtable outputMap)

@@ -30,12 +30,13 @@ namespace FileAnalysisAgent.DataCollectors
         public override SAConstants.ScheduleStatus GenerateReport(CollectionParams InputObject)
         {
             // A trial run returns SUCCESS without walking any drive.
+            var status = SAConstants.ScheduleStatus.SUCCESS;
             if (!TrialRun)
             {
                 List<string> driveUUID = CollectorManager.Instance.ConfiguredDrives.Values.ToList();
-                FSEnumerator.LoopThroughFiles(driveUUID, InputObject);
+                status = FSEnumerator.LoopThroughFiles(driveUUID, InputObject);
             }
-            return SAConstants.ScheduleStatus.SUCCESS;
+            return status;
         }
 
         public override void CheckCondition(object fileRecord, Type objectType, Hashtable inputMap, Hashtable outputMap)

@@ -114,7 +114,7 @@ namespace FileAnalysisAgent.DataCollectors
             {
                 // driveLetter is left over from an earlier run when the current input does not
                 // supply one.
-                FSEnumerator.LoopThroughFiles(this.driveLetter, inputObject);
+                status = FSEnumerator.LoopThroughFiles(this.driveLetter, inputObject);
             }
             catch (ThreadInterruptedException )
             {

@@ -182,6 +182,8 @@ namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
 
         public SAConstants.ScheduleStatus LoopThroughFiles(List<string> folderList, CollectionParams inputObj)
         {
+            // A stop ends the run it was given in; the next run walks again.
+            stopFlag = false;
             foreach (string folderpath in folderList)
             {
                 

@@ -94,11 +94,13 @@ namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
 
         public SAConstants.ScheduleStatus LoopThroughFiles(List<string> folderList, CollectionParams inputObj)
         {
+            var status = SAConstants.ScheduleStatus.SUCCESS;
             if (folderList.Count > 0)
             {
                 foreach (var folder in folderList)
                 {
-                    LoopThroughFiles(folder, inputObj);
+                    if (LoopThroughFiles(folder, inputObj) == SAConstants.ScheduleStatus.ERROR)
+                        status = SAConstants.ScheduleStatus.ERROR;
                     // Runs after each folder or drive, so collected data is processed drive by
                     // drive rather than once at the end.
                     ReportObject.ProcessCollectedData();
@@ -108,11 +110,12 @@ namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
             {
                 foreach (var drive in DriveInfo.GetDrives())
                 {
-                    LoopThroughFiles(drive.Name, inputObj);
+                    if (LoopThroughFiles(drive.Name, inputObj) == SAConstants.ScheduleStatus.ERROR)
+                        status = SAConstants.ScheduleStatus.ERROR;
                     ReportObject.ProcessCollectedData();
                 }
             }
-            return SAConstants.ScheduleStatus.SUCCESS;
+            return status;
         }
 
         /// <summary>
@@ -144,17 +147,19 @@ namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
                         recordNoList.Add((uint)usn);
                         Logger.FileAnalysisAgent.InfoFormat(usn.ToString());
                     }
-                    foreach (var node in ntfsReader.GetNodes(recordNoList.ToList())) {
-                        // Records with no name are logged and skipped, not checked.
-                        if (node.Name == null) {
-                            Logger.FileAnalysisAgent.InfoFormat("name is null " + node.FileReferenceNumber);
-                            continue;
-                        }
-                        try {
-                            ReportObject.CheckCondition(new FileRecord(node), typeof(FileRecord), driveRecordMap, typeMap);
-                        } catch (Exception e) {
-                            Logger.FileAnalysisAgent.InfoFormat("Failed to create FileRecord object from NodeWrapper - " + e.ToString());
-                            Logger.FileAnalysisAgent.InfoFormat("NodeWrapper object is - " + node.ToString());
+                    using (ntfsReader) {
+                        foreach (var node in ntfsReader.GetNodes(recordNoList.ToList())) {
+                            // Records with no name are logged and skipped, not checked.
+                            if (node.Name == null) {
+                                Logger.FileAnalysisAgent.InfoFormat("name is null " + node.FileReferenceNumber);
+                                continue;
+                            }
+                            try {
+                                ReportObject.CheckCondition(new FileRecord(node), typeof(FileRecord), driveRecordMap, typeMap);
+                            } catch (Exception e) {
+                                Logger.FileAnalysisAgent.InfoFormat("Failed to create FileRecord object from NodeWrapper - " + e.ToString());
+                                Logger.FileAnalysisAgent.InfoFormat("NodeWrapper object is - " + node.ToString());
+                            }
                         }
                     }
                     // Saved only after every node has been checked. If an exception is thrown
@@ -188,7 +193,12 @@ namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
             List<UsnEntry> entries = new List<UsnEntry>();
             using (NtfsUsnJournal ntfsUsnJournal = new NtfsUsnJournal(drive))
             {
-                ntfsUsnJournal.GetUsnJournalEntries(journalState, reasonMask, out entries, out newJournalState);
+                // A failed query ends the drive with ERROR and leaves the saved state as it was.
+                var returnCode = ntfsUsnJournal.GetUsnJournalEntries(journalState, reasonMask, out entries, out newJournalState);
+                if (returnCode != NtfsUsnJournal.UsnJournalReturnCode.USN_JOURNAL_SUCCESS)
+                {
+                    throw new IOException("Journal query for " + drive + " failed : " + returnCode);
+                }
             }
 
             foreach (var entry in entries)
