@@ -82,7 +82,7 @@ namespace BravaTix
             }
 
             // This handler is called only when the common language runtime tries to bind to the assembly and fails.
-            String assemblyPath = baseDir + netFrameCurVer + args.Name.Substring(0, args.Name.IndexOf(",")) + ".dll";
+            String assemblyPath = baseDir + netFrameCurVer + args.Name.Split(',')[0] + ".dll";
 
             // Now, we take decision how to relove this assemblt. 
             System.Reflection.Assembly MyAssembly = null;

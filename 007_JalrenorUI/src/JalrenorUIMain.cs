@@ -92,7 +92,7 @@ namespace JalrenorUI
 
             // Assembly full names look like "Name, Version=..., Culture=..."; only the simple name
             // before the first comma is used as the file name.
-            string appAssemblyname = args.Name.Substring(0, args.Name.IndexOf(","));
+            string appAssemblyname = args.Name.Split(',')[0];
             string appAssemblyFullpath = AppDomain.CurrentDomain.BaseDirectory + directoryForDll + appAssemblyname + ".dll";
 
             Assembly answer = null;

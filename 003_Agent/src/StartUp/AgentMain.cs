@@ -38,7 +38,7 @@ namespace Agent.StartUp
         /// Loads assemblies the runtime could not find from ..\lib\Net4.0\, or ..\lib\Net2.0\ on
         /// CLR 2, relative to the current directory. Interop.DSOFile, DocumentFormat.OpenXml and
         /// FileClassifier come from ..\lib\ directly. For example, "Foo, Version=..." becomes
-        /// "..\lib\Net4.0\Foo.dll". A name without a comma makes Substring throw. A missing file
+        /// "..\lib\Net4.0\Foo.dll", and a name without a comma is taken whole. A missing file
         /// returns null, so the load fails normally.
         /// </summary>
         static Assembly AssemblyResolveHandler(object sender, ResolveEventArgs args)
@@ -50,11 +50,11 @@ namespace Agent.StartUp
                 netVersionCode = 2;
 
             String dllSubDir = "..\\lib\\Net" + netVersionCode + ".0\\";
-            if (args.Name.Substring(0, args.Name.IndexOf(",")).Contains("Interop.DSOFile") || args.Name.Substring(0, args.Name.IndexOf(",")).Contains("DocumentFormat.OpenXml") || args.Name.Substring(0, args.Name.IndexOf(",")).Contains("FileClassifier"))
+            if (args.Name.Split(',')[0].Contains("Interop.DSOFile") || args.Name.Split(',')[0].Contains("DocumentFormat.OpenXml") || args.Name.Split(',')[0].Contains("FileClassifier"))
             {
                 dllSubDir = "..\\lib\\";
             }
-            String dllPath = dllSubDir + args.Name.Substring(0, args.Name.IndexOf(",")) + ".dll";
+            String dllPath = dllSubDir + args.Name.Split(',')[0] + ".dll";
 
             Assembly result = null;
 

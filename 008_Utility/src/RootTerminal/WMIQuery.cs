@@ -223,11 +223,11 @@ namespace Utility.RootTerminal
 
             string subfolder = "\\..\\lib\\Net" + framework_version + ".0\\";
 
-            // Takes the simple name before the first comma of the full assembly name; a name with
-            // no comma makes Substring throw.
-            if ((args.Name.Substring(0, args.Name.IndexOf(",")).Contains("Interop.DSOFile")) ||
-                (args.Name.Substring(0, args.Name.IndexOf(",")).Contains("DocumentFormat.OpenXml")) ||
-                (args.Name.Substring(0, args.Name.IndexOf(",")).Contains("PrinterMonitor")))
+            // Takes the simple name before the first comma of the full assembly name, or the whole
+            // name when it has no comma.
+            if ((args.Name.Split(',')[0].Contains("Interop.DSOFile")) ||
+                (args.Name.Split(',')[0].Contains("DocumentFormat.OpenXml")) ||
+                (args.Name.Split(',')[0].Contains("PrinterMonitor")))
             {
                 subfolder = "\\..\\lib\\";
             }
@@ -238,7 +238,7 @@ namespace Utility.RootTerminal
                 path = path.Substring(0, path.Length - 1);
             }
 
-            return Assembly.LoadFrom(path + subfolder + args.Name.Substring(0, args.Name.IndexOf(",")) + ".dll");
+            return Assembly.LoadFrom(path + subfolder + args.Name.Split(',')[0] + ".dll");
         }
 
         

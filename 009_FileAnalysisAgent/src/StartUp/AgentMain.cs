@@ -49,7 +49,7 @@ namespace FileAnalysisAgent.StartUp
             }
 
             //load explicitly the assembly dll based on version
-            string exeLoc = @"..\lib\Net" + NetVersion + ".0\\" + args.Name.Substring(0, args.Name.IndexOf(",")) + ".dll";
+            string exeLoc = @"..\lib\Net" + NetVersion + ".0\\" + args.Name.Split(',')[0] + ".dll";
 
             Console.WriteLine("\nLoading {0} DLL", (object)args.Name);
             Assembly assembly = Assembly.LoadFrom(exeLoc);
