@@ -198,7 +198,15 @@ namespace Utility
             if (Environment.OSVersion.Platform != PlatformID.Unix)
             {
                 heldMutex = new Mutex(false, mutexName);
-                return heldMutex.WaitOne(0);
+                try
+                {
+                    return heldMutex.WaitOne(0);
+                }
+                catch (AbandonedMutexException)
+                {
+                    // The holder ended without releasing it, and this wait took it.
+                    return true;
+                }
             }
             // A taken lock's descriptor stays open, so the lock lasts until the process ends.
             int fd = OpenLockFile(mutexName);
