@@ -32,10 +32,6 @@ namespace Constants
         public const string WER_DUMP_FOLDER = @"DumpFolder";
         public const string WER_DUMP_TYPE = @"DumpType";
         public const string KEY_FAP_OBJECT_GUID = @"ObjectGuid";
-        /// <summary>
-        /// The misspelt constant name is referenced as is; only the string value IsEptAutoInstall
-        /// is read from the registry.
-        /// </summary>
-        public const string KEY_FAP_IS_AUTO_INSATLL = @"IsEptAutoInstall";
+        public const string KEY_FAP_IS_AUTO_INSTALL = @"IsEptAutoInstall";
     }
 }

@@ -163,7 +163,7 @@ namespace JalrenorMaster.Communication
                     dataMap[RegText.KEY_FAP_SERVER_IP] = Read(RegText.KEY_FAP_SERVER_IP);
                     dataMap[RegText.KEY_FAP_UID] = Read(RegText.KEY_FAP_UID);
                     dataMap[RegText.KEY_FAP_OBJECT_GUID] = Read(RegText.KEY_FAP_OBJECT_GUID);
-                    dataMap[RegText.KEY_FAP_IS_AUTO_INSATLL] = Read(RegText.KEY_FAP_IS_AUTO_INSATLL);
+                    dataMap[RegText.KEY_FAP_IS_AUTO_INSTALL] = Read(RegText.KEY_FAP_IS_AUTO_INSTALL);
                     if (Read(RegText.KEY_FAP_INTERNET_FQDN) != null)
                     {
                         dataMap[RegText.KEY_FAP_INTERNET_FQDN] = Read(RegText.KEY_FAP_INTERNET_FQDN);
