@@ -128,9 +128,9 @@ namespace ContextHandler
                                 properties.Add(new JProperty("Response", jObj.GetValue("Response")));
                                 properties.Add(new JProperty("ActionId", jObj.GetValue("ActionId")));
                                 properties.Add(new JProperty("NewFileName", fName));
-                                properties.Add(new JProperty("CreationTime", TimeUtil.ToUnixTime(FInfo.CreationTime.ToFileTimeUtc()))); // Save the Unixdatatime Format no need to save the 
-                                properties.Add(new JProperty("LastAccessTime", TimeUtil.ToUnixTime(FInfo.LastAccessTime.ToFileTimeUtc()))); // Save the Unixdatatime Format no need to save the 
-                                properties.Add(new JProperty("LastWriteTime", TimeUtil.ToUnixTime(FInfo.LastWriteTime.ToFileTimeUtc())));// Save the Unixdatatime Format no need to save the 
+                                properties.Add(new JProperty("CreationTime", TimeUtil.ToUnixTime(FInfo.CreationTime.ToFileTimeUtc())));
+                                properties.Add(new JProperty("LastAccessTime", TimeUtil.ToUnixTime(FInfo.LastAccessTime.ToFileTimeUtc())));
+                                properties.Add(new JProperty("LastWriteTime", TimeUtil.ToUnixTime(FInfo.LastWriteTime.ToFileTimeUtc())));
                                 properties.Add(new JProperty("FileSize", FInfo.Length));
                                 properties.Add(new JProperty("LocalPath", fName));
                                 properties.Add(new JProperty("FileFolderName", fName.Substring(fName.LastIndexOf("\\") + 1)));
@@ -159,8 +159,7 @@ namespace ContextHandler
                             }
                             fileObj = ContextUtil.fileDequeue();
                         }
-                        string action = "";
-                        action = successCount + " files successfully tagged";
+                        string action = successCount + " files successfully tagged";
                         if (failCount > 0)
                         {
                             action = action + ", " + failCount + " files failed to tag";

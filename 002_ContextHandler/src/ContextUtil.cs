@@ -143,19 +143,19 @@ namespace ContextHandler
         /// </summary>
         public static AddinConstants.FileType GetFileType(string fileName)
         {
-            string escension = (Path.GetExtension(fileName)).ToLower();
+            string extension = Path.GetExtension(fileName).ToLower();
 
             AddinConstants.FileType fileType;
 
-            if (escension.Equals(".docx"))
+            if (extension.Equals(".docx"))
             {
                 fileType = AddinConstants.FileType.DOCX;
             }
-            else if (escension.Equals(".xlsx"))
+            else if (extension.Equals(".xlsx"))
             {
                 fileType = AddinConstants.FileType.XLSX;
             }
-            else if (escension.Equals(".pptx"))
+            else if (extension.Equals(".pptx"))
             {
                 fileType = AddinConstants.FileType.PPTX;
             }

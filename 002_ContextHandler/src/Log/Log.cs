@@ -60,7 +60,6 @@ namespace ContextHandler.Log
                 filePath = filePath + logInd + ".txt";
                 using (System.IO.StreamWriter file = new System.IO.StreamWriter(filePath, true))
                 {
-                    var CurrTime = DateTime.Now;
                     file.WriteLine(message);
                     file.Close();
                 }
