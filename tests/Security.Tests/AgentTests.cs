@@ -456,7 +456,7 @@ namespace Security.Tests
         public void ClusterEventsMoveTheDriverWithTheClusterShares()
         {
             Directory.CreateDirectory(Path.Combine(agent.Root, "cluster", "spool"));
-            ClusterEventSubcsribe.StartClusterEventListener();
+            ClusterEventSubscribe.StartClusterEventListener();
             Assert.Equal("running\n\\Device\\HarddiskVolume5\n", ClusterEvent(@"E:\Shares\Finance", @"\Device\HarddiskVolume5"));
             Assert.Equal("running\n\\Device\\HarddiskVolume3\n", ClusterEvent(@"C:\Shares\Finance", @"\Device\HarddiskVolume3"));
         }

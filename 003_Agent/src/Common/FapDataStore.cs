@@ -341,7 +341,7 @@ namespace Agent.Common
         private static void SetFapServerProtocolIn(string protocol)
         {
             FapDataStore.dataMap["Protocol"] = Constants.MessengerChannelType.Http;
-            if (protocol != null && !protocol.ToString().Equals(""))
+            if (protocol != null && !protocol.Equals(""))
             {
                 if (protocol.Equals("http", StringComparison.OrdinalIgnoreCase))
                 {
@@ -364,7 +364,7 @@ namespace Agent.Common
         private static void SetFapServerPort(string port)
         {
             FapDataStore.dataMap["Port"] = "8800";
-            if (port != null && !port.ToString().Equals(""))
+            if (port != null && !port.Equals(""))
             {
                 FapDataStore.dataMap["Port"] = port;
             }

@@ -114,8 +114,8 @@ namespace Agent.Communication
 
                         if (FolderManager.isServerEnabled)
                         {
-                            bool var = ReportProfileManager.Audit.IsInitialized;
-                            var = ReportProfileManager.FileAuditIncident.IsInitialized;
+                            bool initialized = ReportProfileManager.Audit.IsInitialized;
+                            initialized = ReportProfileManager.FileAuditIncident.IsInitialized;
                             ReportProfileManager.updateProfilesFromEndpoint();
                         }
                         UIManager.updateNotifyUserConfigurationFromClipboard(-1);
@@ -173,7 +173,7 @@ namespace Agent.Communication
                 {
                     using (BaseDispatcherImpl dispatcher = new BaseDispatcherImpl(receiverId))
                     {
-                        IMessage msg = (IMessage)Activator.CreateInstance(dispatchType, receiverId, message.ToString(), notifyType);
+                        IMessage msg = (IMessage)Activator.CreateInstance(dispatchType, receiverId, message, notifyType);
                         result = dispatcher.Dispatch(msg);
                     }
                 }

@@ -172,11 +172,11 @@ namespace Agent.Communication
                 }
                 while (goForNext);
 
-                // Starts the periodic alive check, task 103 every 1, once, whenever the link is
-                // down or running on a fallback protocol.
-                if(Scheduler.ScheduleManager.Instance.GetScheduleTaskState(103) == Scheduler.ScheduleTaskState.NotCreated && (!isChannelAlive || curChannelType != prefChannelType))
+                // Starts the periodic alive check, every minute, once, whenever the link is down or
+                // running on a fallback protocol.
+                if(Scheduler.ScheduleManager.Instance.GetScheduleTaskState(Constants.SchedulerTaskId.FAP_SERVER_ALIVE_CHECK) == Scheduler.ScheduleTaskState.NotCreated && (!isChannelAlive || curChannelType != prefChannelType))
                 {
-                    Scheduler.ScheduleManager.Instance.CreateAndEnableScheduleTask(103, "OutChannelAliveCheck", 1, new Schedule.FsAliveCheckTaskCb());// Periodic task isServerAlive
+                    Scheduler.ScheduleManager.Instance.CreateAndEnableScheduleTask(Constants.SchedulerTaskId.FAP_SERVER_ALIVE_CHECK, "OutChannelAliveCheck", 1, new Schedule.FsAliveCheckTaskCb());// Periodic task isServerAlive
                 }
             }
             else

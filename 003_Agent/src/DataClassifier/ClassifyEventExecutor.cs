@@ -18,7 +18,7 @@ namespace Agent.DataClassifier
         {
             try
             {
-                for (int i = 0; i < 5; i++)
+                for (int i = 0; i < ClassifyEventProcessor.maxParallelTasks; i++)
                 {
                     Thread thread = new Thread(new ThreadStart(ClassifyFile));                    
                     thread.Start();

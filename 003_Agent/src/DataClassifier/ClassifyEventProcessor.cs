@@ -28,7 +28,7 @@ namespace Agent.DataClassifier
         
         private static readonly object syncFilesToBeSent = new object();
         
-        private const int maxParallelTasks = 5;
+        internal const int maxParallelTasks = 5;
 
         private static long classificationFileCounter = 0;
 
@@ -93,9 +93,7 @@ namespace Agent.DataClassifier
             string dllName = string.Empty;
             string type = string.Empty;
             JObject resultJson = null;
-            FileType fileType = FileType.NonOpenXml_BinaryFormat;
-
-            fileType = GetFileType(fileName);            
+            FileType fileType = GetFileType(fileName);
 
             string epmRoot = AppDomain.CurrentDomain.BaseDirectory;
             // The trailing separator is removed so the next LastIndexOf finds the parent directory

@@ -42,7 +42,7 @@ namespace Agent.Native
         /// driver can be started from inside the Audit manager's constructor; so the listener is
         /// made on the driver's own thread, which waits for that manager instead of making another.
         /// </summary>
-        public static void StartNativeEventListner()
+        public static void StartNativeEventListener()
         {
             new System.Threading.Thread(() =>
             {

@@ -44,7 +44,7 @@ namespace Agent.ProcessMonitor
                 return true;
             }
 
-            if ((evt).eventMap.ContainsKey("Invalid"))
+            if (evt.eventMap.ContainsKey("Invalid"))
             {
                 return false;
             }
@@ -130,7 +130,7 @@ namespace Agent.ProcessMonitor
 
                     foreach (Event tmp in userNameEvtList)
                     {
-                        if (tmp.ActionId() == 1)
+                        if (tmp.ActionId() == (long)Constants.AuditingActions.FILE_CREATE)
                         {
                             flag = false;
                             break;
@@ -213,37 +213,37 @@ namespace Agent.ProcessMonitor
                 List<Event> processedEvents = new List<Event>();
                 if (correlatedEvent.Count > 0)
                 {
-                    long threashold = DateTime.Now.AddSeconds(-1).ToFileTime();
-                    Logger.Event.InfoFormat("threshold : " + threashold + "  count : " + correlatedEvent.Count);
+                    long threshold = DateTime.Now.AddSeconds(-1).ToFileTime();
+                    Logger.Event.InfoFormat("threshold : " + threshold + "  count : " + correlatedEvent.Count);
                     lock (synclock)
                     {
                         List<string> oldFiles = new List<string>();
-                        foreach (KeyValuePair<string, Dictionary<string, List<Event>>> userTofileMap in correlatedEvent)
+                        foreach (KeyValuePair<string, Dictionary<string, List<Event>>> fileToUserMap in correlatedEvent)
                         {
                             List<string> userList = new List<string>();
-                            foreach (KeyValuePair<string, List<Event>> fileToUserMap in userTofileMap.Value)
+                            foreach (KeyValuePair<string, List<Event>> userToEventMap in fileToUserMap.Value)
                             {
-                                foreach (Event evt in fileToUserMap.Value.ToArray())
+                                foreach (Event evt in userToEventMap.Value.ToArray())
                                 {
                                     Logger.Event.InfoFormat("OriginatingTime : " + (long)evt.eventMap["OriginatingTime"]);
-                                    if ((long)(evt.eventMap["OriginatingTime"]) < threashold)
+                                    if ((long)(evt.eventMap["OriginatingTime"]) < threshold)
                                     {
                                         processedEvents.Add(evt);
-                                        fileToUserMap.Value.Remove(evt);
+                                        userToEventMap.Value.Remove(evt);
                                     }
                                 }
-                                if (fileToUserMap.Value.Count == 0)
+                                if (userToEventMap.Value.Count == 0)
                                 {
-                                    userList.Add(fileToUserMap.Key);
+                                    userList.Add(userToEventMap.Key);
                                 }
                             }
                             foreach (string userSid in userList)
                             {
-                                userTofileMap.Value.Remove(userSid);
+                                fileToUserMap.Value.Remove(userSid);
                             }
-                            if (userTofileMap.Value.Count == 0)
+                            if (fileToUserMap.Value.Count == 0)
                             {
-                                oldFiles.Add(userTofileMap.Key);
+                                oldFiles.Add(fileToUserMap.Key);
                             }
                         }
                         foreach (string oldFile in oldFiles)

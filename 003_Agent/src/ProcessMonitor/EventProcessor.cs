@@ -460,8 +460,7 @@ namespace Agent.ProcessMonitor
                     {
                         try
                         {
-                            Utility.ProcessMonitor.Event currentEvent = null;
-                            currentEvent = eventQueue.Dequeue();
+                            Utility.ProcessMonitor.Event currentEvent = eventQueue.Dequeue();
                             if (currentEvent != null)
                             {
                                 Logger.Event.InfoFormat("#>> PROCESSING Event : {0}", Utility.JsonAPI.HashtableToJsonString(currentEvent.eventMap));
@@ -585,15 +584,15 @@ namespace Agent.ProcessMonitor
 
                         // A cluster event is matched only against profiles of the same server,
                         // compared through CapServerID.
-                        if ((bool)matchEvt.eventMap[(Object)"IsClusterEvent"])
+                        if ((bool)matchEvt.eventMap["IsClusterEvent"])
                         {
-                            Int64 capServerID = (Int64)matchEvt.eventMap[(Object)"CapServerID"];
+                            Int64 capServerID = (Int64)matchEvt.eventMap["CapServerID"];
                             Logger.Event.InfoFormat("CapserverID {0} ID : Matched with : {1}", capServerID, profile.getServerID());
                             if (!capServerID.Equals(profile.getServerID()))
                                 continue;
                         }
 
-                        Logger.Event.InfoFormat("MATCHING event with {0} ID : {1}, Event Action : {2}", profileType.ToString(), profile.ID, (Int64)matchEvt.eventMap[(Object)"ActionID"]);
+                        Logger.Event.InfoFormat("MATCHING event with {0} ID : {1}, Event Action : {2}", profileType.ToString(), profile.ID, (Int64)matchEvt.eventMap["ActionID"]);
                         if (profile.Validate(matchEvt))
                         {
                             String strOldFileName = matchEvt.eventMap["OldFileName"].ToString();
@@ -667,7 +666,7 @@ namespace Agent.ProcessMonitor
                             {
                                 AddEventToAuditDataList(matchEvt, profile.getServerID());
                             }                                                        
-                            Logger.Event.InfoFormat("@@ Event MATCHED with {0} ID : {1}, Event Action : {2}", profileType.ToString(), profile.ID, (Int64)matchEvt.eventMap[(Object)"ActionID"]);
+                            Logger.Event.InfoFormat("@@ Event MATCHED with {0} ID : {1}, Event Action : {2}", profileType.ToString(), profile.ID, (Int64)matchEvt.eventMap["ActionID"]);
                         }
                     }                                        
                     catch (Exception e)

@@ -28,7 +28,7 @@ namespace Agent.ProcessMonitor
         /// </summary>
         public static bool PreProcessEvent(Event evt)
         {
-            ChechForDirectoryOrFile(evt);
+            CheckForDirectoryOrFile(evt);
             Boolean validEvent = false;
             setFolderID(evt);
             if (evt.IsSystemEvent())
@@ -107,13 +107,13 @@ namespace Agent.ProcessMonitor
             String newFileName = null;
             String oldFileName = null;
             Boolean hasNewFileName = false;
-            Boolean isCluster = (Boolean)evt.eventMap[(Object)"IsClusterEvent"];
+            Boolean isCluster = (Boolean)evt.eventMap["IsClusterEvent"];
 
-            evt.eventMap[(Object)"NewFileName"] = (Object)removeStreamInfoIfExist((String)evt.eventMap[(Object)"NewFileName"]);
-            evt.eventMap[(Object)"OldFileName"] = (Object)removeStreamInfoIfExist((String)evt.eventMap[(Object)"OldFileName"]);
+            evt.eventMap["NewFileName"] = removeStreamInfoIfExist((String)evt.eventMap["NewFileName"]);
+            evt.eventMap["OldFileName"] = removeStreamInfoIfExist((String)evt.eventMap["OldFileName"]);
 
-            newFileName = (String)evt.eventMap[(Object)"NewFileName"];
-            oldFileName = (String)evt.eventMap[(Object)"OldFileName"];
+            newFileName = (String)evt.eventMap["NewFileName"];
+            oldFileName = (String)evt.eventMap["OldFileName"];
             
             if (newFileName != null)
             {
@@ -132,7 +132,7 @@ namespace Agent.ProcessMonitor
                             || (oldFileName != null && pair.Value.isFileBelongsToThisFolder(oldFileName)))
                         {
                             folderIDToBeUsed = pair.Value.CheckForSubShares(oldFileName, newFileName, hasNewFileName, folderMap);
-                            evt.eventMap[(Object)"CapServerID"] = (Object)pair.Value.CapServerID;
+                            evt.eventMap["CapServerID"] = pair.Value.CapServerID;
                         }
                     }
                 }
@@ -145,10 +145,10 @@ namespace Agent.ProcessMonitor
 
                         // A local event whose chosen folder is tied to a cluster server is turned into
                         // a cluster event, so profile matching later filters it by that server.
-                        evt.eventMap[(Object)"IsClusterEvent"] = (Object)(folderMap[folderIDToBeUsed].CapServerID != 0);
+                        evt.eventMap["IsClusterEvent"] = (folderMap[folderIDToBeUsed].CapServerID != 0);
                         if (folderMap[folderIDToBeUsed].CapServerID != 0)
                         {
-                            evt.eventMap[(Object)"CapServerID"] = (Object)folderMap[folderIDToBeUsed].CapServerID;
+                            evt.eventMap["CapServerID"] = folderMap[folderIDToBeUsed].CapServerID;
                         }
                     }
                 }
@@ -197,7 +197,7 @@ namespace Agent.ProcessMonitor
         /// A name with any dot counts as a file and one without counts as a directory, so an
         /// extensionless file is marked as a directory.
         /// </summary>
-        public static Boolean ChechForDirectoryOrFile(Event evt)
+        public static Boolean CheckForDirectoryOrFile(Event evt)
         {
             if (evt.OldFileName().Contains("."))
             {

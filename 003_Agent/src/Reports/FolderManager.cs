@@ -243,7 +243,7 @@ namespace Agent.Reports
         /// Same detach-then-attach order as the cluster case, run when a device is mounted or
         /// removed.
         /// </summary>
-        public static void initializeAttachForDeveiceAttachDetach()
+        public static void initializeAttachForDeviceAttachDetach()
         {
             Logger.Driver.Info("device mount attached attach/detach");
             FsMonitor.detachVolumes(GetVolumesToDetach());

@@ -125,10 +125,8 @@ namespace Agent.Reports
 
             try
             {
-                string filename = null;
-                string oldFileName = null;
-                filename = (string)evt.eventMap["NewFileName"];
-                oldFileName = (string)evt.eventMap["OldFileName"];
+                string filename = (string)evt.eventMap["NewFileName"];
+                string oldFileName = (string)evt.eventMap["OldFileName"];
 
                 if (filename == null || filename.Equals(""))
                 {
@@ -140,8 +138,7 @@ namespace Agent.Reports
                 // cast gives null and the helper receives null.
                 if (!evt.eventMap.ContainsKey("OldSharePath") && isShare && oldFileName != null)
                 {
-                    string source = oldFileName;
-                    evt.eventMap["OldSharePath"] = Regex.Replace(source, Regex.Escape(localPath), sharePath, RegexOptions.IgnoreCase);
+                    evt.eventMap["OldSharePath"] = Regex.Replace(oldFileName, Regex.Escape(localPath), sharePath, RegexOptions.IgnoreCase);
                 }
                 else
                 {
@@ -152,8 +149,7 @@ namespace Agent.Reports
 
                 if (!evt.eventMap.ContainsKey("NewSharePath") && isShare && filename != null)
                 {
-                    string source = filename;
-                    evt.eventMap["NewSharePath"] = Regex.Replace(source, Regex.Escape(localPath), sharePath, RegexOptions.IgnoreCase);
+                    evt.eventMap["NewSharePath"] = Regex.Replace(filename, Regex.Escape(localPath), sharePath, RegexOptions.IgnoreCase);
 
 
                 }

@@ -17,7 +17,7 @@ namespace Agent.Services
         /// <summary>
         /// Starts the driver; true when it runs.
         /// </summary>
-        public static bool SetupFsMonitorSevice()
+        public static bool SetupFsMonitorService()
         {
             bool started = FsmStartDriver() == 0;
             Logger.Driver.InfoFormat("FAPMonitor driver started : {0}", started);

@@ -102,7 +102,7 @@ namespace Agent.StartUp
                     Logger.Cluster.Info("Starting cluster subscribe");
                     try
                     {
-                        Native.ClusterEventSubcsribe.StartClusterEventListener();
+                        Native.ClusterEventSubscribe.StartClusterEventListener();
                     }
                     catch (Exception e)
                     {

@@ -8,7 +8,7 @@ using Agent.Services;
 
 namespace Agent.StartUp
 {
-    #region FapConsoleListner : Console input for testing
+    #region FapConsoleListener : Console input for testing
     /// <summary>
     /// Reads console lines on its own thread. "FAP::STOP" stops the FsMonitor service and exits the
     /// process.
@@ -103,5 +103,5 @@ namespace Agent.StartUp
             }
         }
     }
-    #endregion //FapConsoleListner : Console input for testing
+    #endregion //FapConsoleListener : Console input for testing
 }

@@ -146,7 +146,7 @@ namespace Agent.StartUp
                 Logger.Default.Info("Identified OS :: WXP");
 
                 driverDir = binDir + Dir_WXP;
-                Reports.AuditReport.AuditAction.setRecycleBinFolderName("\\RECYCLER\\");
+                Reports.AuditReport.AuditAction.setRecycleBinFolderName(RecycleBin.FolderName2003);
             }
 
             else if (major == 6 && minor == 0)
@@ -160,7 +160,7 @@ namespace Agent.StartUp
                 Logger.Default.Info("Identified OS :: WIN 7");
 
                 driverDir = binDir + Dir_WIN_7;
-                Reports.AuditReport.AuditAction.setRecycleBinFolderName("\\$RECYCLE.BIN\\");
+                Reports.AuditReport.AuditAction.setRecycleBinFolderName(RecycleBin.FolderName2008R2);
             }
             else if (major == 6 && minor == 2)
             {
@@ -377,13 +377,13 @@ namespace Agent.StartUp
             {
                 if (!DriverStatus)
                 {
-                    DriverStatus = FsMonitorService.SetupFsMonitorSevice();
+                    DriverStatus = FsMonitorService.SetupFsMonitorService();
                     if (!DriverStatus)
                     {
                         Logger.Default.ErrorFormat("SetupFsMonitorService Failed.");
                         return;
                     }
-                    FsMonitor.StartNativeEventListner();
+                    FsMonitor.StartNativeEventListener();
                     FsMonitor.ListVolumeInfo();
                 }
             }

@@ -135,7 +135,7 @@ namespace Agent.UI
                             {
                                 // The channel name is "JalrenorUI" followed by the helper's process id,
                                 // for example "JalrenorUI4312".
-                                IpcMessengerChannel.IpcChannel.SendMessage("JalrenorUI" + entry.Value, (JsonAPI.ListToJsonArray(fileCopyPolicies)).ToString(), IpcNotifType.FileCopyPolicies, IpcMessageType.REQUEST);
+                                IpcMessengerChannel.IpcChannel.SendMessage("JalrenorUI" + entry.Value, JsonAPI.ListToJsonArray(fileCopyPolicies).ToString(), IpcNotifType.FileCopyPolicies, IpcMessageType.REQUEST);
                             });
                             uiNotificationConfigThread.Start();
                         }
@@ -145,7 +145,7 @@ namespace Agent.UI
                         long processID = sessionIdToProcessIdMap[sessionID];
                         Thread uiNotificationConfigThread = new Thread(() =>
                         {
-                            IpcMessengerChannel.IpcChannel.SendMessage("JalrenorUI" + processID, (JsonAPI.ListToJsonArray(fileCopyPolicies)).ToString(), IpcNotifType.FileCopyPolicies, IpcMessageType.REQUEST);
+                            IpcMessengerChannel.IpcChannel.SendMessage("JalrenorUI" + processID, JsonAPI.ListToJsonArray(fileCopyPolicies).ToString(), IpcNotifType.FileCopyPolicies, IpcMessageType.REQUEST);
                         });
                         uiNotificationConfigThread.Start();
                     }

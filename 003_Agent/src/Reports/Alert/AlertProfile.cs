@@ -60,8 +60,7 @@ namespace Agent.Reports.Alert
 
         public override bool Validate(Utility.ProcessMonitor.Event evt)
         {
-            bool retVal = true;
-            retVal = base.Validate(evt);
+            bool retVal = base.Validate(evt);
 
             if (retVal)
             {

@@ -29,7 +29,7 @@ namespace Agent.Reports.Alert
             // ThresholdCount is 1.
             if (ThresholdMatrix.ContainsKey(key))
             {
-                Queue<Utility.ProcessMonitor.Event> eventList = (Queue<Utility.ProcessMonitor.Event>)ThresholdMatrix[key];
+                Queue<Utility.ProcessMonitor.Event> eventList = ThresholdMatrix[key];
                 eventList.Enqueue(evt);
                 Log.Logger.Event.InfoFormat("added to queue for {0}. queue size {1}", key, eventList.Count);
                 
@@ -56,7 +56,7 @@ namespace Agent.Reports.Alert
                     evt.eventMap["AlertDisplay"] = true;
                     foreach ( Utility.ProcessMonitor.Event sevt in suspiciousEvents)
                     {
-                        sevt.eventMap["TUID"] = (string) evt.eventMap["TUID"];
+                        sevt.eventMap["TUID"] = evt.eventMap["TUID"];
                     }
                     evt.eventMap.Add("SuspiciousEvents", suspiciousEvents);
                     return true;

@@ -29,8 +29,7 @@ namespace Agent.Reports.AuditReport
         /// </summary>
         public static bool Validate(Event evt)
         {
-            bool retVal = false;
-            retVal = DirectEvent(evt);
+            bool retVal = DirectEvent(evt);
 
             if (!retVal)
             {
@@ -197,9 +196,9 @@ namespace Agent.Reports.AuditReport
                 // reported as a modify of the original.
                 if (newFileName.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase))
                 {
-                    foreach (string str3 in ChkModifyList)
+                    foreach (string extension in ChkModifyList)
                     {
-                        if (oldFileName.EndsWith(str3, StringComparison.OrdinalIgnoreCase))
+                        if (oldFileName.EndsWith(extension, StringComparison.OrdinalIgnoreCase))
                         {
                             retval = true;
                             evt.eventMap["ActionID"] = 2L;
@@ -209,10 +208,10 @@ namespace Agent.Reports.AuditReport
                         }
                     }
                 }
-                string str2 = evt.newFileTypeExtension();
+                string newExtension = evt.newFileTypeExtension();
                 // A rename that changes the extension gets its own action, overriding both the
                 // rename and the Office modify.
-                if ((str2 != null) && !evt.FileTypeExtension().Equals(str2))
+                if ((newExtension != null) && !evt.FileTypeExtension().Equals(newExtension))
                 {
                     evt.eventMap["ActionID"] = 15L;
                 }

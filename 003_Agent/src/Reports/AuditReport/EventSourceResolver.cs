@@ -100,9 +100,9 @@ namespace Agent.Reports.AuditReport
                 return;
             }
             resolvedClient = null;
-            if (sessionLogonidMap.ContainsKey((long)sessionid))
+            if (sessionLogonidMap.ContainsKey(sessionid))
             {
-                resolvedClient = sessionLogonidMap[(long)sessionid];
+                resolvedClient = sessionLogonidMap[sessionid];
                 evt.eventMap["ClientIpList"] = resolvedClient.ip;
                 evt.eventMap["ClientHostList"] = resolvedClient.getHost();
                 return;
@@ -110,10 +110,10 @@ namespace Agent.Reports.AuditReport
    
             // An event with no LUID fields still reaches here with id "00", which parses as 0, not
             // -1.
-            if (sessionid != -1l)
+            if (sessionid != -1L)
             {
                  IntPtr session_data = IntPtr.Zero;
-                 IntPtr ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal((int)System.Runtime.InteropServices.Marshal.SizeOf(luid));
+                 IntPtr ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(luid));
                  long logontime = 0;
                  // The LUID is copied to unmanaged memory because LsaGetLogonSessionData takes a
                  // pointer to it.
@@ -187,9 +187,7 @@ namespace Agent.Reports.AuditReport
         /// </summary>
         private Client getClientInformation(String userName, long logonTime)
         {
-            Dictionary<long, Client> netSessions = new Dictionary<long, Client>();
-            Hashtable clientDetail = new Hashtable();
-            netSessions = updateUserSessionInformation(userName);
+            Dictionary<long, Client> netSessions = updateUserSessionInformation(userName);
             return getBestMatch(netSessions, logonTime);
 
         }
@@ -202,18 +200,18 @@ namespace Agent.Reports.AuditReport
 
             Dictionary<long, Client> bestMatchs = new Dictionary<long, Client>();
             Client bestMatch = null;
-            long delta = -1l;
+            long delta = -1L;
             foreach (KeyValuePair<long, Client> entry in netSessions)
             {
                 long absolute_difference = Math.Abs(entry.Key - LogonTime);
                 Log.Logger.Driver.InfoFormat("absolute _difference " + absolute_difference + " netSession " + entry.Key);
                 // Candidates within one second collect in bestMatchs; more than one means the start
                 // times cannot tell them apart.
-                if (absolute_difference <= 10000000l)
+                if (absolute_difference <= 10000000L)
                 {
                     bestMatchs[entry.Key] = entry.Value;
                 }
-                if (absolute_difference < delta || delta == -1l)
+                if (absolute_difference < delta || delta == -1L)
                 {
                     delta = absolute_difference;
                     bestMatch = entry.Value;
@@ -236,22 +234,18 @@ namespace Agent.Reports.AuditReport
         {
             Client bestMatch = null;
 
-            DictionaryEntry de = new DictionaryEntry();
-            de.Key = "-";
-            de.Value = "-";
-            long idleTimeDelt = -1l;
+            long idleTimeDelt = -1L;
             foreach (KeyValuePair<long, Client> entry in netSessions)
             {
 
-                long idleTime = -1l;
-                idleTime = long.Parse(entry.Value.IdleTime.ToString());
+                long idleTime = entry.Value.IdleTime;
                 Log.Logger.Driver.InfoFormat("idleTime " + idleTime + " netSession " + entry.Key);
                 if (idleTime <= 1)
                 {
                     bestMatch = entry.Value;
                     idleTimeDelt = idleTime;
                 }
-                else if ((idleTimeDelt == -1l) || (idleTime < idleTimeDelt))
+                else if ((idleTimeDelt == -1L) || (idleTime < idleTimeDelt))
                 {
                     bestMatch = entry.Value;
                     idleTimeDelt = idleTime;

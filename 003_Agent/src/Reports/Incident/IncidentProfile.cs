@@ -75,8 +75,7 @@ namespace Agent.Reports.Incident
 
             if (map.ContainsKey("response"))
             {
-                Hashtable responseMap = new Hashtable();
-                responseMap = JsonAPI.JsonToHashtable(map["response"].ToString());
+                Hashtable responseMap = JsonAPI.JsonToHashtable(map["response"].ToString());
                 // An empty response removes this profile from USB blocking. The early return skips
                 // nothing, since this is the last step of the constructor.
                 if (responseMap == null || responseMap.Keys.Count == 0)
@@ -168,8 +167,7 @@ namespace Agent.Reports.Incident
         /// </summary>
         public override bool Validate(Event evt)
         {
-            Boolean isValid = true;
-            isValid = base.Validate(evt);
+            Boolean isValid = base.Validate(evt);
             if (isValid)
             {
                 SetProfileData(evt);
@@ -185,16 +183,16 @@ namespace Agent.Reports.Incident
             Boolean isValid = true;
             base.SetProfileData(evt);
             evt.eventMap["Severity"] = this.Severity;
-            evt.eventMap["AlertDisplay"] = (Boolean)true;
+            evt.eventMap["AlertDisplay"] = true;
             if (IsThresholdEnabled)
             {
                 // AlertDisplay false here; CheckAbnormality sets it to true only when the
                 // threshold is reached.
                 evt.eventMap["ThresholdCount"] = this.ThresholdObj.thresholdCount;
-                evt.eventMap["AlertDisplay"] = (Boolean)false;
+                evt.eventMap["AlertDisplay"] = false;
 
             }
-            evt.eventMap["IsIncident"] = (Boolean)true;
+            evt.eventMap["IsIncident"] = true;
             evt.eventMap["IncidentName"] = this.incidentName;
             evt.eventMap["IncidentId"] = this.ID;
             return isValid;

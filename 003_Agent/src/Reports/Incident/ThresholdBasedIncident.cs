@@ -58,11 +58,11 @@ namespace Agent.Reports.Incident
                     thresholdMatrix.Remove(key);
                     // The id is the tick count divided by 1000 plus a three-digit counter, and
                     // every queued event gets the same id so they can be grouped.
-                    evt.eventMap["TUID"] = ((DateTime.Now.Ticks / 1000)).ToString() + getCountString();
-                    evt.eventMap["AlertDisplay"] = (Boolean)true;
+                    evt.eventMap["TUID"] = (DateTime.Now.Ticks / 1000).ToString() + getCountString();
+                    evt.eventMap["AlertDisplay"] = true;
                     foreach (Event evti in suspEventQueue)
                     {
-                        evti.eventMap["TUID"] = (string)evt.eventMap["TUID"];
+                        evti.eventMap["TUID"] = evt.eventMap["TUID"];
                     }
                     // Add throws if SuspiciousEvents is already set on this event.
                     evt.eventMap.Add("SuspiciousEvents", suspEventQueue);

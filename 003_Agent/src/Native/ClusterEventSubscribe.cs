@@ -12,7 +12,7 @@ namespace Agent.Native
     /// changes state (it comes online here or moves away), the cluster's shares are attached or
     /// detached again.
     /// </summary>
-    public static class ClusterEventSubcsribe
+    public static class ClusterEventSubscribe
     {
         private const uint CLUSTER_CHANGE_RESOURCE_STATE = 0x00000001;
         private const uint CLUSTER_CHANGE_GROUP_STATE = 0x00001000;
