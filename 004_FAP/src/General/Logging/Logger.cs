@@ -4,13 +4,13 @@ namespace General.Logging
 {
     public class  Logger
     {
-        public static  ME  Me = new ME();
-        public static  RED  Red = new RED();
+        public static  ServiceLog  Me = new ServiceLog();
+        public static  DiscardLog  Red = new DiscardLog();
 
 
 
     }
-    public class ME
+    public class ServiceLog
     {
 
         private string LOG_FOLDER;
@@ -21,7 +21,7 @@ namespace General.Logging
         /// The date is fixed when the logger is built, so one process run writes one file even
         /// across midnight.
         /// </summary>
-        public ME()
+        public ServiceLog()
         {
             String dispDate = DateTime.Today.ToString("_yyyy_MM_dd");
 
@@ -61,7 +61,7 @@ namespace General.Logging
     /// <summary>
     /// Its methods discard every message.
     /// </summary>
-    public class RED
+    public class DiscardLog
     {
         public void  Error(object Message)
         {
