@@ -92,6 +92,8 @@ namespace Security.Tests
         public void BlockedUsbDevicesAreKeptInTheSQLiteTable()
         {
             string root = TestHost.UseTempInstall();
+            // Earlier tests in this process may have left devices in the static set.
+            WMIQuery.Instance.ClearBlockedUSBDevices();
             WMIQuery.Instance.UpdateBlockedDevices(@"USBSTOR\DISK&VEN_X\1", "USBSTOR", 1L);
             WMIQuery.Initialize();
             Assert.Equal(1, WMIQuery.tableCount);
