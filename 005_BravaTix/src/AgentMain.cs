@@ -228,10 +228,10 @@ namespace BravaTix
                 FapDataStore.Initialize();
                 IpcMessengerChannel.Initialize();
 
-                // The arguments 106 and 180 are passed as they stand to the scheduler.
-                ScheduleManager.Instance.CreateAndEnableScheduleTask(106, "GetConfigurationSchedule", 180, new GetConfigurationSchedule());
+                // The configuration is fetched again every 180 minutes.
+                ScheduleManager.Instance.CreateAndEnableScheduleTask(global::Constants.SchedulerTaskId.ENDPOINT_GET_CONFIG, "GetConfigurationSchedule", 180, new GetConfigurationSchedule());
                 // The configuration is fetched once right away, as the other agents do at start.
-                new GetConfigurationSchedule().TaskToExecute(106, "Get configuration on start up", 0);
+                new GetConfigurationSchedule().TaskToExecute(global::Constants.SchedulerTaskId.ENDPOINT_GET_CONFIG, "Get configuration on start up", 0);
 
                 // isStarted stays false if Initialize fails, so enabling is skipped.
                 if (AddinMonitor.FileClassification.isStarted == false)

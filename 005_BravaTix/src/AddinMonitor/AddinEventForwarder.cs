@@ -21,8 +21,8 @@ namespace BravaTix.AddinMonitor
             try
             {
 
-                Thread counterThd = new Thread(SendProcessedAuditData);
-                counterThd.Start();
+                Thread sendThread = new Thread(SendProcessedAuditData);
+                sendThread.Start();
 
             }
             catch (Exception ex)
@@ -56,7 +56,7 @@ namespace BravaTix.AddinMonitor
                         String message = AddinEventProcessor.GetEvents();
                         if (message != null)
                         {
-                            Communication.Messenger.Out.SendMessage(AgentToServerMsgType.FILE_CLASSIFICATION, message.ToString());
+                            Communication.Messenger.Out.SendMessage(AgentToServerMsgType.FILE_CLASSIFICATION, message);
                             Logger.Endpoint.InfoFormat("file classification message: {0}", message);
                             // Liveness is checked after the send, so a message whose send dropped
                             // the channel is written to file.

@@ -188,7 +188,7 @@ namespace BravaTix.AddinMonitor
         /// </summary>
         public static string GetEvents()
         {
-            bool isFileDequed = false;
+            bool isFileDequeued = false;
             string dumpFile = null;
             string eventsJson = null;
 
@@ -203,10 +203,10 @@ namespace BravaTix.AddinMonitor
                         {
                             // Dequeued under the lock so two callers never take the same file.
                             dumpFile = filesTobeSent.Dequeue();
-                            isFileDequed = true;
+                            isFileDequeued = true;
                         }
                     }
-                    if (isFileDequed && dumpFile != null)
+                    if (isFileDequeued && dumpFile != null)
                     {
                         // Read before deleting. The file is deleted whether or not its contents
                         // parse below.
@@ -226,12 +226,12 @@ namespace BravaTix.AddinMonitor
                             // Re-queued entries can fill FileWriteQueue up to 20 again, which
                             // writes a fresh dump file with a new counter value.
                             JArray FileClassificationEvents = JArray.Parse(eventsJson);
-                            foreach (JObject obj_upper in FileClassificationEvents)
+                            foreach (JObject classificationEvent in FileClassificationEvents)
                             {
                                 
                                 // The loop stops at the first entry whose AppName is "outlook";
                                 // that entry and the ones after it are not added here.
-                                if (obj_upper.GetValue("AppName") != null && ((string)obj_upper.GetValue("AppName")).Equals("outlook"))
+                                if (classificationEvent.GetValue("AppName") != null && ((string)classificationEvent.GetValue("AppName")).Equals("outlook"))
                                 {
                                     isFileClassification = true;
                                     break;
@@ -239,12 +239,12 @@ namespace BravaTix.AddinMonitor
                                 
                                 if (!isFileClassification)
                                 {
-                                    obj_upper.Add("ProfileType", "Classification");
-                                    obj_upper.Add("IS_ENDPOINT", true);
-                                    obj_upper.Add("IS_DATA", true);
+                                    classificationEvent.Add("ProfileType", "Classification");
+                                    classificationEvent.Add("IS_ENDPOINT", true);
+                                    classificationEvent.Add("IS_DATA", true);
                                 }
                                     
-                                FileClassification.Instance.AddToFileWriteQueue(Utility.JsonAPI.JsonToHashtable(obj_upper.ToString()));
+                                FileClassification.Instance.AddToFileWriteQueue(Utility.JsonAPI.JsonToHashtable(classificationEvent.ToString()));
 
                             }
 							// Nothing is returned this round; these events go out on a later flush

@@ -75,7 +75,7 @@ namespace BravaTix.AddinMonitor
             {
                 AddinEventProcessor.Initialize();
                 AddinEventForwarder.Initialize();
-                InitalizePaths();
+                InitializePaths();
                 OperateOnDSOFile(true);
                 FileClassificationContextEntry.InstallFileClassificationContext();
                 Logger.Endpoint.InfoFormat("FileClassifier Initialized");
@@ -200,19 +200,19 @@ namespace BravaTix.AddinMonitor
         /// OutlookLogger.config under COMMON_APP_DATA. A load failure here is not caught inside, so
         /// it reaches Initialize.
         /// </summary>
-        private void InitalizePaths()
+        private void InitializePaths()
         {
             XmlDocument doc = new XmlDocument();
             doc.Load(@"..\conf\AddinData.xml");
 
-            XmlNodeList PathsCount = doc.GetElementsByTagName("Paths");
+            XmlNodeList pathNodes = doc.GetElementsByTagName("Paths");
             List<string> ExistingPaths = new List<string>();
 
             // The file is only repaired and saved when it has fewer Paths elements than PathMap
             // has keys.
-            if (PathsCount.Count < PathMap.Count)
+            if (pathNodes.Count < PathMap.Count)
             {
-                foreach (XmlNode node in PathsCount)
+                foreach (XmlNode node in pathNodes)
                 {
                     // Both branches break, so only the first attribute is checked. Name must be
                     // the first attribute for an entry to count as present.
@@ -413,7 +413,7 @@ namespace BravaTix.AddinMonitor
         public void AddPropToFile(string Fullname)
         {
             int attempts = 0;
-            bool isSucess = false;
+            bool isSuccess = false;
             Hashtable MessageOb = ClassificationQueue[Fullname];
             JObject CustomProperties = new JObject();
             while (attempts < 3)
@@ -432,15 +432,15 @@ namespace BravaTix.AddinMonitor
 
                         JObject AttachmentData = UtilFunction.ExecuteOnDll(Fullname, "ReadCustomProps", CustomProperties);
 
-                        bool IsAlreadClassified = false;
+                        bool IsAlreadyClassified = false;
                         if (AttachmentData != null && AttachmentData.GetValue("ClassificationId") != null)
                         {
-                            IsAlreadClassified = true;
+                            IsAlreadyClassified = true;
                         }
 
                         // ActionID is 18 when the file already held a ClassificationId, and 17 for
                         // a first classification.
-                        if (IsAlreadClassified)
+                        if (IsAlreadyClassified)
                         {
                             MessageOb.Add("ActionID", 18L);
                         }
@@ -471,7 +471,7 @@ namespace BravaTix.AddinMonitor
 
                         ClassificationQueue.Remove(Fullname);
                         AddToFileWriteQueue(MessageOb);
-                        isSucess = true;
+                        isSuccess = true;
                         break;
                     }
                     else
@@ -487,7 +487,7 @@ namespace BravaTix.AddinMonitor
                 Thread.Sleep(3000);
             }
 
-            if (!isSucess)
+            if (!isSuccess)
             {
                 Logger.Endpoint.ErrorFormat("Error adding custom properties to the file: {0}", Fullname);
             }
@@ -533,22 +533,22 @@ namespace BravaTix.AddinMonitor
                     Hashtable obj = new Hashtable();
                     try
                     {
-                        foreach (Hashtable obj_upper in FileWriteQueue)
+                        foreach (Hashtable queuedEvent in FileWriteQueue)
                         {
-                            if (Convert.ToString(obj_upper["AppName"]).ToLowerInvariant().Contains("outlook"))
+                            if (Convert.ToString(queuedEvent["AppName"]).ToLowerInvariant().Contains("outlook"))
                             {
                                 Hashtable eventSchema = null;
                                 // Outlook entries must carry "audit" and "incident" arrays. Each
                                 // item gets its own MailUniqueId and profile type 5, "Email
                                 // Client".
-                                foreach (JObject obj_audit in (JArray)obj_upper["audit"])
+                                foreach (JObject obj_audit in (JArray)queuedEvent["audit"])
                                 {
                                     obj_audit["MailUniqueId"] = UtilFunction.uniqueIdGenerator();
                                     obj_audit["PROFILETYPE_ID"] = 5;
                                     obj_audit["PROFILETYPE_NAME"] = "Email Client";
                                     profileQueue.Enqueue(Utility.JsonAPI.JsonToHashtable(obj_audit.ToString()));
                                 }
-                                foreach (JObject obj_incident in (JArray)obj_upper["incident"])
+                                foreach (JObject obj_incident in (JArray)queuedEvent["incident"])
                                 {
                                     obj_incident["MailUniqueId"] = UtilFunction.uniqueIdGenerator();
                                     obj_incident["PROFILETYPE_ID"] = 5;
@@ -571,14 +571,14 @@ namespace BravaTix.AddinMonitor
                                             // abnormal, the clone's SuspiciousEvents are queued in
                                             // place of the single incident.
                                             Event IncidentEventClone = IncidentEvent.Clone();
-                                            if (((ThresholdBasedIncidents)(eventSchema["threshold"])).CheckAbnormality(IncidentEventClone, null))
+                                            if (((ThresholdBasedIncidents)eventSchema["threshold"]).CheckAbnormality(IncidentEventClone, null))
                                             {
                                                 Logger.Endpoint.InfoFormat("is abnormal event");
                                                 Queue<Event> susEvents = (Queue<Event>)IncidentEventClone.eventMap["SuspiciousEvents"];
                                                 IncidentEventClone.eventMap.Remove("SuspiciousEvents");//no harm of looping thrice instead of doing this
-                                                foreach (Event event1 in susEvents)
+                                                foreach (Event suspiciousEvent in susEvents)
                                                 {
-                                                    incidentQueue.Enqueue(event1.eventMap);
+                                                    incidentQueue.Enqueue(suspiciousEvent.eventMap);
                                                 }
                                                 // Incidents under a threshold rule that are not
                                                 // abnormal are not queued.
@@ -604,7 +604,7 @@ namespace BravaTix.AddinMonitor
                             }
                             else
                             {
-                                profileQueue.Enqueue(obj_upper);
+                                profileQueue.Enqueue(queuedEvent);
                             }
                         }
                         if (profileQueue.Count > 0)

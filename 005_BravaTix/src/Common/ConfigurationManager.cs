@@ -142,7 +142,7 @@ namespace BravaTix.Common
                                 // Profile files are named "..._<id>.txt", e.g.
                                 // "AuditProfile_12.txt" gives id 12; a name with no "." or no "_"
                                 // makes the substring bounds fail.
-                                startIndex = (profileFile.LastIndexOf("_"));
+                                startIndex = profileFile.LastIndexOf("_");
                                 endIndex = profileFile.LastIndexOf(".");
                                 lengthOfSubstring = endIndex - (startIndex + 1);
 
@@ -296,13 +296,13 @@ namespace BravaTix.Common
                         String devInstance = null;
                         if (usbAction.Equals(2))
                         {
-                            devInstance = Convert.ToString(responseObject.GetValue("DeviceInstance").ToString());
+                            devInstance = responseObject.GetValue("DeviceInstance").ToString();
                         }
-                        EndpointUSBResponse.GetnSendUSBResponse("usbUnBlockStatus", usbAction, devInstance);
+                        EndpointUSBResponse.GetAndSendUSBResponse("usbUnBlockStatus", usbAction, devInstance);
                     }
                     if (usbBlockStatusObj != null && Convert.ToBoolean(responseObject.GetValue("usbBlockStatus").ToString()))
                     {
-                        EndpointUSBResponse.GetnSendUSBResponse("usbBlockStatus", 0L, null);
+                        EndpointUSBResponse.GetAndSendUSBResponse("usbBlockStatus", 0L, null);
                     }
                     profileToProfileTypeMap = JsonAPI.JsonToHashtable(responseObject.GetValue("profileTypeMap").ToString());
                     incidentToProfileTypeMap = JsonAPI.JsonToHashtable(responseObject.GetValue("incidentTypeMap").ToString());
@@ -332,13 +332,13 @@ namespace BravaTix.Common
                                 //change the os dir name if dir
                                 if (tmpObj.GetValue("LOCATION") != null)
                                 {
-                                    string loc1 = tmpObj.GetValue("LOCATION").ToString();
+                                    string location = tmpObj.GetValue("LOCATION").ToString();
                                     // The drive part of a local path is replaced with the system
                                     // drive, e.g. "OSDIR\\Data" becomes "C:\\Data". A path with no
                                     // "\\" keeps its whole text after the new root.
-                                    loc1 = osDirName + loc1.Substring(loc1.IndexOf("\\") + 1);
-                                    tmpObj["LOCATION"] = loc1;
-                                    tmpObj["LOCAL_PATH"] = loc1;
+                                    location = osDirName + location.Substring(location.IndexOf("\\") + 1);
+                                    tmpObj["LOCATION"] = location;
+                                    tmpObj["LOCAL_PATH"] = location;
                                 }
 
                             }
@@ -451,14 +451,14 @@ namespace BravaTix.Common
                 foreach (JToken rule in blockexecutablerules)
                 {
                     JObject ruleObject = (JObject)rule;
-                    string type = ((ruleObject.GetValue("BLOCK_TYPE")).ToString());
+                    string type = ruleObject.GetValue("BLOCK_TYPE").ToString();
                     // BLOCK_TYPE values other than "PATH" or "HASH" are ignored.
                     if (type.Equals("PATH"))
                     {
                         Logger.Endpoint.InfoFormat("adding software restriction policy path rule");
 
-                        string path = (ruleObject.GetValue("PATH")).ToString();
-                        string displayName = (ruleObject.GetValue("APPLICATION_NAME")).ToString();
+                        string path = ruleObject.GetValue("PATH").ToString();
+                        string displayName = ruleObject.GetValue("APPLICATION_NAME").ToString();
 
                         Utility.LocalPolicy.PolicyModels.SoftwareRestrictionPolicyModels.SRPRule pathRule = new Utility.LocalPolicy.PolicyModels.SoftwareRestrictionPolicyModels.SRPRule(Utility.LocalPolicy.PolicyModels.SoftwareRestrictionPolicyModels.SRPRuleType.PATH, Utility.LocalPolicy.PolicyModels.SoftwareRestrictionPolicyModels.SRPRuleToDo.DISALLOWED, Utility.LocalPolicy.PolicyModels.SoftwareRestrictionPolicyModels.SRPSecurityLevel.DISALLOWED, path);
 
@@ -468,10 +468,10 @@ namespace BravaTix.Common
                     {
                         Logger.Endpoint.InfoFormat("adding software restriction policy hash rule");
 
-                        string name = (ruleObject.GetValue("APPLICATION_NAME")).ToString();
+                        string name = ruleObject.GetValue("APPLICATION_NAME").ToString();
                         string md5Hash = (ruleObject.GetValue("MD5_HASH_STRING")).ToString();
-                        string shaHash = (ruleObject.GetValue("SHA_HASH_STRING")).ToString();
-                        long size = Convert.ToInt64((ruleObject.GetValue("SIZE")).ToString());
+                        string shaHash = ruleObject.GetValue("SHA_HASH_STRING").ToString();
+                        long size = Convert.ToInt64(ruleObject.GetValue("SIZE").ToString());
 
                         Utility.LocalPolicy.PolicyModels.SoftwareRestrictionPolicyModels.SRPRule hashRule = new Utility.LocalPolicy.PolicyModels.SoftwareRestrictionPolicyModels.SRPRule(Utility.LocalPolicy.PolicyModels.SoftwareRestrictionPolicyModels.SRPRuleType.HASH_MD5_SHA1, Utility.LocalPolicy.PolicyModels.SoftwareRestrictionPolicyModels.SRPRuleToDo.DISALLOWED, Utility.LocalPolicy.PolicyModels.SoftwareRestrictionPolicyModels.SRPSecurityLevel.DISALLOWED, name, md5Hash, shaHash, size);
                         softRestrictionPolicy.ApplyRule(hashRule);
@@ -587,7 +587,7 @@ namespace BravaTix.Common
             foreach (JToken prof in strgCntrlProfiles)
             {
                 JObject profile = (JObject)prof;
-                profileFile = "..\\Endpoint\\Conf\\PreventionPolicies\\StorageControl\\StorageControlProfile_" + ((long)profile.GetValue("profileId")) + ".txt";
+                profileFile = "..\\Endpoint\\Conf\\PreventionPolicies\\StorageControl\\StorageControlProfile_" + (long)profile.GetValue("profileId") + ".txt";
 
                 FileAPI.CreateOrOverwriteFileMutex(profileFile,                      //directory name
                                                                 profile.ToString(),                                      //contents
@@ -630,16 +630,16 @@ namespace BravaTix.Common
                     foreach (JToken prof in listObject)
                     {
                         JObject profile = (JObject)prof;
-                        FileAPI.CreateOrOverwriteFileMutex("..\\Endpoint\\Conf\\PreventionPolicies\\FileCopy\\FileCopyProfile_" + ((long)profile.GetValue("fileCopyProfile_Id")) + ".txt",    //file
+                        FileAPI.CreateOrOverwriteFileMutex("..\\Endpoint\\Conf\\PreventionPolicies\\FileCopy\\FileCopyProfile_" + (long)profile.GetValue("fileCopyProfile_Id") + ".txt",    //file
                                                             profile.ToString(),                                     //content
                                                             basepackage + "ConfigurationManager.FileCopy");    //mutex
                     }
                     return;
                 }
 
-                foreach (JToken loper in listObject)
+                foreach (JToken prof in listObject)
                 {
-                    JObject loopee = (JObject)loper;
+                    JObject profile = (JObject)prof;
 
                     try
                     {
@@ -648,11 +648,11 @@ namespace BravaTix.Common
 
                         if (endpointprofileType.Equals(EndpointConstants.EndpointProfileType.PROFILE))
                         {
-                            id = (int)loopee.GetValue("profileId");
+                            id = (int)profile.GetValue("profileId");
                         }
                         else if (endpointprofileType.Equals(EndpointConstants.EndpointProfileType.INCIDENT))
                         {
-                            id = (int)loopee.GetValue("incidentId");
+                            id = (int)profile.GetValue("incidentId");
                         }
 
                         // The server type maps are keyed by the id as a string, e.g. "12". An id
@@ -661,14 +661,14 @@ namespace BravaTix.Common
                         int type = (int)profileType.GetValue("id");
                         string typeName = (string)profileType.GetValue("name");
 
-                        loopee.Add("PROFILETYPE_ID", type);
-                        loopee.Add("PROFILETYPE_NAME", typeName);
+                        profile.Add("PROFILETYPE_ID", type);
+                        profile.Add("PROFILETYPE_NAME", typeName);
 
                         // Only types 3 and 5 get in-memory rule sets; all other types are written
                         // in the file-system audit or incident format below.
                         if (type.Equals(3) || type.Equals(5))
                         {
-                            FillRuleSetMap(id, loopee, endpointprofileType.Equals(EndpointConstants.EndpointProfileType.PROFILE));
+                            FillRuleSetMap(id, profile, endpointprofileType.Equals(EndpointConstants.EndpointProfileType.PROFILE));
                         }
                         string profileFile = null;
 
@@ -678,34 +678,34 @@ namespace BravaTix.Common
                             if (!type.Equals(3) && !type.Equals(5))
                             {
                                 profileFile = "..\\Endpoint\\Conf\\Profiles\\FileSystemAuditProfiles";
-                                loopee.Add("SERVER_ID", Convert.ToInt64(FapDataStore.Get("AgentId")));
-                                loopee.Add("REPORTPROFILE_ID", id);
-                                loopee.Add("REPORTPROFILE_NAME", typeName);
-                                loopee.Add("PROFILE_TYPE", 2);
-                                loopee.Add("IS_ENABLED", true);
-                                loopee.Add("IS_DOMAIN_PROFILE", false);
-                                if (loopee.GetValue("includeRuleSet") != null)
+                                profile.Add("SERVER_ID", Convert.ToInt64(FapDataStore.Get("AgentId")));
+                                profile.Add("REPORTPROFILE_ID", id);
+                                profile.Add("REPORTPROFILE_NAME", typeName);
+                                profile.Add("PROFILE_TYPE", 2);
+                                profile.Add("IS_ENABLED", true);
+                                profile.Add("IS_DOMAIN_PROFILE", false);
+                                if (profile.GetValue("includeRuleSet") != null)
                                 {
-                                    loopee.Add("includeRuleList", loopee.GetValue("includeRuleSet"));
+                                    profile.Add("includeRuleList", profile.GetValue("includeRuleSet"));
                                 }
                                 else
                                 {
-                                    loopee.Add("includeRuleList", new JArray());
+                                    profile.Add("includeRuleList", new JArray());
                                 }
                                 // The profile branch removes includeRuleSet even when it is
                                 // missing; Remove simply returns false in that case. The incident
                                 // branch removes it only when it is present.
-                                loopee.Remove("includeRuleSet");
-                                if (loopee.GetValue("excludeRuleSet") != null)
+                                profile.Remove("includeRuleSet");
+                                if (profile.GetValue("excludeRuleSet") != null)
                                 {
-                                    loopee.Add("excludeRuleList", loopee.GetValue("excludeRuleSet"));
+                                    profile.Add("excludeRuleList", profile.GetValue("excludeRuleSet"));
                                 }
                                 else
                                 {
-                                    loopee.Add("excludeRuleList", new JArray());
+                                    profile.Add("excludeRuleList", new JArray());
                                 }
 
-                                loopee.Remove("excludeRuleSet");
+                                profile.Remove("excludeRuleSet");
                             }
                             else
                             {
@@ -723,7 +723,7 @@ namespace BravaTix.Common
                             profileFile = profileFile + "\\AuditProfile_" + id + ".txt";
 
                             FileAPI.CreateOrOverwriteFileMutex(profileFile,                      //file
-                                                                loopee.ToString(),                        //contents
+                                                                profile.ToString(),                        //contents
                                                                 basepackage + "ConfigurationManager.Profiles");    //mutex
 
                             ArrayList profileList = new ArrayList();
@@ -742,30 +742,30 @@ namespace BravaTix.Common
                             if (!type.Equals(3) && !type.Equals(5))
                             {
                                 profileFile = "..\\Endpoint\\Conf\\Profiles\\FileSystemIncidentProfiles";
-                                loopee.Add("SERVER_ID", Convert.ToInt64(FapDataStore.Get("AgentId")));
-                                loopee.Add("REPORTPROFILE_ID", id);
-                                loopee.Add("REPORTPROFILE_NAME", typeName);
-                                loopee.Add("PROFILE_TYPE", 3);
-                                loopee.Add("IS_ENABLED", true);
-                                loopee.Add("IS_DOMAIN_PROFILE", false);
-                                if (loopee.GetValue("includeRuleSet") != null)
+                                profile.Add("SERVER_ID", Convert.ToInt64(FapDataStore.Get("AgentId")));
+                                profile.Add("REPORTPROFILE_ID", id);
+                                profile.Add("REPORTPROFILE_NAME", typeName);
+                                profile.Add("PROFILE_TYPE", 3);
+                                profile.Add("IS_ENABLED", true);
+                                profile.Add("IS_DOMAIN_PROFILE", false);
+                                if (profile.GetValue("includeRuleSet") != null)
                                 {
-                                    loopee.Add("includeRuleList", loopee.GetValue("includeRuleSet"));
-                                    loopee.Remove("includeRuleSet");
+                                    profile.Add("includeRuleList", profile.GetValue("includeRuleSet"));
+                                    profile.Remove("includeRuleSet");
                                 }
                                 else
                                 {
-                                    loopee.Add("includeRuleList", new JArray());
+                                    profile.Add("includeRuleList", new JArray());
                                 }
 
-                                if (loopee.GetValue("excludeRuleSet") != null)
+                                if (profile.GetValue("excludeRuleSet") != null)
                                 {
-                                    loopee.Add("excludeRuleList", loopee.GetValue("excludeRuleSet"));
-                                    loopee.Remove("excludeRuleSet");
+                                    profile.Add("excludeRuleList", profile.GetValue("excludeRuleSet"));
+                                    profile.Remove("excludeRuleSet");
                                 }
                                 else
                                 {
-                                    loopee.Add("excludeRuleList", new JArray());
+                                    profile.Add("excludeRuleList", new JArray());
                                 }
                             }
                             else
@@ -782,7 +782,7 @@ namespace BravaTix.Common
                             profileFile = profileFile + "\\IncidentProfile_" + id + ".txt";
 
                             FileAPI.CreateOrOverwriteFileMutex(profileFile,                      //file
-                                                                loopee.ToString(),                        //contents
+                                                                profile.ToString(),                        //contents
                                                                 basepackage + "ConfigurationManager.Profiles");    //mutex
 
                             ArrayList incidentList = new ArrayList();

@@ -109,11 +109,11 @@ namespace BravaTix.Common
                 Logger.Endpoint.InfoFormat("FapDataStore.dataMap to be updated with : {0} ", jsonString);
 
                 // Convert jsonString to hashtable.
-                Hashtable receivewdData = Utility.JsonAPI.JsonToHashtable(jsonString);
+                Hashtable receivedData = Utility.JsonAPI.JsonToHashtable(jsonString);
 
                 lock (readWriteLock)
                 {
-                    foreach (DictionaryEntry entry in receivewdData)
+                    foreach (DictionaryEntry entry in receivedData)
                     {
                         string entryKey = entry.Key.ToString();
 
@@ -229,10 +229,10 @@ namespace BravaTix.Common
                 serverFQDN = (string)RegistryAPI.Read(REGISTRY_FULL_PATH, "ServerFQDN");
                 serverIP = (string)RegistryAPI.Read(REGISTRY_FULL_PATH, "ServerIP");
 
-                object iNET_FQDN = RegistryAPI.Read(REGISTRY_FULL_PATH, "InternetFQDN");
-                if(iNET_FQDN != null)
+                object internetFqdnValue = RegistryAPI.Read(REGISTRY_FULL_PATH, "InternetFQDN");
+                if(internetFqdnValue != null)
                 {
-                    internetFqdn = (string)iNET_FQDN;
+                    internetFqdn = (string)internetFqdnValue;
                 }
                 Boolean isEndpointEnabled = Convert.ToBoolean(RegistryAPI.Read(REGISTRY_FULL_PATH, "IsEnabled"));
                 string uid = (string)RegistryAPI.Read(REGISTRY_FULL_PATH, "UID");
@@ -338,7 +338,7 @@ namespace BravaTix.Common
         private static void SetFapServerProtocolIn(string protocol)
         {
             dataMap["Protocol"] = MessengerChannelType.HTTP;
-            if (protocol != null && !protocol.ToString().Equals(""))
+            if (protocol != null && !protocol.Equals(""))
             {
                 if (protocol.Equals("http", StringComparison.OrdinalIgnoreCase))
                     dataMap["Protocol"] = MessengerChannelType.HTTP;
@@ -353,7 +353,7 @@ namespace BravaTix.Common
         {
             // The port is kept as a string and is not checked for being numeric.
             dataMap["Port"] = "8800";
-            if (port != null && !port.ToString().Equals(""))
+            if (port != null && !port.Equals(""))
             {
                 dataMap["Port"] = port;
             }

@@ -26,17 +26,17 @@ namespace BravaTix.Common
                 StorageControl.BlockUSB.Instance.GetBlackListedDevices();
 
                 //Get all the blocked Peripheral devices
-                ArrayList blckdlist = new ArrayList(StorageControl.PeripheralDevice.Instance.ClearBlockedPeripheralDevices("All", null).ToArray());
-                foreach (string key in blckdlist)
+                ArrayList blockedPeripheralDevicesList = new ArrayList(StorageControl.PeripheralDevice.Instance.ClearBlockedPeripheralDevices("All", null).ToArray());
+                foreach (string key in blockedPeripheralDevicesList)
                 {
-                    StorageControl.RemovableStorageProfile.CallRootTerminal(key, (Utility.LocalPolicy.PolicyConstants.SCConstants.DEVICE_ENABLE), "All");
+                    StorageControl.RemovableStorageProfile.CallRootTerminal(key, Utility.LocalPolicy.PolicyConstants.SCConstants.DEVICE_ENABLE, "All");
                 }
 
                 // Get all the blocked USB devices
                 ArrayList blockedUsbDevicesList = new ArrayList(StorageControl.BlockUSB.Instance.ClearBlockedUSBDevices("All", null).ToArray());
                 foreach (string key in blockedUsbDevicesList)
                 {
-                    StorageControl.RemovableStorageProfile.CallRootTerminal(key, (Utility.LocalPolicy.PolicyConstants.SCConstants.DEVICE_ENABLE), "All");
+                    StorageControl.RemovableStorageProfile.CallRootTerminal(key, Utility.LocalPolicy.PolicyConstants.SCConstants.DEVICE_ENABLE, "All");
                 }
 
 

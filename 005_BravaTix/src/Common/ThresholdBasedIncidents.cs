@@ -11,7 +11,7 @@ namespace BravaTix.Common
     /// </summary>
     public class ThresholdBasedIncidents
     {
-        #region GlobalDectection_Property
+        #region GlobalDetection_Property
         public long ThresholdCount = 0;
         public long ThresholdTime = 1;
         #endregion
@@ -55,11 +55,11 @@ namespace BravaTix.Common
                     // alert event msg in service.
                     ThresholdMatrix.Remove(key);
                     //generate TUID and pass it to all suspicious events
-                    evt.eventMap["TUID"] = (DateTime.Now.Ticks / 1000).ToString() + getCountString() + "";
+                    evt.eventMap["TUID"] = (DateTime.Now.Ticks / 1000).ToString() + getCountString();
                     evt.eventMap["AlertDisplay"] = true;
                     foreach (Event suspEvt in incidentQueue)
                     {
-                        suspEvt.eventMap["TUID"] = (string)evt.eventMap["TUID"];
+                        suspEvt.eventMap["TUID"] = evt.eventMap["TUID"];
                     }
                     // Add throws if the event already carries SuspiciousEvents.
                     evt.eventMap.Add("SuspiciousEvents", incidentQueue);

@@ -36,8 +36,7 @@ namespace BravaTix.Common
         {
             try
             {
-                string processingFolder = string.Empty;
-                processingFolder = AppDomain.CurrentDomain.BaseDirectory;
+                string processingFolder = AppDomain.CurrentDomain.BaseDirectory;
                 // BaseDirectory ends with a separator. Dropping it and the last folder places conf
                 // beside the app folder, so C:\X\bin\ gives C:\X\conf\AddinData.xml.
                 processingFolder = processingFolder.Substring(0, processingFolder.Length - 1);
@@ -101,8 +100,8 @@ namespace BravaTix.Common
 
             try
             {
-                Assembly SampleAssembly = Assembly.LoadFile(dllpath);
-                Type type = SampleAssembly.GetType(ClassName);
+                Assembly classifierAssembly = Assembly.LoadFile(dllpath);
+                Type type = classifierAssembly.GetType(ClassName);
                 object obj = Activator.CreateInstance(type);
                 MethodInfo method = type.GetMethod(Methodname);
                 if (Properties == null)

@@ -180,7 +180,7 @@ namespace BravaTix.Communication
                     {
                         // The message type's constructor must take (ReceiverGuid, string,
                         // IpcNotifType).
-                        IMessage msg = ( IMessage ) Activator.CreateInstance( type, receiverGuid, message.ToString(), notifyType );
+                        IMessage msg = ( IMessage ) Activator.CreateInstance( type, receiverGuid, message, notifyType );
                         result = dispatcher.Dispatch( msg );
                     }
                 }

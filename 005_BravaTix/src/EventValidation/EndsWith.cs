@@ -12,7 +12,7 @@ namespace BravaTix.EventValidation
 		{
 			Boolean isAction = false;
 
-			if (eventValue.ToString().EndsWith((ruleValue.ToString()), StringComparison.OrdinalIgnoreCase))
+			if (eventValue.ToString().EndsWith(ruleValue.ToString(), StringComparison.OrdinalIgnoreCase))
 			{
 				isAction = true;
 			}

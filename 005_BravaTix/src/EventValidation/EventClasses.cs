@@ -116,8 +116,7 @@ namespace BravaTix.EventValidation
         {
             const string SystemOwnerSID = "S-1-5-18";
             bool isSystemEvent = false;
-            string sid = null;
-            sid = (string)eventMap["UserSID"];
+            string sid = (string)eventMap["UserSID"];
             // A missing SID counts as a system event, the same as LocalSystem (S-1-5-18).
             if (sid == null || sid.Equals(SystemOwnerSID, StringComparison.OrdinalIgnoreCase))
             {

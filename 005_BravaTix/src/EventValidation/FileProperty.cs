@@ -11,7 +11,7 @@ namespace BravaTix.EventValidation
 		{
 			// The rule value arrives as JSON text; only its OBJECT_ID is kept, as the attribute
 			// kind to test.
-			Int64 objectId = Convert.ToInt64((Utility.JsonAPI.JsonToHashtable(valueFromServer.ToString()))["OBJECT_ID"]);
+			Int64 objectId = Convert.ToInt64(Utility.JsonAPI.JsonToHashtable(valueFromServer.ToString())["OBJECT_ID"]);
 			value = objectId;
 		}
 

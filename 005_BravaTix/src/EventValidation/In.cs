@@ -19,7 +19,7 @@ namespace BravaTix.EventValidation
 					string rVal = rule.Replace('"', ' ');
 
 					if (eventValue.ToString().Trim().
-						Equals(rVal.ToString().Trim(), StringComparison.OrdinalIgnoreCase))
+						Equals(rVal.Trim(), StringComparison.OrdinalIgnoreCase))
 					{
 						isAction = true;
 						break;

@@ -17,7 +17,7 @@ namespace BravaTix.EventValidation
 		{
 			if (valueFromServer != null)
 			{
-				Hashtable objectIdValue = Utility.JsonAPI.JsonToHashtable((valueFromServer.ToString()));
+				Hashtable objectIdValue = Utility.JsonAPI.JsonToHashtable(valueFromServer.ToString());
 
 				if (objectIdValue.ContainsKey("sharesList"))
 				{

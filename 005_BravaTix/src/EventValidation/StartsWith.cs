@@ -11,7 +11,7 @@ namespace BravaTix.EventValidation
 		{
 			Boolean isAction = false;
 
-			if (eventValue.ToString().StartsWith((ruleValue.ToString()), StringComparison.OrdinalIgnoreCase))
+			if (eventValue.ToString().StartsWith(ruleValue.ToString(), StringComparison.OrdinalIgnoreCase))
 			{
 				isAction = true;
 			}

@@ -50,9 +50,7 @@ namespace BravaTix.PrinterMonitor
 				{
 					if (Messenger.Out.IsChannelAlive)
 					{
-						String printEvent = null;
-
-						printEvent = PrinterEventListener.GetEvents();
+						String printEvent = PrinterEventListener.GetEvents();
 
 						//send event if there is an event
 						if (printEvent != null)

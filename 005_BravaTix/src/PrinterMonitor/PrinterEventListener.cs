@@ -150,27 +150,27 @@ namespace BravaTix.PrinterMonitor
 				Logger.Endpoint.InfoFormat("# LOADING {0} AddInDump Files...", fileinfo.Length);
 			}//lock 
 
-			foreach (FileSystemInfo destinationDir in fileinfo)
+			foreach (FileSystemInfo dumpFile in fileinfo)
 			{
 				try
 				{
 
 					//PrinterEventListener.PrinterEventDump_0.txt
 
-					int start = destinationDir.Name.LastIndexOf("_") + 1;
-					int end = destinationDir.Name.LastIndexOf(".");
+					int start = dumpFile.Name.LastIndexOf("_") + 1;
+					int end = dumpFile.Name.LastIndexOf(".");
 					// Parses the number between the last underscore and the last dot. For
 					// PrinterEventDump_7.txt this gives 7. A name that fails to parse is logged
 					// and skipped.
-					long fileCounter = Convert.ToInt64(destinationDir.Name.Substring(start, end - start));
+					long fileCounter = Convert.ToInt64(dumpFile.Name.Substring(start, end - start));
 
 					//determine the largest suffix count
 					if (filesTobeSentCounter < fileCounter)
 						filesTobeSentCounter = fileCounter;
 
-					AddFileToQueue(destinationDir.FullName);
+					AddFileToQueue(dumpFile.FullName);
 
-					Logger.Endpoint.InfoFormat("## ADDING AddInDump File :: '{0}'", destinationDir.FullName);
+					Logger.Endpoint.InfoFormat("## ADDING AddInDump File :: '{0}'", dumpFile.FullName);
 				}
 				catch (Exception ex)
 				{

@@ -170,11 +170,10 @@ namespace BravaTix.PrinterMonitor
 
                                                 foreach (Event suspiciousEvt in thresholdEvents)
                                                 {
-                                                    Hashtable updatedIncidentEvt = new Hashtable();
                                                     // This uses the suspicious event's own map, not a
                                                     // copy, so the tags below are written into that
                                                     // event and adding an existing key throws.
-                                                    updatedIncidentEvt = suspiciousEvt.eventMap;
+                                                    Hashtable updatedIncidentEvt = suspiciousEvt.eventMap;
                                                     updatedIncidentEvt.Add("IncidentId", incidentProfileId);
                                                     updatedIncidentEvt.Add("IncidentName", ruleSetMap["name"]);
                                                     if (ruleSetMap.ContainsKey("Severity"))
@@ -273,7 +272,7 @@ namespace BravaTix.PrinterMonitor
                 JObject res = UtilFunction.ExecuteOnDll(job.m_strDocument, "ReadCustomProps", null);
                 if(res != null)
                 {
-                    eventHT.Add("ClassificationId", (res.GetValue("ClassificationId")));
+                    eventHT.Add("ClassificationId", res.GetValue("ClassificationId"));
                     eventHT.Add("AttachmentClassification", res.GetValue("AttachmentClassification"));
                 }
             }

@@ -114,8 +114,7 @@ namespace BravaTix.StorageControl
 
                 String SELPathDetails = "SELECT * from " + PolicyConstants.SCConstants.TABLE_NAME + " WHERE DEVICE_TYPE='" + DEVICE_TYPE + "';";
                 String jsonPath = sQLiteHelper.ReadData(PolicyConstants.SCConstants.DB_NAME, SELPathDetails);
-                List<Hashtable> splitData = new List<Hashtable>();
-                splitData = JsonAPI.JsonArrayToHashtableList(jsonPath);
+                List<Hashtable> splitData = JsonAPI.JsonArrayToHashtableList(jsonPath);
 
                 foreach (Hashtable data in splitData)
                 {
@@ -390,28 +389,28 @@ namespace BravaTix.StorageControl
                 {
                     lock (GPOCallObject)
                     {
-                        _response = ((RegistryEdit)(new RegistryEdit())).SetUSBDenyReadAccess(PolicyConstants.SCConstants.USB_ENABLED_VALUE);
+                        _response = new RegistryEdit().SetUSBDenyReadAccess(PolicyConstants.SCConstants.USB_ENABLED_VALUE);
                     }
                 }
                 else if (regPolicy == 2L)
                 {
                     lock (GPOCallObject)
                     {
-                        _response = ((RegistryEdit)(new RegistryEdit())).SetUSBDenyWriteAccess(PolicyConstants.SCConstants.USB_ENABLED_VALUE);
+                        _response = new RegistryEdit().SetUSBDenyWriteAccess(PolicyConstants.SCConstants.USB_ENABLED_VALUE);
                     }
                 }
                 else if (regPolicy == 3L)
                 {
                     lock (GPOCallObject)
                     {
-                        _response = ((RegistryEdit)(new RegistryEdit())).SetUSBDenyExecuteAccess(PolicyConstants.SCConstants.USB_ENABLED_VALUE);
+                        _response = new RegistryEdit().SetUSBDenyExecuteAccess(PolicyConstants.SCConstants.USB_ENABLED_VALUE);
                     }
                 }
                 else if (regPolicy == 4L)
                 {
                     lock (GPOCallObject)
                     {
-                        _response = ((RegistryEdit)(new RegistryEdit())).SetUSBDenyAllAccess(PolicyConstants.SCConstants.USB_ENABLED_VALUE);
+                        _response = new RegistryEdit().SetUSBDenyAllAccess(PolicyConstants.SCConstants.USB_ENABLED_VALUE);
                     }
                 }
             }
@@ -438,28 +437,28 @@ namespace BravaTix.StorageControl
                 {
                     lock (GPOCallObject)
                     {
-                        ((RegistryEdit)(new RegistryEdit())).SetUSBDenyReadAccess(PolicyConstants.SCConstants.USB_DISABLED_VALUE);
+                        new RegistryEdit().SetUSBDenyReadAccess(PolicyConstants.SCConstants.USB_DISABLED_VALUE);
                     }
                 }
                 else if (regPolicy == 2L)
                 {
                     lock (GPOCallObject)
                     {
-                        ((RegistryEdit)(new RegistryEdit())).SetUSBDenyWriteAccess(PolicyConstants.SCConstants.USB_DISABLED_VALUE);
+                        new RegistryEdit().SetUSBDenyWriteAccess(PolicyConstants.SCConstants.USB_DISABLED_VALUE);
                     }
                 }
                 else if (regPolicy == 3L)
                 {
                     lock (GPOCallObject)
                     {
-                        ((RegistryEdit)(new RegistryEdit())).SetUSBDenyExecuteAccess(PolicyConstants.SCConstants.USB_DISABLED_VALUE);
+                        new RegistryEdit().SetUSBDenyExecuteAccess(PolicyConstants.SCConstants.USB_DISABLED_VALUE);
                     }
                 }
                 else if (regPolicy == 4L)
                 {
                     lock (GPOCallObject)
                     {
-                        ((RegistryEdit)(new RegistryEdit())).SetUSBDenyAllAccess(PolicyConstants.SCConstants.USB_DISABLED_VALUE);
+                        new RegistryEdit().SetUSBDenyAllAccess(PolicyConstants.SCConstants.USB_DISABLED_VALUE);
                     }
                 }
             }

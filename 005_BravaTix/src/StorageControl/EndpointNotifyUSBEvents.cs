@@ -298,8 +298,7 @@ namespace BravaTix.StorageControl
 
                     String readDataValues = sQLiteHelper.ReadData(SCConstants.DB_NAME, query);
 
-                    Hashtable dataRow = new Hashtable();
-                    dataRow = Utility.JsonAPI.JsonToHashtable(readDataValues);
+                    Hashtable dataRow = Utility.JsonAPI.JsonToHashtable(readDataValues);
                 }
             }
             catch (Exception ex)

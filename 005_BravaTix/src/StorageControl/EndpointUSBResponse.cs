@@ -113,10 +113,10 @@ namespace BravaTix.StorageControl
         }
 
         /// <summary>    
-        ///     Member name       : GetnSendUSBResponse
+        ///     Member name       : GetAndSendUSBResponse
         ///     Description       : Delay the thread and check UsbBlockOrNot
         /// </summary>
-        public static void GetnSendUSBResponse(String responseStatus, long usbAction, string deviceInstance)
+        public static void GetAndSendUSBResponse(String responseStatus, long usbAction, string deviceInstance)
         {
             // Clears restrict-all mode on a separate thread without waiting for it to finish.
             System.Threading.Thread t = new System.Threading.Thread(() =>

@@ -207,9 +207,9 @@ namespace BravaTix.StorageControl
                     // The instance path looks like ENUM\DEVICEID\INSTANCE. Parts [0] and [1] name
                     // the device, and the subkeys supply each instance. A path with fewer than two
                     // separators throws.
-                    char[] DevInstSeperator = { '\\' };
-                    //Use the DevInstSeperator to split the paths
-                    string[] DevInstSplitListForReg = pDevInstPath.Split(DevInstSeperator);
+                    char[] DevInstSeparator = { '\\' };
+                    //Use the DevInstSeparator to split the paths
+                    string[] DevInstSplitListForReg = pDevInstPath.Split(DevInstSeparator);
 
                     string query = null;
                     // IDs go up from BaseID. For example, a base of 40 with three new subkeys

@@ -66,7 +66,7 @@ namespace BravaTix.StorageControl
             // The lock is re-entrant, so the callers that already hold it can call this.
             lock (GPOEditObject)
             {
-                bool isSucess = false;
+                bool isSuccess = false;
                 try
                 {
                     if (GroupPolicyObject.IsLocalGpoAccessible)
@@ -76,20 +76,20 @@ namespace BravaTix.StorageControl
                         RegistryKey registryKey = LocalGPO.GetRootRegistryKey(GroupPolicySection.Computer).OpenSubKey(regPolicyType, true);
                         if (registryKey == null)
                         {
-                            isSucess = false;
+                            isSuccess = false;
                         }
                         else
                         {
-                            isSucess = true;
+                            isSuccess = true;
                         }
                     }
                 }
                 catch (Exception ex)
                 {
                     Logger.Endpoint.ErrorFormat("Exception From isUSBRegPolicy() : {0}", ex);
-                    isSucess = false;
+                    isSuccess = false;
                 }
-                return isSucess;
+                return isSuccess;
             }
 
         }
@@ -134,7 +134,7 @@ namespace BravaTix.StorageControl
         {
             lock (GPOEditObject)
             {
-                bool isSucess = false;
+                bool isSuccess = false;
                 // Existing key: the value is written in place. Otherwise the key is created, and
                 // only when the local GPO can be reached.
                 if (IsUSBRegPolicy(regPolicyType))
@@ -148,13 +148,13 @@ namespace BravaTix.StorageControl
                         {
 
                             registryKey.SetValue(regKey, SCConstants.USB_ENABLED_VALUE);
-                            isSucess = true;
+                            isSuccess = true;
                         }
                         else
                         {
 
                             registryKey.SetValue(regKey, SCConstants.USB_DISABLED_VALUE);
-                            isSucess = true;
+                            isSuccess = true;
                         }
                     }
                     catch (Exception ex)
@@ -186,12 +186,12 @@ namespace BravaTix.StorageControl
                                     // NullReferenceException is logged, and the method returns
                                     // false.
                                     subKey.SetValue(regKey, SCConstants.USB_ENABLED_VALUE);
-                                    isSucess = true;
+                                    isSuccess = true;
                                 }
                                 else
                                 {
                                     subKey.SetValue(regKey, SCConstants.USB_DISABLED_VALUE);
-                                    isSucess = true;
+                                    isSuccess = true;
                                 }
                             }
                             catch (Exception ex)
@@ -205,7 +205,7 @@ namespace BravaTix.StorageControl
 
                 // Save runs even when nothing was written, so every call saves the GPO.
                 LocalGPO.Save();
-                return isSucess;
+                return isSuccess;
             }
         }
 

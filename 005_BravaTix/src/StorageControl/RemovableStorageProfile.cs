@@ -63,8 +63,7 @@ namespace BravaTix.StorageControl
             {
                 string query = "SELECT UNIQUE_USB_ID as rowsCount FROM " + SCConstants.TABLE_NAME + " ORDER BY UNIQUE_USB_ID desc limit 1;";
                 string jsonData = sQLiteHelper.ReadData(SCConstants.DB_NAME, query);
-                List<Hashtable> resultLst = new List<Hashtable>();
-                resultLst = Utility.JsonAPI.JsonArrayToHashtableList(jsonData);
+                List<Hashtable> resultLst = Utility.JsonAPI.JsonArrayToHashtableList(jsonData);
 
                 // A result of two characters or fewer is taken as an empty JSON array, so
                 // resultLst[0] is only read when a row came back.
@@ -196,11 +195,9 @@ namespace BravaTix.StorageControl
                 PeripheralDevice.Instance.InitializeMaps();
                 for (int index = 0; index < RemovStrgProfiles.Count; index++)
                 {
-                    Hashtable tempHT = new Hashtable();
-                    tempHT = Utility.JsonAPI.JsonToHashtable(RemovStrgProfiles[index].ToString());
+                    Hashtable tempHT = Utility.JsonAPI.JsonToHashtable(RemovStrgProfiles[index].ToString());
 
-                    ArrayList regPolicyList = new ArrayList();
-                    regPolicyList = Utility.JsonAPI.JsonToArrayList(tempHT["regPoliciesToBlock"].ToString());
+                    ArrayList regPolicyList = Utility.JsonAPI.JsonToArrayList(tempHT["regPoliciesToBlock"].ToString());
 
                     ArrayList dnstPathList = new ArrayList();
                     if (tempHT.ContainsKey("BlockSelectedUSBList"))
@@ -208,8 +205,7 @@ namespace BravaTix.StorageControl
                         dnstPathList = Utility.JsonAPI.JsonToArrayList(tempHT["BlockSelectedUSBList"].ToString());
                     }
 
-                    ArrayList pDeviceList = new ArrayList();
-                    pDeviceList = Utility.JsonAPI.JsonToArrayList(tempHT["PeripheralDevicesList"].ToString());
+                    ArrayList pDeviceList = Utility.JsonAPI.JsonToArrayList(tempHT["PeripheralDevicesList"].ToString());
 
                     // IS_ENABLED must be a JSON boolean; a missing key or another type throws and
                     // stops all remaining profiles.
