@@ -16,7 +16,7 @@ using System.Security.Cryptography.X509Certificates;
 namespace JalrenorMaster.Communication
 {
 	/// <summary>
-	/// MesengerChannel using Http Protocol
+	/// MessengerChannel using Http Protocol
 	/// </summary>
 	public class HttpMessengerChannel : WebMessengerChannel
 	{

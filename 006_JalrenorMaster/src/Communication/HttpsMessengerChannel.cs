@@ -17,7 +17,7 @@ using System.Net.Security;
 namespace JalrenorMaster.Communication
 {
     /// <summary>
-    /// MesengerChannel using  Https Protocol
+    /// MessengerChannel using  Https Protocol
     /// </summary>
     class HttpsMessengerChannel : WebMessengerChannel
     {

@@ -176,7 +176,7 @@ namespace JalrenorMaster.Communication
                     }
                     catch (SocketException exception)
                     {
-                        ErrMsg = "EXCEPTION :: Messenger.SendMessage ::  " + exception.Message; ;
+                        ErrMsg = "EXCEPTION :: Messenger.SendMessage ::  " + exception.Message;
                         Logger.JalrenorMaster.ErrorFormat("EXCEPTION :: Messenger.SendMessage :: {0}", exception.Message);
                         Fallback();
                         IsChannelAlive = false;
@@ -192,10 +192,10 @@ namespace JalrenorMaster.Communication
                     }
                 } while (toRetry);
 
-                // Creates alive-check task 103 at a 1-minute interval, only if it does not already
+                // Creates the alive-check task at a 1-minute interval, only if it does not already
                 // exist and the channel is down or fallen back.
-                if (ScheduleManager.Instance.GetScheduleTaskState(103) == ScheduleTaskState.INVALID_TASK && (!isChannelAlive || curChannelType != prefChannelType))
-                    ScheduleManager.Instance.CreateAndEnableScheduleTask(103, "OutChannelAliveCheck", 1, new FsAliveCheckTaskCb());
+                if (ScheduleManager.Instance.GetScheduleTaskState(SchedulerTaskId.FAP_SERVER_ALIVE_CHECK) == ScheduleTaskState.INVALID_TASK && (!isChannelAlive || curChannelType != prefChannelType))
+                    ScheduleManager.Instance.CreateAndEnableScheduleTask(SchedulerTaskId.FAP_SERVER_ALIVE_CHECK, "OutChannelAliveCheck", 1, new FsAliveCheckTaskCb());
             }
             else
             {

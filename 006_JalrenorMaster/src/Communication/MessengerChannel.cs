@@ -8,7 +8,7 @@ using Constants;
 namespace JalrenorMaster.Communication
 {
     /// <summary>
-    /// The MesengerChannel Abstract class
+    /// The MessengerChannel Abstract class
     /// For each Preference Channel that JALRENOR Agent supports its own MessengerChannel is implemented
     /// </summary>
 	public abstract class MessengerChannel

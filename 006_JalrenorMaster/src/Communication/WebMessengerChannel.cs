@@ -11,7 +11,7 @@ using Constants;
 namespace JalrenorMaster.Communication
 {
     /// <summary>
-	/// The abstract class for Web Based  Messenger Channal like Http and Https Channels
+	/// The abstract class for Web Based  Messenger Channel like Http and Https Channels
 	/// </summary>
 	public abstract class WebMessengerChannel : MessengerChannel
     {
@@ -20,7 +20,7 @@ namespace JalrenorMaster.Communication
         
 
         protected string serverUrl;
-        #endregion Protected Varibales
+        #endregion Protected Variables
 
         #region Constructor and Private methods
         public WebMessengerChannel()

@@ -15,7 +15,7 @@ namespace JalrenorMaster.Log
 		public static ILog JalrenorMaster;		
 		#endregion 
 
-		#region Constructor & static intializer
+		#region Constructor & static initializer
 
 		/// <summary>
 		/// Runs before the first use of JalrenorMaster, so the logger is configured before anything
