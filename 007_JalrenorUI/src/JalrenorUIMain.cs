@@ -154,11 +154,11 @@ namespace JalrenorUI
             JObject clipboardObject = new JObject();
             clipboardObject.Add(new JProperty("SessionID", JalrenorUISessionId));
             clipboardObject.Add(new JProperty("ProcessID", JalrenorUIProcessId));
-            Thread SendClipboardInformation = new Thread(() =>
+            Thread sendThread = new Thread(() =>
             {
                 IpcMessengerChannel.IpcChannel.SendMessage("FAPAgent", clipboardObject.ToString(), IpcNotifType.NEW_UI_PROCESS, IpcMessageType.AsyncStringMessage);
             });
-            SendClipboardInformation.Start();
+            sendThread.Start();
         }
         /// <summary>
         /// Invoked when Agent calls a function to deliver notify user configuration
@@ -215,9 +215,9 @@ namespace JalrenorUI
         /// </summary>
         private static void StartClipboardMonitor()
         {
-            Thread StartClipboardForm = new Thread(ClipboardFormThread);
-            StartClipboardForm.SetApartmentState(ApartmentState.STA);
-            StartClipboardForm.Start();
+            Thread clipboardThread = new Thread(ClipboardFormThread);
+            clipboardThread.SetApartmentState(ApartmentState.STA);
+            clipboardThread.Start();
         }
 
         /// <summary>
@@ -333,12 +333,12 @@ namespace JalrenorUI
                 {
                     if (clipboardForm != null)
                     {
-                        Thread SendClipboardCopyInformation = new Thread(() =>
+                        Thread sendThread = new Thread(() =>
                         {
                             clipboardForm.SendClipboardCopyInformation(ClearData, IsBlocked, eventMap);
                         });
-                        SendClipboardCopyInformation.SetApartmentState(ApartmentState.STA);
-                        SendClipboardCopyInformation.Start();
+                        sendThread.SetApartmentState(ApartmentState.STA);
+                        sendThread.Start();
                     }
                     else
                     {

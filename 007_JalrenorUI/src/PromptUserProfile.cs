@@ -152,19 +152,19 @@ namespace JalrenorUI
                             Hashtable localCopyTable = JsonAPI.JsonToHashtable(promptUserTable["localCopy"].ToString());
                             if (localCopyTable.ContainsKey("method"))
                             {
-                                int promptUserRquestedMethodID = Convert.ToInt32(localCopyTable["method"]);
+                                int promptUserRequestedMethodID = Convert.ToInt32(localCopyTable["method"]);
 
-                                switch (promptUserRquestedMethodID)
+                                switch (promptUserRequestedMethodID)
                                 {
                                     case 1:
-                                        if (LocalMethodID < promptUserRquestedMethodID)
+                                        if (LocalMethodID < promptUserRequestedMethodID)
                                         {
-                                            LocalMethodID = promptUserRquestedMethodID;
+                                            LocalMethodID = promptUserRequestedMethodID;
                                         }
                                         break;
                                     case 2:
                                         {
-                                            LocalMethodID = promptUserRquestedMethodID;
+                                            LocalMethodID = promptUserRequestedMethodID;
                                             if (localCopyTable.ContainsKey("message") && localCopyTable["message"] != null)
                                             {
 
@@ -175,7 +175,7 @@ namespace JalrenorUI
                                     case 3:
                                         if (LocalMethodID <= 1)
                                         {
-                                            LocalMethodID = promptUserRquestedMethodID;
+                                            LocalMethodID = promptUserRequestedMethodID;
                                             if (localCopyTable.ContainsKey("message") && localCopyTable["message"] != null)
                                             {
                                                 LocalCopyMessage = localCopyTable["message"].ToString();
@@ -191,19 +191,19 @@ namespace JalrenorUI
                             Hashtable networkCopyTable = JsonAPI.JsonToHashtable(promptUserTable["networkCopy"].ToString());
                             if (networkCopyTable.ContainsKey("method"))
                             {
-                                int promptUserRquestedMethodID = Convert.ToInt32(networkCopyTable["method"]);
+                                int promptUserRequestedMethodID = Convert.ToInt32(networkCopyTable["method"]);
 
-                                switch (promptUserRquestedMethodID)
+                                switch (promptUserRequestedMethodID)
                                 {
                                     case 1:
-                                        if (NetworkMethodID < promptUserRquestedMethodID)
+                                        if (NetworkMethodID < promptUserRequestedMethodID)
                                         {
-                                            NetworkMethodID = promptUserRquestedMethodID;
+                                            NetworkMethodID = promptUserRequestedMethodID;
                                         }
                                         break;
                                     case 2:
                                         {
-                                            NetworkMethodID = promptUserRquestedMethodID;
+                                            NetworkMethodID = promptUserRequestedMethodID;
                                             if (networkCopyTable.ContainsKey("message") && networkCopyTable["message"] != null)
                                             {
                                                 NetworkCopyMessage = networkCopyTable["message"].ToString();
@@ -213,7 +213,7 @@ namespace JalrenorUI
                                     case 3:
                                         if (NetworkMethodID <= 1)
                                         {
-                                            NetworkMethodID = promptUserRquestedMethodID;
+                                            NetworkMethodID = promptUserRequestedMethodID;
                                             if (networkCopyTable.ContainsKey("message") && networkCopyTable["message"] != null)
                                             {
                                                 NetworkCopyMessage = networkCopyTable["message"].ToString();
