@@ -27,7 +27,7 @@ namespace IpcPeer
                 }
             }
             BaseReceiverImpl receiver = new BaseReceiverImpl(args[1]);
-            receiver.OnReceaveIPCMessage += (sender, e) =>
+            receiver.OnReceiveIPCMessage += (sender, e) =>
             {
                 AsyncStringMessage message = (AsyncStringMessage)e.Message;
                 Console.WriteLine((int)message.NotificationID + "|" + message.SenderID.Value + "|" + message.StrData);

@@ -49,7 +49,7 @@ namespace Security.Tests
             string name = "Receiver" + Guid.NewGuid().ToString("N");
             List<string> received = new List<string>();
             BaseReceiverImpl receiver = new BaseReceiverImpl(name);
-            receiver.OnReceaveIPCMessage += (sender, e) =>
+            receiver.OnReceiveIPCMessage += (sender, e) =>
             {
                 string text = ((AsyncStringMessage)e.Message).StrData;
                 lock (received) { received.Add(text); }

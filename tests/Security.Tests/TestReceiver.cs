@@ -16,7 +16,7 @@ namespace Security.Tests
         public TestReceiver(string name)
         {
             receiver = new BaseReceiverImpl(name);
-            receiver.OnReceaveIPCMessage += (sender, e) =>
+            receiver.OnReceiveIPCMessage += (sender, e) =>
             {
                 lock (Messages)
                 {

@@ -25,7 +25,7 @@ namespace ContextHandler.Communication
         public IpcMessengerChannel(string name)
         {
             recipient = new BaseReceiverImpl(name);
-            recipient.OnReceaveIPCMessage += new ReceaveIPCMessageEventHandler(OnReceiveMessage);
+            recipient.OnReceiveIPCMessage += new ReceiveIPCMessageEventHandler(OnReceiveMessage);
             utility = Assembly.GetAssembly(typeof(IMessage));
         }
 
@@ -49,7 +49,7 @@ namespace ContextHandler.Communication
             }
         }
 
-        private void OnReceiveMessage(object sender, ReceaveMessageEventArgs e)
+        private void OnReceiveMessage(object sender, ReceiveMessageEventArgs e)
         {
             IpcNotifType notifyId = IpcNotifType.UNDEFINED;
             string data = "Undefined";

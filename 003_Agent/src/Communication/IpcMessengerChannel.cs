@@ -33,7 +33,7 @@ namespace Agent.Communication
         public IpcMessengerChannel(string name)
         {
             recipient = new BaseReceiverImpl(name); // Create base receiver Object
-            recipient.OnReceaveIPCMessage += new ReceaveIPCMessageEventHandler(OnReceiveMessage);  // Callback when recieve message recipient gets to know
+            recipient.OnReceiveIPCMessage += new ReceiveIPCMessageEventHandler(OnReceiveMessage);  // Callback when recieve message recipient gets to know
             utility = Assembly.GetAssembly(typeof(IMessage));   //  Store utility assembly
         }
 
@@ -57,7 +57,7 @@ namespace Agent.Communication
         /// </summary>
         /// <param name="sender">Sender of the message.</param>
         /// <param name="e">Contains message object.</param>
-        private void OnReceiveMessage(object sender, ReceaveMessageEventArgs e)
+        private void OnReceiveMessage(object sender, ReceiveMessageEventArgs e)
         {
             Logger.Msgr.InfoFormat("Receaved message of type - {0} from sender with id = {1}", e.Message.MessageType, e.Message.SenderID.Value);
             IpcNotifType notifType = IpcNotifType.UNDEFINED;

@@ -36,7 +36,7 @@ namespace BravaTix.Communication
         public IpcMessengerChannel( string name )
         {
             recipient = new BaseReceiverImpl( name );
-            recipient.OnReceaveIPCMessage += new ReceaveIPCMessageEventHandler( OnReceiveMessage );
+            recipient.OnReceiveIPCMessage += new ReceiveIPCMessageEventHandler( OnReceiveMessage );
             // The assembly holding IMessage is where SendMessage looks up message classes by name.
             utility = Assembly.GetAssembly( typeof( IMessage ) );
         }
@@ -54,7 +54,7 @@ namespace BravaTix.Communication
         }
 
         //Handles the message sent to agent from JalrenorEndpointRunner
-        private void OnReceiveMessage(object sender, ReceaveMessageEventArgs e)
+        private void OnReceiveMessage(object sender, ReceiveMessageEventArgs e)
         {
             Logger.Endpoint.InfoFormat("Receaved message of type - {0} from sender with id = {1}", e.Message.MessageType, e.Message.SenderID.Value);
 

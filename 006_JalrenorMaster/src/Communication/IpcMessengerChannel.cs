@@ -56,7 +56,7 @@ namespace JalrenorMaster.Communication
         public IpcMessengerChannel(string name)
         {
             recipient = new BaseReceiverImpl(name);
-            recipient.OnReceaveIPCMessage += new ReceaveIPCMessageEventHandler(OnReceiveMessage);
+            recipient.OnReceiveIPCMessage += new ReceiveIPCMessageEventHandler(OnReceiveMessage);
 
             utility = Assembly.GetAssembly(typeof(IMessage));
         }
@@ -65,7 +65,7 @@ namespace JalrenorMaster.Communication
         /// Incoming messages are only logged and parsed; no notification type is acted on, so the
         /// invalid-id error is logged for every message.
         /// </summary>
-        private void OnReceiveMessage(object sender, ReceaveMessageEventArgs e)
+        private void OnReceiveMessage(object sender, ReceiveMessageEventArgs e)
         {
             Logger.JalrenorMaster.InfoFormat("Receaved message of type - {0} from sender with id = {1}", e.Message.MessageType, e.Message.SenderID.Value);
 

@@ -31,7 +31,7 @@ namespace JalrenorUI.Communication
         {
             recipient = new BaseReceiverImpl(name);
             utility = Assembly.GetAssembly(typeof(IMessage));
-            recipient.OnReceaveIPCMessage += new ReceaveIPCMessageEventHandler(this.OnReceiveMessage);
+            recipient.OnReceiveIPCMessage += new ReceiveIPCMessageEventHandler(this.OnReceiveMessage);
         }
         public static IpcMessengerChannel IpcChannel
         {
@@ -46,7 +46,7 @@ namespace JalrenorUI.Communication
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void OnReceiveMessage(Object sender, ReceaveMessageEventArgs e)
+        private void OnReceiveMessage(Object sender, ReceiveMessageEventArgs e)
         {
             IpcNotifType notifyType = IpcNotifType.UNKNOWN_NOTIFICATION;
             string message = "Undefined";

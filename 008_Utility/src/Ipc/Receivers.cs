@@ -11,11 +11,11 @@ using Utility.Log;
 
 namespace Utility.Ipc.Receivers
 {
-    public delegate void ReceaveIPCMessageEventHandler(object sender, ReceaveMessageEventArgs e);
+    public delegate void ReceiveIPCMessageEventHandler(object sender, ReceiveMessageEventArgs e);
 
-    public class ReceaveMessageEventArgs : EventArgs
+    public class ReceiveMessageEventArgs : EventArgs
     {
-        public ReceaveMessageEventArgs(IMessage message)
+        public ReceiveMessageEventArgs(IMessage message)
         {
             Message = message;
         }
@@ -25,7 +25,7 @@ namespace Utility.Ipc.Receivers
 
     /// <summary>
     /// Receives the messages sent to its name from any process. A foreground thread listens and
-    /// another hands the messages to OnReceaveIPCMessage one at a time in arrival order, so the
+    /// another hands the messages to OnReceiveIPCMessage one at a time in arrival order, so the
     /// receiver keeps its process alive until it is disposed.
     /// </summary>
     public class BaseReceiverImpl : IDisposable
@@ -36,7 +36,7 @@ namespace Utility.Ipc.Receivers
         private NamedPipeServerStream server;
         private volatile bool disposed;
 
-        public event ReceaveIPCMessageEventHandler OnReceaveIPCMessage;
+        public event ReceiveIPCMessageEventHandler OnReceiveIPCMessage;
 
         /// <summary>
         /// The sender id of this process: its first receiver's name, else its name and id.
@@ -112,10 +112,10 @@ namespace Utility.Ipc.Receivers
             {
                 try
                 {
-                    ReceaveIPCMessageEventHandler handler = OnReceaveIPCMessage;
+                    ReceiveIPCMessageEventHandler handler = OnReceiveIPCMessage;
                     if (handler != null)
                     {
-                        handler(this, new ReceaveMessageEventArgs(message));
+                        handler(this, new ReceiveMessageEventArgs(message));
                     }
                 }
                 catch (Exception e)

@@ -27,11 +27,11 @@ namespace FileAnalysisAgent.Communication
         public IpcMessengerChannel (string name)
         {
             recipient = new BaseReceiverImpl(name);
-            recipient.OnReceaveIPCMessage +=
-                new ReceaveIPCMessageEventHandler(this.OnReceiveMessage);
+            recipient.OnReceiveIPCMessage +=
+                new ReceiveIPCMessageEventHandler(this.OnReceiveMessage);
         }
 
-        void OnReceiveMessage (Object sender, ReceaveMessageEventArgs e)
+        void OnReceiveMessage (Object sender, ReceiveMessageEventArgs e)
         {
             
             Logger.FileAnalysisAgent.InfoFormat("Receaved message of type - {0} from sender with id = {1}",
