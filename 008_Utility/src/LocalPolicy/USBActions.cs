@@ -55,8 +55,8 @@ namespace Utility.LocalPolicy
                     {
                         // Read-only open; a null result means the deny-all key was never created
                         // in the machine section.
-                        RegistryKey rkAllFalgs = LocalGPO.GetRootRegistryKey(LocalPolicyImpl.GroupPolicySection.Machine).OpenSubKey(GPOConstants.REG_UDUP_REMOV_STRG_POLICIES_DENY_ALL);
-                        if (rkAllFalgs == null)
+                        RegistryKey rkAllFlags = LocalGPO.GetRootRegistryKey(LocalPolicyImpl.GroupPolicySection.Machine).OpenSubKey(GPOConstants.REG_UDUP_REMOV_STRG_POLICIES_DENY_ALL);
+                        if (rkAllFlags == null)
                         {
                             return false;
                         }
@@ -216,7 +216,7 @@ namespace Utility.LocalPolicy
                         RegistryKey rkGpoSubPoliciesFolderRegKey = rkLocalMachineGroupPolicy.OpenSubKey(GPOConstants.REG_POLICIES, true);
                         // DeleteSubKeyTree removes the RemovableStorageDevices key and everything
                         // under it, including the deny-all key read above.
-                        rkGpoSubPoliciesFolderRegKey.DeleteSubKeyTree("RemovableStorageDevices".ToString());
+                        rkGpoSubPoliciesFolderRegKey.DeleteSubKeyTree("RemovableStorageDevices");
                         // Saving is needed for the deletion to reach the stored policy, not just
                         // the in-memory registry view.
                         LocalGPO.Save();

@@ -169,31 +169,30 @@ namespace Utility.ProcessMonitor
 
         public bool IsClassificationEvent()
         {
-            bool bRet = false;
+            bool isClassificationEvent = false;
             // Checks ImageFileName directly first so this test never writes the "-" placeholder
             // into the table.
             if (eventMap["ImageFileName"] != null && ImageFileName().ToLowerInvariant().Contains("contexthandler.exe"))
             {
-                bRet = true;
+                isClassificationEvent = true;
             }
-            return bRet;
+            return isClassificationEvent;
         }
 
         public bool IsSystemEvent()
         {
             string SystemUserSID = "S-1-5-18";
-            bool rv = false;
-            string actorSID = null;
-            actorSID = (string)eventMap["UserSID"];
+            bool isSystemEvent = false;
+            string actorSID = (string)eventMap["UserSID"];
             // A missing SID is treated the same as LocalSystem, so events with no user count as
             // system events.
             if (actorSID == null || actorSID.Equals(SystemUserSID, StringComparison.OrdinalIgnoreCase))
             {
-                rv = true;
+                isSystemEvent = true;
                 Logger.Event.InfoFormat("System Event : OldFileName : "+ eventMap["OldFileName"]);
             }
 
-            return rv;
+            return isSystemEvent;
         }
 
         public FileInfo getFileInfo()

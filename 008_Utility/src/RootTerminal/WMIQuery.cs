@@ -68,8 +68,7 @@ namespace Utility.RootTerminal
                 // below, not a row count.
                 string selectReturn = "SELECT UNIQUE_USB_ID as rowsCount FROM " + SCConstants.TABLE_NAME + " ORDER BY UNIQUE_USB_ID desc limit 1;";
                 string resultString = sQLiteHelper.ReadData(SCConstants.DB_NAME, selectReturn);
-                List<Hashtable> jsonMap = new List<Hashtable>();
-                jsonMap = JsonAPI.JsonArrayToHashtableList(resultString);
+                List<Hashtable> jsonMap = JsonAPI.JsonArrayToHashtableList(resultString);
                 Logger.Common.InfoFormat("Row Count HashTable : {0}", JsonAPI.ObjectToJsonString(jsonMap));
                 // A result of two characters or fewer is taken as an empty JSON array; a stored
                 // maximum of 0 is also ignored, leaving tableUniqueId unchanged.
@@ -96,8 +95,7 @@ namespace Utility.RootTerminal
                 string selectReturn = "SELECT count(*) as isRowExists FROM " + SCConstants.TABLE_NAME + " WHERE DEVICE_TYPE='" + DEVICE_TYPE + "';";
                 
                 string resultString = sQLiteHelper.ReadData(SCConstants.DB_NAME, selectReturn);
-                List<Hashtable> jsonMap = new List<Hashtable>();
-                jsonMap = JsonAPI.JsonArrayToHashtableList(resultString);
+                List<Hashtable> jsonMap = JsonAPI.JsonArrayToHashtableList(resultString);
                 Logger.Common.InfoFormat("Check Alert USB Device Row Exists : {0} {1}", resultString, jsonMap[0]["isRowExists"]);
                 // With no alert rows the in-memory set is cleared, so a database emptied elsewhere
                 // is reflected on the next call; when rows exist, entries are only added, never
@@ -106,17 +104,16 @@ namespace Utility.RootTerminal
                 {
                     selectReturn = "SELECT * from " + SCConstants.TABLE_NAME + " WHERE DEVICE_TYPE='" + DEVICE_TYPE + "';";
                     string resultQuery = sQLiteHelper.ReadData(SCConstants.DB_NAME, selectReturn);
-                    List<Hashtable> jsonMapQuery = new List<Hashtable>();
-                    jsonMapQuery = JsonAPI.JsonArrayToHashtableList(resultQuery);
+                    List<Hashtable> jsonMapQuery = JsonAPI.JsonArrayToHashtableList(resultQuery);
                     foreach (Hashtable item in jsonMapQuery)
                     {
-                        foreach (string col_items in item.Keys)
+                        foreach (string column in item.Keys)
                         {
                             // Any column whose name contains PATH is treated as an instance path,
                             // so more than one such column per row adds several entries.
-                            if (col_items.Contains("PATH"))
+                            if (column.Contains("PATH"))
                             {
-                                usbDevicesMap.Add(item[col_items].ToString());
+                                usbDevicesMap.Add(item[column].ToString());
                             }
                         }
                     }
@@ -232,7 +229,7 @@ namespace Utility.RootTerminal
                 subfolder = "\\..\\lib\\";
             }
 
-            string path = (AppDomain.CurrentDomain.BaseDirectory);
+            string path = AppDomain.CurrentDomain.BaseDirectory;
             if (path.EndsWith(@"\"))
             {
                 path = path.Substring(0, path.Length - 1);
@@ -290,10 +287,10 @@ namespace Utility.RootTerminal
                 {
                     // deviceType is placed into the WQL text without quotes, so the caller has to
                     // pass it already quoted.
-                    ManagementObjectSearcher searchPrinters = new ManagementObjectSearcher(new SelectQuery("SELECT DeviceID FROM Win32_PnPEntity where Description=" + deviceType));
-                    foreach (ManagementObject printer in searchPrinters.Get())
+                    ManagementObjectSearcher searchDiskDrives = new ManagementObjectSearcher(new SelectQuery("SELECT DeviceID FROM Win32_PnPEntity where Description=" + deviceType));
+                    foreach (ManagementObject diskDrive in searchDiskDrives.Get())
                     {
-                        string DeviceInstancePath = printer.GetPropertyValue("DeviceID").ToString();
+                        string DeviceInstancePath = diskDrive.GetPropertyValue("DeviceID").ToString();
                         // When connected drives are blocked, drives already in the set are skipped
                         // so they are neither disabled again nor recorded twice.
                         if (Operation.Equals(GPOConstants.DEVICE_DISABLE) && (usbAction.Equals(GPOConstants.USB_IS_BLOCK_RESTRICT_CONNECTED)) && (usbDevicesMap.Contains(DeviceInstancePath))) //Can be used when USB Removable storage is "Blocked"
@@ -377,10 +374,10 @@ namespace Utility.RootTerminal
             {
                 // Restarts every USB storage disk drive WMI reports; val counts them but is never
                 // returned.
-                ManagementObjectSearcher searchPrinters = new ManagementObjectSearcher(new SelectQuery("SELECT DeviceID FROM Win32_PnPEntity where Description=" + SCConstants.DEV_MGR_DISK_DRIVE));
-                foreach (ManagementObject printer in searchPrinters.Get())
+                ManagementObjectSearcher searchDiskDrives = new ManagementObjectSearcher(new SelectQuery("SELECT DeviceID FROM Win32_PnPEntity where Description=" + SCConstants.DEV_MGR_DISK_DRIVE));
+                foreach (ManagementObject diskDrive in searchDiskDrives.Get())
                 {
-                    string DeviceInstancePath = printer.GetPropertyValue("DeviceID").ToString();
+                    string DeviceInstancePath = diskDrive.GetPropertyValue("DeviceID").ToString();
                     if (DeviceInstancePath.Contains("USBSTOR") || DeviceInstancePath.Contains("usbstor"))
                     {
                         CallRootTerminal(DeviceInstancePath, SCConstants.DEVICE_RESTART);

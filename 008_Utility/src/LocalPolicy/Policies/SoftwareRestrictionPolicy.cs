@@ -276,10 +276,10 @@ namespace Utility.LocalPolicy.Policies
                     ComputerGroupPolicyObject LocalGPO = new ComputerGroupPolicyObject();
                     using (RegistryKey rkLocalMachineGP = LocalGPO.GetRootRegistryKey(GroupPolicySection.Machine))
                     {
-                        RegistryKey rkSRPCodeIdentifers = null;
+                        RegistryKey rkSRPCodeIdentifiers = null;
                         try
                         {
-                            rkSRPCodeIdentifers = rkLocalMachineGP.CreateSubKey(SRPGPOConstants.REG_SRP_CODE_IDENTIFIERS);
+                            rkSRPCodeIdentifiers = rkLocalMachineGP.CreateSubKey(SRPGPOConstants.REG_SRP_CODE_IDENTIFIERS);
                         }
                         catch (Exception e) { 
                              Logger.Common.InfoFormat("Error in creating the registry path" + SRPGPOConstants.REG_SRP_CODE_IDENTIFIERS);
@@ -289,10 +289,10 @@ namespace Utility.LocalPolicy.Policies
                         // failures are only logged.
                         try
                         {
-                            rkSRPCodeIdentifers.SetValue(SRPGPOConstants.DEFAULT_LEVEL, SRPGPOConstants.DEFAULT_LEVEL_VALUE);
-                            rkSRPCodeIdentifers.SetValue(SRPGPOConstants.EXECUTABLE_TYPES, SRPGPOConstants.EXECUTABLE_TYPES_VALUE, RegistryValueKind.MultiString);
-                            rkSRPCodeIdentifers.SetValue(SRPGPOConstants.POLICY_SCOPE, SRPGPOConstants.POLICY_SCOPE_VALUE);
-                            rkSRPCodeIdentifers.SetValue(SRPGPOConstants.TRANSPORT_ENABLED, SRPGPOConstants.TRANSPORT_ENABLED_VALUE);
+                            rkSRPCodeIdentifiers.SetValue(SRPGPOConstants.DEFAULT_LEVEL, SRPGPOConstants.DEFAULT_LEVEL_VALUE);
+                            rkSRPCodeIdentifiers.SetValue(SRPGPOConstants.EXECUTABLE_TYPES, SRPGPOConstants.EXECUTABLE_TYPES_VALUE, RegistryValueKind.MultiString);
+                            rkSRPCodeIdentifiers.SetValue(SRPGPOConstants.POLICY_SCOPE, SRPGPOConstants.POLICY_SCOPE_VALUE);
+                            rkSRPCodeIdentifiers.SetValue(SRPGPOConstants.TRANSPORT_ENABLED, SRPGPOConstants.TRANSPORT_ENABLED_VALUE);
                         }
                         catch(Exception e)
                         {
@@ -335,7 +335,7 @@ namespace Utility.LocalPolicy.Policies
                                     // Only rules whose description matches the one SRPRule assigns
                                     // are deleted; a rule with no description throws and stops the
                                     // loop.
-                                    if (rkOpenSubKey.OpenSubKey(subKeyName).GetValue(SRPGPOConstants.DESCRIPTION).Equals(SRPGPOConstants.DESCRPTION_VALUE))
+                                    if (rkOpenSubKey.OpenSubKey(subKeyName).GetValue(SRPGPOConstants.DESCRIPTION).Equals(SRPGPOConstants.DESCRIPTION_VALUE))
                                     {
                                         // The subkey name is appended straight to the level path,
                                         // so the template must end with a separator.
@@ -343,13 +343,13 @@ namespace Utility.LocalPolicy.Policies
                                     }
                                 }
                             }
-                            RegistryKey rkOpenSubKeyHAsh = rkLocalMachineGP.OpenSubKey(SRPGPOConstants.REG_SRP_HASH_RULE.Replace(SRPGPOConstants.SECURITY_LEVEL, SRPGPOConstants.REG_SRP_RULE_BLOCK));
-                            if (rkOpenSubKeyHAsh != null)
+                            RegistryKey rkOpenSubKeyHash = rkLocalMachineGP.OpenSubKey(SRPGPOConstants.REG_SRP_HASH_RULE.Replace(SRPGPOConstants.SECURITY_LEVEL, SRPGPOConstants.REG_SRP_RULE_BLOCK));
+                            if (rkOpenSubKeyHash != null)
                             {
-                                string[] subKeyNames = rkOpenSubKeyHAsh.GetSubKeyNames();
+                                string[] subKeyNames = rkOpenSubKeyHash.GetSubKeyNames();
                                 foreach (string subKeyName in subKeyNames)
                                 {
-                                    if (rkOpenSubKeyHAsh.OpenSubKey(subKeyName).GetValue(SRPGPOConstants.DESCRIPTION).Equals(SRPGPOConstants.DESCRPTION_VALUE))
+                                    if (rkOpenSubKeyHash.OpenSubKey(subKeyName).GetValue(SRPGPOConstants.DESCRIPTION).Equals(SRPGPOConstants.DESCRIPTION_VALUE))
                                     {
                                         rkLocalMachineGP.DeleteSubKeyTree(SRPGPOConstants.REG_SRP_HASH_RULE.Replace(SRPGPOConstants.SECURITY_LEVEL, SRPGPOConstants.REG_SRP_RULE_BLOCK) + subKeyName);
                                     }

@@ -13,7 +13,7 @@ namespace Utility.LocalPolicy.PolicyConstants
         public const string REG_SRP_RULE_ALLOW = "262144";
         public const string REG_SRP_RULE_BLOCK = "0";
         public const string DESCRIPTION = "Description";
-        public const string DESCRPTION_VALUE = "Endpoint application blocking rule";
+        public const string DESCRIPTION_VALUE = "Endpoint application blocking rule";
         public const string LAST_MODIFIED = "LastModified";
         public const string SAFER_FLAGS = "SaferFlags";
         public const string ITEM_DATA = "ItemData";

@@ -111,7 +111,7 @@ namespace Utility.LocalPolicy.PolicyModels.SoftwareRestrictionPolicyModels
             registryPath = PolicyConstants.SRPGPOConstants.REG_SRP_PATH_RULE.Replace(PolicyConstants.SRPGPOConstants.SECURITY_LEVEL, ((int)securityLevel).ToString()) + guid;
             // All new rules share this description; DeleteSoftwareRestrictionPolicy relies on it
             // to find the rules this code created.
-            description = PolicyConstants.SRPGPOConstants.DESCRPTION_VALUE;
+            description = PolicyConstants.SRPGPOConstants.DESCRIPTION_VALUE;
             lastModified = PolicyConstants.SRPGPOConstants.LAST_MODIFIED_INITIAL_VALUE;
             saferFlags = PolicyConstants.SRPGPOConstants.SAFER_FLAGS_VALUE;
             Console.WriteLine(ToString());
@@ -140,7 +140,7 @@ namespace Utility.LocalPolicy.PolicyModels.SoftwareRestrictionPolicyModels
 
             // Same layout as the path rule but built from the hash-rule template.
             registryPath = PolicyConstants.SRPGPOConstants.REG_SRP_HASH_RULE.Replace(PolicyConstants.SRPGPOConstants.SECURITY_LEVEL, ((int)securityLevel).ToString()) + guid;
-            description = PolicyConstants.SRPGPOConstants.DESCRPTION_VALUE;
+            description = PolicyConstants.SRPGPOConstants.DESCRIPTION_VALUE;
             lastModified = PolicyConstants.SRPGPOConstants.LAST_MODIFIED_INITIAL_VALUE;
             saferFlags = PolicyConstants.SRPGPOConstants.SAFER_FLAGS_VALUE;
             // Algorithm identifiers are written as HashAlg next to each hash value by ApplyRule.
