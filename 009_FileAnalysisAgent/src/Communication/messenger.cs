@@ -159,14 +159,14 @@ namespace FileAnalysisAgent.Communication
                     }
                 } while (retryFlag);
 
-                if (ScheduleManager.Instance.GetScheduleTaskState(103) == ScheduleTaskState.NONE
+                if (ScheduleManager.Instance.GetScheduleTaskState(global::Constants.SchedulerTaskId.FAP_SERVER_ALIVE_CHECK) == ScheduleTaskState.NONE
                     && (!this.isChannelAlive || this.curChannelType != this.prefChannelType)
                     )
                 {
                     //Do not remove that ID , otherwise schedule task will not restore if it goes to down.
                     //It will evrytime create a new ID for retorting
 
-                    ScheduleManager.Instance.CreateAndEnableScheduleTask(103, 
+                    ScheduleManager.Instance.CreateAndEnableScheduleTask(global::Constants.SchedulerTaskId.FAP_SERVER_ALIVE_CHECK, 
                         "OutChannelAliveCheck",
                         1,
                         new FsAliveCheckTaskCb());

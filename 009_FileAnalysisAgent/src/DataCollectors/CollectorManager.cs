@@ -282,9 +282,9 @@ namespace FileAnalysisAgent.DataCollectors
         {
             try
             {
-                Hashtable collectorStringhast = JsonAPI.JsonToHashtable(collectorString);
+                Hashtable collectorTable = JsonAPI.JsonToHashtable(collectorString);
 
-                Int64 id = (Int64)(collectorStringhast["COLLECTOR_ID"]);
+                Int64 id = (Int64)collectorTable["COLLECTOR_ID"];
                 String filePath = "..\\SAProfiles\\Collector_" + id;
                 Logger.FileAnalysisAgent.InfoFormat("CollectorManager UPDATING conf to file '{0}',", filePath);
 

@@ -186,9 +186,9 @@ namespace FileAnalysisAgent.DataCollectors
         }
         public virtual void ProcessCollectedData()
         {
-            foreach (Packetizer reportdatacont in this.packetizerTable.Values)
+            foreach (Packetizer packetizer in this.packetizerTable.Values)
             {
-                reportdatacont.ProcessCollectedData();
+                packetizer.ProcessCollectedData();
             }
         }
         public virtual Hashtable Run(CollectionParams InputObject)

@@ -44,15 +44,15 @@ namespace FileAnalysisAgent.DataCollectors
 
             try
             {
-                List<DriveInformation> alldrives = AllDrives.GetAllDrives();
-                if (alldrives.Count < 1)
+                List<DriveInformation> allDrives = AllDrives.GetAllDrives();
+                if (allDrives.Count < 1)
                 {
                     // This ERROR is overwritten by SUCCESS after the empty loop, so only the log
                     // keeps the failure.
                     status = SAConstants.ScheduleStatus.ERROR;
                     Logger.FileAnalysisAgent.Error("All Drives Count is 0");
                 }
-                foreach (DriveInformation drive in alldrives)
+                foreach (DriveInformation drive in allDrives)
                 {
                     try
                     {

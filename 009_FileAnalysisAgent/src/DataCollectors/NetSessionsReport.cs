@@ -75,7 +75,7 @@ namespace FileAnalysisAgent.DataCollectors
             IntPtr resume_handle = IntPtr.Zero;
             uint entriesRead, totalEntries;
             IntPtr bufPtr = IntPtr.Zero;
-            string serverName = null; ;
+            string serverName = null;
             if (this.serverName != null)
             {
                 serverName = this.serverName;
@@ -83,8 +83,8 @@ namespace FileAnalysisAgent.DataCollectors
             
             // Level 502 selects the SESSION_INFO_502 layout; the struct below must keep the same
             // field order and size or every entry after the first is read at the wrong offset.
-            NET_API_STATUS num3 = NetSessionEnum(serverName, null, null, 502, out bufPtr, MAX_PREFERRED_LENGTH, out entriesRead, out totalEntries, ref resume_handle);
-            if (num3 == NET_API_STATUS.NERR_Success)
+            NET_API_STATUS status = NetSessionEnum(serverName, null, null, 502, out bufPtr, MAX_PREFERRED_LENGTH, out entriesRead, out totalEntries, ref resume_handle);
+            if (status == NET_API_STATUS.NERR_Success)
             {
                 try
                 {
@@ -139,7 +139,7 @@ namespace FileAnalysisAgent.DataCollectors
             }
             else
             {
-                Logger.FileAnalysisAgent.ErrorFormat("ERROR: " + num3.ToString());
+                Logger.FileAnalysisAgent.ErrorFormat("ERROR: " + status.ToString());
                 return SAConstants.ScheduleStatus.ERROR;
             }
 

@@ -90,7 +90,7 @@ namespace FileAnalysisAgent.DataCollectors
                         }
                         else if (item.Key.Equals(Constant.USERS))
                         {
-                            UsersList = (Dictionary<long, string>)JsonAPI.JsonToObject((string)item.Value.ToString(),typeof(Dictionary<long, string>));
+                            UsersList = (Dictionary<long, string>)JsonAPI.JsonToObject(item.Value.ToString(),typeof(Dictionary<long, string>));
                         }
                         else if (item.Key.Equals(Constant.PERMISSION))
                         {

@@ -54,7 +54,7 @@ namespace FileAnalysisAgent.DataCollectors
             int entriesRead;
             int totalEntries;
             IntPtr bufPtr = IntPtr.Zero;
-            string serverName = null; ;
+            string serverName = null;
             if (this.serverName != null)
             {
                 serverName = this.serverName;

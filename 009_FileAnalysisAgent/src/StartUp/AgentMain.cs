@@ -51,10 +51,10 @@ namespace FileAnalysisAgent.StartUp
             //load explicitly the assembly dll based on version
             string exeLoc = @"..\lib\Net" + NetVersion + ".0\\" + args.Name.Split(',')[0] + ".dll";
 
-            Console.WriteLine("\nLoading {0} DLL", (object)args.Name);
+            Console.WriteLine("\nLoading {0} DLL", args.Name);
             Assembly assembly = Assembly.LoadFrom(exeLoc);
 
-            Console.WriteLine("\nLoaded {0} DLL successfully!\n", (object)args.Name);
+            Console.WriteLine("\nLoaded {0} DLL successfully!\n", args.Name);
             return assembly;
         }
 
@@ -87,12 +87,10 @@ namespace FileAnalysisAgent.StartUp
             {
                 //ALTER PATH
                 string rootPath = Directory.GetCurrentDirectory();
-                String libPath = null;
-                String newPath = null;
                 //Lib Path
-                libPath = rootPath + @"\..\lib";
+                String libPath = rootPath + @"\..\lib";
                 //New value for PATH
-                newPath = Environment.GetEnvironmentVariable(Env_Path) + ";" + libPath + ";";
+                String newPath = Environment.GetEnvironmentVariable(Env_Path) + ";" + libPath + ";";
                 //set new path
                 Environment.SetEnvironmentVariable(Env_Path, newPath);
                 Logger.FileAnalysisAgent.Info("Current System PATH :: " + Environment.GetEnvironmentVariable(Env_Path));
@@ -152,10 +150,10 @@ namespace FileAnalysisAgent.StartUp
 
 
             //SCHEDULE RECURRING PROFILE FETCH FOR EVERY 15 MINUTES
-            ScheduleManager.Instance.CreateAndEnableScheduleTask(102, "ReportProfileFetchTask", 15, 
+            ScheduleManager.Instance.CreateAndEnableScheduleTask(global::Constants.SchedulerTaskId.REPORT_PROFILE_QUERY, "ReportProfileFetchTask", 15, 
                 new ReportProfileFetchTaskCb());
 
-            ScheduleManager.Instance.CreateAndEnableScheduleTask(104, "RunScheduledReportsTask", 1, new RunScheduledReportsCb());
+            ScheduleManager.Instance.CreateAndEnableScheduleTask(global::Constants.SchedulerTaskId.FAP_SERVER_RUN_REPORTS, "RunScheduledReportsTask", 1, new RunScheduledReportsCb());
             
         }
 

@@ -152,7 +152,7 @@ namespace Agent.RuleValidator
         {
             // The cast to long needs OBJECT_ID to be an integer JSON token; a string or fractional
             // value throws.
-            return ((long)((Newtonsoft.Json.Linq.JObject)(valueFromServer))["OBJECT_ID"]);
+            return (long)((Newtonsoft.Json.Linq.JObject)valueFromServer)["OBJECT_ID"];
         }
 
 

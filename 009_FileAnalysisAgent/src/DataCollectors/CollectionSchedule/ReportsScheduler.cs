@@ -23,20 +23,20 @@ namespace FileAnalysisAgent.DataCollectors.CollectionSchedule
         {
             foreach(DictionaryEntry entry in scheduleInfo)
             {
-                var str = entry.Key.ToString();
-                if (str.Equals("hour"))
+                var key = entry.Key.ToString();
+                if (key.Equals("hour"))
                 {
                     Hour = (long)entry.Value;
                 }
-                else if (str.Equals("date"))
+                else if (key.Equals("date"))
                 {
                     Date = (long)entry.Value;
                 }
-                else if (str.Equals("dayoftheweek"))
+                else if (key.Equals("dayoftheweek"))
                 {
                     DayOfTheWeek = (DayOfWeek)Enum.ToObject(typeof(DayOfWeek), entry.Value);
                 }
-                else if (str.Equals("minute"))
+                else if (key.Equals("minute"))
                 {
                     Minutes = (long)entry.Value;
                 }

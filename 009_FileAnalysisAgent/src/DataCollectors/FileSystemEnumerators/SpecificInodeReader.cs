@@ -7,7 +7,7 @@ using Utility.Native.Structs;
 using System.Linq;
 using System.IO;
 using Utility;
-using IQFileRecord = FileAnalysisAgent.Common.FileRecord;
+using FileAnalysisAgent.Common;
 using FileAnalysisAgent.Constants;
 
 namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
@@ -76,7 +76,7 @@ namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
 
                         // Records with no name are skipped and not passed to the collector.
                         if (nodeWrapper.Name == null) continue;
-                        ReportObject.CheckCondition(new IQFileRecord(nodeWrapper), typeof(IQFileRecord), tempHashtable, childStatisticsMap);
+                        ReportObject.CheckCondition(new FileRecord(nodeWrapper), typeof(FileRecord), tempHashtable, childStatisticsMap);
                     }
                 }
             }
@@ -247,7 +247,7 @@ namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
         private Hashtable LoopThroughFiles(DirectoryInfo parentDirectory, Hashtable inputMap, long parentSublevel) // This one will have the checkCondition implementation
         {
             Hashtable childStatisticsMap = new Hashtable();
-            Object obj = new Object();
+            Object statisticsLock = new Object();
             try
             {
                 // Reparse points such as junctions are not descended into, except when the folder
@@ -270,10 +270,10 @@ namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
                         if (sublevel < 0 || parentSublevel < sublevel)
                         foreach (DirectoryInfo childDirectory in parentDirectory.EnumerateDirectories())
                         {
-                            Hashtable temp = LoopThroughFiles(childDirectory, inputMap, parentSublevel + 1);
-                            lock (obj)
+                            Hashtable childStatistics = LoopThroughFiles(childDirectory, inputMap, parentSublevel + 1);
+                            lock (statisticsLock)
                             {
-                                reportObject.AccumulateChildDirectoryProperties(temp, childStatisticsMap);
+                                reportObject.AccumulateChildDirectoryProperties(childStatistics, childStatisticsMap);
                             }
                         }
                         FileInfo[] childFileList = parentDirectory.GetFiles();
@@ -287,7 +287,7 @@ namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
                                 {
                                     throw new ThreadInterruptedException();
                                 }
-                                reportObject.CheckCondition(new IQFileRecord(file), typeof(IQFileRecord), inputMap, childStatisticsMap);
+                                reportObject.CheckCondition(new FileRecord(file), typeof(FileRecord), inputMap, childStatisticsMap);
                             }
                            
                         }
@@ -304,7 +304,7 @@ namespace FileAnalysisAgent.DataCollectors.FileSystemEnumerators
                     }
                     // The folder record is checked last, with the totals gathered from its files
                     // and subfolders.
-                    reportObject.CheckCondition(new IQFileRecord(parentDirectory), typeof(IQFileRecord), inputMap, childStatisticsMap);
+                    reportObject.CheckCondition(new FileRecord(parentDirectory), typeof(FileRecord), inputMap, childStatisticsMap);
                 }
             }
             catch (ThreadInterruptedException)

@@ -232,10 +232,9 @@ namespace FileAnalysisAgent.DataCollectors.IncidentProfiles
             try
             {
                 Hashtable prof = JsonAPI.JsonToHashtable(profilesAsJsonStr);
-                JObject incidentProfilesObject = null;
                 // The profiles are expected under "IncidentsValue"; if that key is missing the
                 // cast gives null and updateFileAndMap throws, which is logged below.
-                incidentProfilesObject = (JObject)prof["IncidentsValue"];
+                JObject incidentProfilesObject = (JObject)prof["IncidentsValue"];
                 String dirLocation = "..\\FileAnalysisProfiles";
                 updateFileAndMap(incidentProfilesObject, dirLocation);
             }
@@ -260,7 +259,7 @@ namespace FileAnalysisAgent.DataCollectors.IncidentProfiles
                         {
                             profile = FileAPI.GetFileAsString(profileFilePath);
                         }
-                        UpdateProfileToMap(profile); ;
+                        UpdateProfileToMap(profile);
                     }
                     catch (Exception e)
                     {
