@@ -57,7 +57,7 @@ namespace FileAnalysisAgent.Common
             [Description("Read Permissions")]
             ReadPermissions = 0x00020000,
             [Description("Write Permisions")]
-            WritePermisions = 0x00040000,
+            WritePermissions = 0x00040000,
             [Description("Write Owner")]
             WriteOwner = 0x00080000,
             [Description("Synchronize")]
@@ -136,7 +136,7 @@ namespace FileAnalysisAgent.Common
             [Description("Read Permissions")]
             ReadPermissions = 0x00020000,
             [Description("Write Permisions")]
-            WritePermisions = 0x00040000,
+            WritePermissions = 0x00040000,
             [Description("Write Owner")]
             WriteOwner = 0x00080000,
             [Description("Synchronize")]
@@ -207,7 +207,7 @@ namespace FileAnalysisAgent.Common
                 // would always match, so it is excluded.
                 if (enumVal != 0 && Matches(enumVal))
                 {
-                    string rightName = Enum.GetName(enumType, ((long)enumVal));
+                    string rightName = Enum.GetName(enumType, (long)enumVal);
                     DescriptionAttribute description = Attribute.GetCustomAttribute(enumType.GetField(rightName), typeof(DescriptionAttribute)) as DescriptionAttribute;
                     // Reserved bits and Synchronize are left out of the text because they carry no
                     // user-facing right.
@@ -250,7 +250,7 @@ namespace FileAnalysisAgent.Common
             AccessRights modifyRights = new AccessRights(readExecuteRights.accessMask | writeAccessRights.accessMask | AccessMask.Delete);
             accessRightsMap.Add(AccessRightsEnum.Modify.ToString(), modifyRights);
 
-            AccessRights fullControlRights = new AccessRights(modifyRights.accessMask | AccessMask.WriteOwner | AccessMask.WritePermisions | AccessMask.DeleteChild);
+            AccessRights fullControlRights = new AccessRights(modifyRights.accessMask | AccessMask.WriteOwner | AccessMask.WritePermissions | AccessMask.DeleteChild);
             accessRightsMap.Add(AccessRightsEnum.FullControl.ToString(), fullControlRights);
             // "Full Control" is a second key for the same object so the spaced display name also
             // resolves; Dictionary.Add throws on a duplicate key, so each key may be added only
@@ -387,7 +387,7 @@ namespace FileAnalysisAgent.Common
             }
             catch (Exception)
             {
-                Logger.FileAnalysisAgent.ErrorFormat("cannot match " + permission.ToString() + " with " + accessMask.ToString());
+                Logger.FileAnalysisAgent.ErrorFormat("cannot match " + permission + " with " + accessMask.ToString());
             }
             return ret;
         }

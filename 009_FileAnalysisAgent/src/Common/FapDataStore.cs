@@ -162,10 +162,10 @@ namespace FileAnalysisAgent.Common
                 String agentVersion = ver.Major.ToString() + ver.Minor.ToString() + ver.Build.ToString() + ver.Revision.ToString();
                 serverFQDN = (String)RegistryAPI.Read("HKEY_LOCAL_MACHINE\\SOFTWARE\\WelreRel\\FAP", "ServerFQDN");
                 serverIP = (String)RegistryAPI.Read("HKEY_LOCAL_MACHINE\\SOFTWARE\\WelreRel\\FAP", "ServerIP");
-                object temp = RegistryAPI.Read("HKEY_LOCAL_MACHINE\\SOFTWARE\\WelreRel\\FAP", "InternetFQDN");
-                if (temp != null)
+                object internetFqdnValue = RegistryAPI.Read("HKEY_LOCAL_MACHINE\\SOFTWARE\\WelreRel\\FAP", "InternetFQDN");
+                if (internetFqdnValue != null)
                 {
-                    internetFQDN = (String)temp;
+                    internetFQDN = (String)internetFqdnValue;
                 }
                 // Convert.ToBoolean of a null registry value gives false.
                 bool isEnabled = Convert.ToBoolean(RegistryAPI.Read("HKEY_LOCAL_MACHINE\\SOFTWARE\\WelreRel\\FAP", "IsEnabled"));
@@ -249,7 +249,7 @@ namespace FileAnalysisAgent.Common
             // HTTP is the default; a missing, empty or unrecognised protocol string leaves it in
             // place.
             dataMap["Protocol"] = MessengerChannelType.HTTP;
-            if (protocol != null && !protocol.ToString().Equals(""))
+            if (protocol != null && !protocol.Equals(""))
             {
                 if (protocol.Equals("http", StringComparison.OrdinalIgnoreCase))
                 {
@@ -270,7 +270,7 @@ namespace FileAnalysisAgent.Common
         {
             // Port stays a string; "8800" is used when the registry value is absent or empty.
             dataMap["Port"] = "8800";
-            if (port != null && !port.ToString().Equals(""))
+            if (port != null && !port.Equals(""))
             {
                 dataMap["Port"] = port;
             }

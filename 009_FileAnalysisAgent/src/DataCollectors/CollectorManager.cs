@@ -105,8 +105,8 @@ namespace FileAnalysisAgent.DataCollectors
                     ConfiguredDrives = new Dictionary<string,string>();
                     foreach (Hashtable drive in drives)  
                     {
-                       string driveName = (string)(drive["Name"]);
-                       string drivePath=(string)(drive["Local_Path"]);
+                       string driveName = (string)drive["Name"];
+                       string drivePath=(string)drive["Local_Path"];
                        ConfiguredDrives[driveName] = drivePath;
                     }
                 }
@@ -157,13 +157,13 @@ namespace FileAnalysisAgent.DataCollectors
         {
             try
             {
-                Hashtable collectorConfHast = JsonAPI.JsonToHashtable(collectorProfileAsJsonStr);
+                Hashtable collectorConfHash = JsonAPI.JsonToHashtable(collectorProfileAsJsonStr);
 
                 // The casts assume the JSON parser yields Int64 for integers and Boolean for
                 // flags. Any other type throws and the profile is skipped.
-                Int64 collectorId = (Int64)collectorConfHast["COLLECTOR_ID"];
-                String parentClassName = (String)collectorConfHast["AGENT_CLASS_NAME"];
-                Boolean isEnabled = (Boolean)collectorConfHast["IS_ENABLED"];
+                Int64 collectorId = (Int64)collectorConfHash["COLLECTOR_ID"];
+                String parentClassName = (String)collectorConfHash["AGENT_CLASS_NAME"];
+                Boolean isEnabled = (Boolean)collectorConfHash["IS_ENABLED"];
 
                 DefaultCollector defaultcollector = null;
 
@@ -180,7 +180,7 @@ namespace FileAnalysisAgent.DataCollectors
                     // The chosen type must have a constructor that takes the profile Hashtable;
                     // without one, Activator throws and the profile is skipped.
                     defaultcollector = (DefaultCollector)Activator.CreateInstance(collectorType,
-                                                                                 collectorConfHast);
+                                                                                 collectorConfHash);
                     Collectors[collectorId] = defaultcollector;
                 }
                 else
@@ -191,7 +191,7 @@ namespace FileAnalysisAgent.DataCollectors
                     if (!Collectors[collectorId].Status.Equals(SAConstants.ScheduleStatus.RUNNING) 
                        && !Collectors[collectorId].Status.Equals(SAConstants.ScheduleStatus.PAUSED))
                     {
-                        Collectors[collectorId].UpdateConf(collectorConfHast);
+                        Collectors[collectorId].UpdateConf(collectorConfHash);
                     }
                 }
                 Logger.FileAnalysisAgent.InfoFormat("Report object created for scheduleID {0} classname {1}", collectorId, parentClassName);
@@ -227,16 +227,16 @@ namespace FileAnalysisAgent.DataCollectors
                     Logger.FileAnalysisAgent.ErrorFormat("EXCEPTION :: CollectorManager.UpdateConf,  Json empty/error : {0}", confAsJsonStr);
                     return;
                 }
-                Hashtable confHast = JsonAPI.JsonToHashtable(confAsJsonStr);
+                Hashtable confHash = JsonAPI.JsonToHashtable(confAsJsonStr);
 
-                if (confHast.ContainsKey("ConfiguredDrives"))
+                if (confHash.ContainsKey("ConfiguredDrives"))
                 {
-                    List<Hashtable> drives = Utility.JsonAPI.JsonArrayToHashtableList(confHast["ConfiguredDrives"].ToString());  
+                    List<Hashtable> drives = Utility.JsonAPI.JsonArrayToHashtableList(confHash["ConfiguredDrives"].ToString());  
                     ConfiguredDrives = new Dictionary<string,string>();
                     foreach (Hashtable drive in drives)  
                     {
-                        string driveName = (string)(drive["Name"]);
-                        string drivePath = (string)(drive["Local_Path"]);
+                        string driveName = (string)drive["Name"];
+                        string drivePath = (string)drive["Local_Path"];
                         ConfiguredDrives[driveName] = drivePath;  
                     }
                     // The new drive list is written to disk so FetchDrivesListFromFiles restores
@@ -244,10 +244,9 @@ namespace FileAnalysisAgent.DataCollectors
                     FileAPI.CreateOrOverwriteFile("..\\conf\\file-analysis-configured-drives.conf", JsonAPI.ObjectToJsonString(drives));
                 }
 
-                if (confHast.ContainsKey("CollectorsInfo"))
+                if (confHash.ContainsKey("CollectorsInfo"))
                 {
-                    Hashtable collectors = new Hashtable();
-                    Hashtable collectorsTemp = JsonAPI.JsonToHashtable(confHast["CollectorsInfo"].ToString());
+                    Hashtable collectorsTemp = JsonAPI.JsonToHashtable(confHash["CollectorsInfo"].ToString());
 
                     foreach (DictionaryEntry pair in collectorsTemp)
                     {
@@ -258,9 +257,9 @@ namespace FileAnalysisAgent.DataCollectors
                         UpdateConfToFile(collectorString);
                     }
                 }
-                if (confHast.ContainsKey("crunchStatus"))
+                if (confHash.ContainsKey("crunchStatus"))
                 {
-                    Hashtable crunchesTemp = JsonAPI.JsonToHashtable(confHast["crunchStatus"].ToString());
+                    Hashtable crunchesTemp = JsonAPI.JsonToHashtable(confHash["crunchStatus"].ToString());
 
 
                     foreach (DictionaryEntry pair in crunchesTemp)

@@ -145,11 +145,11 @@ namespace FileAnalysisAgent.DataCollectors
             TrialRun = false;
             if (this.packetizerTable.Count > 0)
             {
-                foreach (KeyValuePair<long, Packetizer> rdc in this.packetizerTable)
+                foreach (KeyValuePair<long, Packetizer> entry in this.packetizerTable)
                 {                     
                     // Flushes whatever is left in each server's buffer; this can block while the
                     // forwarder is throttled.
-                    rdc.Value.ProcessCollectedData();
+                    entry.Value.ProcessCollectedData();
                     if (IsOndemand)
                     {
                         // Adds the forwarder's pending file count once per server entry, so with
@@ -162,7 +162,7 @@ namespace FileAnalysisAgent.DataCollectors
                     }
                     // Sums the cumulative record counts, giving the total number of records across
                     // all servers.
-                    packetCount += rdc.Value.dataCount;
+                    packetCount += entry.Value.dataCount;
                 }
             }
             else
