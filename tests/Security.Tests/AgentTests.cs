@@ -350,33 +350,45 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void IncidentRestrictingConnectedDevicesDisablesTheDiskDrivesConnectedNow()
+        public void IncidentRestrictingConnectedDevicesDisablesOnlyTheStickItsFilesAreOn()
         {
             string wmi = Path.Combine(agent.Root, "wmi");
             Directory.CreateDirectory(wmi);
-            File.WriteAllText(Path.Combine(wmi, "Win32_PnPEntity.json"), "[{\"DeviceID\":\"USBSTOR\\\\DISK&VEN_KINGSTON&PROD_DT\\\\0011\",\"Description\":\"Disk drive\"}]");
+            string sandisk = @"USBSTOR\DISK&VEN_SANDISK&PROD_CRUZER\4C530001", kingston = @"USBSTOR\DISK&VEN_KINGSTON&PROD_DT\0011";
+            string sandiskJson = sandisk.Replace(@"\", @"\\"), kingstonJson = kingston.Replace(@"\", @"\\");
+            File.WriteAllText(Path.Combine(wmi, "Win32_LogicalDisk.json"), "[{\"DeviceID\":\"E:\",\"VolumeName\":\"CRUZER\",\"DriveType\":2,\"PNPDeviceID\":\"" + sandiskJson + "\"},"
+                + "{\"DeviceID\":\"G:\",\"VolumeName\":\"DT\",\"DriveType\":2,\"PNPDeviceID\":\"" + kingstonJson + "\"}]");
+            File.WriteAllText(Path.Combine(wmi, "Win32_PnPEntity.json"), "[{\"DeviceID\":\"" + sandiskJson + "\",\"Description\":\"Disk drive\"},{\"DeviceID\":\"" + kingstonJson + "\",\"Description\":\"Disk drive\"}]");
             string state = Path.Combine(agent.Root, "devices.txt");
             string[] settings = { "SECURITY_WMI_PATH", "ROOTTERMINAL_STATE" };
             string[] before = settings.Select(Environment.GetEnvironmentVariable).ToArray();
-            bool restrictAll = IncidentProfile.isBlockRestrictAll;
             Environment.SetEnvironmentVariable(settings[0], wmi);
             Environment.SetEnvironmentVariable(settings[1], state);
-            IncidentProfile.isBlockRestrictAll = false;
-            IncidentProfile.isBlockRestrictConnected = true;
+            string original = agent.Server.Answers["configuration/getReportConfigAgent"];
+            agent.Server.Answers["configuration/getReportConfigAgent"] = original.Replace("}],\"ReportInfo\"", "},{\"SHARE_ID\":2,\"LOCAL_PATH\":\"E:\\\\Export\",\"IS_SHARE\":true,\"SHARE_NAME\":\"Export\",\"LEVEL\":-1}],\"ReportInfo\"")
+                .Replace("\"isBlockRestrictAll\":true,\"isBlockRestrictConnected\":false", "\"isBlockRestrictAll\":false,\"isBlockRestrictConnected\":true");
             try
             {
+                new ReportProfileFetchTaskCb().TaskToExecute((int)ScheduleTaskId.ReportProfileFetch, "ReportProfileFetchTask", 15);
                 using (TestReceiver endpoint = new TestReceiver("BravaTix"))
                 {
-                    Assert.True(IncidentResponse.GetIncidentResponseToken().Result);
-                    Assert.Contains("USBSTOR\\DISK&VEN_KINGSTON&PROD_DT\\0011\tdisable", File.ReadAllText(state));
+                    Spool(Change(@"\Device\HarddiskVolume5\Export\board-deck.pptx", "S-1-5-21-1-3001", "C:\\x.exe"),
+                        Change(@"\Device\HarddiskVolume5\Export\strategy.pptx", "S-1-5-21-1-3002", "C:\\y.exe"));
+                    Func<JObject, bool> exported = e => (long)e["ProfileID"] == 41 && (bool)e["AlertDisplay"] && ((string)e["OldFileName"]).StartsWith(@"E:\Export\");
+                    Assert.True(TestHost.WaitFor(() => Posted(exported).Count == 1));
+                    JObject incident = Posted(exported)[0];
+                    Assert.Equal("Connected USB storage blocked", (string)incident["USBBlockStatus"]);
+                    Assert.Contains(sandisk + "\tdisable", File.ReadAllText(state));
+                    Assert.DoesNotContain(kingston + "\tdisable", File.ReadAllText(state));
+                    Assert.Null(Registry.GetValue(Policies, "Deny_All", null));
                     Assert.True(TestHost.WaitFor(() => endpoint.Messages.Count == 1));
                     Assert.False((bool)JObject.Parse(endpoint.Messages[0].StrData)["usbBlockRestrict"]);
                 }
             }
             finally
             {
-                IncidentProfile.isBlockRestrictAll = restrictAll;
-                IncidentProfile.isBlockRestrictConnected = false;
+                agent.Server.Answers["configuration/getReportConfigAgent"] = original;
+                new ReportProfileFetchTaskCb().TaskToExecute((int)ScheduleTaskId.ReportProfileFetch, "ReportProfileFetchTask", 15);
                 Environment.SetEnvironmentVariable(settings[0], before[0]);
                 Environment.SetEnvironmentVariable(settings[1], before[1]);
             }

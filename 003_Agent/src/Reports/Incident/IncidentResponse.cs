@@ -25,8 +25,8 @@ namespace Agent.Reports.Incident
             try
             {
                 USBActions usbActions = new USBActions();
-                // Block-all disables USB storage, block-connected disables the disk drives
-                // connected now, and otherwise USB storage is enabled again.
+                // Block-all disables USB storage, block-connected only notifies, and otherwise USB
+                // storage is enabled again.
                 if (IncidentProfile.isBlockRestrictAll)
                 {
                     NotifyBravaTix(true);
@@ -35,7 +35,7 @@ namespace Agent.Reports.Incident
                 else if (IncidentProfile.isBlockRestrictConnected)
                 {
                     NotifyBravaTix(false);
-                    tcs.SetResult(usbActions.BlockUsbRegEdit(2, GPOConstants.DEVICE_DISABLE, 2L));
+                    tcs.SetResult(true);
                 }
                 else
                 {
