@@ -42,12 +42,13 @@ namespace ContextHandler
             {
                 majorVersion = 2;
             }
+            string assemblyName = args.Name.Split(',')[0];
             string basedDllDirectory = @"\..\lib\Net" + majorVersion + ".0\\";
-            if (args.Name.Split(',')[0].Contains("Interop.DSOFile") || args.Name.Split(',')[0].Contains("DocumentFormat.OpenXml"))
+            if (assemblyName.Contains("Interop.DSOFile") || assemblyName.Contains("DocumentFormat.OpenXml"))
             {
                 basedDllDirectory = @"\..\lib\";
             }
-            string assemblyPath = AppDomain.CurrentDomain.BaseDirectory + basedDllDirectory + args.Name.Split(',')[0] + ".dll";
+            string assemblyPath = AppDomain.CurrentDomain.BaseDirectory + basedDllDirectory + assemblyName + ".dll";
             Assembly MyDLL = null;
 
             if (File.Exists(assemblyPath) == true)

@@ -65,10 +65,11 @@ namespace BravaTix
             {
                 netFrameVer = 2;
             }
+            String assemblyName = args.Name.Split(',')[0];
             String netFrameCurVer = @"\..\lib\Net" + netFrameVer + @".0\";
             // These three assemblies are looked up directly in lib rather than in the
             // per-framework subfolder.
-            if (args.Name.Split(',')[0].Contains("Interop.DSOFile") || args.Name.Split(',')[0].Contains("DocumentFormat.OpenXml") || args.Name.Split(',')[0].Contains("PrinterMonitor"))
+            if (assemblyName.Contains("Interop.DSOFile") || assemblyName.Contains("DocumentFormat.OpenXml") || assemblyName.Contains("PrinterMonitor"))
             {
                 netFrameCurVer = @"\..\lib\";
             }
@@ -82,7 +83,7 @@ namespace BravaTix
             }
 
             // This handler is called only when the common language runtime tries to bind to the assembly and fails.
-            String assemblyPath = baseDir + netFrameCurVer + args.Name.Split(',')[0] + ".dll";
+            String assemblyPath = baseDir + netFrameCurVer + assemblyName + ".dll";
 
             // Now, we take decision how to relove this assemblt. 
             System.Reflection.Assembly MyAssembly = null;

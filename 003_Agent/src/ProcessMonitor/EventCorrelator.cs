@@ -226,7 +226,7 @@ namespace Agent.ProcessMonitor
                                 foreach (Event evt in userToEventMap.Value.ToArray())
                                 {
                                     Logger.Event.InfoFormat("OriginatingTime : " + (long)evt.eventMap["OriginatingTime"]);
-                                    if ((long)(evt.eventMap["OriginatingTime"]) < threshold)
+                                    if ((long)evt.eventMap["OriginatingTime"] < threshold)
                                     {
                                         processedEvents.Add(evt);
                                         userToEventMap.Value.Remove(evt);

@@ -49,12 +49,13 @@ namespace Agent.StartUp
             else if (Environment.Version.Major < 4)
                 netVersionCode = 2;
 
+            String assemblyName = args.Name.Split(',')[0];
             String dllSubDir = "..\\lib\\Net" + netVersionCode + ".0\\";
-            if (args.Name.Split(',')[0].Contains("Interop.DSOFile") || args.Name.Split(',')[0].Contains("DocumentFormat.OpenXml") || args.Name.Split(',')[0].Contains("FileClassifier"))
+            if (assemblyName.Contains("Interop.DSOFile") || assemblyName.Contains("DocumentFormat.OpenXml") || assemblyName.Contains("FileClassifier"))
             {
                 dllSubDir = "..\\lib\\";
             }
-            String dllPath = dllSubDir + args.Name.Split(',')[0] + ".dll";
+            String dllPath = dllSubDir + assemblyName + ".dll";
 
             Assembly result = null;
 

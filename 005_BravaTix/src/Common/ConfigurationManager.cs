@@ -469,7 +469,7 @@ namespace BravaTix.Common
                         Logger.Endpoint.InfoFormat("adding software restriction policy hash rule");
 
                         string name = ruleObject.GetValue("APPLICATION_NAME").ToString();
-                        string md5Hash = (ruleObject.GetValue("MD5_HASH_STRING")).ToString();
+                        string md5Hash = ruleObject.GetValue("MD5_HASH_STRING").ToString();
                         string shaHash = ruleObject.GetValue("SHA_HASH_STRING").ToString();
                         long size = Convert.ToInt64(ruleObject.GetValue("SIZE").ToString());
 

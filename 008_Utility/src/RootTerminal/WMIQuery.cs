@@ -222,9 +222,10 @@ namespace Utility.RootTerminal
 
             // Takes the simple name before the first comma of the full assembly name, or the whole
             // name when it has no comma.
-            if ((args.Name.Split(',')[0].Contains("Interop.DSOFile")) ||
-                (args.Name.Split(',')[0].Contains("DocumentFormat.OpenXml")) ||
-                (args.Name.Split(',')[0].Contains("PrinterMonitor")))
+            string assemblyName = args.Name.Split(',')[0];
+            if (assemblyName.Contains("Interop.DSOFile") ||
+                assemblyName.Contains("DocumentFormat.OpenXml") ||
+                assemblyName.Contains("PrinterMonitor"))
             {
                 subfolder = "\\..\\lib\\";
             }
@@ -235,7 +236,7 @@ namespace Utility.RootTerminal
                 path = path.Substring(0, path.Length - 1);
             }
 
-            return Assembly.LoadFrom(path + subfolder + args.Name.Split(',')[0] + ".dll");
+            return Assembly.LoadFrom(path + subfolder + assemblyName + ".dll");
         }
 
         
